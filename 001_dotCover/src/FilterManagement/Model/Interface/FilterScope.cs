@@ -1,0 +1,8 @@
+namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface
+{
+  public enum FilterScope
+  {
+    Global,
+    Solution,
+  }
+}

@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using JetBrains.Annotations;
+using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
+using JetBrains.dotCover.Workspace;
+using JetBrains.dotCover.Workspace.Contract.Filtering;
+using JetBrains.Util;
+using System;
+using System.Linq;
+
+namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
+{
+	[SnapshotClientModelComponent]
+	class CoverageFiltersAdder : ICoverageFiltersAdder
+	{
+		private readonly IFilterSettingsManager myFilterSettingsManager;
+		private readonly ICoverageFiltersFactory myFiltersFactory;
+
+		public CoverageFiltersAdder(
+			[NotNull] IFilterSettingsManager filterSettingsManager,
+			[NotNull] ICoverageFiltersFactory filtersFactory)
+		{
+			if (filterSettingsManager == null)
+				throw new ArgumentNullException("filterSettingsManager");
+			if (filtersFactory == null)
+				throw new ArgumentNullException("filtersFactory");
+
+			myFilterSettingsManager = filterSettingsManager;
+			myFiltersFactory = filtersFactory;
+		}
+
+		private static CoverageFilterSet CreateFilterSet(IEnumerable<CoverageFilter> newExcludeFilters, CoverageFilterSet prevCoverageFilters)
+		{
+			IEnumerable<CoverageFilter> includeFilters = prevCoverageFilters != null ? prevCoverageFilters.IncludeFilters : EmptyList<CoverageFilter>.Enumerable;
+			List<CoverageFilter> excludeFilters = prevCoverageFilters == null ? new List<CoverageFilter>() : new List<CoverageFilter>(prevCoverageFilters.ExcludeFilters);
+			
+			foreach (CoverageFilter newExcludeFilter in newExcludeFilters)
+			{
+				CoverageFilter sameFilter = excludeFilters.FirstOrDefault(filter =>
+						filter.ClassMask.Equals(newExcludeFilter.ClassMask) 
+						&& filter.ModuleMask.Equals(newExcludeFilter.ModuleMask) 
+						&& filter.FunctionMask.Equals(newExcludeFilter.FunctionMask));
+
+				if (sameFilter != null)
+				{
+					if (!sameFilter.IsEnabled)
+					{
+						excludeFilters.Insert(
+							excludeFilters.IndexOf(sameFilter),
+							newExcludeFilter);
+
+						excludeFilters.Remove(sameFilter);
+					}
+				}
+				else
+					excludeFilters.Add(newExcludeFilter);
+			}
+
+			return new CoverageFilterSet(includeFilters, excludeFilters);			
+		}
+	}
+}

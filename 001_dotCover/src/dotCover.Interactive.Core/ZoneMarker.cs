@@ -1,0 +1,9 @@
+using JetBrains.Application.BuildScript.Application.Zones;
+
+namespace JetBrains.dotCover.Interactive.Core
+{
+    [ZoneMarker]
+    public class ZoneMarker : IRequire<IDotCoverInteractiveCoreZone>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface
+{
+  public interface IReadOnlyCollectionParameterValuesPresenter
+  {
+    string GetIntervalPresentation(CountableParameterValueInterval valueInterval);
+  }
+}

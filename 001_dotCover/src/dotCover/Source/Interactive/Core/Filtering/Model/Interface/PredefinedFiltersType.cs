@@ -1,0 +1,9 @@
+namespace JetBrains.dotCover.Interactive.Core.Filtering.Model.Interface
+{
+  public enum PredefinedFiltersType
+  {
+    None,
+    ExcludeSystemAndDotCover,
+    IncludeSolution,
+  }
+}

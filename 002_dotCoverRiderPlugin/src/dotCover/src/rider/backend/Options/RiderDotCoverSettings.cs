@@ -1,0 +1,10 @@
+using System.Reflection;
+using JetBrains.Application.Settings;
+
+namespace JetBrains.dotCover.RiderPlugin.Backend.Options
+{
+  [SettingsKey(typeof(Missing), "dotCover plugin settings")]
+  internal class RiderDotCoverSettings
+  {
+  }
+}

@@ -1,0 +1,88 @@
+using System.Linq;
+using JetBrains.Application.Settings;
+using JetBrains.DataFlow;
+using JetBrains.dotCover.Core.Filtering.Model;
+using JetBrains.dotCover.Core.Filtering.Model.Interface;
+using JetBrains.dotCover.Interactive.Core.Filtering.Model;
+using JetBrains.dotCover.Interactive.Core.Filtering.Model.Interface;
+using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
+using JetBrains.dotCover.Ide.Core.Filtering.Model.Interface;
+using JetBrains.dotCover.Workspace.Contract.Filtering;
+using JetBrains.ProjectModel;
+using JetBrains.Util;
+
+namespace JetBrains.dotCover.Ide.Core.Filtering.Model
+{
+    [SolutionComponent]
+    public class SolutionFiltersProvider : SettingsBasedFiltersProviderBase, ISolutionFiltersProvider
+    {
+        private readonly IDefaultFiltersProvider myDefaultFiltersProvider;
+        private readonly ISolutionAssemblyNamesTracker mySolutionAssemblyNamesTracker;
+
+        public SolutionFiltersProvider(
+            Lifetime lifetime,
+            ISettingsStore settingsStore,
+            IFilterSettingsManager filterSettingsManager,
+            IDefaultFiltersProvider defaultFiltersProvider,
+            ISolutionAssemblyNamesTracker solutionAssemblyNamesTracker)
+            : base(lifetime, settingsStore, filterSettingsManager)
+        {
+            myDefaultFiltersProvider = defaultFiltersProvider;
+            mySolutionAssemblyNamesTracker = solutionAssemblyNamesTracker;
+
+            FiltersChanged = new SimpleSignal(lifetime, "SolutionFiltersProvider.FiltersChanged");
+            filterSettingsManager.FiltersChanged.FlowInto(lifetime, FiltersChanged);
+
+            PredefinedFiltersType.ForEachValue(lifetime, (valueLifetime, type) =>
+            {
+                if (type == PredefinedFiltersType.SolutionAssembliesOnly)
+                {
+                    solutionAssemblyNamesTracker.AssemblyNamesChanged.FlowInto(valueLifetime, FiltersChanged);
+                }
+
+                FiltersChanged.Fire();
+            });
+        }
+
+        protected override FilterScope FilterSettingsManagerScope => FilterScope.Solution;
+
+        public ISimpleSignal FiltersChanged { get; }
+
+        protected override AttributeFilterSet GetPredefinedAttributeFilters()
+        {
+            switch (PredefinedFiltersType.Value)
+            {
+                case PredefinedFiltersType.Any:
+                case PredefinedFiltersType.SolutionAssembliesOnly:
+                    return null;
+
+                case PredefinedFiltersType.Standard:
+                    return myDefaultFiltersProvider.GetAttributeFilters();
+
+                default:
+                    throw new System.ArgumentOutOfRangeException();
+            }
+        }
+
+        protected override CoverageFilterSet GetPredefinedCoverageFilters()
+        {
+            switch (PredefinedFiltersType.Value)
+            {
+                case PredefinedFiltersType.Any:
+                    return null;
+
+                case PredefinedFiltersType.Standard:
+                    return myDefaultFiltersProvider.GetCoverageFilters();
+
+                case PredefinedFiltersType.SolutionAssembliesOnly:
+                    return new CoverageFilterSet(
+                        mySolutionAssemblyNamesTracker.AssemblyNames.Select(
+                            name => new CoverageFilter(name, "*", "*", "*", true)).ToList(),
+                        EmptyList<CoverageFilter>.Instance);
+
+                default:
+                    throw new System.ArgumentOutOfRangeException();
+            }
+        }
+    }
+}

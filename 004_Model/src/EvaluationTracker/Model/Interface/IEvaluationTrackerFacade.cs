@@ -1,0 +1,7 @@
+namespace JetBrains.dotCover.Ide.Core.EvaluationTracker.Model.Interface
+{
+  public interface IEvaluationTrackerFacade
+  {
+    void FireEntityUsedSignal();
+  }
+}

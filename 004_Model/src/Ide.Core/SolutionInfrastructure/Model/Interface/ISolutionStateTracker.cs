@@ -1,0 +1,16 @@
+using JetBrains.Annotations;
+using JetBrains.DataFlow;
+using JetBrains.ProjectModel;
+
+namespace JetBrains.dotCover.Ide.Core.SolutionInfrastructure.Model.Interface
+{
+  public interface ISolutionStateTracker
+  {
+    [CanBeNull]
+    ISolution Solution { get; }
+
+    ISignal<ISolution> AfterSolutionContainerCreated { get; }
+    ISignal<ISolution> AfterSolutionOpened { get; }
+    ISignal<ISolution> BeforeSolutionClosed { get; }
+  }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using JetBrains.dotCover.Workspace.Contract.SourceCodeMapping;
+using JetBrains.ProjectModel;
+
+namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection
+{
+  public class PsiChange
+  {
+    public IEnumerable<SourceCodeInfo> ChangedCodeInfo { get; }
+    public IProjectFile ProjectFile { get; }
+
+    public PsiChange(IEnumerable<SourceCodeInfo> changedCodeInfo, IProjectFile projectFile)
+    {
+      ChangedCodeInfo = changedCodeInfo;
+      ProjectFile = projectFile;
+    }
+  }
+}

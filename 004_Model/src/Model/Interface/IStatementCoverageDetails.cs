@@ -1,0 +1,7 @@
+namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.Interface
+{
+  public interface IStatementCoverageDetails
+  {
+    bool IsCovered { get; }
+  }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using JetBrains.ReSharper.TaskRunnerFramework;
+using JetBrains.ReSharper.UnitTestFramework;
+
+namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage
+{
+  public interface ISolutionCoverageAnalyzableElementsProvider
+  {
+    bool IsAnalyzableElement(IUnitTestElement element);
+
+    IReadOnlyCollection<UnitTestPersistentElementId> GetAnalyzableElementIds(
+      IEnumerable<IUnitTestElement> elements);
+  }
+}

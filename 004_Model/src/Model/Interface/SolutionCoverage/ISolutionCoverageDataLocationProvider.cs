@@ -1,0 +1,9 @@
+using JetBrains.Util;
+
+namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage
+{
+  public interface ISolutionCoverageDataLocationProvider
+  {
+    FileSystemPath GetDirectory();
+  }
+}

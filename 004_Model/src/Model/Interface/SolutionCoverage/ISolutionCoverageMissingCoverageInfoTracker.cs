@@ -1,0 +1,16 @@
+using JetBrains.DataFlow;
+using JetBrains.ReSharper.UnitTestFramework;
+using JetBrains.ReSharper.UnitTestFramework.Session;
+
+namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage
+{
+  public interface ISolutionCoverageMissingCoverageInfoTracker
+  {
+    IProperty<bool> CoverageInfoExists { get; }
+    IReadonlyCollectionEvents<IUnitTestSession> SessionsWithMissingCoverageInfo { get; }
+
+   bool TestCoverageInfoIsMissing(IUnitTestSession session, IUnitTestElement element);
+
+    ISimpleSignal CoverageInfoChanged { get; }
+  }
+}

@@ -1,0 +1,9 @@
+using JetBrains.Application.BuildScript.Application.Zones;
+
+namespace JetBrains.dotCover.Ide.Core.Highlighting.Model.MarkerTooltipBuilders.UnitTesting
+{
+    [ZoneMarker]
+    public class ZoneMarker : IRequire<IDotCoverUnitTestingZone>
+    {
+    }
+}
