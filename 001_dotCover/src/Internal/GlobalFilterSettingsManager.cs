@@ -7,7 +7,7 @@ using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.dotCover.Interactive.Core.Settings.Model.Interface;
 using JetBrains.dotCover.Workspace.Contract.Filtering;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.StandardPreconditions;
+using static JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Util;
 using JetBrains.Application.Settings;
 using System.Reflection;
@@ -114,7 +114,7 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
 			if (defaultFiltersToSet.IsEmpty())
 				return;
 
-			myAppliedDefaultAttributeFilters.Value = defaultFiltersToSet.AggregateString(";");
+			myAppliedDefaultAttributeFilters.Value = appliedFilters.Union(myDefaultAttributeFilters).Where(filter => filter.Length > 0).AggregateString(";");
 
 			var newAttributeFilters = defaultFiltersToSet.Select(classMask => new AttributeFilter(classMask, true));
 

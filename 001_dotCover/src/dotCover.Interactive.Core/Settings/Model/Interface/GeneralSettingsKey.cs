@@ -3,7 +3,7 @@ using JetBrains.dotCover.Interactive.Core.Filtering.Model.Interface;
 
 namespace JetBrains.dotCover.Interactive.Core.Settings.Model.Interface
 {
-    [SettingsKey(typeof(WellKnownRootKeys.EnvironmentSettings), "General settings")]
+    [SettingsKey(typeof(Application.Settings.WellKnownRootKeys.EnvironmentSettings), "General settings")]
     public class GeneralSettingsKey
     {
         [SettingsEntry(true, "Whether to ask user to save unsaved snapshots")]

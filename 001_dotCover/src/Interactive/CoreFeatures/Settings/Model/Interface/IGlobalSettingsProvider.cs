@@ -1,0 +1,6 @@
+namespace JetBrains.dotCover.Interactive.Core.Settings.Model.Interface
+{
+  public interface IGlobalSettingsProvider : ISettingsProvider
+  {
+  }
+}

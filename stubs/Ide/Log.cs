@@ -1,0 +1,65 @@
+// The stand-in IDE shell's log and idle tracking: what stand-in services were asked to do, and when the shell is idle.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+
+namespace IdeShell
+{
+  public static class Log
+  {
+    private static readonly object ourLock = new object();
+
+    /// <summary>Where the log goes; the start points it at the console.</summary>
+    public static TextWriter Out = TextWriter.Null;
+
+    public static void Write(string category, string text)
+    {
+      lock (ourLock) Out.WriteLine("[" + category + "] " + text);
+    }
+  }
+
+  /// <summary>Counts the work that is still running off the main thread, and queues work for the main thread.</summary>
+  public static class Idle
+  {
+    private static readonly object ourLock = new object();
+    private static readonly Queue<Action> ourMainThreadQueue = new Queue<Action>();
+    private static int ourBusy;
+
+    public static void Enter() { lock (ourLock) ourBusy++; }
+
+    public static void Exit()
+    {
+      lock (ourLock)
+      {
+        ourBusy--;
+        Monitor.PulseAll(ourLock);
+      }
+    }
+
+    public static void QueueOnMainThread(Action action)
+    {
+      lock (ourLock)
+      {
+        ourMainThreadQueue.Enqueue(action);
+        Monitor.PulseAll(ourLock);
+      }
+    }
+
+    /// <summary>Runs queued main-thread work until there is none and nothing runs in the background.</summary>
+    public static void Pump()
+    {
+      while (true)
+      {
+        Action action;
+        lock (ourLock)
+        {
+          while (ourMainThreadQueue.Count == 0 && ourBusy > 0) Monitor.Wait(ourLock);
+          if (ourMainThreadQueue.Count == 0) return;
+          action = ourMainThreadQueue.Dequeue();
+        }
+        action();
+      }
+    }
+  }
+}

@@ -1,0 +1,229 @@
+// The stand-in IDE shell's console: one command a line, each standing for what a user or a caller does in the IDE.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using JetBrains.Application.Settings;
+
+namespace IdeShell
+{
+  public class ShellConsole
+  {
+    private readonly string myHostFolder;
+    private readonly Assembly myPlugin;
+
+    public ShellConsole(string hostFolder, string baseFolder, Assembly plugin)
+    {
+      myHostFolder = hostFolder;
+      BaseFolder = baseFolder;
+      myPlugin = plugin;
+      StartShell();
+    }
+
+    public string BaseFolder { get; }
+    public Shell Shell { get; private set; }
+    public bool Quit { get; private set; }
+
+    private void StartShell()
+    {
+      Directory.CreateDirectory(myHostFolder);
+      Shell = new Shell(myHostFolder, myPlugin);
+      Shell.Start();
+      Idle.Pump();
+    }
+
+    /// <summary>Runs one command, pumps until the shell is idle, and returns what the command printed.</summary>
+    public string Execute(string line)
+    {
+      var words = Split(line);
+      if (words.Count == 0) return "";
+      var output = Run(words);
+      Idle.Pump();
+      return output;
+    }
+
+    private string Run(List<string> words)
+    {
+      switch (words[0])
+      {
+        case "settings" when words.Count >= 3 && words[1] == "get":
+          return GetSetting(words[2], words.Count > 3 ? words[3] : null);
+        case "settings" when words.Count >= 4 && words[1] == "set":
+          return SetSetting(words[2], words[3], words.Count > 4 ? words[4] : "global");
+        case "call" when words.Count >= 2:
+          return Call(words[1], words.Skip(2).ToList());
+        case "restart":
+          Shell.Stop();
+          StartShell();
+          return "";
+        case "quit":
+          Shell.Stop();
+          Quit = true;
+          return "";
+        default:
+          throw new ArgumentException("Unknown command: " + string.Join(" ", words));
+      }
+    }
+
+    private static List<string> Split(string line)
+    {
+      var hash = line.IndexOf('#');
+      if (hash >= 0) line = line.Substring(0, hash);
+      return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+    }
+
+    #region settings
+
+    private SettingsStore Store => Shell.Components.GetComponent<SettingsStore>();
+
+    private FieldInfo FindEntry(string name)
+    {
+      var dot = name.LastIndexOf('.');
+      var key = Shell.Assemblies.SelectMany(assembly => assembly.GetTypes())
+        .FirstOrDefault(type => type.Name == name.Substring(0, dot) && type.IsDefined(typeof(SettingsKeyAttribute), false));
+      return key?.GetField(name.Substring(dot + 1)) ?? throw new ArgumentException("No settings entry " + name);
+    }
+
+    private SettingsLayer Layer(string name) =>
+      Store.GetReadLayers(null).Concat(Store.GetReadLayers(OpenSolution)).FirstOrDefault(layer => layer.Name == name)
+      ?? throw new ArgumentException("No settings layer " + name);
+
+    /// <summary>The solution whose settings layers the commands reach, once solutions can be opened.</summary>
+    protected virtual JetBrains.ProjectModel.ISolution OpenSolution => null;
+
+    private string GetSetting(string name, string layerName)
+    {
+      var entry = FindEntry(name);
+      var layers = layerName == null ? Store.GetReadLayers(OpenSolution) : new[] { Layer(layerName) };
+      return name + " = " + Format(Store.Read(entry, "", entry.FieldType, layers));
+    }
+
+    private string SetSetting(string name, string text, string layerName)
+    {
+      var entry = FindEntry(name);
+      if (text.StartsWith("@")) text = File.ReadAllText(Path.Combine(BaseFolder, text.Substring(1)));
+      Store.Write(entry, "", SettingsStore.FromText(text, entry.FieldType), Layer(layerName));
+      return "";
+    }
+
+    #endregion
+
+    #region call
+
+    private string Call(string target, List<string> arguments)
+    {
+      var dot = target.LastIndexOf('.');
+      var typeName = target.Substring(0, dot);
+      var memberName = target.Substring(dot + 1);
+      var components = Shell.AllComponents.Where(component => component.GetType().Name == typeName ||
+        component.GetType().GetInterfaces().Any(type => type.Name == typeName)).ToList();
+      if (components.Count > 1) throw new ArgumentException("More than one component is named " + typeName);
+      var instance = components.SingleOrDefault();
+      var type = instance == null
+        ? myPlugin.GetTypes().SingleOrDefault(candidate => candidate.Name == typeName) ?? throw new ArgumentException("No component " + typeName)
+        : instance.GetType().Name == typeName ? instance.GetType() : instance.GetType().GetInterfaces().First(candidate => candidate.Name == typeName);
+
+      const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+      var types = new[] { type }.Concat(type.GetInterfaces()).ToList();
+      var property = types.Select(candidate => candidate.GetProperty(memberName, flags)).FirstOrDefault(candidate => candidate != null);
+      if (property != null && arguments.Count == 0) return Format(property.GetValue(instance));
+
+      var method = types.SelectMany(candidate => candidate.GetMethods(flags)).FirstOrDefault(candidate => candidate.Name == memberName &&
+        candidate.GetParameters().Count(parameter => !parameter.IsOut) == arguments.Count)
+        ?? throw new ArgumentException("No method " + memberName + " with " + arguments.Count + " arguments on " + typeName);
+      var parameters = method.GetParameters();
+      var values = new object[parameters.Length];
+      var next = 0;
+      for (var i = 0; i < parameters.Length; i++)
+        if (!parameters[i].IsOut) values[i] = Convert(arguments[next++], parameters[i].ParameterType);
+      object result;
+      try { result = method.Invoke(instance, values); }
+      catch (TargetInvocationException e) { throw e.InnerException; }
+
+      var output = new StringBuilder(method.ReturnType == typeof(void) ? "done" : Format(result));
+      for (var i = 0; i < parameters.Length; i++)
+        if (parameters[i].IsOut) output.Append("\n" + parameters[i].Name + " = " + Format(values[i]));
+      return output.ToString();
+    }
+
+    /// <summary>Text to a parameter's type: text, numbers, booleans, enum names, comma-separated lists, or a type with a one-argument constructor.</summary>
+    public static object Convert(string text, Type type)
+    {
+      if (type == typeof(string) || type == typeof(object)) return text;
+      if (type.IsEnum) return Enum.Parse(type, text, true);
+      var converter = TypeDescriptor.GetConverter(type);
+      if (type.IsPrimitive || type == typeof(decimal)) return converter.ConvertFromInvariantString(text);
+      var itemType = type.IsArray ? type.GetElementType()
+        : type.IsGenericType && type.GetGenericArguments().Length == 1 && typeof(IEnumerable).IsAssignableFrom(type) ? type.GetGenericArguments()[0] : null;
+      if (itemType != null)
+      {
+        var items = text.Split(',').Select(item => Convert(item, itemType)).ToArray();
+        var array = Array.CreateInstance(itemType, items.Length);
+        items.CopyTo(array, 0);
+        return type.IsAssignableFrom(array.GetType()) ? array : Activator.CreateInstance(type, array);
+      }
+      foreach (var constructor in type.GetConstructors().Where(candidate => candidate.GetParameters().Length == 1))
+      {
+        try { return constructor.Invoke(new[] { Convert(text, constructor.GetParameters()[0].ParameterType) }); }
+        catch (Exception) { }
+      }
+      throw new ArgumentException("Cannot make a " + type.Name + " of '" + text + "'");
+    }
+
+    /// <summary>Text of a value: objects by their public properties, sequences in brackets.</summary>
+    public static string Format(object value, int depth = 0)
+    {
+      switch (value)
+      {
+        case null: return "null";
+        case string text: return text;
+        case IFormattable formattable when value.GetType().IsPrimitive || value is Enum || value is decimal:
+          return formattable.ToString(null, CultureInfo.InvariantCulture);
+        case bool flag: return flag.ToString();
+        case IEnumerable sequence:
+          return "[" + string.Join(", ", sequence.Cast<object>().Select(item => Format(item, depth + 1))) + "]";
+      }
+      var properties = value.GetType().GetProperties().Where(property => property.GetIndexParameters().Length == 0).ToList();
+      if (properties.Count == 0 || depth > 3) return value.ToString();
+      return "{" + string.Join(", ", properties.Select(property => property.Name + "=" + Format(property.GetValue(value), depth + 1))) + "}";
+    }
+
+    #endregion
+
+    /// <summary>The start: <c>[--host folder] [script]</c>; without a script the commands come from standard input.</summary>
+    public static int Main(string[] args, Assembly plugin)
+    {
+      var hostIndex = Array.IndexOf(args, "--host");
+      var host = hostIndex >= 0 ? Path.GetFullPath(args[hostIndex + 1]) : Path.Combine(Path.GetTempPath(), "dotCoverHost-" + Guid.NewGuid().ToString("N"));
+      var script = args.Where((arg, index) => arg != "--host" && (hostIndex < 0 || index != hostIndex + 1)).FirstOrDefault();
+      var input = script == null ? Console.In : new StreamReader(script);
+      Log.Out = Console.Out;
+      var console = new ShellConsole(host, script == null ? Environment.CurrentDirectory : Path.GetDirectoryName(Path.GetFullPath(script)), plugin);
+      var failed = false;
+      string line;
+      while (!console.Quit && (line = input.ReadLine()) != null)
+      {
+        if (Split(line).Count == 0) continue;
+        Console.WriteLine("> " + line.Trim());
+        try
+        {
+          var output = console.Execute(line);
+          if (output.Length > 0) Console.WriteLine(output);
+        }
+        catch (Exception e)
+        {
+          failed = true;
+          Console.WriteLine("error: " + e.Message);
+          Idle.Pump();
+        }
+      }
+      if (!console.Quit) console.Shell.Stop();
+      return failed ? 1 : 0;
+    }
+  }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using IdeShell;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+  /// <summary>Boots the stand-in shell as the start does, on a copy of example/Sample and a new host folder.</summary>
+  public sealed class TestShell : IDisposable
+  {
+    private readonly StringWriter myLog = new StringWriter();
+
+    public TestShell()
+    {
+      var root = Path.Combine(Path.GetTempPath(), "dotCoverTests-" + Guid.NewGuid().ToString("N"));
+      SampleFolder = Path.Combine(root, "Sample");
+      Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/Sample"), SampleFolder);
+      HostFolder = Path.Combine(root, "host");
+      IdeShell.Log.Out = myLog;
+      Console = new ShellConsole(HostFolder, SampleFolder, typeof(JetBrains.dotCover.Interactive.Core.ZoneMarker).Assembly);
+    }
+
+    public string SampleFolder { get; }
+    public string HostFolder { get; }
+    public ShellConsole Console { get; }
+    public string Log => myLog.ToString();
+
+    public string Run(string command) => Console.Execute(command);
+
+    public void Write(string fileName, string text) => File.WriteAllText(Path.Combine(SampleFolder, fileName), text);
+
+    private static void Copy(string from, string to)
+    {
+      Directory.CreateDirectory(to);
+      foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+      foreach (var folder in Directory.GetDirectories(from))
+        if (Path.GetFileName(folder) != "bin" && Path.GetFileName(folder) != "obj") Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+    }
+
+    public void Dispose()
+    {
+      if (!Console.Quit) Console.Shell.Stop();
+      IdeShell.Log.Out = TextWriter.Null;
+    }
+  }
+}
