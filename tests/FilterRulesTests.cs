@@ -3,6 +3,8 @@ using System.Linq;
 using JetBrains.DataFlow;
 using JetBrains.Application.Settings;
 using JetBrains.dotCover.Core.Filtering.Model;
+using JetBrains.dotCover.Ide.Core.Filtering.Model;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider;
 using JetBrains.dotCover.Interactive.Core.FilterManagement.Model;
 using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.dotCover.Interactive.Core.Filtering.Model;
@@ -67,12 +69,39 @@ namespace Tests
     {
       public readonly Dictionary<FilterScope, CoverageFilterSet> Filters = new Dictionary<FilterScope, CoverageFilterSet>();
 
-      public IEnumerable<FilterScope> GetAvailableScopes() => new[] { FilterScope.Global, FilterScope.Solution };
+      public IEnumerable<FilterScope> GetAvailableScopes() => Filters.Keys;
       public bool TryGetCoverageFiltersForScope(FilterScope scope, out CoverageFilterSet filters) => Filters.TryGetValue(scope, out filters);
       public void SetCoverageFiltersForScope(FilterScope scope, CoverageFilterSet filters) { }
       public bool TryGetAttributeFiltersForScope(FilterScope scope, out AttributeFilterSet filters) { filters = null; return false; }
       public void SetAttributeFiltersForScope(FilterScope scope, AttributeFilterSet filters) { }
-      public ISimpleSignal FiltersChanged => null;
+      public ISimpleSignal FiltersChanged { get; } = new SimpleSignal(new LifetimeDefinition().Lifetime, "FiltersChanged");
+    }
+
+    private class OneAssembly : ISolutionAssemblyNamesTracker
+    {
+      public IEnumerable<string> AssemblyNames => new[] { "Lib" };
+      public ISimpleSignal AssemblyNamesChanged { get; } = new SimpleSignal(new LifetimeDefinition().Lifetime, "AssemblyNamesChanged");
+    }
+
+    [Fact]
+    public void SolutionAndContinuousTestingProvidersTakeTheScopesUpToTheirOwn()
+    {
+      using (var shell = new TestShell())
+      {
+        var manager = new ScopedFilters();
+        foreach (var scope in new[] { FilterScope.Global, FilterScope.Solution, FilterScope.ContinuousTesting })
+          manager.Filters[scope] = new CoverageFilterSet(new CoverageFilter[0], new[] { new CoverageFilter("*", "*", scope + ".*", "*") });
+        var lifetime = new LifetimeDefinition().Lifetime;
+        var store = shell.Console.Shell.Components.GetComponent<ISettingsStore>();
+
+        var solution = new SolutionFiltersProvider(lifetime, store, manager, new DefaultFiltersProvider(), new OneAssembly()).GetCoverageFilters();
+        Assert.Equal(new[] { "Global.*", "Solution.*" }, solution.ExcludeFilters.Select(filter => filter.ClassMask));
+        Assert.Equal(new[] { "Lib" }, solution.IncludeFilters.Select(filter => filter.ModuleMask));
+
+        var continuous = new ContinuousTestingFiltersProvider(lifetime, store, manager, new OneAssembly());
+        Assert.Equal(new[] { "Global.*", "Solution.*", "ContinuousTesting.*" }, continuous.GetCoverageFilters().ExcludeFilters.Select(filter => filter.ClassMask));
+        Assert.Empty(continuous.GetAttributeFilters().ExcludeFilters);
+      }
     }
   }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using IdeShell;
 using Xunit;
 
@@ -34,9 +35,10 @@ namespace Tests
     private static void Copy(string from, string to)
     {
       Directory.CreateDirectory(to);
-      foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-      foreach (var folder in Directory.GetDirectories(from))
-        if (Path.GetFileName(folder) != "bin" && Path.GetFileName(folder) != "obj") Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+      // what earlier runs of the start wrote beside the sample (settings files, scratch/) is left out
+      foreach (var file in Directory.GetFiles(from).Where(file => !file.Contains(".DotSettings"))) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+      foreach (var folder in Directory.GetDirectories(from).Where(folder => !new[] { "bin", "obj", "scratch" }.Contains(Path.GetFileName(folder))))
+        Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
     }
 
     public void Dispose()

@@ -1,16 +1,20 @@
-// The stand-in IDE shell: plays the IDE for the start and the tests, holding the plug-in's components.
+// The stand-in IDE shell: plays the IDE for the start and the tests, holding the plug-in's components and the open solution.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using JetBrains.Application;
+using JetBrains.Application.changes;
+using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
+using JetBrains.ProjectModel;
 
 namespace IdeShell
 {
   public class Shell
   {
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
+    private LifetimeDefinition mySolutionLifetime;
 
     public Shell(string hostFolder, Assembly plugin)
     {
@@ -21,9 +25,14 @@ namespace IdeShell
     public string HostFolder { get; }
     public IReadOnlyList<Assembly> Assemblies { get; }
     public ComponentContainer Components { get; private set; }
+    public Solution Solution { get; private set; }
 
     /// <summary>The components of the shell, then those of the open solution.</summary>
-    public IEnumerable<object> AllComponents => Components.Components;
+    public IEnumerable<object> AllComponents => Components.Components.Concat(Solution?.Components.Components ?? Enumerable.Empty<object>());
+
+    /// <summary>The lifetime of the open solution when the component belongs to it, else the shell's.</summary>
+    public Lifetime LifetimeOf(object component) =>
+      Solution != null && Solution.Components.Components.Contains(component) ? mySolutionLifetime.Lifetime : myLifetime.Lifetime;
 
     public void Start()
     {
@@ -32,6 +41,64 @@ namespace IdeShell
       Components.CreateAll();
     }
 
-    public void Stop() => myLifetime.Terminate();
+    public void Stop()
+    {
+      CloseSolution();
+      myLifetime.Terminate();
+    }
+
+    /// <summary>Creates the solution's components, then tells the host's listeners and publishes the projects as added.</summary>
+    public void OpenSolution(string path)
+    {
+      CloseSolution();
+      var solution = new Solution(path);
+      mySolutionLifetime = Lifetimes.Define(myLifetime.Lifetime);
+      Components.GetComponent<SettingsStore>().MountSolution(mySolutionLifetime.Lifetime, solution);
+      solution.Components = new ComponentContainer(Components, mySolutionLifetime.Lifetime,
+        ComponentContainer.SelectTypes(Assemblies, typeof(SolutionComponentAttribute)), solution);
+      var host = Components.GetComponent<SolutionHost>();
+      Solution = solution;
+      host.CurrentSolution = solution;
+      solution.Components.CreateAll();
+      host.ContainerCreated.Fire(solution);
+      host.Opened.Fire(solution);
+      Publish(solution, new List<Project>(), solution.Projects);
+      Log.Write("shell", "opened " + solution.Name + ": " + solution.Projects.Count + " projects, " + solution.Components.Components.Count + " solution components");
+    }
+
+    public void CloseSolution()
+    {
+      var solution = Solution;
+      if (solution == null) return;
+      Publish(solution, solution.Projects, new List<Project>());
+      Components.GetComponent<SolutionHost>().Closing.Fire(solution);
+      Components.GetComponent<SolutionHost>().CurrentSolution = null;
+      Solution = null;
+      mySolutionLifetime.Terminate();
+      Log.Write("shell", "closed " + solution.Name);
+    }
+
+    /// <summary>Reads the solution's files again and publishes what changed, as the IDE does when the user edits them.</summary>
+    public void ReloadSolution()
+    {
+      var old = Solution.Projects;
+      Solution.Projects = Solution.Read();
+      Publish(Solution, old, Solution.Projects);
+    }
+
+    private void Publish(Solution solution, List<Project> before, List<Project> after)
+    {
+      var change = new ProjectItemChange(solution, solution.GetPersistentID(), false, false, false);
+      foreach (var project in before.Where(project => after.All(other => other.Id != project.Id)))
+        change.Children.Add(new ProjectItemChange(project, project.Id, false, true, false));
+      foreach (var project in after)
+      {
+        var previous = before.FirstOrDefault(other => other.Id == project.Id);
+        if (previous == null || !previous.SameAs(project))
+          change.Children.Add(new ProjectItemChange(project, project.Id, previous == null, false, previous != null));
+      }
+      if (change.Children.Count > 0)
+        Components.GetComponent<ChangeManager>().Changed2.Fire(new ChangeEventArgs(new ChangeMap(solution, change)));
+    }
   }
 }

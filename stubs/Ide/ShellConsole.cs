@@ -6,8 +6,10 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using JetBrains.Application.Settings;
 
 namespace IdeShell
@@ -57,6 +59,26 @@ namespace IdeShell
           return SetSetting(words[2], words[3], words.Count > 4 ? words[4] : "global");
         case "call" when words.Count >= 2:
           return Call(words[1], words.Skip(2).ToList());
+        case "open" when words.Count == 2:
+          Shell.OpenSolution(Path.Combine(BaseFolder, words[1]));
+          return "";
+        case "close":
+          Shell.CloseSolution();
+          return "";
+        case "reload":
+          Shell.ReloadSolution();
+          return "";
+        case "copy" when words.Count == 3:
+          Copy(Path.Combine(BaseFolder, words[1]), Path.Combine(BaseFolder, words[2]));
+          return "";
+        case "edit" when words.Count == 4:
+          var file = Path.Combine(BaseFolder, words[1]);
+          var text = File.ReadAllText(file);
+          if (!text.Contains(words[2])) throw new ArgumentException("No '" + words[2] + "' in " + words[1]);
+          File.WriteAllText(file, text.Replace(words[2], words[3]));
+          return "";
+        case "watch" when words.Count == 2:
+          return Watch(words[1]);
         case "restart":
           Shell.Stop();
           StartShell();
@@ -70,11 +92,25 @@ namespace IdeShell
       }
     }
 
-    private static List<string> Split(string line)
+    /// <summary>Words of a line, up to a word that starts with <c>#</c>; <c>'...'</c> is one word, in which <c>\n</c> is a line break.</summary>
+    private static List<string> Split(string line) =>
+      Regex.Matches(line, "'[^']*'|\\S+").Cast<Match>().Select(match => match.Value).TakeWhile(word => !word.StartsWith("#"))
+        .Select(word => word.StartsWith("'") ? word.Substring(1, word.Length - 2).Replace("\\n", "\n") : word).ToList();
+
+    /// <summary>Replaces a file or folder with a copy of another, leaving out bin/ and obj/.</summary>
+    private static void Copy(string from, string to)
     {
-      var hash = line.IndexOf('#');
-      if (hash >= 0) line = line.Substring(0, hash);
-      return line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+      if (File.Exists(from))
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(to));
+        File.Copy(from, to, true);
+        return;
+      }
+      if (Directory.Exists(to)) Directory.Delete(to, true);
+      Directory.CreateDirectory(to);
+      foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+      foreach (var folder in Directory.GetDirectories(from).Where(folder => Path.GetFileName(folder) != "bin" && Path.GetFileName(folder) != "obj"))
+        Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
     }
 
     #region settings
@@ -90,16 +126,12 @@ namespace IdeShell
     }
 
     private SettingsLayer Layer(string name) =>
-      Store.GetReadLayers(null).Concat(Store.GetReadLayers(OpenSolution)).FirstOrDefault(layer => layer.Name == name)
-      ?? throw new ArgumentException("No settings layer " + name);
-
-    /// <summary>The solution whose settings layers the commands reach, once solutions can be opened.</summary>
-    protected virtual JetBrains.ProjectModel.ISolution OpenSolution => null;
+      Store.GetReadLayers(Shell.Solution).FirstOrDefault(layer => layer.Name == name) ?? throw new ArgumentException("No settings layer " + name);
 
     private string GetSetting(string name, string layerName)
     {
       var entry = FindEntry(name);
-      var layers = layerName == null ? Store.GetReadLayers(OpenSolution) : new[] { Layer(layerName) };
+      var layers = layerName == null ? Store.GetReadLayers(Shell.Solution) : new[] { Layer(layerName) };
       return name + " = " + Format(Store.Read(entry, "", entry.FieldType, layers));
     }
 
@@ -115,18 +147,39 @@ namespace IdeShell
 
     #region call
 
-    private string Call(string target, List<string> arguments)
+    private (object instance, Type type, string member) Find(string target)
     {
       var dot = target.LastIndexOf('.');
       var typeName = target.Substring(0, dot);
-      var memberName = target.Substring(dot + 1);
       var components = Shell.AllComponents.Where(component => component.GetType().Name == typeName ||
         component.GetType().GetInterfaces().Any(type => type.Name == typeName)).ToList();
       if (components.Count > 1) throw new ArgumentException("More than one component is named " + typeName);
       var instance = components.SingleOrDefault();
-      var type = instance == null
-        ? myPlugin.GetTypes().SingleOrDefault(candidate => candidate.Name == typeName) ?? throw new ArgumentException("No component " + typeName)
+      var found = instance == null
+        ? myPlugin.GetTypes().SingleOrDefault(candidate => candidate.Name == typeName && candidate.IsAbstract && candidate.IsSealed)
+          ?? throw new ArgumentException("No component " + typeName)
         : instance.GetType().Name == typeName ? instance.GetType() : instance.GetType().GetInterfaces().First(candidate => candidate.Name == typeName);
+      return (instance, found, target.Substring(dot + 1));
+    }
+
+    /// <summary>Writes each firing of a component's signal to the log, for as long as the component lives.</summary>
+    private string Watch(string target)
+    {
+      var (instance, type, memberName) = Find(target);
+      var signal = new[] { type }.Concat(type.GetInterfaces()).Select(candidate => candidate.GetProperty(memberName)).First(property => property != null).GetValue(instance);
+      var signalType = signal.GetType().GetInterfaces().First(candidate => candidate.IsGenericType && candidate.GetGenericTypeDefinition() == typeof(JetBrains.DataFlow.ISignal<>));
+      var handler = typeof(ShellConsole).GetMethod(nameof(LogFiring), BindingFlags.NonPublic | BindingFlags.Static)
+        .MakeGenericMethod(signalType.GetGenericArguments()[0]).Invoke(null, new object[] { target });
+      signalType.GetMethod("Advise").Invoke(signal, new[] { Shell.LifetimeOf(instance), handler });
+      return "";
+    }
+
+    private static Action<T> LogFiring<T>(string name) => value => Log.Write("signal", name + (typeof(T) == typeof(bool) ? "" : " " + Format(value)));
+
+    private string Call(string target, List<string> arguments)
+    {
+      var (instance, type, memberName) = Find(target);
+      var typeName = type.Name;
 
       const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
       var types = new[] { type }.Concat(type.GetInterfaces()).ToList();
@@ -136,11 +189,20 @@ namespace IdeShell
       var method = types.SelectMany(candidate => candidate.GetMethods(flags)).FirstOrDefault(candidate => candidate.Name == memberName &&
         candidate.GetParameters().Count(parameter => !parameter.IsOut) == arguments.Count)
         ?? throw new ArgumentException("No method " + memberName + " with " + arguments.Count + " arguments on " + typeName);
+      if (method.IsGenericMethodDefinition)
+      {
+        // a settings provider's entry, such as GetValue(key => key.Entry), is named as <Key>.<Entry>
+        var entry = FindEntry(arguments[0]);
+        method = method.MakeGenericMethod(entry.DeclaringType, entry.FieldType);
+      }
       var parameters = method.GetParameters();
       var values = new object[parameters.Length];
       var next = 0;
       for (var i = 0; i < parameters.Length; i++)
-        if (!parameters[i].IsOut) values[i] = Convert(arguments[next++], parameters[i].ParameterType);
+        if (!parameters[i].IsOut)
+          values[i] = typeof(LambdaExpression).IsAssignableFrom(parameters[i].ParameterType)
+            ? EntryExpression(FindEntry(arguments[next++]))
+            : Convert(arguments[next++], parameters[i].ParameterType);
       object result;
       try { result = method.Invoke(instance, values); }
       catch (TargetInvocationException e) { throw e.InnerException; }
@@ -149,6 +211,12 @@ namespace IdeShell
       for (var i = 0; i < parameters.Length; i++)
         if (parameters[i].IsOut) output.Append("\n" + parameters[i].Name + " = " + Format(values[i]));
       return output.ToString();
+    }
+
+    private static LambdaExpression EntryExpression(FieldInfo entry)
+    {
+      var key = Expression.Parameter(entry.DeclaringType, "key");
+      return Expression.Lambda(Expression.Field(key, entry), key);
     }
 
     /// <summary>Text to a parameter's type: text, numbers, booleans, enum names, comma-separated lists, or a type with a one-argument constructor.</summary>

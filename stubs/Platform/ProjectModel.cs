@@ -1,11 +1,292 @@
-// Stand-in for the IDE platform's project model (JetBrains.ProjectModel): solutions and projects read from .sln and .csproj files.
+// Stand-in for the IDE platform's project model (JetBrains.ProjectModel): solutions and projects read from .sln and
+// SDK-style .csproj files, the solution's lifecycle, and the project-model changes that the change manager publishes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml;
+using JetBrains.Application;
+using JetBrains.Application.DataContext;
+using JetBrains.Application.Settings;
+using JetBrains.DataFlow;
+using JetBrains.ProjectModel.Properties.CSharp;
 using JetBrains.Util;
+using JetBrains.Util.Dotnet.TargetFrameworkIds;
 
 namespace JetBrains.ProjectModel
 {
-  public interface ISolution
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class SolutionComponentAttribute : Attribute { }
+
+  public interface IProjectItem
   {
     string Name { get; }
+    IProjectFolder ParentFolder { get; }
+    string GetPersistentID();
+  }
+
+  public interface IProjectFolder : IProjectItem
+  {
+    IEnumerable<IProjectItem> GetSubItems();
+  }
+
+  public interface IProjectProperties
+  {
+    ProjectKind ProjectKind { get; }
+  }
+
+  public interface IProject : IProjectFolder
+  {
+    IProjectProperties ProjectProperties { get; }
+    bool IsProjectFromUserView();
+    TargetFrameworkId GetCurrentTargetFrameworkId();
+    string GetOutputAssemblyName(TargetFrameworkId targetFrameworkId);
+    FileSystemPath GetOutputFilePath(TargetFrameworkId targetFrameworkId);
+  }
+
+  public interface ISolution : IProjectFolder
+  {
     FileSystemPath SolutionFilePath { get; }
+    IEnumerable<IProject> GetAllProjects();
+    IEnumerable<IProject> GetTopLevelProjects();
+    T GetComponent<T>();
+  }
+
+  /// <summary>The host's side of a solution's life: the shell opens and closes solutions through it.</summary>
+  [ShellComponent]
+  public class SolutionHost
+  {
+    public SolutionHost(Lifetime lifetime)
+    {
+      ContainerCreated = new Signal<ISolution>(lifetime, "SolutionHost.ContainerCreated");
+      Opened = new Signal<ISolution>(lifetime, "SolutionHost.Opened");
+      Closing = new Signal<ISolution>(lifetime, "SolutionHost.Closing");
+    }
+
+    public ISolution CurrentSolution { get; set; }
+    public ISignal<ISolution> ContainerCreated { get; }
+    public ISignal<ISolution> Opened { get; }
+    public ISignal<ISolution> Closing { get; }
+  }
+
+  public class Project : IProject, IProjectProperties
+  {
+    internal Project(string id, string name, string path, ProjectKind kind)
+    {
+      Id = id;
+      Name = name;
+      Path = path;
+      ProjectKind = kind;
+      if (kind != ProjectKind.REGULAR_PROJECT || !File.Exists(path)) return;
+      var document = new XmlDocument();
+      document.Load(path);
+      AssemblyName = document.SelectSingleNode("//AssemblyName")?.InnerText ?? name;
+      TargetFramework = document.SelectSingleNode("//TargetFramework")?.InnerText;
+    }
+
+    internal string Id { get; }
+    internal string Path { get; }
+    internal string AssemblyName { get; }
+    internal string TargetFramework { get; }
+    internal Project Parent { get; set; }
+    internal List<Project> Children { get; } = new List<Project>();
+
+    public string Name { get; }
+    public ProjectKind ProjectKind { get; }
+    public IProjectProperties ProjectProperties => this;
+    public IProjectFolder ParentFolder => Parent;
+    public string GetPersistentID() => Id;
+    public IEnumerable<IProjectItem> GetSubItems() => Children;
+    public bool IsProjectFromUserView() => ProjectKind == ProjectKind.REGULAR_PROJECT;
+    public TargetFrameworkId GetCurrentTargetFrameworkId() => new TargetFrameworkId(TargetFramework);
+    public string GetOutputAssemblyName(TargetFrameworkId targetFrameworkId) => AssemblyName;
+
+    public FileSystemPath GetOutputFilePath(TargetFrameworkId targetFrameworkId) =>
+      FileSystemPath.Parse(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "bin", "Debug", targetFrameworkId.ToString(), AssemblyName + ".dll"));
+
+    internal bool SameAs(Project other) =>
+      other.Name == Name && other.AssemblyName == AssemblyName && other.TargetFramework == TargetFramework && other.Parent?.Id == Parent?.Id;
+  }
+
+  public class Solution : ISolution
+  {
+    private const string SolutionFolderKind = "{2150E333-8FDC-42A3-9474-1A3956D46DE8}";
+
+    public Solution(string path)
+    {
+      SolutionFilePath = FileSystemPath.Parse(path);
+      Name = System.IO.Path.GetFileNameWithoutExtension(path);
+      Projects = Read();
+    }
+
+    public string Name { get; }
+    public FileSystemPath SolutionFilePath { get; }
+    internal List<Project> Projects { get; set; }
+    internal IdeShell.ComponentContainer Components { get; set; }
+
+    /// <summary>Reads the .sln and each project's file: projects with name, path and GUID, nested in solution folders.</summary>
+    internal List<Project> Read()
+    {
+      var text = File.ReadAllText(SolutionFilePath.FullPath);
+      var folder = System.IO.Path.GetDirectoryName(SolutionFilePath.FullPath);
+      var projects = Regex.Matches(text, "Project\\(\"(\\{[^}]+\\})\"\\)\\s*=\\s*\"([^\"]+)\",\\s*\"([^\"]+)\",\\s*\"(\\{[^}]+\\})\"")
+        .Cast<Match>().Select(match => new Project(match.Groups[4].Value.ToUpperInvariant(), match.Groups[2].Value,
+          System.IO.Path.Combine(folder, match.Groups[3].Value.Replace('\\', System.IO.Path.DirectorySeparatorChar)),
+          match.Groups[1].Value.ToUpperInvariant() == SolutionFolderKind ? ProjectKind.SOLUTION_FOLDER : ProjectKind.REGULAR_PROJECT))
+        .ToList();
+      foreach (Match nesting in Regex.Matches(text, "^\\s*(\\{[^}]+\\})\\s*=\\s*(\\{[^}]+\\})\\s*$", RegexOptions.Multiline))
+      {
+        var child = projects.FirstOrDefault(project => project.Id == nesting.Groups[1].Value.ToUpperInvariant());
+        var parent = projects.FirstOrDefault(project => project.Id == nesting.Groups[2].Value.ToUpperInvariant());
+        if (child == null || parent == null) continue;
+        child.Parent = parent;
+        parent.Children.Add(child);
+      }
+      return projects;
+    }
+
+    public IProjectFolder ParentFolder => null;
+    public string GetPersistentID() => SolutionFilePath.FullPath;
+    public IEnumerable<IProjectItem> GetSubItems() => GetTopLevelProjects();
+    public IEnumerable<IProject> GetAllProjects() => Projects;
+    public IEnumerable<IProject> GetTopLevelProjects() => Projects.Where(project => project.Parent == null);
+    public T GetComponent<T>() => Components.GetComponent<T>();
+  }
+
+  public abstract class ProjectModelChange
+  {
+    public abstract void Accept(RecursiveProjectModelChangeDeltaVisitor visitor);
+  }
+
+  public class ProjectItemChange : ProjectModelChange
+  {
+    public ProjectItemChange(IProjectItem projectItem, string oldPersistentId, bool isAdded, bool isRemoved, bool isPropertiesChanged)
+    {
+      ProjectItem = projectItem;
+      OldPersistentId = oldPersistentId;
+      IsAdded = isAdded;
+      IsRemoved = isRemoved;
+      IsPropertiesChanged = isPropertiesChanged;
+    }
+
+    public IProjectItem ProjectItem { get; }
+    public string OldPersistentId { get; }
+    public bool IsAdded { get; }
+    public bool IsRemoved { get; }
+    public bool IsMovedIn => false;
+    public bool IsPropertiesChanged { get; }
+    public List<ProjectModelChange> Children { get; } = new List<ProjectModelChange>();
+
+    public override void Accept(RecursiveProjectModelChangeDeltaVisitor visitor) => visitor.VisitItemDelta(this);
+  }
+
+  public class AssemblyChange { }
+  public class AssemblyFileChange { }
+  public class ProjectSdkReferenceChange { }
+  public class ProjectReferenceChange { }
+
+  public class RecursiveProjectModelChangeDeltaVisitor
+  {
+    public virtual void VisitItemDelta(ProjectItemChange change)
+    {
+      foreach (var child in change.Children) child.Accept(this);
+    }
+
+    public virtual void VisitAssemblyDelta(AssemblyChange assemblyChange) { }
+    public virtual void VisitAssemblyFileDelta(AssemblyFileChange change) { }
+    public virtual void VisitSdkReferenceDelta(ProjectSdkReferenceChange projectSdkReferenceChange) { }
+    public virtual void VisitProjectReferenceDelta(ProjectReferenceChange change) { }
+  }
+}
+
+namespace JetBrains.ProjectModel.Properties.CSharp
+{
+  public enum ProjectKind
+  {
+    REGULAR_PROJECT,
+    SOLUTION_FOLDER,
+  }
+}
+
+namespace JetBrains.ProjectModel.DataContext
+{
+  public static class SolutionDataContexts
+  {
+    public static IDataContext ToDataContext(this ISolution solution) => new SolutionDataContext(solution);
+  }
+}
+
+namespace JetBrains.ProjectModel.Settings.Storages
+{
+  [SolutionComponent]
+  public class SolutionSettingsStorageShared
+  {
+    public SolutionSettingsStorageShared(ISolution solution, SettingsStore settingsStore)
+    {
+      MountPoint = new Application.Settings.Storage.SettingsStorageMountPoint(settingsStore.SolutionLayer(solution, 1));
+    }
+
+    public Application.Settings.Storage.SettingsStorageMountPoint MountPoint { get; }
+  }
+}
+
+namespace JetBrains.Util.Dotnet.TargetFrameworkIds
+{
+  public class TargetFrameworkId
+  {
+    private readonly string myName;
+    public TargetFrameworkId(string name) { myName = name; }
+    public override string ToString() => myName;
+  }
+}
+
+namespace JetBrains.Application.changes
+{
+  public class ChangeMap
+  {
+    private readonly Dictionary<object, object> myChanges = new Dictionary<object, object>();
+    public ChangeMap(object source, object change) { myChanges[source] = change; }
+    public T GetChange<T>(object source) where T : class => myChanges.TryGetValue(source, out var change) ? change as T : null;
+  }
+
+  public class ChangeEventArgs
+  {
+    public ChangeEventArgs(ChangeMap changeMap) { ChangeMap = changeMap; }
+    public ChangeMap ChangeMap { get; }
+  }
+
+  [ShellComponent]
+  public class ChangeManager
+  {
+    public ChangeManager(Lifetime lifetime) { Changed2 = new Signal<ChangeEventArgs>(lifetime, "ChangeManager.Changed2"); }
+    public ISignal<ChangeEventArgs> Changed2 { get; }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  public interface IShellLocks
+  {
+    IDisposable UsingReadLock();
+  }
+
+  [ShellComponent]
+  public class ShellLocks : IShellLocks
+  {
+    private readonly System.Threading.ReaderWriterLockSlim myLock = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion);
+
+    public IDisposable UsingReadLock()
+    {
+      myLock.EnterReadLock();
+      return new Releaser(myLock.ExitReadLock);
+    }
+
+    private class Releaser : IDisposable
+    {
+      private readonly Action myRelease;
+      public Releaser(Action release) { myRelease = release; }
+      public void Dispose() => myRelease();
+    }
   }
 }

@@ -253,3 +253,26 @@ namespace JetBrains.Application.Settings.Implementation.Optimizations
   [Application.ShellComponent]
   public class SettingsOptimization : ISettingsOptimization { }
 }
+
+namespace JetBrains.Application.Settings.Storage
+{
+  /// <summary>Where a settings file is mounted in the store.</summary>
+  public class SettingsStorageMountPoint
+  {
+    public SettingsStorageMountPoint(SettingsLayer layer) { Layer = layer; }
+    public SettingsLayer Layer { get; }
+  }
+}
+
+namespace JetBrains.Application.Settings.Storage.DefaultBody
+{
+  public class DefaultFileStorages
+  {
+    public static readonly DefaultFileStorages GlobalSettings = new DefaultFileStorages();
+
+    /// <summary>A store that reads through <paramref name="contextRange"/> and writes to the file at <paramref name="mountPoint"/>.</summary>
+    public Func<IContextBoundSettingsStore> BindForSmartWritingToReadonlyContext(
+      ISettingsStore settingsStore, SettingsStorageMountPoint mountPoint, ContextRange contextRange) =>
+      () => new SettingsStore.BoundStore((SettingsStore) settingsStore, contextRange.Solution, mountPoint.Layer);
+  }
+}

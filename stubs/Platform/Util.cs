@@ -43,6 +43,13 @@ namespace JetBrains.Util
     public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
+
+    public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
+  }
+
+  public static class EmptyAction<T>
+  {
+    public static readonly Action<T> Instance = _ => { };
   }
 
   public static class XmlUtil

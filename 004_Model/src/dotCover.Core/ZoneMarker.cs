@@ -3,7 +3,7 @@ using JetBrains.Application.BuildScript.Application.Zones;
 namespace JetBrains.dotCover.Ide.Core
 {
   [ZoneMarker]
-  public class ZoneMarker : IRequire<IDotCoverIdeCoreZone>
+  public partial class ZoneMarker : IRequire<IDotCoverIdeCoreZone>
   {
   }
 }

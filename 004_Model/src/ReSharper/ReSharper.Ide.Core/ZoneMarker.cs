@@ -2,8 +2,7 @@ using JetBrains.Application.BuildScript.Application.Zones;
 
 namespace JetBrains.dotCover.Ide.Core
 {
-  [ZoneMarker]
-  public class ZoneMarker : IRequire<IDotCoverUnitTestingZone>
+  public partial class ZoneMarker : IRequire<IDotCoverUnitTestingZone>
   {
   }
 }

@@ -4,5 +4,6 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface
   {
     Global,
     Solution,
+    ContinuousTesting,
   }
 }

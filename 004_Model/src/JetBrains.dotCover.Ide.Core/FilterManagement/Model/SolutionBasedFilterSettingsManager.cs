@@ -52,7 +52,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
 
       var sharedSolutionSettingsProvider = solution.GetComponent<ISharedSolutionSettingsProvider>();
 
-      var coverageXmlProperty = sharedSolutionSettingsProvider.GetValueProperty<FilterSettingsManagerSettings, string>
+      var coverageXmlProperty = sharedSolutionSettingsProvider.GetValueProperty<GlobalFilterSettingsManagerSettings, string>
         (mySolutionLifetimeDefinition.Lifetime, key => key.CoverageFilterXml);
       if (coverageXmlProperty != null)
       {
@@ -66,7 +66,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
         coverageXmlProperty.Change.Advise_HasNew(mySolutionLifetimeDefinition.Lifetime, FireFiltersChanged);
       }
 
-      var attributeXmlProperty = sharedSolutionSettingsProvider.GetValueProperty<FilterSettingsManagerSettings, string>
+      var attributeXmlProperty = sharedSolutionSettingsProvider.GetValueProperty<GlobalFilterSettingsManagerSettings, string>
         (mySolutionLifetimeDefinition.Lifetime, key => key.AttributeFilterXml);
       if (attributeXmlProperty != null)
       {
@@ -94,7 +94,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
     {
       if (mySolutionStateTracker.Solution != null)
       {
-        return base.GetAvailableScopes().Concat(FilterScope.CurrentSolution);
+        return base.GetAvailableScopes().Concat(FilterScope.Solution);
       }
       return base.GetAvailableScopes();
     }
@@ -106,7 +106,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
 
       filters = null;
 
-      if (scope != FilterScope.CurrentSolution)
+      if (scope != FilterScope.Solution)
         return false;
 
       filters = mySolutionCoverageFilters.Value;
@@ -115,7 +115,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
 
     public override void SetCoverageFiltersForScope(FilterScope scope, [CanBeNull] CoverageFilterSet filters)
     {
-      if (scope == FilterScope.CurrentSolution)
+      if (scope == FilterScope.Solution)
       {
         if (mySolutionStateTracker.Solution == null)
           throw new ApplicationException("Solution not opened");
@@ -133,7 +133,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
 
       filters = null;
 
-      if (scope != FilterScope.CurrentSolution)
+      if (scope != FilterScope.Solution)
         return false;
 
       filters = mySolutionAttributeFilters.Value;
@@ -142,7 +142,7 @@ namespace JetBrains.dotCover.Ide.Core.FilterManagement.Model
 
     public override void SetAttributeFiltersForScope(FilterScope scope, [CanBeNull] AttributeFilterSet filters)
     {
-      if (scope == FilterScope.CurrentSolution)
+      if (scope == FilterScope.Solution)
       {
         if (mySolutionStateTracker.Solution == null)
           throw new ApplicationException("Solution not opened");

@@ -35,7 +35,7 @@ namespace JetBrains.dotCover.Ide.Core.Filtering.Model
 
             PredefinedFiltersType.ForEachValue(lifetime, (valueLifetime, type) =>
             {
-                if (type == PredefinedFiltersType.SolutionAssembliesOnly)
+                if (type == Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.IncludeSolution)
                 {
                     solutionAssemblyNamesTracker.AssemblyNamesChanged.FlowInto(valueLifetime, FiltersChanged);
                 }
@@ -52,11 +52,11 @@ namespace JetBrains.dotCover.Ide.Core.Filtering.Model
         {
             switch (PredefinedFiltersType.Value)
             {
-                case PredefinedFiltersType.Any:
-                case PredefinedFiltersType.SolutionAssembliesOnly:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.None:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.IncludeSolution:
                     return null;
 
-                case PredefinedFiltersType.Standard:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.ExcludeSystemAndDotCover:
                     return myDefaultFiltersProvider.GetAttributeFilters();
 
                 default:
@@ -68,13 +68,13 @@ namespace JetBrains.dotCover.Ide.Core.Filtering.Model
         {
             switch (PredefinedFiltersType.Value)
             {
-                case PredefinedFiltersType.Any:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.None:
                     return null;
 
-                case PredefinedFiltersType.Standard:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.ExcludeSystemAndDotCover:
                     return myDefaultFiltersProvider.GetCoverageFilters();
 
-                case PredefinedFiltersType.SolutionAssembliesOnly:
+                case Interactive.Core.Filtering.Model.Interface.PredefinedFiltersType.IncludeSolution:
                     return new CoverageFilterSet(
                         mySolutionAssemblyNamesTracker.AssemblyNames.Select(
                             name => new CoverageFilter(name, "*", "*", "*", true)).ToList(),

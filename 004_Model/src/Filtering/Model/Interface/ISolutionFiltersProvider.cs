@@ -1,0 +1,6 @@
+namespace JetBrains.dotCover.Ide.Core.Filtering.Model.Interface
+{
+  public interface ISolutionFiltersProvider : IFiltersProviderLive
+  {
+  }
+}
