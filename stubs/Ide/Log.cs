@@ -1,6 +1,5 @@
 // The stand-in IDE shell's log and idle tracking: what stand-in services were asked to do, and when the shell is idle.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
@@ -19,11 +18,10 @@ namespace IdeShell
     }
   }
 
-  /// <summary>Counts the work that is still running off the main thread, and queues work for the main thread.</summary>
+  /// <summary>Counts the work that is still running off the main thread.</summary>
   public static class Idle
   {
     private static readonly object ourLock = new object();
-    private static readonly Queue<Action> ourMainThreadQueue = new Queue<Action>();
     private static int ourBusy;
 
     public static void Enter() { lock (ourLock) ourBusy++; }
@@ -37,29 +35,11 @@ namespace IdeShell
       }
     }
 
-    public static void QueueOnMainThread(Action action)
-    {
-      lock (ourLock)
-      {
-        ourMainThreadQueue.Enqueue(action);
-        Monitor.PulseAll(ourLock);
-      }
-    }
-
-    /// <summary>Runs queued main-thread work until there is none and nothing runs in the background.</summary>
+    /// <summary>Waits until nothing runs in the background.</summary>
     public static void Pump()
     {
-      while (true)
-      {
-        Action action;
-        lock (ourLock)
-        {
-          while (ourMainThreadQueue.Count == 0 && ourBusy > 0) Monitor.Wait(ourLock);
-          if (ourMainThreadQueue.Count == 0) return;
-          action = ourMainThreadQueue.Dequeue();
-        }
-        action();
-      }
+      lock (ourLock)
+        while (ourBusy > 0) Monitor.Wait(ourLock);
     }
   }
 }

@@ -208,8 +208,6 @@ namespace JetBrains.DataFlow
       return signal;
     }
 
-    public static IProperty<T> EnsureReadonly<T>(this IProperty<T> property, StandardPreconditions.ReadonlyToken token) => property;
-
     public static void Advise<T>(this ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime, Action handler) =>
       change.Advise(lifetime, _ => handler());
 
