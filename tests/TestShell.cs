@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using IdeShell;
 using Xunit;
 
@@ -17,7 +16,10 @@ namespace Tests
     {
       var root = Path.Combine(Path.GetTempPath(), "dotCoverTests-" + Guid.NewGuid().ToString("N"));
       SampleFolder = Path.Combine(root, "Sample");
-      Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/Sample"), SampleFolder);
+      ShellConsole.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/Sample"), SampleFolder);
+      // what earlier runs of the start wrote beside the sample (settings files, scratch/) is left out
+      foreach (var file in Directory.GetFiles(SampleFolder, "*.DotSettings*")) File.Delete(file);
+      if (Directory.Exists(Path.Combine(SampleFolder, "scratch"))) Directory.Delete(Path.Combine(SampleFolder, "scratch"), true);
       HostFolder = Path.Combine(root, "host");
       IdeShell.Log.Out = myLog;
       Console = new ShellConsole(HostFolder, SampleFolder, typeof(JetBrains.dotCover.Interactive.Core.ZoneMarker).Assembly);
@@ -31,15 +33,6 @@ namespace Tests
     public string Run(string command) => Console.Execute(command);
 
     public void Write(string fileName, string text) => File.WriteAllText(Path.Combine(SampleFolder, fileName), text);
-
-    private static void Copy(string from, string to)
-    {
-      Directory.CreateDirectory(to);
-      // what earlier runs of the start wrote beside the sample (settings files, scratch/) is left out
-      foreach (var file in Directory.GetFiles(from).Where(file => !file.Contains(".DotSettings"))) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-      foreach (var folder in Directory.GetDirectories(from).Where(folder => !new[] { "bin", "obj", "scratch" }.Contains(Path.GetFileName(folder))))
-        Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
-    }
 
     public void Dispose()
     {

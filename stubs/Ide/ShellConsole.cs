@@ -98,7 +98,7 @@ namespace IdeShell
         .Select(word => word.StartsWith("'") ? word.Substring(1, word.Length - 2).Replace("\\n", "\n") : word).ToList();
 
     /// <summary>Replaces a file or folder with a copy of another, leaving out bin/ and obj/.</summary>
-    private static void Copy(string from, string to)
+    public static void Copy(string from, string to)
     {
       if (File.Exists(from))
       {
