@@ -107,10 +107,11 @@ namespace IdeShell
         return;
       }
       if (Directory.Exists(to)) Directory.Delete(to, true);
+      var files = Directory.GetFiles(from);
+      var folders = Directory.GetDirectories(from).Where(folder => Path.GetFileName(folder) != "bin" && Path.GetFileName(folder) != "obj").ToList();
       Directory.CreateDirectory(to);
-      foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-      foreach (var folder in Directory.GetDirectories(from).Where(folder => Path.GetFileName(folder) != "bin" && Path.GetFileName(folder) != "obj"))
-        Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+      foreach (var file in files) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+      foreach (var folder in folders) Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
     }
 
     #region settings
