@@ -1,4 +1,4 @@
-// Stand-in for the coverage engine's infrastructure: web proxy settings, the analytics client, background routines, workspaces.
+// Stand-in for the coverage engine's infrastructure: web proxy settings, the analytics client, background routines.
 using System;
 using System.Threading;
 using JetBrains.Application;
@@ -22,11 +22,6 @@ namespace JetBrains.dotCover.Workspace.Contract.Infrastructure
     public string Username { get; }
     public string Password { get; }
   }
-}
-
-namespace JetBrains.dotCover.Workspace
-{
-  public interface IWorkspace { }
 }
 
 namespace JetBrains.Common.ActivityTracking

@@ -10,7 +10,7 @@ using JetBrains.Util.Logging;
 
 namespace IdeShell
 {
-  public class ComponentContainer
+  public class ComponentContainer : JetBrains.dotCover.Shared.LightContainer.ILightContainer
   {
     private readonly ComponentContainer myParent;
     private readonly Lifetime myLifetime;

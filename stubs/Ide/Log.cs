@@ -1,5 +1,7 @@
-// The stand-in IDE shell's log and idle tracking: what stand-in services were asked to do, and when the shell is idle.
+// The stand-in IDE shell's log and idle tracking: what stand-in services were asked to do, the main thread's queue,
+// and when the shell is idle.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
@@ -18,11 +20,17 @@ namespace IdeShell
     }
   }
 
-  /// <summary>Counts the work that is still running off the main thread.</summary>
+  /// <summary>The main thread's queue and the count of work still running off the main thread.</summary>
   public static class Idle
   {
     private static readonly object ourLock = new object();
+    private static readonly Queue<Action> ourQueue = new Queue<Action>();
     private static int ourBusy;
+
+    /// <summary>The thread that runs the commands and all main-thread work.</summary>
+    public static Thread MainThread { get; set; }
+
+    public static bool IsMainThread => Thread.CurrentThread == MainThread;
 
     public static void Enter() { lock (ourLock) ourBusy++; }
 
@@ -35,11 +43,31 @@ namespace IdeShell
       }
     }
 
-    /// <summary>Waits until nothing runs in the background.</summary>
-    public static void Pump()
+    /// <summary>Queues work for the main thread; the pump runs it.</summary>
+    public static void Post(Action action)
     {
       lock (ourLock)
-        while (ourBusy > 0) Monitor.Wait(ourLock);
+      {
+        ourQueue.Enqueue(action);
+        Monitor.PulseAll(ourLock);
+      }
+    }
+
+    /// <summary>Runs the main thread's queue until it is empty and nothing runs in the background.</summary>
+    public static void Pump()
+    {
+      while (true)
+      {
+        Action action;
+        lock (ourLock)
+        {
+          while (ourQueue.Count == 0 && ourBusy > 0) Monitor.Wait(ourLock);
+          if (ourQueue.Count == 0) return;
+          action = ourQueue.Dequeue();
+        }
+        try { action(); }
+        catch (Exception e) { Log.Write("error", e.GetType().Name + ": " + e.Message); }
+      }
     }
   }
 }

@@ -34,6 +34,7 @@ namespace IdeShell
     private void StartShell()
     {
       Directory.CreateDirectory(myHostFolder);
+      Idle.MainThread = System.Threading.Thread.CurrentThread;
       Shell = new Shell(myHostFolder, myPlugin);
       Shell.Start();
       Idle.Pump();
@@ -254,6 +255,8 @@ namespace IdeShell
         case IFormattable formattable when value.GetType().IsPrimitive || value is Enum || value is decimal:
           return formattable.ToString(null, CultureInfo.InvariantCulture);
         case bool flag: return flag.ToString();
+        case object own when value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType != typeof(object) && !(value is IEnumerable):
+          return own.ToString();
         case IEnumerable sequence:
           return "[" + string.Join(", ", sequence.Cast<object>().Select(item => Format(item, depth + 1))) + "]";
       }

@@ -2,6 +2,7 @@
 using System;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.WellKnownRootKeys;
+using JetBrains.Util;
 
 namespace JetBrains.Application
 {
@@ -70,5 +71,39 @@ namespace JetBrains.Application.Communication
 
     [SettingsEntry("", "Proxy password")]
     public readonly string Password;
+  }
+}
+
+namespace JetBrains.Application
+{
+  public enum HostFolderLifetime
+  {
+    PerInstance,
+    RestartedApplication,
+  }
+
+  public interface IApplicationHost
+  {
+    FileSystemPath GetHostFolder(HostFolderLifetime lifetime, BuildScript.ApplicationHostDetails details);
+  }
+
+  /// <summary>The host's folders are the shell's host folder.</summary>
+  [ShellComponent]
+  public class ApplicationHost : IApplicationHost
+  {
+    private readonly IdeShell.Shell myShell;
+    public ApplicationHost(IdeShell.Shell shell) { myShell = shell; }
+
+    public FileSystemPath GetHostFolder(HostFolderLifetime lifetime, BuildScript.ApplicationHostDetails details) =>
+      FileSystemPath.Parse(myShell.HostFolder);
+  }
+}
+
+namespace JetBrains.Application.BuildScript
+{
+  public enum ApplicationHostDetails
+  {
+    DetailedProductInfo,
+    IdeDirectoryProvider,
   }
 }

@@ -1,6 +1,9 @@
 // Stand-in for the IDE platform's JetBrains.DataFlow: lifetimes, signals and properties.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Util;
 
 namespace JetBrains.DataFlow
 {
@@ -24,6 +27,12 @@ namespace JetBrains.DataFlow
     }
 
     public void AddDispose(IDisposable disposable) => AddAction(disposable.Dispose);
+
+    public void AddBracket(Action opening, Action closing)
+    {
+      opening();
+      AddAction(closing);
+    }
 
     public void AssertIsAlive()
     {
@@ -49,7 +58,37 @@ namespace JetBrains.DataFlow
   public class LifetimeDefinition
   {
     public Lifetime Lifetime { get; } = new Lifetime();
+    public bool IsTerminated => Lifetime.IsTerminated;
     public void Terminate() => Lifetime.Terminate();
+  }
+
+  /// <summary>A lifetime that ends when it is disposed.</summary>
+  public class TransientLifetime : Lifetime, IDisposable
+  {
+    public void Dispose() => Terminate();
+  }
+
+  /// <summary>One lifetime at a time: the next one ends the current one.</summary>
+  public class SequentialLifetimes
+  {
+    private readonly Lifetime myLifetime;
+    private LifetimeDefinition myCurrent;
+
+    public SequentialLifetimes(Lifetime lifetime) { myLifetime = lifetime; }
+
+    public void TerminateCurrent()
+    {
+      var current = myCurrent;
+      myCurrent = null;
+      current?.Terminate();
+    }
+
+    public void Next(Action<Lifetime> action)
+    {
+      TerminateCurrent();
+      myCurrent = Lifetimes.Define(myLifetime);
+      action(myCurrent.Lifetime);
+    }
   }
 
   public static class Lifetimes
@@ -58,6 +97,14 @@ namespace JetBrains.DataFlow
     {
       var definition = new LifetimeDefinition();
       parent.AddAction(definition.Terminate);
+      return definition;
+    }
+
+    /// <summary>A lifetime that ends with the first of the given ones.</summary>
+    public static LifetimeDefinition CreateIntersection2(Lifetime[] lifetimes)
+    {
+      var definition = new LifetimeDefinition();
+      foreach (var lifetime in lifetimes) lifetime.AddAction(definition.Terminate);
       return definition;
     }
   }
@@ -160,6 +207,7 @@ namespace JetBrains.DataFlow
   public class Property<T> : IProperty<T>
   {
     private readonly ChangeSignal myChange;
+    internal StandardPreconditions.ReadonlyToken Token;
     private T myValue;
     private int myVersion;
 
@@ -176,13 +224,19 @@ namespace JetBrains.DataFlow
       get => myValue;
       set
       {
-        if (Equals(myValue, value)) return;
-        var old = myValue;
-        myValue = value;
-        // a handler may set the property again: the handlers after it then see only the newer change
-        var version = ++myVersion;
-        myChange.FireCore(new PropertyChangedEventArgs<T>(true, old, value), () => version != myVersion);
+        if (Token != null) throw new InvalidOperationException(myChange.Name + " can only be set by its owner");
+        SetValue(value);
       }
+    }
+
+    internal void SetValue(T value)
+    {
+      if (Equals(myValue, value)) return;
+      var old = myValue;
+      myValue = value;
+      // a handler may set the property again: the handlers after it then see only the newer change
+      var version = ++myVersion;
+      myChange.FireCore(new PropertyChangedEventArgs<T>(true, old, value), () => version != myVersion);
     }
 
     private class ChangeSignal : Signal<PropertyChangedEventArgs<T>>
@@ -202,6 +256,49 @@ namespace JetBrains.DataFlow
   {
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
 
+    public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token)
+    {
+      var owned = (Property<T>) property;
+      if (owned.Token != token) throw new InvalidOperationException("Wrong token");
+      owned.SetValue(value);
+    }
+
+    /// <summary>Sets the value for as long as the lifetime lasts; then it goes back to the default.</summary>
+    public static void SetValue<T>(this IProperty<T> property, Lifetime lifetime, T value)
+    {
+      property.Value = value;
+      lifetime.AddAction(() => { if (Equals(property.Value, value)) property.Value = default(T); });
+    }
+
+    public static IProperty<T> EnsureReadonly<T>(this IProperty<T> property, StandardPreconditions.ReadonlyToken token)
+    {
+      ((Property<T>) property).Token = token;
+      return property;
+    }
+
+    public static TCollection EnsureReadonly<TCollection>(this TCollection collection, StandardPreconditions.ReadonlyToken token)
+      where TCollection : ICollectionToken
+    {
+      collection.Token = token;
+      return collection;
+    }
+
+    /// <summary>Runs the handler while the value is true, with a lifetime that ends when it turns false.</summary>
+    public static void WhenTrue(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (value) handler(valueLifetime); });
+
+    public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (value != null) handler(valueLifetime, value); });
+
+    public static void ForEachValue_NotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.WhenNotNull(lifetime, handler);
+
+    public static void FlowInto<T, TTarget>(this IProperty<T> source, Lifetime lifetime, IProperty<TTarget> target, Func<T, TTarget> convert) =>
+      source.Change.Advise(lifetime, args => target.Value = convert(args.New));
+
+    public static void LogFirings(this ISimpleSignal signal, Lifetime lifetime, ILogger logger) =>
+      signal.Advise(lifetime, () => logger.Verbose("{0} fired", ((SimpleSignal) signal).Name));
+
     public static ISimpleSignal EnsureReadonly(this ISimpleSignal signal, Lifetime lifetime, StandardPreconditions.ReadonlyToken token)
     {
       ((SimpleSignal) signal).Token = token;
@@ -216,6 +313,12 @@ namespace JetBrains.DataFlow
 
     public static void Advise_NoAcknowledgement<T>(this ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime, Action handler) =>
       change.Advise_NoAcknowledgement(lifetime, _ => handler());
+
+    public static void Advise_NoAcknowledgement<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      addRemove.Advise(lifetime, handler);
+
+    public static void Advise_NoAcknowledgement<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action handler) =>
+      addRemove.Advise(lifetime, _ => handler());
 
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime, Action<PropertyChangedEventArgs<T>> handler) =>
       change.Advise(lifetime, args => { if (args.HasNew) handler(args); });
@@ -249,6 +352,8 @@ namespace JetBrains.DataFlow
 
   public static class PropertyBinding
   {
+    public static readonly IProperty<bool> True = new Property<bool>(EternalLifetime.Instance, "PropertyBinding.True", true);
+
     public static void CreateBidirectional<TA, TB>(
       Lifetime lifetime, IProperty<TA> a, IProperty<TB> b, Func<TA, TB> aToB, Func<TB, TA> bToA)
     {
@@ -266,5 +371,152 @@ namespace JetBrains.DataFlow
       a.Change.Advise_NoAcknowledgement(lifetime, args => Send(args.New, sentA, sentB, b, aToB));
       b.Change.Advise_NoAcknowledgement(lifetime, args => Send(args.New, sentB, sentA, a, bToA));
     }
+  }
+}
+
+namespace JetBrains.DataFlow
+{
+  public class AddRemoveEventArgs<T>
+  {
+    public AddRemoveEventArgs(bool isAdding, T value, IEnumerable<T> collection)
+    {
+      IsAdding = isAdding;
+      Value = value;
+      Collection = collection;
+    }
+
+    public bool IsAdding { get; }
+    public bool IsRemoving => !IsAdding;
+    public T Value { get; }
+    public IEnumerable<T> Collection { get; }
+  }
+
+  public interface IViewable<T>
+  {
+    void View(Lifetime lifetime, Action<Lifetime, T> handler);
+  }
+
+  public interface ICollectionToken
+  {
+    StandardPreconditions.ReadonlyToken Token { get; set; }
+  }
+
+  public interface IReadonlyCollectionEvents<T> : IViewable<T>, IEnumerable<T>
+  {
+    ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+    void ForEachItem(Lifetime lifetime, Action<Lifetime, T> handler);
+  }
+
+  public interface ICollectionEvents<T> : IReadonlyCollectionEvents<T>
+  {
+    void Add(T item);
+    void Add(Lifetime lifetime, T item);
+    bool Remove(T item);
+  }
+
+  public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
+
+  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T> { }
+
+  /// <summary>A collection that tells its viewers of each item, with a lifetime that ends when the item goes.</summary>
+  public class CollectionEvents<T> : ICollectionEvents<T>, ICollectionToken
+  {
+    private readonly ICollection<T> myItems;
+    private readonly Signal<AddRemoveEventArgs<T>> myAddRemove;
+
+    public CollectionEvents(Lifetime lifetime, string name) : this(lifetime, name, new List<T>(), false) { }
+
+    public CollectionEvents(Lifetime lifetime, string name, ICollection<T> items, bool unused)
+    {
+      myItems = items;
+      myAddRemove = new Signal<AddRemoveEventArgs<T>>(lifetime, name);
+    }
+
+    public StandardPreconditions.ReadonlyToken Token { get; set; }
+    public ISignal<AddRemoveEventArgs<T>> AddRemove => myAddRemove;
+
+    public void Add(T item, StandardPreconditions.ReadonlyToken token)
+    {
+      int count;
+      lock (myItems)
+      {
+        if (token != Token) throw new InvalidOperationException("Wrong token for " + myAddRemove.Name);
+        count = myItems.Count;
+        myItems.Add(item);
+        if (myItems.Count == count) return;
+      }
+      myAddRemove.FireCore(new AddRemoveEventArgs<T>(true, item, this));
+    }
+
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token)
+    {
+      lock (myItems)
+      {
+        if (token != Token) throw new InvalidOperationException("Wrong token for " + myAddRemove.Name);
+        if (!myItems.Remove(item)) return false;
+      }
+      myAddRemove.FireCore(new AddRemoveEventArgs<T>(false, item, this));
+      return true;
+    }
+
+    public void Add(T item) => Add(item, null);
+    public bool Remove(T item) => Remove(item, null);
+
+    public void Add(Lifetime lifetime, T item)
+    {
+      Add(item);
+      lifetime.AddAction(() => Remove(item));
+    }
+
+    public IProperty<bool> CreateIsEmpty(Lifetime lifetime)
+    {
+      var isEmpty = new Property<bool>(lifetime, myAddRemove.Name + ".IsEmpty", !this.Any());
+      myAddRemove.Advise(lifetime, _ => isEmpty.Value = !this.Any());
+      return isEmpty;
+    }
+
+    public void View(Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      var itemLifetimes = new List<KeyValuePair<T, LifetimeDefinition>>();
+      void Added(T item)
+      {
+        var definition = Lifetimes.Define(lifetime);
+        lock (itemLifetimes) itemLifetimes.Add(new KeyValuePair<T, LifetimeDefinition>(item, definition));
+        handler(definition.Lifetime, item);
+      }
+      myAddRemove.AdviseNoAcknowledgement(lifetime, args =>
+      {
+        if (args.IsAdding)
+        {
+          Added(args.Value);
+          return;
+        }
+        LifetimeDefinition removed;
+        lock (itemLifetimes)
+        {
+          var index = itemLifetimes.FindIndex(pair => Equals(pair.Key, args.Value));
+          if (index < 0) return;
+          removed = itemLifetimes[index].Value;
+          itemLifetimes.RemoveAt(index);
+        }
+        removed.Terminate();
+      });
+      foreach (var item in this.ToList()) Added(item);
+    }
+
+    public void ForEachItem(Lifetime lifetime, Action<Lifetime, T> handler) => View(lifetime, handler);
+    public void ForEachItemFreeThreaded(Lifetime lifetime, Action<Lifetime, T> handler) => View(lifetime, handler);
+
+    public IEnumerator<T> GetEnumerator()
+    {
+      lock (myItems) return myItems.ToList().GetEnumerator();
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  public class ListEvents<T> : CollectionEvents<T>, IListEvents<T>
+  {
+    public ListEvents(Lifetime lifetime, string name) : base(lifetime, name) { }
   }
 }

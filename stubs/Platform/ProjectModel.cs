@@ -263,30 +263,3 @@ namespace JetBrains.Application.changes
     public ISignal<ChangeEventArgs> Changed2 { get; }
   }
 }
-
-namespace JetBrains.Application.Threading
-{
-  public interface IShellLocks
-  {
-    IDisposable UsingReadLock();
-  }
-
-  [ShellComponent]
-  public class ShellLocks : IShellLocks
-  {
-    private readonly System.Threading.ReaderWriterLockSlim myLock = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion);
-
-    public IDisposable UsingReadLock()
-    {
-      myLock.EnterReadLock();
-      return new Releaser(myLock.ExitReadLock);
-    }
-
-    private class Releaser : IDisposable
-    {
-      private readonly Action myRelease;
-      public Releaser(Action release) { myRelease = release; }
-      public void Dispose() => myRelease();
-    }
-  }
-}

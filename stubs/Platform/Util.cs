@@ -13,19 +13,101 @@ namespace JetBrains.Util
   {
     void Verbose(string format, params object[] args);
     void Info(string format, params object[] args);
+    void Warn(string format, params object[] args);
+    void Error(Exception exception, string text = null);
+  }
+
+  public static class LoggerExtensions
+  {
+    public static void Catch(this ILogger logger, Action action)
+    {
+      try { action(); }
+      catch (Exception e) { logger.Error(e); }
+    }
   }
 
   public class FileSystemPath
   {
     private FileSystemPath(string fullPath) { FullPath = fullPath; }
 
+    public static readonly FileSystemPath Empty = new FileSystemPath("");
+
     public string FullPath { get; }
+    public string Name => Path.GetFileName(FullPath);
+    public FileSystemPath Directory => new FileSystemPath(Path.GetDirectoryName(FullPath));
+    public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
+    public bool ExistsFile => File.Exists(FullPath);
 
     public static FileSystemPath Parse(string path) => new FileSystemPath(Path.GetFullPath(path));
 
     public FileSystemPath AddSuffix(string suffix) => new FileSystemPath(FullPath + suffix);
 
+    public FileSystemPath Combine(string name) => new FileSystemPath(Path.Combine(FullPath, name));
+
+    public FileSystemPath Combine(RelativePath path) => Combine(path.Path);
+
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+
+    public static FileSystemPath operator /(FileSystemPath path, string name) => path.Combine(name);
+
+    public override bool Equals(object obj) => obj is FileSystemPath other && other.FullPath == FullPath;
+    public override int GetHashCode() => FullPath.GetHashCode();
     public override string ToString() => FullPath;
+  }
+
+  public class RelativePath
+  {
+    private RelativePath(string path) { Path = path; }
+
+    public static readonly RelativePath Empty = new RelativePath("");
+
+    public string Path { get; }
+    public string Name => System.IO.Path.GetFileName(Path);
+
+    public RelativePath Combine(string name) => new RelativePath(System.IO.Path.Combine(Path, name));
+
+    public static explicit operator RelativePath(string path) => new RelativePath(path);
+
+    public override string ToString() => Path;
+  }
+
+  public static class FileSystemDefinition
+  {
+    public static FileSystemPath GetTempPath() => FileSystemPath.Parse(System.IO.Path.GetTempPath());
+  }
+
+  public class Pair<TFirst, TSecond>
+  {
+    public Pair(TFirst first, TSecond second)
+    {
+      First = first;
+      Second = second;
+    }
+
+    public TFirst First { get; }
+    public TSecond Second { get; }
+
+    public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other.First, First) && Equals(other.Second, Second);
+    public override int GetHashCode() => (First?.GetHashCode() ?? 0) * 31 + (Second?.GetHashCode() ?? 0);
+    public override string ToString() => First + ": " + Second;
+  }
+
+  public static class Pair
+  {
+    public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
+  }
+
+  public static class StringUtil
+  {
+    /// <summary>A hash of the text that is the same on every platform and in every process.</summary>
+    public static int GetPlatformIndependentHashCode(this string text) =>
+      text.Aggregate(17, (hash, character) => unchecked(hash * 31 + character));
+  }
+
+  public static class CollectionUtil
+  {
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default(TValue);
   }
 
   public static class EmptyList<T>
@@ -43,6 +125,11 @@ namespace JetBrains.Util
     public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
+
+    public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> select) where TResult : class =>
+      items.Select(select).Where(item => item != null);
+
+    public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
     public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
   }
@@ -81,6 +168,10 @@ namespace JetBrains.Util.Logging
   {
     public static ILogger GetLogger(Type type) => new ShellLogger(type.Name);
 
+    public static ILogger GetLogger(string name) => new ShellLogger(name);
+
+    public static void Catch(Action action) => CatchIgnore(action);
+
     public static void CatchIgnore(Action action)
     {
       try
@@ -99,6 +190,8 @@ namespace JetBrains.Util.Logging
       public ShellLogger(string category) { myCategory = category; }
       public void Verbose(string format, params object[] args) => IdeShell.Log.Write(myCategory, string.Format(CultureInfo.InvariantCulture, format, args));
       public void Info(string format, params object[] args) => IdeShell.Log.Write(myCategory, string.Format(CultureInfo.InvariantCulture, format, args));
+      public void Warn(string format, params object[] args) => IdeShell.Log.Write(myCategory, string.Format(CultureInfo.InvariantCulture, format, args));
+      public void Error(Exception exception, string text) => IdeShell.Log.Write("error", (text == null ? "" : text + ": ") + exception.GetType().Name + ": " + exception.Message);
     }
   }
 }

@@ -12,6 +12,7 @@ using JetBrains.dotCover.Ide.Core.Workspaces.Model.Interface;
 using JetBrains.dotCover.Workspace;
 using JetBrains.DataFlow;
 using JetBrains.ProjectModel;
+using JetBrains.Util;
 using JetBrains.Util.Threading;
 
 namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage

@@ -1,0 +1,6 @@
+namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage
+{
+  public interface ISolutionCoverageNotificationsSink : INotificationsSink
+  {
+  }
+}
