@@ -52,7 +52,7 @@ namespace Tests
       {
         var manager = new ScopedFilters();
         var provider = new GlobalFiltersProvider(new LifetimeDefinition().Lifetime,
-          shell.Console.Shell.Components.GetComponent<ISettingsStore>(), manager, new DefaultFiltersProvider());
+          shell.Console.Shell.Components.GetComponent<ISettingsStore>(), manager, new DefaultFiltersProvider(new JetBrains.dotCover.Core.Filtering.Model.Interface.ExtensionPoints.IDefaultCoverageFiltersProvider[0]));
 
         manager.Filters[FilterScope.Global] = new CoverageFilterSet(new[] { new CoverageFilter("Mine", "*", "*", "*", false) }, new CoverageFilter[0]);
         manager.Filters[FilterScope.Solution] = new CoverageFilterSet(new[] { new CoverageFilter("Other", "*", "*", "*") }, new CoverageFilter[0]);
@@ -94,7 +94,7 @@ namespace Tests
         var lifetime = new LifetimeDefinition().Lifetime;
         var store = shell.Console.Shell.Components.GetComponent<ISettingsStore>();
 
-        var solution = new SolutionFiltersProvider(lifetime, store, manager, new DefaultFiltersProvider(), new OneAssembly()).GetCoverageFilters();
+        var solution = new SolutionFiltersProvider(lifetime, store, manager, new DefaultFiltersProvider(new JetBrains.dotCover.Core.Filtering.Model.Interface.ExtensionPoints.IDefaultCoverageFiltersProvider[0]), new OneAssembly()).GetCoverageFilters();
         Assert.Equal(new[] { "Global.*", "Solution.*" }, solution.ExcludeFilters.Select(filter => filter.ClassMask));
         Assert.Equal(new[] { "Lib" }, solution.IncludeFilters.Select(filter => filter.ModuleMask));
 

@@ -19,7 +19,7 @@ namespace Tests
         Directory.CreateDirectory(Path.Combine(directory, "Snapshot"));
         shell.Run("open Sample.sln");
         Assert.Contains("[workspace] cumulative snapshot opened: snapshot.utdcvr", shell.Log);
-        Assert.Contains("[coverage tree] solution structure: 1 folders, 2 projects", shell.Log);
+        Assert.Contains("[coverage tree] solution structure: 1 folders, 3 projects", shell.Log);
         shell.Write("Calculator/Calculator.csproj", File.ReadAllText(Path.Combine(shell.SampleFolder, "Calculator/Calculator.csproj")).Replace("Sample.Calculator", "Sample.Arithmetic"));
         shell.Run("reload");
         Assert.Contains("[coverage tree] project Calculator (Sample.Arithmetic)", shell.Log);

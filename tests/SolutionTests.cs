@@ -114,19 +114,19 @@ namespace Tests
     {
       using (var shell = Open())
       {
-        Assert.Equal("[Sample.Calculator, Calculator.Tests]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
+        Assert.Equal("[Sample.Calculator, Calculator.Tests, Calculator.MsTests]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
         shell.Run("watch ISolutionAssemblyNamesTracker.AssemblyNamesChanged");
         shell.Run("watch ISolutionFiltersProvider.FiltersChanged");
         shell.Run("edit Calculator/Calculator.csproj Sample.Calculator Sample.Arithmetic");
         shell.Run("reload");
-        Assert.Equal("[Sample.Arithmetic, Calculator.Tests]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
+        Assert.Equal("[Sample.Arithmetic, Calculator.Tests, Calculator.MsTests]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
         Assert.Contains("[signal] ISolutionAssemblyNamesTracker.AssemblyNamesChanged", shell.Log);
         Assert.Contains("[signal] ISolutionFiltersProvider.FiltersChanged", shell.Log);
 
         var sln = Path.Combine(shell.SampleFolder, "Sample.sln");
         File.WriteAllText(sln, File.ReadAllText(sln).Replace(TestsProject, ""));
         shell.Run("reload");
-        Assert.Equal("[Sample.Arithmetic]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
+        Assert.Equal("[Sample.Arithmetic, Calculator.MsTests]", shell.Run("call ISolutionAssemblyNamesTracker.AssemblyNames"));
       }
     }
 

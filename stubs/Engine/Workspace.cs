@@ -15,8 +15,14 @@ using JetBrains.dotCover.Shared.LightContainer;
 using JetBrains.dotCover.Workspace;
 using JetBrains.dotCover.Workspace.Contract.Infrastructure;
 using JetBrains.dotCover.Workspace.Contract.SolutionBasedCoverageTree;
+using JetBrains.dotCover.Workspace.Contract.CoverageTree;
+using JetBrains.dotCover.Workspace.Contract.Filtering;
+using JetBrains.dotCover.Workspace.Contract.UnitTesting;
 using JetBrains.dotCover.Workspace.Contract.WorkspaceCore;
+using JetBrains.ProjectModel;
+using JetBrains.ReSharper.TaskRunnerFramework;
 using JetBrains.Util;
+using System.Xml.Linq;
 
 namespace JetBrains.dotCover.Shared.LightContainer
 {
@@ -55,6 +61,87 @@ namespace JetBrains.dotCover.Workspace
 
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class SnapshotClientModelComponentAttribute : Attribute { }
+
+  public interface IWorkspaceProgressTracker
+  {
+    ProgressId CreateProgressId(out Action removeProgress);
+  }
+
+  public interface IWorkspaceSignalReceiver { }
+
+  public class WorkspaceSignalId
+  {
+    private readonly ISimpleSignal mySignal;
+    public WorkspaceSignalId(ISimpleSignal signal) { mySignal = signal; }
+    public void Advise(Lifetime lifetime, IWorkspaceSignalReceiver receiver, Action handler) => mySignal.Advise(lifetime, handler);
+  }
+}
+
+namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
+{
+  public class UnitTestSessionTestId
+  {
+    public UnitTestSessionTestId(string sessionId, UnitTestPersistentElementId elementId)
+    {
+      SessionId = sessionId;
+      ElementId = elementId;
+    }
+
+    public string SessionId { get; }
+    public UnitTestPersistentElementId ElementId { get; }
+    public override bool Equals(object obj) => obj is UnitTestSessionTestId other && other.SessionId == SessionId && Equals(other.ElementId, ElementId);
+    public override int GetHashCode() => SessionId.GetHashCode() * 31 + ElementId.GetHashCode();
+  }
+
+  public interface IUnitTestSessionsManager
+  {
+    Task ProcessSnapshotsAsync(ProgressId progress, IList<string> snapshotFiles, string sessionId,
+      IReadOnlyDictionary<string, IReadOnlyCollection<UnitTestPersistentElementId>> groupNamesToElementIds);
+    Task WaitForAnalysisFinishedAsync(string sessionId);
+  }
+
+  public interface ICumulativeSnapshotUpdater
+  {
+    Task AddDataFromAssembliesAsync(ProgressId progress, IList<string> assemblies, CoverageFilterSet filters, AttributeFilterSet attributeFilters, bool removeUnmatchedModules);
+    Task RemoveInvalidSessionsDataAsync(ProgressId progress, IList<string> validSessionIds);
+    Task RemoveElementsDataAsync(ProgressId progress, string sessionId, IReadOnlyCollection<UnitTestPersistentElementId> elementIds);
+    Task RemoveSessionDataAsync(ProgressId progress, string sessionId);
+  }
+
+  public interface ITestCoverageDataStatusChecker
+  {
+    bool CoverageDataIsUpToDate(UnitTestSessionTestId testId);
+    WorkspaceSignalId GetCoverageDataChangedSignalId();
+  }
+}
+
+namespace JetBrains.dotCover.Workspace.Contract.CoverageTree
+{
+  public class CoverageNodeId
+  {
+    public CoverageNodeId(string value) { Value = value; }
+    public string Value { get; }
+    public override bool Equals(object obj) => obj is CoverageNodeId other && other.Value == Value;
+    public override int GetHashCode() => Value.GetHashCode();
+    public override string ToString() => Value;
+  }
+
+  public class CoverageTreeNode
+  {
+    public CoverageTreeNode(CoverageNodeId id, string name, string kind)
+    {
+      Id = id;
+      Name = name;
+      Kind = kind;
+    }
+
+    public CoverageNodeId Id { get; }
+    public string Name { get; }
+    public string Kind { get; }
+    public int Covered { get; set; }
+    public int Total { get; set; }
+    public List<CoverageTreeNode> Children { get; } = new List<CoverageTreeNode>();
+  }
 }
 
 namespace JetBrains.dotCover.Workspace.Contract.Infrastructure
@@ -197,18 +284,63 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public T GetComponent<T>() => myComponents.GetComponent<T>();
   }
 
-  /// <summary>Opens the cumulative snapshot file (creating it when missing) and starts the snapshot's client components.</summary>
-  internal class WorkspaceSnapshotManager : IWorkspaceSnapshotManager
+  /// <summary>The cumulative snapshot: the statements of the solution's modules and, per session and test, the statements
+  /// that the test executed; kept in the snapshot file after each change.</summary>
+  internal class CumulativeSnapshot
+  {
+    public CumulativeSnapshot(string path)
+    {
+      Path = path;
+      if (!File.Exists(path) || new FileInfo(path).Length == 0) return;
+      var root = XDocument.Load(path).Root;
+      foreach (var module in root.Elements("Module"))
+        Modules[(string) module.Attribute("Name")] = module.Elements("Statement").Select(StatementRecord.Read).ToList();
+      foreach (var test in root.Elements("Test"))
+        Tests[new UnitTestSessionTestId((string) test.Attribute("Session"), UnitTestPersistentElementId.Parse((string) test.Attribute("Id")))] =
+          new HashSet<string>(test.Elements("Hit").Select(hit => (string) hit.Attribute("Key")));
+    }
+
+    public string Path { get; }
+    public Dictionary<string, List<StatementRecord>> Modules { get; } = new Dictionary<string, List<StatementRecord>>();
+    public Dictionary<UnitTestSessionTestId, HashSet<string>> Tests { get; } = new Dictionary<UnitTestSessionTestId, HashSet<string>>();
+
+    public void Save() => new XDocument(new XElement("CumulativeSnapshot",
+      Modules.Select(module => new XElement("Module", new XAttribute("Name", module.Key), module.Value.Select(statement => statement.Write()))),
+      Tests.Select(test => new XElement("Test", new XAttribute("Session", test.Key.SessionId), new XAttribute("Id", test.Key.ElementId.ToString()),
+        test.Value.Select(key => new XElement("Hit", new XAttribute("Key", key))))))).Save(Path);
+  }
+
+  internal class StatementRecord
+  {
+    public string Module, Namespace, Type, Method, File, Range;
+    public string Key => Module + "|" + File + "|" + Range;
+
+    public static StatementRecord Read(XElement element) => new StatementRecord
+    {
+      Module = (string) element.Attribute("Module"), Namespace = (string) element.Attribute("Namespace"), Type = (string) element.Attribute("Type"),
+      Method = (string) element.Attribute("Method"), File = (string) element.Attribute("File"), Range = (string) element.Attribute("Range"),
+    };
+
+    public XElement Write() => new XElement("Statement", new XAttribute("Module", Module), new XAttribute("Namespace", Namespace),
+      new XAttribute("Type", Type), new XAttribute("Method", Method), new XAttribute("File", File), new XAttribute("Range", Range));
+  }
+
+  /// <summary>The workspace's side of coverage: it opens the cumulative snapshot and keeps it up to date with the solution's
+  /// assemblies and the snapshots of cover runs.</summary>
+  internal class WorkspaceSnapshotManager : IWorkspaceSnapshotManager, IUnitTestSessionsManager, ICumulativeSnapshotUpdater, IWorkspaceProgressTracker
   {
     private readonly Shell myShell;
     private readonly Lifetime myLifetime;
     private readonly LocalWorkspace myWorkspace;
+    private readonly SimpleSignal myChanged;
+    private readonly TaskCompletionSource<CumulativeSnapshot> mySnapshot = new TaskCompletionSource<CumulativeSnapshot>();
 
     public WorkspaceSnapshotManager(Shell shell, Lifetime lifetime, LocalWorkspace workspace)
     {
       myShell = shell;
       myLifetime = lifetime;
       myWorkspace = workspace;
+      myChanged = new SimpleSignal(lifetime, "CumulativeSnapshot.CoverageDataChanged");
     }
 
     public SnapshotPersistenceMode PersistenceMode { get; private set; }
@@ -220,16 +352,187 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var tasks = myShell.Components.GetComponent<IShellLocks>().Tasks;
       return tasks.Factory.StartNew(() =>
       {
-        if (!File.Exists(path)) File.WriteAllText(path, "<Snapshot />");
-        Log.Write("workspace", "cumulative snapshot opened: " + Path.GetFileName(path));
+        var snapshot = new CumulativeSnapshot(path);
+        snapshot.Save();
+        mySnapshot.TrySetResult(snapshot);
+        Log.Write("workspace", "cumulative snapshot opened: " + System.IO.Path.GetFileName(path) + " (" + snapshot.Modules.Count + " modules, " + snapshot.Tests.Count + " tests)");
       }).ContinueWith(_ =>
       {
         var definition = Lifetimes.Define(myLifetime);
+        var configurator = new SolutionBasedCoverageTreeConfigurator();
         var container = new ComponentContainer(myWorkspace.Components, definition.Lifetime,
-          ComponentContainer.SelectTypes(myShell.Assemblies, typeof(SnapshotClientModelComponentAttribute)), new SolutionBasedCoverageTreeConfigurator());
+          ComponentContainer.SelectTypes(myShell.Assemblies, typeof(SnapshotClientModelComponentAttribute)),
+          configurator, new SnapshotCoverage(this, myChanged, configurator));
         container.CreateAll();
         myWorkspace.SnapshotContainer.SetValue(definition.Lifetime, container);
       }, tasks.GuardedMainThreadScheduler);
     }
+
+    /// <summary>The open snapshot; an operation that comes before the snapshot is open waits for it, as the engine queues it.</summary>
+    internal CumulativeSnapshot Snapshot =>
+      mySnapshot.Task.Wait(TimeSpan.FromMinutes(1)) ? mySnapshot.Task.Result : throw new InvalidOperationException("No cumulative snapshot is open");
+
+    private Task Change(string what, Action<CumulativeSnapshot> change)
+    {
+      var snapshot = Snapshot;
+      lock (snapshot)
+      {
+        change(snapshot);
+        snapshot.Save();
+      }
+      Log.Write("workspace", what);
+      myChanged.Fire();
+      return Task.FromResult(true);
+    }
+
+    public ProgressId CreateProgressId(out Action removeProgress)
+    {
+      removeProgress = () => { };
+      return new ProgressId();
+    }
+
+    public Task ProcessSnapshotsAsync(ProgressId progress, IList<string> snapshotFiles, string sessionId,
+      IReadOnlyDictionary<string, IReadOnlyCollection<UnitTestPersistentElementId>> groupNamesToElementIds)
+    {
+      var documents = snapshotFiles.Select(XDocument.Load).ToList();
+      return Change("coverage of " + documents.Sum(document => document.Root.Elements("Group").Count()) + " test(s) stored", snapshot =>
+      {
+        foreach (var root in documents.Select(document => document.Root))
+        {
+          var statements = root.Elements("Statement").ToDictionary(element => (string) element.Attribute("Index"), StatementRecord.Read);
+          foreach (var module in statements.Values.GroupBy(statement => statement.Module).Where(module => !snapshot.Modules.ContainsKey(module.Key)))
+            snapshot.Modules[module.Key] = module.ToList();
+          foreach (var group in root.Elements("Group"))
+          {
+            var name = (string) group.Attribute("Name");
+            var ids = groupNamesToElementIds.TryGetValue(name, out var mapped) ? mapped : new[] { UnitTestPersistentElementId.Parse(name) }.Where(id => id != null).ToList();
+            var hits = ((string) group.Attribute("Hits")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(index => statements[index].Key);
+            foreach (var id in ids) snapshot.Tests[new UnitTestSessionTestId(sessionId, id)] = new HashSet<string>(hits);
+          }
+        }
+      });
+    }
+
+    public Task WaitForAnalysisFinishedAsync(string sessionId) => Task.FromResult(Snapshot);
+
+    public Task AddDataFromAssembliesAsync(ProgressId progress, IList<string> assemblies, CoverageFilterSet filters, AttributeFilterSet attributeFilters, bool removeUnmatchedModules)
+    {
+      var configuration = new Core.ProfilerLauncher.Model.CoverageConfiguration();
+      configuration.SetFilters(filters);
+      configuration.SetAttributeFilters(attributeFilters);
+      var projects = myShell.Solution?.Projects ?? new List<Project>();
+      var modules = assemblies.Select(path => projects.FirstOrDefault(project => project.TargetFrameworkIds.Any(framework => project.GetOutputFilePath(framework).FullPath == path)))
+        .Where(project => project != null).Distinct()
+        .ToDictionary(project => project.AssemblyName, project => IdeShell.Execution.Roslyn.Statements(project.ToSourceProject()).Where(statement => configuration.Admits(statement.Unit))
+          .Select(statement => new StatementRecord
+          {
+            Module = statement.Unit.Module, Namespace = statement.Unit.Namespace, Type = statement.Unit.Type, Method = statement.Unit.Method, File = statement.File,
+            Range = statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn,
+          }).ToList());
+      return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys)), snapshot =>
+      {
+        if (removeUnmatchedModules)
+          foreach (var module in snapshot.Modules.Keys.Except(modules.Keys).ToList()) snapshot.Modules.Remove(module);
+        foreach (var module in modules) snapshot.Modules[module.Key] = module.Value;
+      });
+    }
+
+    public Task RemoveInvalidSessionsDataAsync(ProgressId progress, IList<string> validSessionIds) =>
+      RemoveTests("data of sessions that are gone removed", test => !validSessionIds.Contains(test.SessionId));
+
+    public Task RemoveElementsDataAsync(ProgressId progress, string sessionId, IReadOnlyCollection<UnitTestPersistentElementId> elementIds) =>
+      RemoveTests("data of " + elementIds.Count + " test(s) removed", test => test.SessionId == sessionId && elementIds.Contains(test.ElementId));
+
+    public Task RemoveSessionDataAsync(ProgressId progress, string sessionId) =>
+      RemoveTests("data of a closed session removed", test => test.SessionId == sessionId);
+
+    private Task RemoveTests(string what, Func<UnitTestSessionTestId, bool> remove)
+    {
+      if (!Snapshot.Tests.Keys.Any(remove)) return Task.FromResult(false);
+      return Change(what, snapshot =>
+      {
+        foreach (var test in snapshot.Tests.Keys.Where(remove).ToList()) snapshot.Tests.Remove(test);
+      });
+    }
+  }
+
+  /// <summary>The open snapshot's coverage: which tests have data, and the coverage tree of its modules.</summary>
+  public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver
+  {
+    private readonly WorkspaceSnapshotManager myManager;
+    private readonly ISimpleSignal myChanged;
+    private readonly SolutionBasedCoverageTreeConfigurator mySolutionStructure;
+
+    internal SnapshotCoverage(WorkspaceSnapshotManager manager, ISimpleSignal changed, SolutionBasedCoverageTreeConfigurator solutionStructure)
+    {
+      myManager = manager;
+      myChanged = changed;
+      mySolutionStructure = solutionStructure;
+    }
+
+    public ISolutionBasedCoverageTreeConfigurator SolutionStructure => mySolutionStructure;
+
+    public bool CoverageDataIsUpToDate(UnitTestSessionTestId testId)
+    {
+      var snapshot = myManager.Snapshot;
+      lock (snapshot) return snapshot.Tests.ContainsKey(testId);
+    }
+
+    public WorkspaceSignalId GetCoverageDataChangedSignalId() => new WorkspaceSignalId(myChanged);
+
+    /// <summary>Assemblies, namespaces, types and methods with their covered and total statements, counting the tests that <paramref name="tests"/> admits.</summary>
+    public List<CoverageTreeNode> GetTree(Func<UnitTestSessionTestId, bool> tests = null)
+    {
+      var snapshot = myManager.Snapshot;
+      lock (snapshot)
+      {
+        var covered = new HashSet<string>(snapshot.Tests.Where(test => tests == null || tests(test.Key)).SelectMany(test => test.Value));
+        CoverageTreeNode Node(string id, string name, string kind, List<StatementRecord> statements, Func<StatementRecord, string> childName, string childKind)
+        {
+          var node = new CoverageTreeNode(new CoverageNodeId(id), name, kind) { Total = statements.Count, Covered = statements.Count(statement => covered.Contains(statement.Key)) };
+          if (childName != null)
+            node.Children.AddRange(statements.GroupBy(childName).OrderBy(group => group.Key).Select(group => Node(id + "/" + group.Key, group.Key, childKind, group.ToList(),
+              childKind == "Namespace" ? (Func<StatementRecord, string>) (statement => statement.Type) : childKind == "Type" ? statement => statement.Method : (Func<StatementRecord, string>) null,
+              childKind == "Namespace" ? "Type" : "Method")));
+          return node;
+        }
+        var assemblies = snapshot.Modules.OrderBy(module => module.Key).Select(module => Node(module.Key, module.Key, "Assembly", module.Value, statement => statement.Namespace, "Namespace")).ToList();
+        // the solution's folders and projects hold the assemblies that the projects build
+        List<CoverageTreeNode> Under(string parentId)
+        {
+          var folders = mySolutionStructure.Folders.Values.Where(folder => folder.ParentId == parentId).Select(folder =>
+          {
+            var node = new CoverageTreeNode(new CoverageNodeId(folder.Id), folder.Name, "SolutionFolder");
+            node.Children.AddRange(Under(folder.Id));
+            return node;
+          });
+          var projects = mySolutionStructure.Projects.Values.Where(project => project.ParentId == parentId).Select(project =>
+          {
+            var node = new CoverageTreeNode(new CoverageNodeId(project.Id), project.Name, "Project");
+            node.Children.AddRange(assemblies.Where(assembly => assembly.Name == project.AssemblyName));
+            return node;
+          });
+          var nodes = folders.Concat(projects).Where(node => node.Children.Count > 0).OrderBy(node => node.Name).ToList();
+          foreach (var node in nodes)
+          {
+            node.Total = node.Children.Sum(child => child.Total);
+            node.Covered = node.Children.Sum(child => child.Covered);
+          }
+          return nodes;
+        }
+        var tree = Under(null);
+        var placed = new HashSet<string>(mySolutionStructure.Projects.Values.Select(project => project.AssemblyName));
+        return tree.Concat(assemblies.Where(assembly => !placed.Contains(assembly.Name))).ToList();
+      }
+    }
+  }
+}
+
+namespace JetBrains.dotCover.Shared.Logging
+{
+  public static class LoggingUtils
+  {
+    public static void EmbedProfilerLogIntoMainLog(string logFile, Profiler.Profile.LogSource source) =>
+      Log.Write("profiler", source + " log: " + System.IO.File.ReadAllText(logFile));
   }
 }

@@ -29,11 +29,11 @@ namespace IdeShell
 
     public IReadOnlyList<object> Components => myComponents;
 
-    /// <summary>The component classes that carry <paramref name="attribute"/>, less the hidden ones and those that another one derives from.</summary>
-    public static List<Type> SelectTypes(IEnumerable<Assembly> assemblies, Type attribute)
+    /// <summary>The component classes that carry one of <paramref name="attributes"/>, less the hidden ones and those that another one derives from.</summary>
+    public static List<Type> SelectTypes(IEnumerable<Assembly> assemblies, params Type[] attributes)
     {
       var types = assemblies.SelectMany(assembly => assembly.GetTypes())
-        .Where(type => !type.IsAbstract && type.IsDefined(attribute, false)).ToList();
+        .Where(type => !type.IsAbstract && attributes.Any(attribute => type.IsDefined(attribute, false))).ToList();
       var hidden = types.SelectMany(type => type.GetInterfaces())
         .Where(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IHideImplementation<>))
         .Select(type => type.GetGenericArguments()[0]);

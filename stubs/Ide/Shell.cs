@@ -37,7 +37,8 @@ namespace IdeShell
     public void Start()
     {
       Components = new ComponentContainer(null, myLifetime.Lifetime,
-        ComponentContainer.SelectTypes(Assemblies, typeof(ShellComponentAttribute)), this);
+        ComponentContainer.SelectTypes(Assemblies, typeof(ShellComponentAttribute), typeof(JetBrains.ReSharper.UnitTestFramework.UnitTestHostProviderAttribute),
+          typeof(JetBrains.dotCover.Core.Filtering.Model.Interface.ExtensionPoints.DefaultCoverageFiltersProviderAttribute)), this);
       Components.CreateAll();
     }
 
@@ -62,7 +63,7 @@ namespace IdeShell
       solution.Components.CreateAll();
       host.ContainerCreated.Fire(solution);
       host.Opened.Fire(solution);
-      Publish(solution, new List<Project>(), solution.Projects);
+      Publish(solution, new List<Project>(), solution.Projects, opening: true);
       Log.Write("shell", "opened " + solution.Name + ": " + solution.Projects.Count + " projects, " + solution.Components.Components.Count + " solution components");
     }
 
@@ -70,7 +71,7 @@ namespace IdeShell
     {
       var solution = Solution;
       if (solution == null) return;
-      Publish(solution, solution.Projects, new List<Project>());
+      Publish(solution, solution.Projects, new List<Project>(), closing: true);
       Components.GetComponent<SolutionHost>().Closing.Fire(solution);
       Components.GetComponent<SolutionHost>().CurrentSolution = null;
       Solution = null;
@@ -86,16 +87,17 @@ namespace IdeShell
       Publish(Solution, old, Solution.Projects);
     }
 
-    private void Publish(Solution solution, List<Project> before, List<Project> after)
+    private void Publish(Solution solution, List<Project> before, List<Project> after, bool opening = false, bool closing = false)
     {
-      var change = new ProjectItemChange(solution, solution.GetPersistentID(), false, false, false);
+      var change = new ProjectItemChange(solution, solution.GetPersistentID(), false, false, false) { IsOpeningSolution = opening, IsClosingSolution = closing };
       foreach (var project in before.Where(project => after.All(other => other.Id != project.Id)))
         change.Children.Add(new ProjectItemChange(project, project.Id, false, true, false));
       foreach (var project in after)
       {
         var previous = before.FirstOrDefault(other => other.Id == project.Id);
         if (previous == null || !previous.SameAs(project))
-          change.Children.Add(new ProjectItemChange(project, project.Id, previous == null, false, previous != null));
+          change.Children.Add(new ProjectItemChange(project, project.Id, previous == null, false, previous != null)
+            { IsTargetFrameworkChanged = previous != null && !previous.TargetFrameworks.SequenceEqual(project.TargetFrameworks) });
       }
       if (change.Children.Count > 0)
         Components.GetComponent<ChangeManager>().Changed2.Fire(new ChangeEventArgs(new ChangeMap(solution, change)));

@@ -11,6 +11,13 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using JetBrains.Application.Settings;
+using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.dotCover.Core.Workspaces.Model.Interface;
+using JetBrains.dotCover.Workspace;
+using JetBrains.dotCover.Workspace.Contract.CoverageTree;
+using JetBrains.ProjectModel;
+using JetBrains.ProjectModel.Features.SolutionBuilders;
+using JetBrains.ReSharper.UnitTestFramework;
 
 namespace IdeShell
 {
@@ -80,6 +87,17 @@ namespace IdeShell
           return "";
         case "watch" when words.Count == 2:
           return Watch(words[1]);
+        case "build":
+          return Solution.GetComponent<SolutionBuilder>().Build().Result ? "Build succeeded" : "Build failed";
+        case "action" when words.Count >= 2:
+          return RunAction(int.Parse(words[1]), words.Skip(2).ToList());
+        case "sessions":
+          return Sessions();
+        case "session" when words.Count == 3 && words[1] == "close":
+          Solution.GetComponent<UnitTestSessionRepository>().Close(Solution.GetComponent<UnitTestSessionRepository>().Find(words[2]));
+          return "";
+        case "tree":
+          return Tree();
         case "restart":
           Shell.Stop();
           StartShell();
@@ -114,6 +132,61 @@ namespace IdeShell
       foreach (var file in files) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
       foreach (var folder in folders) Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
     }
+
+    #region unit tests
+
+    private Solution Solution => Shell.Solution ?? throw new InvalidOperationException("No solution is open");
+
+    /// <summary>Runs an action as the IDE does: its data context holds the named tests (by full name, source file or project),
+    /// and the current session when the action belongs to a session's context menu.</summary>
+    private string RunAction(int id, List<string> names)
+    {
+      var type = myPlugin.GetTypes().FirstOrDefault(candidate => candidate.GetCustomAttribute<ActionAttribute>()?.Id == id)
+        ?? throw new ArgumentException("No action " + id);
+      var sessions = Solution.GetComponent<UnitTestSessionRepository>();
+      var inSession = type.GetInterfaces().Any(candidate => candidate.IsGenericType && candidate.GetGenericArguments()[0].Name.StartsWith("UnitTestSession"));
+      var context = new UnitTestsDataContext(Solution, names.SelectMany(Tests).ToList(), inSession ? sessions.Current : null);
+      ((IExecutableAction) Activator.CreateInstance(type, true)).Execute(context);
+      return "";
+    }
+
+    private IEnumerable<IUnitTestElement> Tests(string name)
+    {
+      var tests = Solution.GetComponent<UnitTestElementRepository>().Find(name).ToList();
+      return tests.Count > 0 ? tests : throw new ArgumentException("No test " + name);
+    }
+
+    /// <summary>The sessions with their tests and results, as the unit-test window shows them.</summary>
+    private string Sessions()
+    {
+      var results = Solution.GetComponent<UnitTestResultManager>();
+      var sessions = Solution.GetComponent<UnitTestSessionRepository>();
+      return string.Join("\n", sessions.Sessions.Select(session => (session == sessions.Current ? "* " : "  ") + session.Name.Value +
+        string.Concat(session.Elements.Select(test =>
+        {
+          var result = results.GetResult(test, session);
+          return "\n    " + test + ": " + result.Status + (result.Message == null ? "" : " (" + result.Message + ")") + (result.Outdated ? ", outdated" : "");
+        }))));
+    }
+
+    /// <summary>The active workspace's coverage tree as the coverage browser lists it: covered/total statements a node.</summary>
+    private string Tree()
+    {
+      var tracker = Shell.AllComponents.First(component => component.GetType().GetInterfaces().Any(type => type.Name == "IActiveWorkspaceTracker"));
+      var workspace = (JetBrains.DataFlow.IProperty<IWorkspace>) tracker.GetType().GetProperty("ActiveWorkspace").GetValue(tracker);
+      var container = workspace.Value?.SnapshotContainer.Value;
+      if (container == null) return "no coverage";
+      var output = new StringBuilder();
+      void Print(CoverageTreeNode node, string indent)
+      {
+        output.Append(indent + node.Name + " " + node.Covered + "/" + node.Total + "\n");
+        foreach (var child in node.Children) Print(child, indent + "  ");
+      }
+      foreach (var node in container.GetComponent<SnapshotCoverage>().GetTree()) Print(node, "");
+      return output.ToString().TrimEnd();
+    }
+
+    #endregion
 
     #region settings
 

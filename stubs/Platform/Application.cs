@@ -107,3 +107,81 @@ namespace JetBrains.Application.BuildScript
     IdeDirectoryProvider,
   }
 }
+
+namespace JetBrains.Application.Progress
+{
+  public interface IProgressIndicator { }
+
+  public static class NullProgressIndicator
+  {
+    public static IProgressIndicator Create() => null;
+  }
+}
+
+namespace JetBrains.Application.Parts
+{
+  public class PartsNamespace { }
+}
+
+namespace JetBrains.Application.Threading.TaskExecution
+{
+  public class TaskExecutionNamespace { }
+}
+
+namespace JetBrains.Util.Concurrency
+{
+  public class ConcurrencyNamespace { }
+}
+
+namespace JetBrains.Application.UI.PopupLayout
+{
+  public interface IMainWindowPopupWindowContext
+  {
+    object Source { get; }
+  }
+
+  [ShellComponent]
+  public class MainWindowPopupWindowContext : IMainWindowPopupWindowContext
+  {
+    public object Source => "MainWindow";
+  }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation
+{
+  using JetBrains.ProjectModel;
+
+  public class NavigationOptions
+  {
+    public static NavigationOptions FromWindowContext(object source, string title, bool activate) => new NavigationOptions();
+  }
+
+  /// <summary>Opens a file at a line in the editor: the shell writes it to its log.</summary>
+  public class TextNavigationPoint
+  {
+    private readonly ProjectFileTextRange myRange;
+    public TextNavigationPoint(ProjectFileTextRange range) { myRange = range; }
+
+    public bool Navigate(NavigationOptions options)
+    {
+      IdeShell.Log.Write("navigation", myRange.ProjectFile.Location.FullPath + ":" + myRange.Range.Line);
+      return true;
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.Psi
+{
+  public static class CompilationContextCookie
+  {
+    public static IDisposable GetExplicitUniversalContextIfNotSet() => new System.IO.StringReader("");
+  }
+}
+
+namespace JetBrains.ReSharper.Resources.Shell
+{
+  public static class ReadLockCookie
+  {
+    public static IDisposable Create() => new System.IO.StringReader("");
+  }
+}

@@ -290,6 +290,10 @@ namespace JetBrains.DataFlow
     public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value != null) handler(valueLifetime, value); });
 
+    /// <summary>Runs the handler each time the property takes the value.</summary>
+    public static void When<T>(this IProperty<T> property, Lifetime lifetime, T value, Action<T> handler) =>
+      property.Change.Advise(lifetime, args => { if (Equals(args.New, value)) handler(args.New); });
+
     public static void ForEachValue_NotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.WhenNotNull(lifetime, handler);
 
@@ -405,6 +409,7 @@ namespace JetBrains.DataFlow
   {
     ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
     void ForEachItem(Lifetime lifetime, Action<Lifetime, T> handler);
+    void ForEachItemFreeThreaded(Lifetime lifetime, Action<Lifetime, T> handler);
   }
 
   public interface ICollectionEvents<T> : IReadonlyCollectionEvents<T>

@@ -36,8 +36,47 @@ namespace JetBrains.ProjectModel
     ProjectKind ProjectKind { get; }
   }
 
+  public interface IProjectFile : IProjectItem
+  {
+    FileSystemPath Location { get; }
+  }
+
+  public class ProjectFile : IProjectFile
+  {
+    public ProjectFile(IProject project, string path)
+    {
+      ParentFolder = project;
+      Location = FileSystemPath.Parse(path);
+    }
+
+    public FileSystemPath Location { get; }
+    public string Name => Location.Name;
+    public IProjectFolder ParentFolder { get; }
+    public string GetPersistentID() => Location.FullPath;
+  }
+
+  public class TextRange
+  {
+    public TextRange(int line) { Line = line; }
+    public int Line { get; }
+  }
+
+  public class ProjectFileTextRange
+  {
+    public ProjectFileTextRange(IProjectFile projectFile, TextRange range)
+    {
+      ProjectFile = projectFile;
+      Range = range;
+    }
+
+    public IProjectFile ProjectFile { get; }
+    public TextRange Range { get; }
+  }
+
   public interface IProject : IProjectFolder
   {
+    IEnumerable<TargetFrameworkId> TargetFrameworkIds { get; }
+    bool IsValid();
     IProjectProperties ProjectProperties { get; }
     bool IsProjectFromUserView();
     TargetFrameworkId GetCurrentTargetFrameworkId();
@@ -82,8 +121,34 @@ namespace JetBrains.ProjectModel
       var document = new XmlDocument();
       document.Load(path);
       AssemblyName = document.SelectSingleNode("//AssemblyName")?.InnerText ?? name;
-      TargetFramework = document.SelectSingleNode("//TargetFramework")?.InnerText;
+      TargetFrameworks = (document.SelectSingleNode("//TargetFramework")?.InnerText ?? document.SelectSingleNode("//TargetFrameworks")?.InnerText ?? "")
+        .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+      TargetFramework = TargetFrameworks.FirstOrDefault();
+      PackageReferences = document.SelectNodes("//PackageReference/@Include").Cast<XmlNode>().Select(node => node.Value).ToList();
+      ProjectReferences = document.SelectNodes("//ProjectReference/@Include").Cast<XmlNode>()
+        .Select(node => System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), node.Value.Replace('\\', '/')))).ToList();
     }
+
+    internal List<string> TargetFrameworks { get; } = new List<string>();
+    internal List<string> PackageReferences { get; } = new List<string>();
+    internal List<string> ProjectReferences { get; } = new List<string>();
+    internal Solution Solution { get; set; }
+
+    public IEnumerable<TargetFrameworkId> TargetFrameworkIds => TargetFrameworks.Select(name => new TargetFrameworkId(name));
+    public bool IsValid() => Solution != null && Solution.Projects.Any(project => project.Id == Id);
+
+    /// <summary>The project as the solution has it now (reading the solution's files again makes new ones).</summary>
+    internal Project Current => Solution.Projects.FirstOrDefault(project => project.Id == Id) ?? this;
+
+    /// <summary>The project as Roslyn compiles it: its sources, packages and referenced projects.</summary>
+    internal IdeShell.Execution.SourceProject ToSourceProject() => new IdeShell.Execution.SourceProject
+    {
+      Name = Name, AssemblyName = AssemblyName, Folder = System.IO.Path.GetDirectoryName(Path), PackageReferences = PackageReferences,
+      References = ProjectReferences.Select(reference => Solution.Projects.FirstOrDefault(project => project.Path == reference))
+        .Where(project => project != null).Select(project => project.ToSourceProject()).ToList(),
+    };
+
+    internal IProjectFile GetProjectFile(string file) => File.Exists(file) ? new ProjectFile(this, file) : null;
 
     internal string Id { get; }
     internal string Path { get; }
@@ -106,7 +171,7 @@ namespace JetBrains.ProjectModel
       FileSystemPath.Parse(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "bin", "Debug", targetFrameworkId.ToString(), AssemblyName + ".dll"));
 
     internal bool SameAs(Project other) =>
-      other.Name == Name && other.AssemblyName == AssemblyName && other.TargetFramework == TargetFramework && other.Parent?.Id == Parent?.Id;
+      other.Name == Name && other.AssemblyName == AssemblyName && other.TargetFrameworks.SequenceEqual(TargetFrameworks) && other.Parent?.Id == Parent?.Id;
   }
 
   public class Solution : ISolution
@@ -143,6 +208,7 @@ namespace JetBrains.ProjectModel
         child.Parent = parent;
         parent.Children.Add(child);
       }
+      foreach (var project in projects) project.Solution = this;
       return projects;
     }
 
@@ -156,7 +222,10 @@ namespace JetBrains.ProjectModel
 
   public abstract class ProjectModelChange
   {
+    public bool IsOpeningSolution { get; set; }
+    public bool IsClosingSolution { get; set; }
     public abstract void Accept(RecursiveProjectModelChangeDeltaVisitor visitor);
+    public abstract void VisitDeltasRecursively(Action<ProjectItemChange> visit);
   }
 
   public class ProjectItemChange : ProjectModelChange
@@ -171,6 +240,8 @@ namespace JetBrains.ProjectModel
     }
 
     public IProjectItem ProjectItem { get; }
+    public IProjectItem ProjectModelElement => ProjectItem;
+    public bool IsTargetFrameworkChanged { get; set; }
     public string OldPersistentId { get; }
     public bool IsAdded { get; }
     public bool IsRemoved { get; }
@@ -179,6 +250,12 @@ namespace JetBrains.ProjectModel
     public List<ProjectModelChange> Children { get; } = new List<ProjectModelChange>();
 
     public override void Accept(RecursiveProjectModelChangeDeltaVisitor visitor) => visitor.VisitItemDelta(this);
+
+    public override void VisitDeltasRecursively(Action<ProjectItemChange> visit)
+    {
+      visit(this);
+      foreach (var child in Children) child.VisitDeltasRecursively(visit);
+    }
   }
 
   public class AssemblyChange { }
@@ -209,12 +286,17 @@ namespace JetBrains.ProjectModel.Properties.CSharp
   }
 }
 
-namespace JetBrains.ProjectModel.DataContext
+namespace JetBrains.ProjectModel
 {
   public static class SolutionDataContexts
   {
     public static IDataContext ToDataContext(this ISolution solution) => new SolutionDataContext(solution);
   }
+}
+
+namespace JetBrains.ProjectModel.DataContext
+{
+  public static class ProjectModelDataConstants { }
 }
 
 namespace JetBrains.ProjectModel.Settings.Storages
@@ -237,6 +319,10 @@ namespace JetBrains.Util.Dotnet.TargetFrameworkIds
   {
     private readonly string myName;
     public TargetFrameworkId(string name) { myName = name; }
+    public string UniqueString => myName;
+    public bool IsNetFramework => myName != null && System.Text.RegularExpressions.Regex.IsMatch(myName, "^net[0-9]+$");
+    public override bool Equals(object obj) => obj is TargetFrameworkId other && other.myName == myName;
+    public override int GetHashCode() => myName?.GetHashCode() ?? 0;
     public override string ToString() => myName;
   }
 }
@@ -247,7 +333,8 @@ namespace JetBrains.Application.changes
   {
     private readonly Dictionary<object, object> myChanges = new Dictionary<object, object>();
     public ChangeMap(object source, object change) { myChanges[source] = change; }
-    public T GetChange<T>(object source) where T : class => myChanges.TryGetValue(source, out var change) ? change as T : null;
+    public T GetChange<T>(object source) where T : class => GetChange(source) as T;
+    public object GetChange(object source) => myChanges.TryGetValue(source, out var change) ? change : null;
   }
 
   public class ChangeEventArgs

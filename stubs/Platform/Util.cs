@@ -24,6 +24,16 @@ namespace JetBrains.Util
       try { action(); }
       catch (Exception e) { logger.Error(e); }
     }
+
+    public static void CatchSilent(this ILogger logger, Action action)
+    {
+      try { action(); }
+      catch (Exception) { }
+    }
+
+    public static bool IsVerboseEnabled(this ILogger logger) => false;
+
+    public static void Trace(this ILogger logger, string format, params object[] args) => logger.Verbose(format, args);
   }
 
   public class FileSystemPath
@@ -74,6 +84,13 @@ namespace JetBrains.Util
   public static class FileSystemDefinition
   {
     public static FileSystemPath GetTempPath() => FileSystemPath.Parse(System.IO.Path.GetTempPath());
+
+    public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix, string unused)
+    {
+      var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N") + extension);
+      File.WriteAllText(path, "");
+      return FileSystemPath.Parse(path);
+    }
   }
 
   public class Pair<TFirst, TSecond>
@@ -99,13 +116,52 @@ namespace JetBrains.Util
 
   public static class StringUtil
   {
+    public static string Join(IEnumerable<string> items, string separator) => string.Join(separator, items);
+
     /// <summary>A hash of the text that is the same on every platform and in every process.</summary>
     public static int GetPlatformIndependentHashCode(this string text) =>
       text.Aggregate(17, (hash, character) => unchecked(hash * 31 + character));
   }
 
+  public class OneToListMap<TKey, TValue>
+  {
+    private readonly Dictionary<TKey, List<TValue>> myMap = new Dictionary<TKey, List<TValue>>();
+    public void AddValue(TKey key, TValue value) => this[key].Add(value);
+    public IList<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : myMap[key] = new List<TValue>();
+    public IEnumerable<TValue> Values => myMap.Values.SelectMany(values => values);
+  }
+
+  public class OneToSetMap<TKey, TValue>
+  {
+    private readonly Dictionary<TKey, HashSet<TValue>> myMap = new Dictionary<TKey, HashSet<TValue>>();
+    public IEnumerable<TKey> Keys => myMap.Keys;
+    public void Add(TKey key, TValue value) { if (!myMap.TryGetValue(key, out var values)) myMap[key] = values = new HashSet<TValue>(); values.Add(value); }
+    public void Remove(TKey key, TValue value) { if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key); }
+    public void Clear() => myMap.Clear();
+    public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+    public bool ContainsPair(TKey key, TValue value) => myMap.TryGetValue(key, out var values) && values.Contains(value);
+  }
+
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+  }
+
   public static class CollectionUtil
   {
+    public static bool IsNullOrEmpty(string text) => string.IsNullOrEmpty(text);
+
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TValue> create) =>
+      dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create();
+
+    /// <summary>Adds the entry for as long as the lifetime lasts.</summary>
+    public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, DataFlow.Lifetime lifetime, TKey key, TValue value)
+    {
+      dictionary[key] = value;
+      lifetime.AddAction(() => dictionary.Remove(key));
+    }
+
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default(TValue);
   }
@@ -124,10 +180,19 @@ namespace JetBrains.Util
 
     public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
-    public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> select) where TResult : class =>
       items.Select(select).Where(item => item != null);
+
+    public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult?> select) where TResult : struct =>
+      items.Select(select).Where(item => item.HasValue).Select(item => item.Value);
+
+    public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
+
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+    public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
+    public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+    public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
