@@ -246,19 +246,31 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     private readonly Lifetime myLifetime;
     private readonly Shell myShell;
     private readonly WorkspacesRegistry myRegistry;
+    private readonly JetBrains.dotCover.Core.Workspaces.Model.External.IWorkspaceHostProcessParameters myHostParameters;
+    private readonly Interface.External.Satellite.IAdjustableWorkspaceInitializationTimeoutProvider myTimeouts;
 
-    public LocalWorkspaceFactory(Lifetime lifetime, Shell shell, WorkspacesRegistry registry)
+    public LocalWorkspaceFactory(Lifetime lifetime, Shell shell, WorkspacesRegistry registry, JetBrains.dotCover.Core.Workspaces.Model.External.IWorkspaceHostProcessParameters hostParameters,
+      Interface.External.Satellite.IAdjustableWorkspaceInitializationTimeoutProvider timeouts)
     {
       myLifetime = lifetime;
       myShell = shell;
       myRegistry = registry;
+      myHostParameters = hostParameters;
+      myTimeouts = timeouts;
     }
 
+    /// <summary>Starts the workspace host (here: in this process) with its parameters, and tells the timeout provider how long it took.</summary>
     public bool CreateWorkspace(IEnumerable<object> context, out LifetimeDefinition lifetimeDefinition, out ILocalWorkspace workspace)
     {
+      var timeout = myTimeouts.GetTimeout();
+      var started = System.Diagnostics.Stopwatch.StartNew();
       lifetimeDefinition = Lifetimes.Define(myLifetime);
       workspace = new LocalWorkspace(myShell, lifetimeDefinition.Lifetime, context.ToList());
       myRegistry.Add(lifetimeDefinition.Lifetime, workspace);
+      var period = (int) started.ElapsedMilliseconds;
+      Log.Write("workspace", "host started (debug mode " + (myHostParameters.DebugModeEnabled ? "on" : "off") + ", log level " +
+        (myHostParameters.LogLevel?.ToString() ?? "none") + ", timeout " + timeout + " ms), initialized in " + period + " ms");
+      myTimeouts.AdjustOnWorkspaceInitialized(period);
       Log.Write("workspace", "local workspace created");
       lifetimeDefinition.Lifetime.AddAction(() => Log.Write("workspace", "local workspace closed"));
       return true;
@@ -457,7 +469,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   }
 
   /// <summary>The open snapshot's coverage: which tests have data, and the coverage tree of its modules.</summary>
-  public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver
+  public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotLocationProvider, ICoverageFiltersFactory
   {
     private readonly WorkspaceSnapshotManager myManager;
     private readonly ISimpleSignal myChanged;
@@ -479,6 +491,27 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     }
 
     public WorkspaceSignalId GetCoverageDataChangedSignalId() => new WorkspaceSignalId(myChanged);
+
+    public string GetSnapshotLocation() => myManager.Snapshot.Path;
+
+    /// <summary>A node of an assembly, namespace, type or method gives the exclude filter for its module, class and function masks.</summary>
+    public bool CanCreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds) => nodeIds.Any() && nodeIds.All(id => ExcludeFilter(id) != null);
+
+    public IEnumerable<CoverageFilter> CreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds) => nodeIds.Select(ExcludeFilter).Where(filter => filter != null).ToList();
+
+    private CoverageFilter ExcludeFilter(CoverageNodeId id)
+    {
+      var parts = id.Value.Split('/');
+      var snapshot = myManager.Snapshot;
+      if (!snapshot.Modules.ContainsKey(parts[0])) return null;
+      switch (parts.Length)
+      {
+        case 1: return new CoverageFilter(parts[0], "*", "*", "*");
+        case 2: return new CoverageFilter(parts[0], "*", parts[1].Length == 0 ? "*" : parts[1] + ".*", "*");
+        case 3: return new CoverageFilter(parts[0], "*", (parts[1].Length == 0 ? "" : parts[1] + ".") + parts[2], "*");
+        default: return new CoverageFilter(parts[0], "*", (parts[1].Length == 0 ? "" : parts[1] + ".") + parts[2], parts[3].Split('(')[0]);
+      }
+    }
 
     /// <summary>Assemblies, namespaces, types and methods with their covered and total statements, counting the tests that <paramref name="tests"/> admits.</summary>
     public List<CoverageTreeNode> GetTree(Func<UnitTestSessionTestId, bool> tests = null)
@@ -534,5 +567,88 @@ namespace JetBrains.dotCover.Shared.Logging
   {
     public static void EmbedProfilerLogIntoMainLog(string logFile, Profiler.Profile.LogSource source) =>
       Log.Write("profiler", source + " log: " + System.IO.File.ReadAllText(logFile));
+  }
+}
+
+namespace JetBrains.dotCover.Shared.Logging
+{
+  public enum LoggingLevel
+  {
+    Trace,
+    Verbose,
+    Info,
+    Warn,
+    Error,
+  }
+
+  public interface ILoggerProvider
+  {
+    LoggingLevel Level { get; }
+  }
+
+  [ShellComponent]
+  public class LoggerProvider : ILoggerProvider
+  {
+    public LoggingLevel Level => LoggingLevel.Info;
+  }
+}
+
+namespace JetBrains.dotCover.Core.Workspaces
+{
+  public interface IDotCoverExternalLocalWorkspaceZone : Application.BuildScript.Application.Zones.IZone { }
+}
+
+namespace JetBrains.dotCover.Core.Workspaces.Model.External
+{
+  public interface IWorkspaceHostProcessParameters
+  {
+    bool DebugModeEnabled { get; }
+    Shared.Logging.LoggingLevel? LogLevel { get; }
+  }
+
+  /// <summary>How the workspace host process is started: debug mode off, the logger provider's level.</summary>
+  [ShellComponent]
+  public class DefaultWorkspaceHostProcessParameters : IWorkspaceHostProcessParameters
+  {
+    private readonly Shared.Logging.ILoggerProvider myLoggerProvider;
+    public DefaultWorkspaceHostProcessParameters(Shared.Logging.ILoggerProvider loggerProvider) { myLoggerProvider = loggerProvider; }
+    public virtual bool DebugModeEnabled => false;
+    public virtual Shared.Logging.LoggingLevel? LogLevel => myLoggerProvider.Level;
+  }
+}
+
+namespace JetBrains.dotCover.Core.Workspaces.Model.Interface.External.Satellite
+{
+  public interface IAdjustableWorkspaceInitializationTimeoutProvider
+  {
+    int GetTimeout();
+    void AdjustOnWorkspaceInitialized(int initializationPeriod);
+    void AdjustOnTimeoutOccured();
+  }
+
+  /// <summary>The engine's own timeout, for hosts that don't adjust it.</summary>
+  [ShellComponent]
+  public class FakeAdjustableWorkspaceInitializationTimeoutProvider : IAdjustableWorkspaceInitializationTimeoutProvider
+  {
+    public int GetTimeout() => 30000;
+    public void AdjustOnWorkspaceInitialized(int initializationPeriod) { }
+    public void AdjustOnTimeoutOccured() { }
+  }
+}
+
+namespace JetBrains.dotCover.Workspace.Contract.SnapshotCore
+{
+  public interface ISnapshotLocationProvider
+  {
+    string GetSnapshotLocation();
+  }
+}
+
+namespace JetBrains.dotCover.Workspace.Contract.Filtering
+{
+  public interface ICoverageFiltersFactory
+  {
+    bool CanCreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds);
+    IEnumerable<CoverageFilter> CreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds);
   }
 }

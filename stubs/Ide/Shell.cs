@@ -27,8 +27,10 @@ namespace IdeShell
     public ComponentContainer Components { get; private set; }
     public Solution Solution { get; private set; }
 
-    /// <summary>The components of the shell, then those of the open solution.</summary>
-    public IEnumerable<object> AllComponents => Components.Components.Concat(Solution?.Components.Components ?? Enumerable.Empty<object>());
+    /// <summary>The components of the shell, then those of the open solution, then those of the workspaces' open snapshots.</summary>
+    public IEnumerable<object> AllComponents => Components.Components.Concat(Solution?.Components.Components ?? Enumerable.Empty<object>())
+      .Concat(Components.GetComponent<JetBrains.dotCover.Core.Workspaces.Model.Interface.WorkspacesRegistry>().Workspaces
+        .Select(workspace => workspace.SnapshotContainer.Value).OfType<ComponentContainer>().SelectMany(container => container.Components));
 
     /// <summary>The lifetime of the open solution when the component belongs to it, else the shell's.</summary>
     public Lifetime LifetimeOf(object component) =>

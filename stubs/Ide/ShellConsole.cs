@@ -26,8 +26,11 @@ namespace IdeShell
     private readonly string myHostFolder;
     private readonly Assembly myPlugin;
 
+    private static ShellConsole ourCurrent;
+
     public ShellConsole(string hostFolder, string baseFolder, Assembly plugin)
     {
+      ourCurrent = this;
       myHostFolder = hostFolder;
       BaseFolder = baseFolder;
       myPlugin = plugin;
@@ -53,7 +56,8 @@ namespace IdeShell
       var words = Split(line);
       if (words.Count == 0) return "";
       var output = Run(words);
-      Idle.Pump();
+      // "start <command>": the next command comes while this one still works
+      if (words[0] != "start") Idle.Pump();
       return output;
     }
 
@@ -88,9 +92,16 @@ namespace IdeShell
         case "watch" when words.Count == 2:
           return Watch(words[1]);
         case "build":
-          return Solution.GetComponent<SolutionBuilder>().Build().Result ? "Build succeeded" : "Build failed";
+          var build = Solution.GetComponent<SolutionBuilder>().Build();
+          Idle.Pump();
+          return build.Result ? "Build succeeded" : "Build failed";
         case "action" when words.Count >= 2:
           return RunAction(int.Parse(words[1]), words.Skip(2).ToList());
+        case "start" when words.Count >= 2:
+          return Run(words.Skip(1).ToList());
+        case "abort":
+          Solution.GetComponent<JetBrains.ReSharper.UnitTestFramework.Launch.UnitTestLauncher>().Abort(Solution.GetComponent<UnitTestSessionRepository>().Current);
+          return "";
         case "sessions":
           return Sessions();
         case "session" when words.Count == 3 && words[1] == "close":
@@ -240,8 +251,11 @@ namespace IdeShell
     /// <summary>Writes each firing of a component's signal to the log, for as long as the component lives.</summary>
     private string Watch(string target)
     {
-      var (instance, type, memberName) = Find(target);
+      // a signal of a component, or one below it (<Component>.<Property>.<Signal>)
+      var path = target.Split('.');
+      var (instance, type, memberName) = Find(path[0] + "." + path[1]);
       var signal = new[] { type }.Concat(type.GetInterfaces()).Select(candidate => candidate.GetProperty(memberName)).First(property => property != null).GetValue(instance);
+      foreach (var name in path.Skip(2)) signal = signal.GetType().GetProperty(name).GetValue(signal);
       var signalType = signal.GetType().GetInterfaces().First(candidate => candidate.IsGenericType && candidate.GetGenericTypeDefinition() == typeof(JetBrains.DataFlow.ISignal<>));
       var handler = typeof(ShellConsole).GetMethod(nameof(LogFiring), BindingFlags.NonPublic | BindingFlags.Static)
         .MakeGenericMethod(signalType.GetGenericArguments()[0]).Invoke(null, new object[] { target });
@@ -298,6 +312,10 @@ namespace IdeShell
     public static object Convert(string text, Type type)
     {
       if (type == typeof(string) || type == typeof(object)) return text;
+      // a session by its name, a test by its full name
+      if (type.IsAssignableFrom(typeof(JetBrains.ReSharper.UnitTestFramework.Session.UnitTestSession)))
+        return ourCurrent.Solution.GetComponent<UnitTestSessionRepository>().Find(text);
+      if (type.IsAssignableFrom(typeof(UnitTestElement))) return ourCurrent.Tests(text).Single();
       if (type.IsEnum) return Enum.Parse(type, text, true);
       var converter = TypeDescriptor.GetConverter(type);
       if (type.IsPrimitive || type == typeof(decimal)) return converter.ConvertFromInvariantString(text);
@@ -305,7 +323,8 @@ namespace IdeShell
         : type.IsGenericType && type.GetGenericArguments().Length == 1 && typeof(IEnumerable).IsAssignableFrom(type) ? type.GetGenericArguments()[0] : null;
       if (itemType != null)
       {
-        var items = text.Split(',').Select(item => Convert(item, itemType)).ToArray();
+        // a comma inside parentheses, as in a method's signature, doesn't separate items
+        var items = Regex.Split(text, ",(?![^(]*\\))").Select(item => Convert(item, itemType)).ToArray();
         var array = Array.CreateInstance(itemType, items.Length);
         items.CopyTo(array, 0);
         return type.IsAssignableFrom(array.GetType()) ? array : Activator.CreateInstance(type, array);

@@ -1,5 +1,6 @@
 // Stand-in for the IDE platform's component attributes, zones, data contexts and the host's own settings keys.
 using System;
+using System.Collections.Generic;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.WellKnownRootKeys;
 using JetBrains.Util;
@@ -33,6 +34,26 @@ namespace JetBrains.Application.DataContext
   public interface IDataContexts
   {
     IDataContext Empty { get; }
+    IDataContext CreateWithDataRules(DataFlow.Lifetime lifetime, DataRules rules);
+  }
+
+  public class DataConstant<T>
+  {
+    public DataConstant(string name) { Name = name; }
+    public string Name { get; }
+  }
+
+  /// <summary>Values that a data context gives for data constants.</summary>
+  public class DataRules : IDataContext
+  {
+    public Dictionary<object, object> Values { get; } = new Dictionary<object, object>();
+
+    public static DataRules AddRule<T>(string name, DataConstant<T> constant, Func<IDataContext, T> value)
+    {
+      var rules = new DataRules();
+      rules.Values[constant] = value(rules);
+      return rules;
+    }
   }
 }
 
@@ -183,5 +204,18 @@ namespace JetBrains.ReSharper.Resources.Shell
   public static class ReadLockCookie
   {
     public static IDisposable Create() => new System.IO.StringReader("");
+  }
+}
+
+namespace JetBrains.Application.UI.PopupLayout
+{
+  public class PopupWindowContextSource { }
+}
+
+namespace JetBrains.Application.Threading.Tasks
+{
+  public static class TaskEx
+  {
+    public static System.Threading.Tasks.Task<T> FromResult<T>(T value) => System.Threading.Tasks.Task.FromResult(value);
   }
 }

@@ -391,6 +391,7 @@ namespace JetBrains.DataFlow
 
     public bool IsAdding { get; }
     public bool IsRemoving => !IsAdding;
+    public override string ToString() => (IsAdding ? "added " : "removed ") + Value;
     public T Value { get; }
     public IEnumerable<T> Collection { get; }
   }

@@ -77,6 +77,7 @@ namespace JetBrains.Application.Settings
     {
       public static readonly SettingsDataContexts Instance = new SettingsDataContexts();
       public IDataContext Empty => null;
+      public IDataContext CreateWithDataRules(Lifetime lifetime, DataRules rules) => rules;
     }
   }
 
@@ -110,6 +111,11 @@ namespace JetBrains.Application.Settings
     public void Set(string key, string value)
     {
       myValues[key] = value;
+      Save();
+    }
+
+    public void Save()
+    {
       var document = new XmlDocument();
       var root = (XmlElement) document.AppendChild(document.CreateElement("Settings"));
       foreach (var pair in myValues.OrderBy(pair => pair.Key, StringComparer.Ordinal))
@@ -126,9 +132,12 @@ namespace JetBrains.Application.Settings
   public class SettingsStore : ISettingsStore
   {
     private readonly Dictionary<ISolution, SettingsLayer[]> mySolutionLayers = new Dictionary<ISolution, SettingsLayer[]>();
+    private readonly Storage.SettingsStorageProvidersCollection myMounted;
 
-    public SettingsStore(Lifetime lifetime, IdeShell.Shell shell)
+    public SettingsStore(Lifetime lifetime, IdeShell.Shell shell, Storage.SettingsStorageProvidersCollection mounted)
     {
+      myMounted = mounted;
+      mounted.MountPoints.AddRemove.Advise(lifetime, _ => Changed.Fire());
       Global = new SettingsLayer("global", System.IO.Path.Combine(shell.HostFolder, "GlobalSettingsStorage.DotSettings"));
       Changed = new SimpleSignal(lifetime, "SettingsStore.Changed");
     }
@@ -147,10 +156,10 @@ namespace JetBrains.Application.Settings
       Changed.Fire();
     }
 
-    /// <summary>The layers a read falls through, in order: personal, solution shared, application-wide.</summary>
-    public IList<SettingsLayer> GetReadLayers(ISolution solution)
+    /// <summary>The layers a read falls through, in order: files mounted for the context, personal, solution shared, application-wide.</summary>
+    public IList<SettingsLayer> GetReadLayers(ISolution solution, IDataContext context = null)
     {
-      var layers = new List<SettingsLayer>();
+      var layers = myMounted.MountPoints.Where(mountPoint => context != null && mountPoint.IsAvailable.IsAvailable(context)).Select(mountPoint => mountPoint.Layer).ToList();
       if (solution != null && mySolutionLayers.TryGetValue(solution, out var solutionLayers)) layers.AddRange(solutionLayers);
       layers.Add(Global);
       return layers;
@@ -187,10 +196,15 @@ namespace JetBrains.Application.Settings
     private static object Convert(object value, Type type) =>
       type.IsEnum || type.IsInstanceOfType(value) ? value : System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 
-    public IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange contextRange) =>
-      new BoundStore(this, contextRange.Solution, null);
+    public IContextBoundSettingsStoreLive BindToContextLive(Lifetime lifetime, ContextRange contextRange) => Bind(contextRange);
 
-    public IContextBoundSettingsStore BindToContextTransient(ContextRange contextRange) => new BoundStore(this, contextRange.Solution, null);
+    public IContextBoundSettingsStore BindToContextTransient(ContextRange contextRange) => Bind(contextRange);
+
+    private BoundStore Bind(ContextRange contextRange)
+    {
+      var context = contextRange.Context();
+      return new BoundStore(this, contextRange.Solution, GetReadLayers(null, context).FirstOrDefault(layer => layer != Global), context);
+    }
 
     internal SettingsLayer SolutionLayer(ISolution solution, int index) => mySolutionLayers[solution][index];
 
@@ -199,11 +213,13 @@ namespace JetBrains.Application.Settings
       private readonly SettingsStore myStore;
       private readonly ISolution mySolution;
       private readonly SettingsLayer myWriteLayer;
+      private readonly IDataContext myContext;
 
-      public BoundStore(SettingsStore store, ISolution solution, SettingsLayer writeLayer)
+      public BoundStore(SettingsStore store, ISolution solution, SettingsLayer writeLayer, IDataContext context = null)
       {
         myStore = store;
         mySolution = solution;
+        myContext = context;
         myWriteLayer = writeLayer ?? (solution == null ? store.Global : store.SolutionLayer(solution, 0));
       }
 
@@ -213,7 +229,7 @@ namespace JetBrains.Application.Settings
         return (FieldInfo) ((MemberExpression) body).Member;
       }
 
-      private object Read(FieldInfo entry, string suffix, Type type) => myStore.Read(entry, suffix, type, myStore.GetReadLayers(mySolution));
+      private object Read(FieldInfo entry, string suffix, Type type) => myStore.Read(entry, suffix, type, myStore.GetReadLayers(mySolution, myContext));
 
       public TValue GetValue<TKey, TValue>(Expression<Func<TKey, TValue>> entry) => (TValue) Read(EntryOf(entry), "", typeof(TValue));
 
@@ -256,11 +272,156 @@ namespace JetBrains.Application.Settings.Implementation.Optimizations
 
 namespace JetBrains.Application.Settings.Storage
 {
-  /// <summary>Where a settings file is mounted in the store.</summary>
+  /// <summary>Where a settings file is mounted in the store, and for which data contexts.</summary>
   public class SettingsStorageMountPoint
   {
-    public SettingsStorageMountPoint(SettingsLayer layer) { Layer = layer; }
+    public SettingsStorageMountPoint(SettingsLayer layer, IIsAvailable isAvailable = null)
+    {
+      Layer = layer;
+      IsAvailable = isAvailable;
+    }
+
     public SettingsLayer Layer { get; }
+    public IIsAvailable IsAvailable { get; }
+  }
+
+  public interface IIsAvailable
+  {
+    bool IsAvailable(IDataContext context);
+  }
+
+  /// <summary>Available in the data contexts that give the constant this value.</summary>
+  public class IsAvailableByDataConstant<T> : IIsAvailable
+  {
+    private readonly DataConstant<T> myConstant;
+    private readonly T myValue;
+
+    public IsAvailableByDataConstant(Lifetime lifetime, DataConstant<T> constant, T value)
+    {
+      myConstant = constant;
+      myValue = value;
+    }
+
+    public bool IsAvailable(IDataContext context) =>
+      context is DataRules rules && rules.Values.TryGetValue(myConstant, out var value) && Equals(value, myValue);
+  }
+
+  public static class SettingsStorageMountPointPriorityClasses
+  {
+    public const double HierarchyStorage = 100;
+  }
+
+  /// <summary>The settings files mounted besides the store's own layers (such as a snapshot's settings file).</summary>
+  [Application.ShellComponent]
+  public class SettingsStorageProvidersCollection
+  {
+    public SettingsStorageProvidersCollection(Lifetime lifetime)
+    {
+      Storages = new CollectionEvents<Persistence.XmlFileStorage>(lifetime, "SettingsStorageProvidersCollection.Storages");
+      MountPoints = new CollectionEvents<SettingsStorageMountPoint>(lifetime, "SettingsStorageProvidersCollection.MountPoints");
+    }
+
+    public CollectionEvents<Persistence.XmlFileStorage> Storages { get; }
+    public CollectionEvents<SettingsStorageMountPoint> MountPoints { get; }
+  }
+
+  public class InternKeyPathComponent { }
+}
+
+namespace JetBrains.Application.Settings.Implementation
+{
+  [Application.ShellComponent]
+  public class SettingsInternKeyPathComponent : Storage.InternKeyPathComponent { }
+}
+
+namespace JetBrains.Application.Settings.UserInterface
+{
+  public class PropertyId
+  {
+    private PropertyId(string name) { Name = name; }
+    public string Name { get; }
+    public static PropertyId Of(string name) => new PropertyId(name);
+  }
+
+  public static class UserFriendlySettingsLayers
+  {
+    public static readonly PropertyId LayerId = PropertyId.Of("LayerId");
+    public static readonly PropertyId Origin = PropertyId.Of("Origin");
+    public static readonly PropertyId IsHiddenFromUserFriendlyLayers = PropertyId.Of("IsHiddenFromUserFriendlyLayers");
+  }
+}
+
+namespace JetBrains.Application.FileSystemTracker
+{
+  public interface IFileSystemTracker { }
+
+  [Application.ShellComponent]
+  public class FileSystemTracker : IFileSystemTracker { }
+}
+
+namespace JetBrains.Application.Settings.Storage.Persistence
+{
+  using JetBrains.Application.FileSystemTracker;
+  using JetBrains.Application.Settings.UserInterface;
+  using JetBrains.Application.Threading;
+  using JetBrains.Util;
+
+  public interface IFileSettingsStorageBehavior { }
+
+  [Application.ShellComponent]
+  public class FileSettingsStorageBehavior : IFileSettingsStorageBehavior { }
+
+  public static class SettingsStoreSerializationToXmlDiskFile
+  {
+    public enum SavingEmptyContent
+    {
+      DeleteDiskFile,
+      SaveDiskFile,
+    }
+  }
+
+  /// <summary>A settings file's content, as the store reads and writes it.</summary>
+  public class XmlFileStorage
+  {
+    public XmlFileStorage(SettingsLayer layer) { Layer = layer; }
+    public SettingsLayer Layer { get; }
+    public void SaveToDiskNow() => Layer.Save();
+  }
+
+  public static class CollectionBridges
+  {
+    public class Bridge
+    {
+      public bool AllowForeignTargetRemovals { get; set; }
+    }
+
+    /// <summary>Puts each item into the target for as long as it is in the source.</summary>
+    public static Bridge BridgeInto<T, TTarget>(this CollectionEvents<T> source, Lifetime lifetime, CollectionEvents<TTarget> target, Func<T, TTarget> map)
+    {
+      source.View(lifetime, (itemLifetime, item) => target.Add(itemLifetime, map(item)));
+      return new Bridge();
+    }
+  }
+
+  /// <summary>Mounts a settings file (XML, a value an entry) into the store for the contexts where it is available.</summary>
+  public abstract class FileSettingsStorageProviderBase
+  {
+    protected FileSettingsStorageProviderBase(Lifetime lifetime, string name, IProperty<FileSystemPath> path, bool isWritable, double priority,
+      IIsAvailable isAvailable, SettingsStoreSerializationToXmlDiskFile.SavingEmptyContent whenNoContent, IThreading threading,
+      IFileSystemTracker fileSystemTracker, IFileSettingsStorageBehavior behavior, InternKeyPathComponent interned,
+      IEnumerable<KeyValuePair<PropertyId, object>> metadata)
+    {
+      Items = new CollectionEvents<XmlFileStorage>(lifetime, name + ".Items");
+      MountPoints = new CollectionEvents<SettingsStorageMountPoint>(lifetime, name + ".MountPoints");
+      var layer = new SettingsLayer(name, path.Value.FullPath);
+      XmlFileStorage = new XmlFileStorage(layer);
+      Items.Add(lifetime, XmlFileStorage);
+      MountPoints.Add(lifetime, new SettingsStorageMountPoint(layer, isAvailable));
+    }
+
+    public CollectionEvents<XmlFileStorage> Items { get; }
+    public CollectionEvents<SettingsStorageMountPoint> MountPoints { get; }
+    public XmlFileStorage XmlFileStorage { get; }
   }
 }
 

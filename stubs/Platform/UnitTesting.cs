@@ -520,8 +520,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
         return this;
       }
 
-      public void Session(IUnitTestSession session) =>
-        myFacade.myLauncher.Launch((UnitTestSession) session, myFacade.myElements.Elements.Where(element => element.Test != null && myCriterion.Matches(element)), myProvider);
+      public void Session(IUnitTestSession session)
+      {
+        var tests = myFacade.myElements.Elements.Where(element => element.Test != null && myCriterion.Matches(element)).ToList();
+        if (tests.Count > 0) myFacade.myLauncher.Launch((UnitTestSession) session, tests, myProvider);
+      }
     }
   }
 
@@ -975,6 +978,14 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       myLocks = locks;
     }
 
+    /// <summary>Stops the session's launch: no further run starts, and its host hears that it was aborted.</summary>
+    public void Abort(UnitTestSession session)
+    {
+      var launch = (UnitTestLaunch) session?.Launch.Value ?? throw new InvalidOperationException("No launch is running");
+      launch.Output.Info("Aborting");
+      launch.IsAborted = true;
+    }
+
     public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider)
     {
       var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().ToList();
@@ -1046,7 +1057,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     {
       var tests = (UnitTestsDataContext) context;
       var sessions = tests.Solution.GetComponent<UnitTestSessionRepository>();
-      var session = tests.Session ?? sessions.Create(tests.Elements.Count == 1 ? tests.Elements[0].ShortName : "Tests from context");
+      var name = tests.Elements.Count == 1 ? tests.Elements[0].ShortName : "Tests from context";
+      var session = tests.Session ?? sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == name) ?? sessions.Create(name);
       tests.Solution.GetComponent<UnitTestLauncher>().Launch(session, Elements(tests), GetHostProvider());
     }
 
@@ -1071,7 +1083,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     public void Execute(IDataContext context)
     {
       var solution = ((UnitTestsDataContext) context).Solution;
-      var session = solution.GetComponent<UnitTestSessionRepository>().Create("All tests from Solution");
+      var sessions = solution.GetComponent<UnitTestSessionRepository>();
+      var session = sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == "All tests from Solution") ?? sessions.Create("All tests from Solution");
       solution.GetComponent<UnitTestLauncher>().Launch(session, solution.GetComponent<UnitTestElementRepository>().Elements.Where(element => element.Parent == null), GetHostProvider());
     }
   }

@@ -44,6 +44,7 @@ namespace JetBrains.Util
 
     public string FullPath { get; }
     public string Name => Path.GetFileName(FullPath);
+    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public FileSystemPath Directory => new FileSystemPath(Path.GetDirectoryName(FullPath));
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
     public bool ExistsFile => File.Exists(FullPath);
@@ -170,6 +171,7 @@ namespace JetBrains.Util
   {
     public static readonly IList<T> InstanceList = new T[0];
     public static readonly IList<T> Instance = InstanceList;
+    public static readonly IEnumerable<T> Enumerable = InstanceList;
   }
 
   public static class SequenceUtil

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using JetBrains.Annotations;
 using JetBrains.dotCover.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.dotCover.Workspace;
+using JetBrains.dotCover.Workspace.Contract.CoverageTree;
 using JetBrains.dotCover.Workspace.Contract.Filtering;
 using JetBrains.Util;
 using System;
@@ -26,6 +27,18 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
 
 			myFilterSettingsManager = filterSettingsManager;
 			myFiltersFactory = filtersFactory;
+		}
+
+		public bool CanAddFiltersByCoverageNodes(IEnumerable<CoverageNodeId> nodeIds)
+		{
+			return myFiltersFactory.CanCreateExcludeFilters(nodeIds);
+		}
+
+		public void AddExcludeFiltersByCoverageNodes(IEnumerable<CoverageNodeId> nodeIds)
+		{
+			var scope = myFilterSettingsManager.GetAvailableScopes().Last();
+			myFilterSettingsManager.TryGetCoverageFiltersForScope(scope, out var prevCoverageFilters);
+			myFilterSettingsManager.SetCoverageFiltersForScope(scope, CreateFilterSet(myFiltersFactory.CreateExcludeFilters(nodeIds), prevCoverageFilters));
 		}
 
 		private static CoverageFilterSet CreateFilterSet(IEnumerable<CoverageFilter> newExcludeFilters, CoverageFilterSet prevCoverageFilters)
