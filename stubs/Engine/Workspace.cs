@@ -652,3 +652,40 @@ namespace JetBrains.dotCover.Workspace.Contract.Filtering
     IEnumerable<CoverageFilter> CreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds);
   }
 }
+
+namespace JetBrains.dotCover.Workspace.Contract.DocumentsMarkup
+{
+  /// <summary>A statement of a module, or a synthetic one (no module) that an edit made.</summary>
+  public class StatementId
+  {
+    public StatementId(string moduleId, int index)
+    {
+      ModuleId = moduleId;
+      Index = index;
+    }
+
+    public string ModuleId { get; }
+    public int Index { get; }
+    public override bool Equals(object obj) => obj is StatementId other && other.ModuleId == ModuleId && other.Index == Index;
+    public override int GetHashCode() => (ModuleId?.GetHashCode() ?? 0) * 397 ^ Index;
+    public override string ToString() => (ModuleId ?? "synthetic") + ":" + Index;
+  }
+
+  /// <summary>A source file's checksum, as the build recorded it.</summary>
+  public class DocumentChecksum
+  {
+    public const string AlgorithmId = "SHA1";
+
+    public DocumentChecksum(string algorithmId, byte[] bytes)
+    {
+      Algorithm = algorithmId;
+      Bytes = bytes;
+    }
+
+    public string Algorithm { get; }
+    public byte[] Bytes { get; }
+    public override bool Equals(object obj) => obj is DocumentChecksum other && other.Algorithm == Algorithm && other.Bytes.SequenceEqual(Bytes);
+    public override int GetHashCode() => Bytes.Aggregate(Algorithm.GetHashCode(), (hash, value) => hash * 31 + value);
+    public override string ToString() => Algorithm + ":" + string.Concat(Bytes.Select(value => value.ToString("x2")));
+  }
+}

@@ -170,6 +170,7 @@ namespace JetBrains.Application.UI.PopupLayout
 
 namespace JetBrains.ReSharper.Feature.Services.Navigation
 {
+  using System.Linq;
   using JetBrains.ProjectModel;
 
   public class NavigationOptions
@@ -185,7 +186,9 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation
 
     public bool Navigate(NavigationOptions options)
     {
-      IdeShell.Log.Write("navigation", myRange.ProjectFile.Location.FullPath + ":" + myRange.Range.Line);
+      var text = System.IO.File.ReadAllText(myRange.ProjectFile.Location.FullPath);
+      var line = 1 + text.Take(myRange.Range.StartOffset).Count(character => character == '\n');
+      IdeShell.Log.Write("navigation", myRange.ProjectFile.Location.FullPath + ":" + line);
       return true;
     }
   }

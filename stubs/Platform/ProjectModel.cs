@@ -55,12 +55,6 @@ namespace JetBrains.ProjectModel
     public string GetPersistentID() => Location.FullPath;
   }
 
-  public class TextRange
-  {
-    public TextRange(int line) { Line = line; }
-    public int Line { get; }
-  }
-
   public class ProjectFileTextRange
   {
     public ProjectFileTextRange(IProjectFile projectFile, TextRange range)

@@ -235,7 +235,10 @@ namespace JetBrains.ReSharper.UnitTestFramework
     {
       var test = Test ?? ((UnitTestElement) Children.First()).Test;
       var file = ((Project) Id.Project).GetProjectFile(test.File);
-      return new UnitTestElementDisposition(file == null ? new UnitTestElementLocation[0] : new[] { new UnitTestElementLocation(file, new TextRange(test.Line)) });
+      if (file == null) return new UnitTestElementDisposition(new UnitTestElementLocation[0]);
+      var lines = File.ReadAllText(test.File).Split('\n');
+      var offset = lines.Take(test.Line - 1).Sum(line => line.Length + 1);
+      return new UnitTestElementDisposition(new[] { new UnitTestElementLocation(file, new TextRange(offset, offset + lines[test.Line - 1].Length)) });
     }
 
     public override string ToString() => Id.Id + (((Project) Id.Project).TargetFrameworks.Count > 1 ? " (" + Id.TargetFrameworkId + ")" : "");

@@ -66,6 +66,20 @@ namespace JetBrains.Util
     public override string ToString() => FullPath;
   }
 
+  public struct TextRange
+  {
+    public TextRange(int startOffset, int endOffset)
+    {
+      StartOffset = startOffset;
+      EndOffset = endOffset;
+    }
+
+    public int StartOffset { get; }
+    public int EndOffset { get; }
+    public int Length => EndOffset - StartOffset;
+    public override string ToString() => "(" + StartOffset + ":" + EndOffset + ")";
+  }
+
   public class RelativePath
   {
     private RelativePath(string path) { Path = path; }
@@ -192,6 +206,8 @@ namespace JetBrains.Util
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
 
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+    public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+    public static bool IsSingle<T>(this IEnumerable<T> items) => items.Take(2).Count() == 1;
     public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
