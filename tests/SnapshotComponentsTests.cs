@@ -67,7 +67,7 @@ namespace Tests
         shell.Run("settings set GeneralSettingsKey.EnableWorkspaceHostDebugInternal true");
         shell.Run("open Sample.sln");
         shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
-        Assert.Contains("[workspace] host started (debug mode on, log level Info, timeout 120000 ms)", shell.Log);
+        Assert.Contains("[workspace] host started (debug mode on, log level none, timeout 120000 ms)", shell.Log);
         Assert.Equal("60000", shell.Run("call IAdjustableWorkspaceInitializationTimeoutProvider.GetTimeout"));
       }
     }

@@ -12,8 +12,10 @@ namespace Tests
   {
     private readonly StringWriter myLog = new StringWriter();
 
-    public TestShell()
+    public TestShell(bool windows = true)
     {
+      // as the start with --windows: Rider on Windows, where the coverage profiler runs
+      JetBrains.Util.PlatformUtil.IsRunningUnderWindows = windows;
       var root = Path.Combine(Path.GetTempPath(), "dotCoverTests-" + Guid.NewGuid().ToString("N"));
       SampleFolder = Path.Combine(root, "Sample");
       ShellConsole.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/Sample"), SampleFolder);

@@ -141,6 +141,18 @@ namespace JetBrains.dotCover.Core.ProfilerLauncher.Model.Interface
     ICoverageConfiguration CreateConfiguration(ConfigurationContext context);
   }
 
+  /// <summary>Reads log masks: a logger name, with <c>*</c> as a wildcard, optionally followed by <c>=</c> and a level.</summary>
+  public static class CoreLogMaskParser
+  {
+    public static string[] Parse(string[] masks) =>
+      masks.All(mask => Regex.IsMatch(mask, "^[A-Za-z*][A-Za-z0-9_.*]*(=(Trace|Verbose|Info|Warn|Error))?$")) ? masks : throw new FormatException("Incorrect log mask");
+  }
+
+  public static class PdbServerLogMaskParser
+  {
+    public static string[] Parse(string[] masks) => CoreLogMaskParser.Parse(masks);
+  }
+
   public interface IProfilerLauncher
   {
     IMeasureProfilingInstance StartProfiling(ICoverageConfiguration configuration, IProfilerResultsHandler handler);
@@ -153,6 +165,8 @@ namespace JetBrains.dotCover.Core.ProfilerLauncher.Model
   public class CoverageConfiguration : ICoverageConfiguration
   {
     public ConfigurationContext Context { get; set; }
+    public string[] CoreLogMasks { get; set; } = new string[0];
+    public string[] PdbServerLogMasks { get; set; } = new string[0];
     public CoverageFilterSet Filters { get; private set; }
     public AttributeFilterSet AttributeFilters { get; private set; }
     public ControlKind ControlKind { get; private set; }
@@ -195,7 +209,13 @@ namespace JetBrains.dotCover.Core.ProfilerLauncher.Model
   [ShellComponent]
   public class ConfigurationFactory : IConfigurationFactory
   {
-    public virtual ICoverageConfiguration CreateConfiguration(ConfigurationContext context) => new CoverageConfiguration { Context = context };
+    public ConfigurationFactory(Shared.Logging.ILoggerProvider loggerProvider) { }
+
+    public virtual ICoverageConfiguration CreateConfiguration(ConfigurationContext context) =>
+      new CoverageConfiguration { Context = context, CoreLogMasks = GetDefaultCoreLogMasks(), PdbServerLogMasks = GetDefaultPdbServerLogMasks() };
+
+    protected virtual string[] GetDefaultCoreLogMasks() => EmptyArray<string>.Instance;
+    protected virtual string[] GetDefaultPdbServerLogMasks() => EmptyArray<string>.Instance;
   }
 
   /// <summary>Starts a task runner under the profiler: an in-process instance whose agent connects by the id on its command line.</summary>
@@ -213,7 +233,8 @@ namespace JetBrains.dotCover.Core.ProfilerLauncher.Model
       var instance = new MeasureProfilingInstance(ourNextProcessId++, config, handler);
       Log.Write("profiler", "StartProfiling " + Path.GetFileName(config.Executable) + " (pid " + instance.ProcessId + "): filters " +
         Describe(config.Filters) + ", attribute filters " + (config.AttributeFilters == null ? "none" : string.Join(", ", config.AttributeFilters.ExcludeFilters.Select(filter => filter.ClassMask))) +
-        ", NGen " + (config.UseNGenImages ? "on" : "off"));
+        ", NGen " + (config.UseNGenImages ? "on" : "off") + (config.CoreLogMasks.Length + config.PdbServerLogMasks.Length == 0 ? "" :
+          ", log masks Core [" + string.Join(";", config.CoreLogMasks) + "] PdbServer [" + string.Join(";", config.PdbServerLogMasks) + "]"));
       var id = Regex.Match(config.Arguments ?? "", "--id=(\\S+)").Groups[1].Value;
       var port = Regex.Match(config.Arguments ?? "", "--port=(\\d+)");
       var server = port.Success ? UnitTestServer.ByPort(int.Parse(port.Groups[1].Value)) : null;

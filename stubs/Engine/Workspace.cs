@@ -374,7 +374,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         var configurator = new SolutionBasedCoverageTreeConfigurator();
         var container = new ComponentContainer(myWorkspace.Components, definition.Lifetime,
           ComponentContainer.SelectTypes(myShell.Assemblies, typeof(SnapshotClientModelComponentAttribute)),
-          configurator, new SnapshotCoverage(this, myChanged, configurator));
+          configurator, new SnapshotCoverage(this, myChanged, configurator), new ContainerInitializer());
         container.CreateAll();
         myWorkspace.SnapshotContainer.SetValue(definition.Lifetime, container);
       }, tasks.GuardedMainThreadScheduler);
@@ -466,6 +466,11 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         foreach (var test in snapshot.Tests.Keys.Where(remove).ToList()) snapshot.Tests.Remove(test);
       });
     }
+  }
+
+  internal class ContainerInitializer : Shared.LightContainer.IContainerInitializer
+  {
+    public bool IsInitialized => true;
   }
 
   /// <summary>The open snapshot's coverage: which tests have data, and the coverage tree of its modules.</summary>
@@ -687,5 +692,124 @@ namespace JetBrains.dotCover.Workspace.Contract.DocumentsMarkup
     public override bool Equals(object obj) => obj is DocumentChecksum other && other.Algorithm == Algorithm && other.Bytes.SequenceEqual(Bytes);
     public override int GetHashCode() => Bytes.Aggregate(Algorithm.GetHashCode(), (hash, value) => hash * 31 + value);
     public override string ToString() => Algorithm + ":" + string.Concat(Bytes.Select(value => value.ToString("x2")));
+  }
+}
+
+namespace JetBrains.dotCover.Shared.LightContainer
+{
+  /// <summary>Tells a snapshot's client components that their container is complete.</summary>
+  public interface IContainerInitializer
+  {
+    bool IsInitialized { get; }
+  }
+}
+
+namespace JetBrains.dotCover.Shared.Settings
+{
+  public class SharedSettingsNamespace { }
+}
+
+namespace JetBrains.dotCover.Shared.Resources
+{
+  public static class DotCoverProductThemedIcons
+  {
+    public sealed class DotCover { public static readonly UI.Icons.IconId Id = new UI.Icons.IconId("DotCover"); }
+  }
+}
+
+namespace JetBrains.dotCover.Shared.CoverageTree
+{
+  using JetBrains.UI.Icons;
+
+  public enum CoverageNodeKind
+  {
+    Root, Assembly, Namespace, Type, Method, LocalFunction, Property, AutoProperty, PropertyGetter, PropertySetter, Event, EventAdder,
+    EventRemover, EventRaiser, Indexer, Constructor, AnonymousMethod, OwnCoverage, ExtensionMethod, InternalCompiledMethod,
+  }
+
+  /// <summary>The kinds that the solution-based tree adds.</summary>
+  public static class SolutionBasedCoverageNodeKind
+  {
+    public const CoverageNodeKind SolutionFolder = (CoverageNodeKind) 100;
+    public const CoverageNodeKind Project = (CoverageNodeKind) 101;
+  }
+
+  [Flags]
+  public enum CoverageNodeModifier
+  {
+    None = 0,
+    Private = 1,
+    Protected = 2,
+    Internal = 4,
+    ProtectedInternal = 8,
+    Static = 16,
+  }
+
+  public interface ICoverageNodeKindIconProvider
+  {
+    bool TryGetIcon(CoverageNodeKind kind, out IconId iconId);
+  }
+
+  public interface ICoverageNodeModifierIconProvider
+  {
+    IEnumerable<CoverageNodeModifier> KnownModifiers { get; }
+    IconId GetIcon(CoverageNodeModifier modifier);
+  }
+
+  public interface ICoverageNodeIconProvider
+  {
+    IconId GetIcon(CoverageNodeKind kind, CoverageNodeModifier modifier);
+  }
+
+  /// <summary>The icon of the first kind provider that knows the kind, with the overlays of the node's modifiers.</summary>
+  [ShellComponent]
+  public class CoverageNodeIconProvider : ICoverageNodeIconProvider
+  {
+    private readonly List<ICoverageNodeKindIconProvider> myKindProviders;
+    private readonly List<ICoverageNodeModifierIconProvider> myModifierProviders;
+
+    public CoverageNodeIconProvider(IEnumerable<ICoverageNodeKindIconProvider> kindProviders, IEnumerable<ICoverageNodeModifierIconProvider> modifierProviders)
+    {
+      myKindProviders = kindProviders.ToList();
+      myModifierProviders = modifierProviders.ToList();
+    }
+
+    public IconId GetIcon(CoverageNodeKind kind, CoverageNodeModifier modifier)
+    {
+      IconId icon = null;
+      if (!myKindProviders.Any(provider => provider.TryGetIcon(kind, out icon))) return null;
+      var overlays = myModifierProviders.SelectMany(provider => provider.KnownModifiers.Where(known => known != CoverageNodeModifier.None && modifier.HasFlag(known))
+        .Select(provider.GetIcon));
+      return new IconId(string.Join("+", new[] { icon.Name }.Concat(overlays.Select(overlay => overlay.Name))));
+    }
+  }
+
+  /// <summary>The engine's own icons of the coverage tree's kinds.</summary>
+  [ShellComponent]
+  public class CoverageNodeKindIconProvider : ICoverageNodeKindIconProvider
+  {
+    public bool TryGetIcon(CoverageNodeKind kind, out IconId iconId)
+    {
+      iconId = Enum.IsDefined(typeof(CoverageNodeKind), kind) ? new IconId("dotCover." + kind) : null;
+      return iconId != null;
+    }
+  }
+
+  [ShellComponent]
+  public class SolutionBasedCoverageNodeKindIconProvider : ICoverageNodeKindIconProvider
+  {
+    public bool TryGetIcon(CoverageNodeKind kind, out IconId iconId)
+    {
+      iconId = kind == SolutionBasedCoverageNodeKind.SolutionFolder ? new IconId("dotCover.SolutionFolder")
+        : kind == SolutionBasedCoverageNodeKind.Project ? new IconId("dotCover.Project") : null;
+      return iconId != null;
+    }
+  }
+
+  [ShellComponent]
+  public class CoverageNodeModifierIconProvider : ICoverageNodeModifierIconProvider
+  {
+    public IEnumerable<CoverageNodeModifier> KnownModifiers => new[] { CoverageNodeModifier.Static };
+    public IconId GetIcon(CoverageNodeModifier modifier) => new IconId("dotCover." + modifier);
   }
 }

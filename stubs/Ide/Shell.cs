@@ -42,6 +42,13 @@ namespace IdeShell
         ComponentContainer.SelectTypes(Assemblies, typeof(ShellComponentAttribute), typeof(JetBrains.ReSharper.UnitTestFramework.UnitTestHostProviderAttribute),
           typeof(JetBrains.dotCover.Core.Filtering.Model.Interface.ExtensionPoints.DefaultCoverageFiltersProviderAttribute)), this);
       Components.CreateAll();
+      // the shell plays a full Rider: every zone is active, and each zone activator is asked
+      foreach (var activator in Assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsDefined(typeof(JetBrains.Application.Environment.ZoneActivatorAttribute), false)))
+      {
+        var zone = activator.GetInterfaces().First(type => type.IsGenericType).GetGenericArguments()[0];
+        var enabled = (bool) activator.GetMethod("ActivatorEnabled").Invoke(Activator.CreateInstance(activator), null);
+        Log.Write("shell", "zone " + zone.Name + (enabled ? " activated" : " not activated") + " by " + activator.Name);
+      }
     }
 
     public void Stop()

@@ -362,6 +362,9 @@ namespace IdeShell
     /// <summary>The start: <c>[--host folder] [script]</c>; without a script the commands come from standard input.</summary>
     public static int Main(string[] args, Assembly plugin)
     {
+      // --windows plays Rider on Windows, where the coverage profiler runs
+      if (args.Contains("--windows")) JetBrains.Util.PlatformUtil.IsRunningUnderWindows = true;
+      args = args.Where(arg => arg != "--windows").ToArray();
       var hostIndex = Array.IndexOf(args, "--host");
       var host = hostIndex >= 0 ? Path.GetFullPath(args[hostIndex + 1]) : Path.Combine(Path.GetTempPath(), "dotCoverHost-" + Guid.NewGuid().ToString("N"));
       var script = args.Where((arg, index) => arg != "--host" && (hostIndex < 0 || index != hostIndex + 1)).FirstOrDefault();

@@ -358,6 +358,9 @@ namespace JetBrains.DataFlow
   {
     public static readonly IProperty<bool> True = new Property<bool>(EternalLifetime.Instance, "PropertyBinding.True", true);
 
+    public static void CreateBidirectional<T>(Lifetime lifetime, IProperty<T> a, IProperty<T> b) =>
+      CreateBidirectional(lifetime, a, b, value => value, value => value);
+
     public static void CreateBidirectional<TA, TB>(
       Lifetime lifetime, IProperty<TA> a, IProperty<TB> b, Func<TA, TB> aToB, Func<TB, TA> bToA)
     {

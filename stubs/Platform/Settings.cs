@@ -21,6 +21,7 @@ namespace JetBrains.Application.Settings
     public SettingsKeyAttribute(Type parent, string description) { Parent = parent; Description = description; }
     public Type Parent { get; }
     public string Description { get; }
+    public string KeyNameOverride { get; set; }
   }
 
   [AttributeUsage(AttributeTargets.Field)]

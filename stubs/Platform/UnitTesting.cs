@@ -992,6 +992,13 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider)
     {
       var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().ToList();
+      // a test that the host can't run is left out, as the IDE doesn't offer it
+      foreach (var test in tests.Where(test => provider.GetAvailability(test) != HostProviderAvailability.Available).ToList())
+      {
+        Log.Write("launch", provider.ID + " is not available for " + test + ": " + provider.GetAvailability(test));
+        tests.Remove(test);
+      }
+      if (tests.Count == 0) return null;
       if (session.Launch.Value != null) throw new InvalidOperationException("Session " + session.Name.Value + " is running");
       foreach (var test in tests.Where(test => !session.Elements.Contains(test))) session.Elements.Add(test);
       mySessions.Activate(session);

@@ -93,7 +93,25 @@ namespace JetBrains.Util
 
     public static explicit operator RelativePath(string path) => new RelativePath(path);
 
+    public static RelativePath operator /(RelativePath path, string name) => path.Combine(name);
+
     public override string ToString() => Path;
+  }
+
+  public static class EmptyArray<T>
+  {
+    public static readonly T[] Instance = new T[0];
+  }
+
+  public static class EmptyArray
+  {
+    public static T[] GetInstance<T>() => EmptyArray<T>.Instance;
+  }
+
+  /// <summary>What the platform is: the start's <c>--windows</c> plays Rider on Windows.</summary>
+  public static class PlatformUtil
+  {
+    public static bool IsRunningUnderWindows { get; set; } = Environment.OSVersion.Platform == PlatformID.Win32NT;
   }
 
   public static class FileSystemDefinition
@@ -134,6 +152,8 @@ namespace JetBrains.Util
     public static string Join(IEnumerable<string> items, string separator) => string.Join(separator, items);
 
     /// <summary>A hash of the text that is the same on every platform and in every process.</summary>
+    public static bool IsNullOrWhitespace(this string text) => string.IsNullOrWhiteSpace(text);
+
     public static int GetPlatformIndependentHashCode(this string text) =>
       text.Aggregate(17, (hash, character) => unchecked(hash * 31 + character));
   }
@@ -307,4 +327,9 @@ namespace JetBrains.Common.WCF
   {
     public static bool Is<T>(this Exception exception) where T : Exception => exception is T;
   }
+}
+
+namespace JetBrains.Util.Extension
+{
+  public static class UtilExtensionNamespace { }
 }
