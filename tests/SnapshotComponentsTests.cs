@@ -37,8 +37,10 @@ namespace Tests
     {
       using (var shell = Covered())
       {
-        Assert.Equal("False", shell.Run("call ICoverageFiltersAdder.CanAddFiltersByCoverageNodes Unknown.Module"));
-        shell.Run("call ICoverageFiltersAdder.AddExcludeFiltersByCoverageNodes 'Sample.Calculator/Sample/Calculator/Divide(int, int)'");
+        Assert.Equal("False", shell.Run("call ICoverageFiltersAdder.CanAddFiltersByCoverageNodes 999"));
+        var divide = System.Text.RegularExpressions.Regex.Match(shell.Run("tree"), "Divide\\(int, int\\) 0/3 #(\\d+)").Groups[1].Value;
+        Assert.Equal("True", shell.Run("call ICoverageFiltersAdder.CanAddFiltersByCoverageNodes " + divide));
+        shell.Run("call ICoverageFiltersAdder.AddExcludeFiltersByCoverageNodes " + divide);
         Assert.Contains("ExcludeFilters=[{ModuleMask=Sample.Calculator, ModuleVersionMask=*, ClassMask=Sample.Calculator, FunctionMask=Divide, IsEnabled=True}]",
           shell.Run("call IFilterSettingsManager.TryGetCoverageFiltersForScope Solution"));
         shell.Run("action 1998");

@@ -65,6 +65,15 @@ namespace JetBrains.dotCover.Workspace
   public interface IWorkspaceProgressTracker
   {
     ProgressId CreateProgressId(out Action removeProgress);
+    ProgressId CreateProgressId(Lifetime lifetime, Application.Progress.IProgressIndicator progress);
+  }
+
+  /// <summary>A workspace's id, as the front end names it.</summary>
+  public class WorkspaceId
+  {
+    private static int ourNext;
+    private readonly int myValue = System.Threading.Interlocked.Increment(ref ourNext);
+    public override string ToString() => "workspace" + myValue;
   }
 
   public interface IWorkspaceSignalReceiver { }
@@ -106,6 +115,7 @@ namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
     Task RemoveInvalidSessionsDataAsync(ProgressId progress, IList<string> validSessionIds);
     Task RemoveElementsDataAsync(ProgressId progress, string sessionId, IReadOnlyCollection<UnitTestPersistentElementId> elementIds);
     Task RemoveSessionDataAsync(ProgressId progress, string sessionId);
+    Task ClearAsync(ProgressId progress);
   }
 
   public interface ITestCoverageDataStatusChecker
@@ -119,28 +129,94 @@ namespace JetBrains.dotCover.Workspace.Contract.CoverageTree
 {
   public class CoverageNodeId
   {
-    public CoverageNodeId(string value) { Value = value; }
-    public string Value { get; }
+    public CoverageNodeId(int value) { Value = value; }
+    public int Value { get; }
     public override bool Equals(object obj) => obj is CoverageNodeId other && other.Value == Value;
-    public override int GetHashCode() => Value.GetHashCode();
-    public override string ToString() => Value;
+    public override int GetHashCode() => Value;
+    public override string ToString() => "#" + Value;
   }
 
   public class CoverageTreeNode
   {
-    public CoverageTreeNode(CoverageNodeId id, string name, string kind)
+    public CoverageTreeNode(string path, string name, Shared.CoverageTree.CoverageNodeKind kind)
     {
-      Id = id;
+      Path = path;
       Name = name;
       Kind = kind;
     }
 
-    public CoverageNodeId Id { get; }
+    public CoverageNodeId Id { get; set; }
+    public string Path { get; }
     public string Name { get; }
-    public string Kind { get; }
+    public Shared.CoverageTree.CoverageNodeKind Kind { get; }
     public int Covered { get; set; }
     public int Total { get; set; }
     public List<CoverageTreeNode> Children { get; } = new List<CoverageTreeNode>();
+  }
+
+  public class NodeInfo
+  {
+    public NodeInfo(CoverageTreeNode node)
+    {
+      Id = node.Id;
+      FullPresentableName = node.Name;
+      Kind = node.Kind;
+      HasChildren = node.Children.Count > 0;
+    }
+
+    public CoverageNodeId Id { get; }
+    public string FullPresentableName { get; }
+    public Shared.CoverageTree.CoverageNodeKind Kind { get; }
+    public Shared.CoverageTree.CoverageNodeModifier Modifier => Shared.CoverageTree.CoverageNodeModifier.None;
+    public bool HasChildren { get; }
+  }
+
+  public interface ICoverageTreeStructureProvider
+  {
+    NodeInfo GetRootNodeInfo();
+    NodeInfo GetNodeInfo(CoverageNodeId id);
+    IEnumerable<NodeInfo> GetChildInfos(CoverageNodeId id);
+  }
+
+  public interface ICoverageTreeSignalsProvider
+  {
+    WorkspaceSignalId GetStructureChangedSignalId();
+    WorkspaceSignalId GetDetailsChangedSignalId();
+  }
+}
+
+namespace JetBrains.dotCover.Workspace.Contract.CoverageAnalysis
+{
+  public class CoverageDetails
+  {
+    public CoverageDetails(int coveredStatements, int totalStatements)
+    {
+      CoveredStatements = coveredStatements;
+      TotalStatements = totalStatements;
+    }
+
+    public int CoveredStatements { get; }
+    public int TotalStatements { get; }
+    public int CoveragePercent => TotalStatements == 0 ? 0 : CoveredStatements * 100 / TotalStatements;
+  }
+
+  public interface ICoverageDetailsProvider
+  {
+    CoverageDetails GetRootDetails();
+    IEnumerable<CoverageDetails> GetChildDetails(CoverageTree.CoverageNodeId id);
+  }
+
+  public interface ISnapshotSaver
+  {
+    Task SaveSnapshotAsync(string path, ProgressId progress);
+  }
+
+  /// <summary>Which tests the coverage tree counts: all, a session's, or some tests of a session.</summary>
+  public interface IUnitTestsCoverageTreeConfigurator
+  {
+    Task SetTotalGroupAsActiveAsync();
+    Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId);
+    Task SetActiveElementsAsync(string sessionId, IEnumerable<UnitTestPersistentElementId> elementIds);
   }
 }
 
@@ -286,7 +362,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       Values = context;
       SnapshotContainer = new Property<ILightContainer>(lifetime, "Workspace.SnapshotContainer");
       myComponents = new ComponentContainer(shell.Components, lifetime, new Type[0], this,
-        new WorkspaceSnapshotManager(shell, lifetime, this));
+        new WorkspaceSnapshotManager(shell, lifetime, this), new WorkspaceId());
     }
 
     public IReadOnlyList<object> Values { get; }
@@ -403,6 +479,15 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       return new ProgressId();
     }
 
+    public ProgressId CreateProgressId(Lifetime lifetime, Application.Progress.IProgressIndicator progress) => new ProgressId();
+
+    /// <summary>Drops all coverage data: the tests' and the modules'.</summary>
+    public Task ClearAsync(ProgressId progress) => Change("coverage data dropped", snapshot =>
+    {
+      snapshot.Tests.Clear();
+      snapshot.Modules.Clear();
+    });
+
     public Task ProcessSnapshotsAsync(ProgressId progress, IList<string> snapshotFiles, string sessionId,
       IReadOnlyDictionary<string, IReadOnlyCollection<UnitTestPersistentElementId>> groupNamesToElementIds)
     {
@@ -473,21 +558,27 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public bool IsInitialized => true;
   }
 
-  /// <summary>The open snapshot's coverage: which tests have data, and the coverage tree of its modules.</summary>
-  public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotLocationProvider, ICoverageFiltersFactory
+  /// <summary>The open snapshot's coverage: which tests have data, and the coverage tree of its modules, grouped by the
+  /// solution's folders and projects, counting the tests that the active group names.</summary>
+  public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotLocationProvider,
+    ICoverageFiltersFactory, ICoverageTreeStructureProvider, ICoverageTreeSignalsProvider, JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.ICoverageDetailsProvider,
+    JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.IUnitTestsCoverageTreeConfigurator, JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.ISnapshotSaver
   {
     private readonly WorkspaceSnapshotManager myManager;
     private readonly ISimpleSignal myChanged;
+    private readonly SimpleSignal myDetailsChanged;
     private readonly SolutionBasedCoverageTreeConfigurator mySolutionStructure;
+    private readonly Dictionary<string, int> myIds = new Dictionary<string, int>();
+    private Func<UnitTestSessionTestId, bool> myActiveTests = _ => true;
 
     internal SnapshotCoverage(WorkspaceSnapshotManager manager, ISimpleSignal changed, SolutionBasedCoverageTreeConfigurator solutionStructure)
     {
       myManager = manager;
       myChanged = changed;
       mySolutionStructure = solutionStructure;
+      myDetailsChanged = new SimpleSignal(EternalLifetime.Instance, "SnapshotCoverage.DetailsChanged");
+      changed.Advise(EternalLifetime.Instance, myDetailsChanged.Fire);
     }
-
-    public ISolutionBasedCoverageTreeConfigurator SolutionStructure => mySolutionStructure;
 
     public bool CoverageDataIsUpToDate(UnitTestSessionTestId testId)
     {
@@ -496,8 +587,36 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     }
 
     public WorkspaceSignalId GetCoverageDataChangedSignalId() => new WorkspaceSignalId(myChanged);
+    public WorkspaceSignalId GetStructureChangedSignalId() => new WorkspaceSignalId(myChanged);
+    public WorkspaceSignalId GetDetailsChangedSignalId() => new WorkspaceSignalId(myDetailsChanged);
 
     public string GetSnapshotLocation() => myManager.Snapshot.Path;
+
+    public Task SaveSnapshotAsync(string path, ProgressId progress)
+    {
+      var snapshot = myManager.Snapshot;
+      lock (snapshot) File.Copy(snapshot.Path, path, true);
+      Log.Write("workspace", "snapshot saved to " + System.IO.Path.GetFileName(path));
+      return Task.FromResult(true);
+    }
+
+    public Task SetTotalGroupAsActiveAsync() => SetActive("all tests", _ => true);
+
+    public Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId) => SetActive("the tests of a session", test => test.SessionId == sessionId);
+
+    public Task SetActiveElementsAsync(string sessionId, IEnumerable<UnitTestPersistentElementId> elementIds)
+    {
+      var ids = new HashSet<UnitTestPersistentElementId>(elementIds);
+      return SetActive(ids.Count + " selected test(s)", test => test.SessionId == sessionId && ids.Contains(test.ElementId));
+    }
+
+    private Task SetActive(string what, Func<UnitTestSessionTestId, bool> tests)
+    {
+      myActiveTests = tests;
+      Log.Write("coverage tree", "counting " + what);
+      myDetailsChanged.Fire();
+      return Task.FromResult(true);
+    }
 
     /// <summary>A node of an assembly, namespace, type or method gives the exclude filter for its module, class and function masks.</summary>
     public bool CanCreateExcludeFilters(IEnumerable<CoverageNodeId> nodeIds) => nodeIds.Any() && nodeIds.All(id => ExcludeFilter(id) != null);
@@ -506,61 +625,78 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
 
     private CoverageFilter ExcludeFilter(CoverageNodeId id)
     {
-      var parts = id.Value.Split('/');
-      var snapshot = myManager.Snapshot;
-      if (!snapshot.Modules.ContainsKey(parts[0])) return null;
+      var parts = Find(GetTree(), id)?.Path.Split('/');
+      if (parts == null || !myManager.Snapshot.Modules.ContainsKey(parts[0])) return null;
+      var type = parts.Length < 3 ? null : (parts[1].Length == 0 ? "" : parts[1] + ".") + parts[2];
       switch (parts.Length)
       {
         case 1: return new CoverageFilter(parts[0], "*", "*", "*");
         case 2: return new CoverageFilter(parts[0], "*", parts[1].Length == 0 ? "*" : parts[1] + ".*", "*");
-        case 3: return new CoverageFilter(parts[0], "*", (parts[1].Length == 0 ? "" : parts[1] + ".") + parts[2], "*");
-        default: return new CoverageFilter(parts[0], "*", (parts[1].Length == 0 ? "" : parts[1] + ".") + parts[2], parts[3].Split('(')[0]);
+        case 3: return new CoverageFilter(parts[0], "*", type, "*");
+        default: return new CoverageFilter(parts[0], "*", type, parts[3].Split('(')[0]);
       }
     }
 
-    /// <summary>Assemblies, namespaces, types and methods with their covered and total statements, counting the tests that <paramref name="tests"/> admits.</summary>
-    public List<CoverageTreeNode> GetTree(Func<UnitTestSessionTestId, bool> tests = null)
+    private static CoverageTreeNode Find(CoverageTreeNode node, CoverageNodeId id) =>
+      Equals(node.Id, id) ? node : node.Children.Select(child => Find(child, id)).FirstOrDefault(found => found != null);
+
+    private CoverageTreeNode Node(CoverageNodeId id) => Find(GetTree(), id) ?? throw new ArgumentException("No coverage tree node " + id);
+
+    public NodeInfo GetRootNodeInfo() => new NodeInfo(GetTree());
+    public NodeInfo GetNodeInfo(CoverageNodeId id) => new NodeInfo(Node(id));
+    public IEnumerable<NodeInfo> GetChildInfos(CoverageNodeId id) => Node(id).Children.Select(child => new NodeInfo(child)).ToList();
+    public JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.CoverageDetails GetRootDetails() => Details(GetTree());
+    public IEnumerable<JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.CoverageDetails> GetChildDetails(CoverageNodeId id) => Node(id).Children.Select(Details).ToList();
+    private static JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.CoverageDetails Details(CoverageTreeNode node) => new JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.CoverageDetails(node.Covered, node.Total);
+
+    /// <summary>The root, then solution folders and projects, assemblies, namespaces, types and methods, each with its statements covered by the active tests.</summary>
+    public CoverageTreeNode GetTree()
     {
       var snapshot = myManager.Snapshot;
       lock (snapshot)
       {
-        var covered = new HashSet<string>(snapshot.Tests.Where(test => tests == null || tests(test.Key)).SelectMany(test => test.Value));
-        CoverageTreeNode Node(string id, string name, string kind, List<StatementRecord> statements, Func<StatementRecord, string> childName, string childKind)
+        var covered = new HashSet<string>(snapshot.Tests.Where(test => myActiveTests(test.Key)).SelectMany(test => test.Value));
+        CoverageTreeNode Statements(string path, string name, Shared.CoverageTree.CoverageNodeKind kind, List<StatementRecord> statements)
         {
-          var node = new CoverageTreeNode(new CoverageNodeId(id), name, kind) { Total = statements.Count, Covered = statements.Count(statement => covered.Contains(statement.Key)) };
+          var node = new CoverageTreeNode(path, name, kind) { Total = statements.Count, Covered = statements.Count(statement => covered.Contains(statement.Key)) };
+          Func<StatementRecord, string> childName = kind == Shared.CoverageTree.CoverageNodeKind.Assembly ? statement => statement.Namespace
+            : kind == Shared.CoverageTree.CoverageNodeKind.Namespace ? statement => statement.Type
+            : kind == Shared.CoverageTree.CoverageNodeKind.Type ? (Func<StatementRecord, string>) (statement => statement.Method) : null;
           if (childName != null)
-            node.Children.AddRange(statements.GroupBy(childName).OrderBy(group => group.Key).Select(group => Node(id + "/" + group.Key, group.Key, childKind, group.ToList(),
-              childKind == "Namespace" ? (Func<StatementRecord, string>) (statement => statement.Type) : childKind == "Type" ? statement => statement.Method : (Func<StatementRecord, string>) null,
-              childKind == "Namespace" ? "Type" : "Method")));
+            node.Children.AddRange(statements.GroupBy(childName).OrderBy(group => group.Key).Select(group =>
+              Statements(path + "/" + group.Key, group.Key, kind + 1, group.ToList())));
           return node;
         }
-        var assemblies = snapshot.Modules.OrderBy(module => module.Key).Select(module => Node(module.Key, module.Key, "Assembly", module.Value, statement => statement.Namespace, "Namespace")).ToList();
-        // the solution's folders and projects hold the assemblies that the projects build
-        List<CoverageTreeNode> Under(string parentId)
+        var assemblies = snapshot.Modules.OrderBy(module => module.Key).Select(module =>
+          Statements(module.Key, module.Key, Shared.CoverageTree.CoverageNodeKind.Assembly, module.Value)).ToList();
+        CoverageTreeNode Group(string path, string name, Shared.CoverageTree.CoverageNodeKind kind, IEnumerable<CoverageTreeNode> children)
         {
-          var folders = mySolutionStructure.Folders.Values.Where(folder => folder.ParentId == parentId).Select(folder =>
-          {
-            var node = new CoverageTreeNode(new CoverageNodeId(folder.Id), folder.Name, "SolutionFolder");
-            node.Children.AddRange(Under(folder.Id));
-            return node;
-          });
-          var projects = mySolutionStructure.Projects.Values.Where(project => project.ParentId == parentId).Select(project =>
-          {
-            var node = new CoverageTreeNode(new CoverageNodeId(project.Id), project.Name, "Project");
-            node.Children.AddRange(assemblies.Where(assembly => assembly.Name == project.AssemblyName));
-            return node;
-          });
-          var nodes = folders.Concat(projects).Where(node => node.Children.Count > 0).OrderBy(node => node.Name).ToList();
-          foreach (var node in nodes)
-          {
-            node.Total = node.Children.Sum(child => child.Total);
-            node.Covered = node.Children.Sum(child => child.Covered);
-          }
-          return nodes;
+          var node = new CoverageTreeNode(path, name, kind);
+          node.Children.AddRange(children.Where(child => child.Children.Count > 0 || child.Kind == Shared.CoverageTree.CoverageNodeKind.Assembly).OrderBy(child => child.Name));
+          node.Total = node.Children.Sum(child => child.Total);
+          node.Covered = node.Children.Sum(child => child.Covered);
+          return node;
         }
-        var tree = Under(null);
+        // the solution's folders and projects hold the assemblies that the projects build
+        List<CoverageTreeNode> Under(string parentId) =>
+          mySolutionStructure.Folders.Values.Where(folder => folder.ParentId == parentId)
+            .Select(folder => Group(folder.Id, folder.Name, Shared.CoverageTree.SolutionBasedCoverageNodeKind.SolutionFolder, Under(folder.Id)))
+            .Concat(mySolutionStructure.Projects.Values.Where(project => project.ParentId == parentId)
+              .Select(project => Group(project.Id, project.Name, Shared.CoverageTree.SolutionBasedCoverageNodeKind.Project, assemblies.Where(assembly => assembly.Name == project.AssemblyName))))
+            .Where(node => node.Children.Count > 0).ToList();
         var placed = new HashSet<string>(mySolutionStructure.Projects.Values.Select(project => project.AssemblyName));
-        return tree.Concat(assemblies.Where(assembly => !placed.Contains(assembly.Name))).ToList();
+        var root = Group("", "Total", Shared.CoverageTree.CoverageNodeKind.Root, Under(null).Concat(assemblies.Where(assembly => !placed.Contains(assembly.Name))));
+        void Number(CoverageTreeNode node)
+        {
+          lock (myIds)
+          {
+            if (!myIds.TryGetValue(node.Path, out var id)) myIds[node.Path] = id = myIds.Count;
+            node.Id = new CoverageNodeId(id);
+          }
+          node.Children.ForEach(Number);
+        }
+        Number(root);
+        return root;
       }
     }
   }

@@ -21,7 +21,7 @@ using JetBrains.ReSharper.UnitTestFramework;
 
 namespace IdeShell
 {
-  public class ShellConsole
+  public partial class ShellConsole
   {
     private readonly string myHostFolder;
     private readonly Assembly myPlugin;
@@ -107,8 +107,14 @@ namespace IdeShell
         case "session" when words.Count == 3 && words[1] == "close":
           Solution.GetComponent<UnitTestSessionRepository>().Close(Solution.GetComponent<UnitTestSessionRepository>().Find(words[2]));
           return "";
+        case "rd" when words.Count >= 3:
+          return Rd(words);
         case "tree":
           return Tree();
+        case "options" when words.Count == 2:
+          return Options(words[1], null, null);
+        case "options" when words.Count == 5 && words[1] == "set":
+          return Options(words[2], words[3], words[4]);
         case "restart":
           Shell.Stop();
           StartShell();
@@ -190,14 +196,46 @@ namespace IdeShell
       var output = new StringBuilder();
       void Print(CoverageTreeNode node, string indent)
       {
-        output.Append(indent + node.Name + " " + node.Covered + "/" + node.Total + "\n");
+        output.Append(indent + node.Name + " " + node.Covered + "/" + node.Total + " " + node.Id + "\n");
         foreach (var child in node.Children) Print(child, indent + "  ");
       }
-      foreach (var node in container.GetComponent<SnapshotCoverage>().GetTree()) Print(node, "");
+      foreach (var node in container.GetComponent<SnapshotCoverage>().GetTree().Children) Print(node, "");
       return output.ToString().TrimEnd();
     }
 
     #endregion
+
+    /// <summary>Opens an options page as the dialog does, edits one of its controls if asked, and prints its controls.</summary>
+    private string Options(string pageId, string label, string value)
+    {
+      var type = myPlugin.GetTypes().FirstOrDefault(candidate => candidate.GetCustomAttribute<JetBrains.Application.UI.Options.OptionsPageAttribute>()?.Id == pageId)
+        ?? throw new ArgumentException("No options page " + pageId);
+      var dialog = new JetBrains.DataFlow.LifetimeDefinition();
+      try
+      {
+        var parent = Shell.Solution?.Components ?? Shell.Components;
+        var context = new JetBrains.IDE.UI.Options.OptionsSettingsSmartContext(dialog.Lifetime, Shell.Components.GetComponent<ISettingsStore>());
+        var container = new ComponentContainer(parent, dialog.Lifetime, new[] { type }, context);
+        container.CreateAll();
+        var page = (JetBrains.IDE.UI.Options.BeSimpleOptionsPage) container.Components.Last();
+        var controls = page.Controls.SelectMany(control => control.Value is JetBrains.Rider.Model.UIAutomation.BeSpanGrid grid
+          ? grid.Controls.Select(child => new KeyValuePair<int, JetBrains.Rider.Model.UIAutomation.BeControl>(control.Key + 1, child))
+          : new[] { control }).ToList();
+        if (label != null)
+        {
+          var edited = controls.FirstOrDefault(control => control.Value.Label == label && !(control.Value is JetBrains.Rider.Model.UIAutomation.BeLabel)).Value ?? throw new ArgumentException("No control " + label + " on " + pageId);
+          edited.SetText(value);
+          Idle.Pump();
+        }
+        var name = type.GetCustomAttribute<JetBrains.Application.UI.Options.OptionsPageAttribute>().Name;
+        return "Options: " + name + string.Concat(controls.Where(control => !(control.Value is JetBrains.Rider.Model.UIAutomation.BeLabel && control.Value.Label.EndsWith(":")) || page.Controls.Contains(control))
+          .Select(control => control.Value.Present()).Where(text => text.Length > 0).Select((text, index) => "\n  " + text));
+      }
+      finally
+      {
+        dialog.Terminate();
+      }
+    }
 
     #region settings
 
@@ -364,7 +402,9 @@ namespace IdeShell
     {
       // --windows plays Rider on Windows, where the coverage profiler runs
       if (args.Contains("--windows")) JetBrains.Util.PlatformUtil.IsRunningUnderWindows = true;
-      args = args.Where(arg => arg != "--windows").ToArray();
+      // --internal plays Rider's internal mode
+      JetBrains.Application.Environment.RunsProducts.ProductConfigurations.InternalMode = args.Contains("--internal");
+      args = args.Where(arg => arg != "--windows" && arg != "--internal").ToArray();
       var hostIndex = Array.IndexOf(args, "--host");
       var host = hostIndex >= 0 ? Path.GetFullPath(args[hostIndex + 1]) : Path.Combine(Path.GetTempPath(), "dotCoverHost-" + Guid.NewGuid().ToString("N"));
       var script = args.Where((arg, index) => arg != "--host" && (hostIndex < 0 || index != hostIndex + 1)).FirstOrDefault();
