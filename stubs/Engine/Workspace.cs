@@ -76,14 +76,6 @@ namespace JetBrains.dotCover.Workspace
     public override string ToString() => "workspace" + myValue;
   }
 
-  public interface IWorkspaceSignalReceiver { }
-
-  public class WorkspaceSignalId
-  {
-    private readonly ISimpleSignal mySignal;
-    public WorkspaceSignalId(ISimpleSignal signal) { mySignal = signal; }
-    public void Advise(Lifetime lifetime, IWorkspaceSignalReceiver receiver, Action handler) => mySignal.Advise(lifetime, handler);
-  }
 }
 
 namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
@@ -116,6 +108,14 @@ namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
     Task RemoveElementsDataAsync(ProgressId progress, string sessionId, IReadOnlyCollection<UnitTestPersistentElementId> elementIds);
     Task RemoveSessionDataAsync(ProgressId progress, string sessionId);
     Task ClearAsync(ProgressId progress);
+  }
+
+  /// <summary>Which tests the coverage tree counts: all, a session's, or some tests of a session.</summary>
+  public interface IUnitTestsCoverageTreeConfigurator
+  {
+    Task SetTotalGroupAsActiveAsync();
+    Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId);
+    Task SetActiveElementsAsync(string sessionId, IEnumerable<UnitTestPersistentElementId> elementIds);
   }
 
   public interface ITestCoverageDataStatusChecker
@@ -206,18 +206,6 @@ namespace JetBrains.dotCover.Workspace.Contract.CoverageAnalysis
     IEnumerable<CoverageDetails> GetChildDetails(CoverageTree.CoverageNodeId id);
   }
 
-  public interface ISnapshotSaver
-  {
-    Task SaveSnapshotAsync(string path, ProgressId progress);
-  }
-
-  /// <summary>Which tests the coverage tree counts: all, a session's, or some tests of a session.</summary>
-  public interface IUnitTestsCoverageTreeConfigurator
-  {
-    Task SetTotalGroupAsActiveAsync();
-    Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId);
-    Task SetActiveElementsAsync(string sessionId, IEnumerable<UnitTestPersistentElementId> elementIds);
-  }
 }
 
 namespace JetBrains.dotCover.Workspace.Contract.Infrastructure
@@ -298,6 +286,15 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   }
 
   public interface ILocalWorkspace : IWorkspace { }
+
+  public interface IWorkspaceSignalReceiver { }
+
+  public class WorkspaceSignalId
+  {
+    private readonly ISimpleSignal mySignal;
+    public WorkspaceSignalId(ISimpleSignal signal) { mySignal = signal; }
+    public void Advise(Lifetime lifetime, IWorkspaceSignalReceiver receiver, Action handler) => mySignal.Advise(lifetime, handler);
+  }
 
   public interface ILocalWorkspaceFactory : IWorkspaceFactory<ILocalWorkspace> { }
 
@@ -562,7 +559,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   /// solution's folders and projects, counting the tests that the active group names.</summary>
   public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotLocationProvider,
     ICoverageFiltersFactory, ICoverageTreeStructureProvider, ICoverageTreeSignalsProvider, JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.ICoverageDetailsProvider,
-    JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.IUnitTestsCoverageTreeConfigurator, JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.ISnapshotSaver
+    IUnitTestsCoverageTreeConfigurator, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotSaver
   {
     private readonly WorkspaceSnapshotManager myManager;
     private readonly ISimpleSignal myChanged;
@@ -782,6 +779,11 @@ namespace JetBrains.dotCover.Workspace.Contract.SnapshotCore
   public interface ISnapshotLocationProvider
   {
     string GetSnapshotLocation();
+  }
+
+  public interface ISnapshotSaver
+  {
+    Task SaveSnapshotAsync(string path, Infrastructure.ProgressId progress);
   }
 }
 

@@ -26,6 +26,7 @@ namespace IdeShell
     private static readonly object ourLock = new object();
     private static readonly Queue<Action> ourQueue = new Queue<Action>();
     private static int ourBusy;
+    private static readonly TimeSpan QuietPeriod = TimeSpan.FromMilliseconds(30);
 
     /// <summary>The thread that runs the commands and all main-thread work.</summary>
     public static Thread MainThread { get; set; }
@@ -53,7 +54,8 @@ namespace IdeShell
       }
     }
 
-    /// <summary>Runs the main thread's queue until it is empty and nothing runs in the background.</summary>
+    /// <summary>Runs the main thread's queue until it is empty and nothing runs in the background, and no new work has come
+    /// for a moment (a continuation that no scheduler of the shell runs still comes back to the main thread).</summary>
     public static void Pump()
     {
       while (true)
@@ -62,7 +64,9 @@ namespace IdeShell
         lock (ourLock)
         {
           while (ourQueue.Count == 0 && ourBusy > 0) Monitor.Wait(ourLock);
-          if (ourQueue.Count == 0) return;
+          if (ourQueue.Count == 0) Monitor.Wait(ourLock, QuietPeriod);
+          if (ourQueue.Count == 0 && ourBusy == 0) return;
+          if (ourQueue.Count == 0) continue;
           action = ourQueue.Dequeue();
         }
         try { action(); }

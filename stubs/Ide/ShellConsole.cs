@@ -107,8 +107,18 @@ namespace IdeShell
         case "session" when words.Count == 3 && words[1] == "close":
           Solution.GetComponent<UnitTestSessionRepository>().Close(Solution.GetComponent<UnitTestSessionRepository>().Find(words[2]));
           return "";
+        case "rd" when words.Count == 3 && words[1] == "tree":
+          return RdTree(words[2]);
         case "rd" when words.Count >= 3:
           return Rd(words);
+        case "dialog" when words.Count == 3 && words[1] == "save":
+          lock (JetBrains.Application.UI.Controls.FileSystem.CommonFileDialogs.Answers)
+            JetBrains.Application.UI.Controls.FileSystem.CommonFileDialogs.Answers.Enqueue(Path.Combine(BaseFolder, words[2]));
+          return "";
+        case "dialog" when words.Count == 2 && words[1] == "cancel":
+          lock (JetBrains.Application.UI.Controls.FileSystem.CommonFileDialogs.Answers)
+            JetBrains.Application.UI.Controls.FileSystem.CommonFileDialogs.Answers.Enqueue(null);
+          return "";
         case "tree":
           return Tree();
         case "options" when words.Count == 2:
@@ -204,6 +214,24 @@ namespace IdeShell
     }
 
     #endregion
+
+    /// <summary>The coverage window's tree of a workspace, expanded through the protocol's endpoints as the front end does.</summary>
+    private string RdTree(string workspaceId)
+    {
+      var tree = RdFind("DotCoverModel.Workspaces[" + workspaceId + "].Snapshot.CoverageTree");
+      object Call(string endpoint, object request) =>
+        ((JetBrains.Platform.RdFramework.Impl.IRdCallable) tree.GetType().GetProperty(endpoint).GetValue(tree)).Call(request);
+      var output = new StringBuilder();
+      void Print(object node, string indent)
+      {
+        output.Append(indent + node + "\n");
+        var id = (int) node.GetType().GetProperty("Id").GetValue(node);
+        if ((bool) Call("HasChildren", id))
+          foreach (var child in (IEnumerable) Call("GetChildren", id)) Print(child, indent + "  ");
+      }
+      Print(Call("GetRoot", JetBrains.Platform.RdFramework.RdVoid.Instance), "");
+      return output.ToString().TrimEnd();
+    }
 
     /// <summary>Opens an options page as the dialog does, edits one of its controls if asked, and prints its controls.</summary>
     private string Options(string pageId, string label, string value)

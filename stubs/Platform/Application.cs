@@ -212,7 +212,12 @@ namespace JetBrains.ReSharper.Resources.Shell
 
 namespace JetBrains.Application.UI.PopupLayout
 {
-  public class PopupWindowContextSource { }
+  /// <summary>Where a popup opens, created when it is shown.</summary>
+  public class PopupWindowContextSource
+  {
+    public PopupWindowContextSource(Func<DataFlow.Lifetime, object> create) { Create = create; }
+    public Func<DataFlow.Lifetime, object> Create { get; }
+  }
 }
 
 namespace JetBrains.Application.Threading.Tasks

@@ -65,6 +65,8 @@ namespace JetBrains.DataFlow
   /// <summary>A lifetime that ends when it is disposed.</summary>
   public class TransientLifetime : Lifetime, IDisposable
   {
+    public TransientLifetime() { }
+    public TransientLifetime(Lifetime parent, string name) { parent.AddAction(Terminate); }
     public void Dispose() => Terminate();
   }
 
@@ -324,6 +326,19 @@ namespace JetBrains.DataFlow
     public static void Advise_NoAcknowledgement<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action handler) =>
       addRemove.Advise(lifetime, _ => handler());
 
+    public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.View(lifetime, handler);
+
+    public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      addRemove.Advise(lifetime, args => { if (args.IsAdding) handler(args); });
+
+    /// <summary>Passes the source's values on to the target once the grouping event fires.</summary>
+    public static void FlowIntoViaGroupingEvent<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target, JetBrains.Threading.GroupingEvent groupingEvent, bool unused)
+    {
+      source.Change.Advise_NoAcknowledgement(lifetime, () => groupingEvent.FireIncoming());
+      groupingEvent.Outgoing.Advise(lifetime, () => target.Value = source.Value);
+    }
+
     public static void Advise_HasNew<T>(this ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime, Action<PropertyChangedEventArgs<T>> handler) =>
       change.Advise(lifetime, args => { if (args.HasNew) handler(args); });
 
@@ -412,7 +427,6 @@ namespace JetBrains.DataFlow
   public interface IReadonlyCollectionEvents<T> : IViewable<T>, IEnumerable<T>
   {
     ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
-    void ForEachItem(Lifetime lifetime, Action<Lifetime, T> handler);
     void ForEachItemFreeThreaded(Lifetime lifetime, Action<Lifetime, T> handler);
   }
 
@@ -513,7 +527,6 @@ namespace JetBrains.DataFlow
       foreach (var item in this.ToList()) Added(item);
     }
 
-    public void ForEachItem(Lifetime lifetime, Action<Lifetime, T> handler) => View(lifetime, handler);
     public void ForEachItemFreeThreaded(Lifetime lifetime, Action<Lifetime, T> handler) => View(lifetime, handler);
 
     public IEnumerator<T> GetEnumerator()

@@ -287,6 +287,9 @@ namespace JetBrains.Platform.RdFramework.Impl
 
     public RdProperty(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue) { myWriteValue = writeValue; }
 
+    /// <summary>A property of a model written by hand, which no wire carries.</summary>
+    public RdProperty() : this(null, null) { }
+
     public bool OptimizeNested { get; set; }
 
     public T Value
@@ -332,6 +335,8 @@ namespace JetBrains.Platform.RdFramework.Impl
     private readonly Signal<T> mySignal = new Signal<T>(EternalLifetime.Instance, "RdSignal");
 
     public RdSignal(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue) { }
+
+    public RdSignal() { }
 
     /// <summary>Whether it may be fired from any thread.</summary>
     public bool Async { get; set; }
@@ -483,6 +488,8 @@ namespace JetBrains.Platform.RdFramework.Tasks
   public class RdEndpoint<TReq, TRes> : RdBindableBase, IRdCallable
   {
     private Func<Lifetime, TReq, RdTask<TRes>> myHandler;
+
+    public RdEndpoint() : this(null, null, null, null) { }
 
     public RdEndpoint(CtxReadDelegate<TReq> readRequest, CtxWriteDelegate<TReq> writeRequest, CtxReadDelegate<TRes> readResponse,
       CtxWriteDelegate<TRes> writeResponse) { }

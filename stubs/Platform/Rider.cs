@@ -181,7 +181,11 @@ namespace JetBrains.ReSharper.Host.Features.UnitTesting
 
 namespace JetBrains.ReSharper.Host.Features.Services
 {
-  public class HostServicesNamespace { }
+  /// <summary>Popups centred on Rider's main window.</summary>
+  public class RiderMainWindowCenteredPopupWindowContextStub
+  {
+    public static readonly RiderMainWindowCenteredPopupWindowContextStub Instance = new RiderMainWindowCenteredPopupWindowContextStub();
+  }
 }
 
 namespace JetBrains.ProjectModel.Resources
@@ -211,5 +215,274 @@ namespace JetBrains.ReSharper.Psi.Resources
     public sealed class ModifiersInternal { public static readonly IconId Id = new IconId("ModifiersInternal"); }
     public sealed class ModifiersProtectedInternal { public static readonly IconId Id = new IconId("ModifiersProtectedInternal"); }
     public sealed class ModifiersStatic { public static readonly IconId Id = new IconId("ModifiersStatic"); }
+  }
+}
+
+namespace JetBrains.Rider.Model.Notifications
+{
+  using JetBrains.Platform.RdFramework.Impl;
+
+  public enum RdNotificationEntryType
+  {
+    INFO,
+    WARN,
+    ERROR,
+  }
+
+  public class RdNotificationEntry
+  {
+    public RdNotificationEntry(string title, string body, bool sticky, RdNotificationEntryType type)
+    {
+      Title = title;
+      Body = body;
+      Sticky = sticky;
+      Type = type;
+    }
+
+    public string Title { get; }
+    public string Body { get; }
+    public bool Sticky { get; }
+    public RdNotificationEntryType Type { get; }
+  }
+
+  /// <summary>The front end's balloons: it shows each notification that the back end fires (here: in the log).</summary>
+  [ProjectModel.SolutionComponent]
+  public class RdNotificationsModel
+  {
+    public RdNotificationsModel(DataFlow.Lifetime lifetime)
+    {
+      Notification.Advise(lifetime, entry => IdeShell.Log.Write("balloon", entry.Type + " " + entry.Title + ": " + entry.Body));
+    }
+
+    public RdSignal<RdNotificationEntry> Notification { get; } = new RdSignal<RdNotificationEntry>();
+  }
+}
+
+namespace JetBrains.ReSharper.Host.Features.BackgroundTasks
+{
+  using JetBrains.DataFlow;
+
+  public class RiderBackgroundTaskBuilder
+  {
+    public string Title { get; private set; }
+    public string Header { get; private set; }
+    public bool IsCancelable { get; private set; } = true;
+    public bool IsIndeterminate { get; private set; }
+
+    public static RiderBackgroundTaskBuilder Create() => new RiderBackgroundTaskBuilder();
+
+    public RiderBackgroundTaskBuilder WithTitle(string title)
+    {
+      Title = title;
+      return this;
+    }
+
+    public RiderBackgroundTaskBuilder WithHeader(string header)
+    {
+      Header = header;
+      return this;
+    }
+
+    public RiderBackgroundTaskBuilder AsNonCancelable()
+    {
+      IsCancelable = false;
+      return this;
+    }
+
+    public RiderBackgroundTaskBuilder AsIndeterminate()
+    {
+      IsIndeterminate = true;
+      return this;
+    }
+  }
+
+  /// <summary>The front end's background tasks: each one shows for as long as its lifetime lasts (here: in the log).</summary>
+  [ProjectModel.SolutionComponent]
+  public class RiderBackgroundTaskHost
+  {
+    public void AddNewTask(Lifetime lifetime, RiderBackgroundTaskBuilder task)
+    {
+      IdeShell.Log.Write("background task", "started: " + task.Title + " - " + task.Header);
+      lifetime.AddAction(() => IdeShell.Log.Write("background task", "ended: " + task.Title + " - " + task.Header));
+    }
+  }
+}
+
+namespace JetBrains.Application.UI.Controls.FileSystem
+{
+  public class ChooseFileType
+  {
+    private ChooseFileType(string extension, string description)
+    {
+      Extension = extension;
+      Description = description;
+    }
+
+    public string Extension { get; }
+    public string Description { get; }
+
+    public static ChooseFileType[] Add(string extension, string description) => new[] { new ChooseFileType(extension, description) };
+  }
+
+  public interface ICommonFileDialogs
+  {
+    FileSystemPath BrowseForSaveFile(string title, ChooseFileType[] fileTypes);
+  }
+
+  /// <summary>The file dialogs, answered by the script: <c>dialog save &lt;path&gt;</c> or <c>dialog cancel</c> gives the next answer.</summary>
+  [ShellComponent]
+  public class CommonFileDialogs : ICommonFileDialogs
+  {
+    public static readonly System.Collections.Generic.Queue<string> Answers = new System.Collections.Generic.Queue<string>();
+
+    public FileSystemPath BrowseForSaveFile(string title, ChooseFileType[] fileTypes)
+    {
+      string answer;
+      lock (Answers) answer = Answers.Count > 0 ? Answers.Dequeue() : null;
+      IdeShell.Log.Write("dialog", title + " (*" + fileTypes[0].Extension + "): " + (answer ?? "cancelled"));
+      return answer == null ? FileSystemPath.Empty : FileSystemPath.Parse(answer);
+    }
+  }
+}
+
+namespace JetBrains.Application.UI.Progress
+{
+  public enum TaskThreadAffinity
+  {
+    MAIN_THREAD,
+    BACKGROUND_THREAD,
+  }
+
+  public enum TaskCancelable
+  {
+    No,
+    Yes,
+  }
+
+  /// <summary>Runs a task with a progress window: here on the calling thread, logged.</summary>
+  [ShellComponent]
+  public class UITaskExecutorSwitchingImplementation
+  {
+    public TaskExecutor CreateExecutor(TaskThreadAffinity affinity, System.Windows.Forms.IWin32Window owner) => new TaskExecutor();
+
+    public class TaskExecutor
+    {
+      public bool ExecuteTask(string title, TaskCancelable cancelable, Action<JetBrains.Application.Progress.IProgressIndicator> task)
+      {
+        IdeShell.Log.Write("progress", title);
+        task(null);
+        return true;
+      }
+    }
+  }
+}
+
+namespace JetBrains.Rider.Model
+{
+  using System.Collections.Generic;
+  using JetBrains.Platform.RdFramework;
+  using JetBrains.Platform.RdFramework.Base;
+  using JetBrains.Platform.RdFramework.Impl;
+  using JetBrains.Platform.RdFramework.Util;
+
+  /// <summary>The tests selected in a session's window: their full names.</summary>
+  public class RdUnitTestSelection
+  {
+    public RdUnitTestSelection(List<string> elementIds) { ElementIds = elementIds; }
+    public List<string> ElementIds { get; }
+    public override string ToString() => "[" + string.Join(", ", ElementIds) + "]";
+  }
+
+  public class RdUnitTestSession : RdBindableBase
+  {
+    public RdProperty<RdUnitTestSelection> Selection { get; } = new RdProperty<RdUnitTestSelection>();
+    public override void Print(PrettyPrinter printer) => printer.Print("RdUnitTestSession (selection = " + Selection.Value + ")");
+  }
+
+  /// <summary>The host's unit-test model: the sessions that the front end shows, by name.</summary>
+  public class RdUnitTestModel : RdExtBase
+  {
+    public RdMap<string, RdUnitTestSession> Sessions { get; } = new RdMap<string, RdUnitTestSession>();
+    protected override long SerializationHash => 0x556E697454657374L;
+    protected override Action<ISerializers> Register => serializers => { };
+    public override void Print(PrettyPrinter printer) => printer.Print("RdUnitTestModel (" + Sessions.Count + " sessions)");
+  }
+
+  public static class RdUnitTestModelEx
+  {
+    public static RdUnitTestModel GetUnitTestModel(this Solution solution) => solution.GetOrCreateExtension("unitTestModel", () => new RdUnitTestModel());
+  }
+}
+
+namespace JetBrains.ReSharper.Host.Features.UnitTesting
+{
+  using System.Collections.Generic;
+  using System.Linq;
+  using JetBrains.DataFlow;
+  using JetBrains.ReSharper.UnitTestFramework.Session;
+  using JetBrains.Rider.Model;
+
+  public interface IUnitTestSessionTreeViewModelBase
+  {
+    IUnitTestSession Session { get; }
+  }
+
+  public class RiderUnitTestSessionDescriptor : IUnitTestSessionTreeViewModelBase
+  {
+    public RiderUnitTestSessionDescriptor(IUnitTestSession session, RdUnitTestSession rdSession)
+    {
+      Session = session;
+      RdSession = rdSession;
+    }
+
+    public IUnitTestSession Session { get; }
+    public RdUnitTestSession RdSession { get; }
+    public object GetStatusFilter() => null;
+  }
+
+  /// <summary>The sessions' windows: each session has one in the front end, and the current session's is the active one.</summary>
+  [ProjectModel.SolutionComponent]
+  public class RiderUnitTestSessionConductor
+  {
+    private readonly UnitTestElementRepository myElements;
+
+    public RiderUnitTestSessionConductor(Lifetime lifetime, UnitTestSessionRepository sessions, UnitTestElementRepository elements, SolutionModel solutionModel)
+    {
+      myElements = elements;
+      ActiveSession = new Property<IUnitTestSessionTreeViewModelBase>(lifetime, "RiderUnitTestSessionConductor.ActiveSession");
+      var model = solutionModel.GetCurrentSolution().GetUnitTestModel();
+      var descriptors = new Dictionary<IUnitTestSession, RiderUnitTestSessionDescriptor>();
+      sessions.SessionCreated.Advise(lifetime, session =>
+      {
+        var descriptor = descriptors[session] = new RiderUnitTestSessionDescriptor(session, new RdUnitTestSession());
+        model.Sessions.Add(session.Lifetime, session.Name.Value, descriptor.RdSession);
+        session.Lifetime.AddAction(() => descriptors.Remove(session));
+      });
+      sessions.CurrentSession.Change.Advise(lifetime, args =>
+        ActiveSession.Value = args.New != null && descriptors.TryGetValue(args.New, out var descriptor) ? descriptor : null);
+    }
+
+    public IProperty<IUnitTestSessionTreeViewModelBase> ActiveSession { get; }
+
+    /// <summary>The session's tests that the selection names.</summary>
+    public UnitTestElements SelectionToElements(RdUnitTestSelection selection, IUnitTestSession session, object statusFilter) =>
+      new UnitTestElements(session.Elements.Where(element => selection.ElementIds.Contains(element.Id.Id)).ToList());
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework
+{
+  using System.Collections.Generic;
+
+  public interface IUnitTestElementCriterionEvaluator { }
+
+  [ProjectModel.SolutionComponent]
+  public class UnitTestElementCriterionEvaluator : IUnitTestElementCriterionEvaluator { }
+
+  public class UnitTestElements
+  {
+    private readonly IList<IUnitTestElement> myElements;
+    public UnitTestElements(IList<IUnitTestElement> elements) { myElements = elements; }
+    public IEnumerable<IUnitTestElement> Evaluate(IUnitTestElementCriterionEvaluator evaluator) => myElements;
   }
 }

@@ -262,3 +262,11 @@ namespace JetBrains.Util.Threading
     }
   }
 }
+
+namespace JetBrains.Threading
+{
+  public static class TaskUnwrapEx
+  {
+    public static Task Unwrap(this Task<Task> task) => System.Threading.Tasks.TaskExtensions.Unwrap(task);
+  }
+}

@@ -419,6 +419,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
       SessionCreated = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionCreated");
       SessionDestroyed = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionDestroyed");
       SessionsLoaded = new Signal<IEnumerable<IUnitTestSession>>(lifetime, "UnitTestSessionRepository.SessionsLoaded");
+      CurrentSession = new Property<UnitTestSession>(lifetime, "UnitTestSessionRepository.CurrentSession");
       elements.UnitTestElementsRemoved.Advise(lifetime, () =>
       {
         foreach (var session in mySessions)
@@ -433,7 +434,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public ISignal<IUnitTestSession> SessionDestroyed { get; }
     public ISignal<IEnumerable<IUnitTestSession>> SessionsLoaded { get; }
     public IReadOnlyList<UnitTestSession> Sessions => mySessions;
-    public UnitTestSession Current { get; private set; }
+    public UnitTestSession Current => CurrentSession.Value;
+    public IProperty<UnitTestSession> CurrentSession { get; }
 
     private void Load()
     {
@@ -453,19 +455,19 @@ namespace JetBrains.ReSharper.UnitTestFramework
     {
       var session = new UnitTestSession(Lifetimes.Define(myLifetime), id ?? Guid.NewGuid().ToString("N"), name);
       mySessions.Add(session);
-      Current = session;
       session.Elements.CollectionChanged += (sender, args) => Save();
       SessionCreated.Fire(session);
+      CurrentSession.Value = session;
       Save();
       return session;
     }
 
-    public void Activate(UnitTestSession session) => Current = session;
+    public void Activate(UnitTestSession session) => CurrentSession.Value = session;
 
     public void Close(UnitTestSession session)
     {
       mySessions.Remove(session);
-      if (Current == session) Current = mySessions.LastOrDefault();
+      if (Current == session) CurrentSession.Value = mySessions.LastOrDefault();
       SessionDestroyed.Fire(session);
       session.Definition.Terminate();
       Save();

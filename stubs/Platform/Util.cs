@@ -19,6 +19,8 @@ namespace JetBrains.Util
 
   public static class LoggerExtensions
   {
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Error(exception);
+
     public static void Catch(this ILogger logger, Action action)
     {
       try { action(); }
@@ -78,6 +80,26 @@ namespace JetBrains.Util
     public int EndOffset { get; }
     public int Length => EndOffset - StartOffset;
     public override string ToString() => "(" + StartOffset + ":" + EndOffset + ")";
+  }
+
+  public static class FileSystemPathEx
+  {
+    public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.FullPath.Length == 0;
+  }
+
+  /// <summary>A sequence that is enumerated once, as given.</summary>
+  public class CustomEnumerable<T> : IEnumerable<T>
+  {
+    private readonly IEnumerable<T> myItems;
+    public CustomEnumerable(IEnumerable<T> items) { myItems = items; }
+    public IEnumerator<T> GetEnumerator() => myItems.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  public static class CustomEnumerable
+  {
+    public static CustomEnumerable<T> Empty<T>() => new CustomEnumerable<T>(new T[0]);
+    public static CustomEnumerable<T> ToCustomEnumerable<T>(this IEnumerable<T> items) => new CustomEnumerable<T>(items);
   }
 
   public class RelativePath

@@ -16,7 +16,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
     {
       solutionCoverageNotificationsSink.Notifications.ForEachItem(lifetime, (notificationLifetime, notification) =>
       {
-        if (notification.First != NotificationType.SolutionCoverage)
+        if (notification.First != NotificationType.Operation)
           return;
 
         var builder = RiderBackgroundTaskBuilder.Create()
@@ -31,7 +31,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
       {
         var notificationType = args.Value.First;
 
-        if (notificationType == NotificationType.SolutionCoverage)
+        if (notificationType == NotificationType.Operation)
           return;
 
         var notificationText = args.Value.Second;

@@ -85,7 +85,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
       Property<int> operationsCount = new Property<int>(lifetime, "RiderSolutionCoverageBrowserPresenter.OperationsCount");
       notificationsSink.Notifications.ForEachItem<Pair<NotificationType, string>>(lifetime, (Action<Lifetime, Pair<NotificationType, string>>) ((notificationLifetime, notification) =>
       {
-        if (notification.First != NotificationType.Generic)
+        if (notification.First != NotificationType.Operation)
           return;
         ++operationsCount.Value;
         notificationLifetime.AddAction((Action) (() => --operationsCount.Value));
