@@ -71,8 +71,8 @@ namespace JetBrains.dotCover.Workspace
   /// <summary>A workspace's id, as the front end names it.</summary>
   public class WorkspaceId
   {
-    private static int ourNext;
-    private readonly int myValue = System.Threading.Interlocked.Increment(ref ourNext);
+    private readonly int myValue;
+    public WorkspaceId(int value) { myValue = value; }
     public override string ToString() => "workspace" + myValue;
   }
 
@@ -310,6 +310,10 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public WorkspacesRegistry(Lifetime lifetime) { myWorkspaces = new CollectionEvents<IWorkspace>(lifetime, "WorkspacesRegistry.Workspaces"); }
     public IReadonlyCollectionEvents<IWorkspace> Workspaces => myWorkspaces;
     internal void Add(Lifetime lifetime, IWorkspace workspace) => myWorkspaces.Add(lifetime, workspace);
+    private int myLastId;
+
+    /// <summary>The next workspace's number: they count from 1 again once none is open.</summary>
+    internal int TakeId() => myLastId = myWorkspaces.Any() ? myLastId + 1 : 1;
   }
 
   /// <summary>Creates workspaces in this process, each with its own components.</summary>
@@ -338,7 +342,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var timeout = myTimeouts.GetTimeout();
       var started = System.Diagnostics.Stopwatch.StartNew();
       lifetimeDefinition = Lifetimes.Define(myLifetime);
-      workspace = new LocalWorkspace(myShell, lifetimeDefinition.Lifetime, context.ToList());
+      workspace = new LocalWorkspace(myShell, lifetimeDefinition.Lifetime, context.ToList(), new WorkspaceId(myRegistry.TakeId()));
       myRegistry.Add(lifetimeDefinition.Lifetime, workspace);
       var period = (int) started.ElapsedMilliseconds;
       Log.Write("workspace", "host started (debug mode " + (myHostParameters.DebugModeEnabled ? "on" : "off") + ", log level " +
@@ -354,12 +358,12 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   {
     private readonly ComponentContainer myComponents;
 
-    public LocalWorkspace(Shell shell, Lifetime lifetime, IReadOnlyList<object> context)
+    public LocalWorkspace(Shell shell, Lifetime lifetime, IReadOnlyList<object> context, WorkspaceId id)
     {
       Values = context;
       SnapshotContainer = new Property<ILightContainer>(lifetime, "Workspace.SnapshotContainer");
       myComponents = new ComponentContainer(shell.Components, lifetime, new Type[0], this,
-        new WorkspaceSnapshotManager(shell, lifetime, this), new WorkspaceId());
+        new WorkspaceSnapshotManager(shell, lifetime, this), id);
     }
 
     public IReadOnlyList<object> Values { get; }
@@ -437,12 +441,20 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var tasks = myShell.Components.GetComponent<IShellLocks>().Tasks;
       return tasks.Factory.StartNew(() =>
       {
-        var snapshot = new CumulativeSnapshot(path);
+        CumulativeSnapshot snapshot;
+        try { snapshot = new CumulativeSnapshot(path); }
+        catch (Exception e)
+        {
+          // the engine's operations on a snapshot that can't be read fail with its error
+          mySnapshot.TrySetException(new InvalidOperationException("Cannot read the cumulative snapshot: " + e.Message));
+          throw;
+        }
         snapshot.Save();
         mySnapshot.TrySetResult(snapshot);
         Log.Write("workspace", "cumulative snapshot opened: " + System.IO.Path.GetFileName(path) + " (" + snapshot.Modules.Count + " modules, " + snapshot.Tests.Count + " tests)");
-      }).ContinueWith(_ =>
+      }).ContinueWith(opened =>
       {
+        if (opened.Exception != null) throw opened.Exception.InnerException;
         var definition = Lifetimes.Define(myLifetime);
         var configurator = new SolutionBasedCoverageTreeConfigurator();
         var container = new ComponentContainer(myWorkspace.Components, definition.Lifetime,
@@ -454,8 +466,20 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     }
 
     /// <summary>The open snapshot; an operation that comes before the snapshot is open waits for it, as the engine queues it.</summary>
-    internal CumulativeSnapshot Snapshot =>
-      mySnapshot.Task.Wait(TimeSpan.FromMinutes(1)) ? mySnapshot.Task.Result : throw new InvalidOperationException("No cumulative snapshot is open");
+    internal CumulativeSnapshot Snapshot
+    {
+      get
+      {
+        try
+        {
+          return mySnapshot.Task.Wait(TimeSpan.FromMinutes(1)) ? mySnapshot.Task.Result : throw new InvalidOperationException("No cumulative snapshot is open");
+        }
+        catch (AggregateException e)
+        {
+          throw e.InnerException;
+        }
+      }
+    }
 
     private Task Change(string what, Action<CumulativeSnapshot> change)
     {
