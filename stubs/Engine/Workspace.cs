@@ -90,6 +90,7 @@ namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
 
     public string SessionId { get; }
     public UnitTestPersistentElementId ElementId { get; }
+    public UnitTestPersistentElementId PersistentElementId => ElementId;
     public override bool Equals(object obj) => obj is UnitTestSessionTestId other && other.SessionId == SessionId && Equals(other.ElementId, ElementId);
     public override int GetHashCode() => SessionId.GetHashCode() * 31 + ElementId.GetHashCode();
   }
@@ -108,6 +109,7 @@ namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
     Task RemoveElementsDataAsync(ProgressId progress, string sessionId, IReadOnlyCollection<UnitTestPersistentElementId> elementIds);
     Task RemoveSessionDataAsync(ProgressId progress, string sessionId);
     Task ClearAsync(ProgressId progress);
+    Task WhenIdle();
   }
 
   /// <summary>Which tests the coverage tree counts: all, a session's, or some tests of a session.</summary>
@@ -384,6 +386,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var root = XDocument.Load(path).Root;
       foreach (var module in root.Elements("Module"))
         Modules[(string) module.Attribute("Name")] = module.Elements("Statement").Select(StatementRecord.Read).ToList();
+      foreach (var file in root.Elements("File")) Checksums[(string) file.Attribute("Path")] = (string) file.Attribute("Md5");
       foreach (var test in root.Elements("Test"))
         Tests[new UnitTestSessionTestId((string) test.Attribute("Session"), UnitTestPersistentElementId.Parse((string) test.Attribute("Id")))] =
           new HashSet<string>(test.Elements("Hit").Select(hit => (string) hit.Attribute("Key")));
@@ -393,8 +396,19 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public Dictionary<string, List<StatementRecord>> Modules { get; } = new Dictionary<string, List<StatementRecord>>();
     public Dictionary<UnitTestSessionTestId, HashSet<string>> Tests { get; } = new Dictionary<UnitTestSessionTestId, HashSet<string>>();
 
+    /// <summary>Each source file's MD5 checksum when its statements were read (as a PDB records it at build time).</summary>
+    public Dictionary<string, string> Checksums { get; } = new Dictionary<string, string>();
+
+    public void RecordChecksums(IEnumerable<StatementRecord> statements)
+    {
+      foreach (var file in statements.Select(statement => statement.File).Distinct().Where(File.Exists))
+        using (var md5 = System.Security.Cryptography.MD5.Create())
+          Checksums[file] = string.Concat(md5.ComputeHash(File.ReadAllBytes(file)).Select(value => value.ToString("x2")));
+    }
+
     public void Save() => new XDocument(new XElement("CumulativeSnapshot",
       Modules.Select(module => new XElement("Module", new XAttribute("Name", module.Key), module.Value.Select(statement => statement.Write()))),
+      Checksums.Select(file => new XElement("File", new XAttribute("Path", file.Key), new XAttribute("Md5", file.Value))),
       Tests.Select(test => new XElement("Test", new XAttribute("Session", test.Key.SessionId), new XAttribute("Id", test.Key.ElementId.ToString()),
         test.Value.Select(key => new XElement("Hit", new XAttribute("Key", key))))))).Save(Path);
   }
@@ -457,9 +471,10 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         if (opened.Exception != null) throw opened.Exception.InnerException;
         var definition = Lifetimes.Define(myLifetime);
         var configurator = new SolutionBasedCoverageTreeConfigurator();
+        var coverage = new SnapshotCoverage(this, myChanged, configurator);
         var container = new ComponentContainer(myWorkspace.Components, definition.Lifetime,
           ComponentContainer.SelectTypes(myShell.Assemblies, typeof(SnapshotClientModelComponentAttribute)),
-          configurator, new SnapshotCoverage(this, myChanged, configurator), new ContainerInitializer());
+          configurator, coverage, new SnapshotDocumentsMarkup(this, coverage), new ContainerInitializer());
         container.CreateAll();
         myWorkspace.SnapshotContainer.SetValue(definition.Lifetime, container);
       }, tasks.GuardedMainThreadScheduler);
@@ -481,7 +496,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       }
     }
 
-    private Task Change(string what, Action<CumulativeSnapshot> change)
+    private Task Change(string what, Action<CumulativeSnapshot> change, bool rangesChanged = false)
     {
       var snapshot = Snapshot;
       lock (snapshot)
@@ -491,8 +506,15 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       }
       Log.Write("workspace", what);
       myChanged.Fire();
+      if (rangesChanged) RangesChanged.Fire();
       return Task.FromResult(true);
     }
+
+    /// <summary>Fires when the statements' ranges of the sources were read again.</summary>
+    internal SimpleSignal RangesChanged { get; } = new SimpleSignal(EternalLifetime.Instance, "CumulativeSnapshot.RangesChanged");
+
+    /// <summary>Resolves when no operation is running (they run as they are asked here).</summary>
+    public Task WhenIdle() => Task.FromResult(true);
 
     public ProgressId CreateProgressId(out Action removeProgress)
     {
@@ -519,7 +541,10 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         {
           var statements = root.Elements("Statement").ToDictionary(element => (string) element.Attribute("Index"), StatementRecord.Read);
           foreach (var module in statements.Values.GroupBy(statement => statement.Module).Where(module => !snapshot.Modules.ContainsKey(module.Key)))
+          {
             snapshot.Modules[module.Key] = module.ToList();
+            snapshot.RecordChecksums(module);
+          }
           foreach (var group in root.Elements("Group"))
           {
             var name = (string) group.Attribute("Name");
@@ -551,8 +576,12 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       {
         if (removeUnmatchedModules)
           foreach (var module in snapshot.Modules.Keys.Except(modules.Keys).ToList()) snapshot.Modules.Remove(module);
-        foreach (var module in modules) snapshot.Modules[module.Key] = module.Value;
-      });
+        foreach (var module in modules)
+        {
+          snapshot.Modules[module.Key] = module.Value;
+          snapshot.RecordChecksums(module.Value);
+        }
+      }, rangesChanged: true);
     }
 
     public Task RemoveInvalidSessionsDataAsync(ProgressId progress, IList<string> validSessionIds) =>
@@ -658,6 +687,16 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       }
     }
 
+    /// <summary>The id of a node by its path (its assembly, namespace, type and method names joined by '/').</summary>
+    internal CoverageNodeId IdOf(string path)
+    {
+      lock (myIds)
+      {
+        if (!myIds.TryGetValue(path, out var id)) myIds[path] = id = myIds.Count;
+        return new CoverageNodeId(id);
+      }
+    }
+
     private static CoverageTreeNode Find(CoverageTreeNode node, CoverageNodeId id) =>
       Equals(node.Id, id) ? node : node.Children.Select(child => Find(child, id)).FirstOrDefault(found => found != null);
 
@@ -709,11 +748,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         var root = Group("", "Total", Shared.CoverageTree.CoverageNodeKind.Root, Under(null).Concat(assemblies.Where(assembly => !placed.Contains(assembly.Name))));
         void Number(CoverageTreeNode node)
         {
-          lock (myIds)
-          {
-            if (!myIds.TryGetValue(node.Path, out var id)) myIds[node.Path] = id = myIds.Count;
-            node.Id = new CoverageNodeId(id);
-          }
+          node.Id = IdOf(node.Path);
           node.Children.ForEach(Number);
         }
         Number(root);
@@ -820,42 +855,6 @@ namespace JetBrains.dotCover.Workspace.Contract.Filtering
   }
 }
 
-namespace JetBrains.dotCover.Workspace.Contract.DocumentsMarkup
-{
-  /// <summary>A statement of a module, or a synthetic one (no module) that an edit made.</summary>
-  public class StatementId
-  {
-    public StatementId(string moduleId, int index)
-    {
-      ModuleId = moduleId;
-      Index = index;
-    }
-
-    public string ModuleId { get; }
-    public int Index { get; }
-    public override bool Equals(object obj) => obj is StatementId other && other.ModuleId == ModuleId && other.Index == Index;
-    public override int GetHashCode() => (ModuleId?.GetHashCode() ?? 0) * 397 ^ Index;
-    public override string ToString() => (ModuleId ?? "synthetic") + ":" + Index;
-  }
-
-  /// <summary>A source file's checksum, as the build recorded it.</summary>
-  public class DocumentChecksum
-  {
-    public const string AlgorithmId = "SHA1";
-
-    public DocumentChecksum(string algorithmId, byte[] bytes)
-    {
-      Algorithm = algorithmId;
-      Bytes = bytes;
-    }
-
-    public string Algorithm { get; }
-    public byte[] Bytes { get; }
-    public override bool Equals(object obj) => obj is DocumentChecksum other && other.Algorithm == Algorithm && other.Bytes.SequenceEqual(Bytes);
-    public override int GetHashCode() => Bytes.Aggregate(Algorithm.GetHashCode(), (hash, value) => hash * 31 + value);
-    public override string ToString() => Algorithm + ":" + string.Concat(Bytes.Select(value => value.ToString("x2")));
-  }
-}
 
 namespace JetBrains.dotCover.Shared.LightContainer
 {

@@ -63,6 +63,7 @@ namespace IdeShell
       CloseSolution();
       var solution = new Solution(path);
       mySolutionLifetime = Lifetimes.Define(myLifetime.Lifetime);
+      solution.Lifetime = mySolutionLifetime.Lifetime;
       Components.GetComponent<SettingsStore>().MountSolution(mySolutionLifetime.Lifetime, solution);
       solution.Components = new ComponentContainer(Components, mySolutionLifetime.Lifetime,
         ComponentContainer.SelectTypes(Assemblies, typeof(SolutionComponentAttribute)), solution);

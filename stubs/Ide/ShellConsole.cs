@@ -107,6 +107,8 @@ namespace IdeShell
         case "session" when words.Count == 3 && words[1] == "close":
           Solution.GetComponent<UnitTestSessionRepository>().Close(Solution.GetComponent<UnitTestSessionRepository>().Find(words[2]));
           return "";
+        case "doc" when words.Count >= 3:
+          return Doc(words);
         case "rd" when words.Count == 3 && words[1] == "tree":
           return RdTree(words[2]);
         case "rd" when words.Count >= 3:

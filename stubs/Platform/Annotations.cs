@@ -8,4 +8,7 @@ namespace JetBrains.Annotations
 
   [AttributeUsage(AttributeTargets.All)]
   public sealed class CanBeNullAttribute : Attribute { }
+
+  [AttributeUsage(AttributeTargets.All)]
+  public sealed class ItemNotNullAttribute : Attribute { }
 }

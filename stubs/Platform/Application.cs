@@ -225,5 +225,6 @@ namespace JetBrains.Application.Threading.Tasks
   public static class TaskEx
   {
     public static System.Threading.Tasks.Task<T> FromResult<T>(T value) => System.Threading.Tasks.Task.FromResult(value);
+    public static readonly System.Threading.Tasks.Task CompletedTask = System.Threading.Tasks.Task.FromResult(true);
   }
 }

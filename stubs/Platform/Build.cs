@@ -33,8 +33,30 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
 
   public class BuildRequest
   {
-    internal BuildRequest(Lifetime lifetime) { Projects = new CollectionEvents<ProjectBuildRequest>(lifetime, "BuildRequest.Projects"); }
+    private readonly List<Action<BuildRequest>> myContinuations = new List<Action<BuildRequest>>();
+
+    internal BuildRequest(Lifetime lifetime, bool buildAllProjects)
+    {
+      Projects = new CollectionEvents<ProjectBuildRequest>(lifetime, "BuildRequest.Projects");
+      BuildAllProjects = buildAllProjects;
+      HasErrors = new Property<bool>(lifetime, "BuildRequest.HasErrors");
+      HasCancelled = new Property<bool>(lifetime, "BuildRequest.HasCancelled");
+      Skipped = new Property<bool>(lifetime, "BuildRequest.Skipped");
+    }
+
     public CollectionEvents<ProjectBuildRequest> Projects { get; }
+    public bool BuildAllProjects { get; }
+    public IProperty<bool> HasErrors { get; }
+    public IProperty<bool> HasCancelled { get; }
+    public IProperty<bool> Skipped { get; }
+
+    /// <summary>Runs the action when the build ends, on the main thread.</summary>
+    public void ContinueWith(Lifetime lifetime, Action<BuildRequest> action) => myContinuations.Add(request => { if (!lifetime.IsTerminated) action(request); });
+
+    internal void Ended()
+    {
+      foreach (var continuation in myContinuations) continuation(this);
+    }
   }
 
   public interface ISolutionBuilder
@@ -73,7 +95,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
       }
       wanted.ForEach(Add);
       var definition = Lifetimes.Define(myLifetime);
-      var request = new BuildRequest(definition.Lifetime);
+      var request = new BuildRequest(definition.Lifetime, projects == null);
       return myLocks.Tasks.StartNew(myLifetime, Application.Threading.Tasks.Scheduling.MainGuard, () =>
       {
         RunningRequest.Value = request;
@@ -94,6 +116,8 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
         }
         Idle.Post(() =>
         {
+          request.HasErrors.Value = !succeeded;
+          request.Ended();
           RunningRequest.Value = null;
           definition.Terminate();
         });

@@ -114,6 +114,7 @@ namespace JetBrains.DataFlow
   public static class EternalLifetime
   {
     public static readonly Lifetime Instance = new Lifetime();
+    public static Lifetime Definition => Instance;
   }
 
   public static class StandardPreconditions
@@ -272,6 +273,20 @@ namespace JetBrains.DataFlow
       lifetime.AddAction(() => { if (Equals(property.Value, value)) property.Value = default(T); });
     }
 
+    public static ISignal<T> EnsureReadonly<T>(this Signal<T> signal, Lifetime lifetime, StandardPreconditions.ReadonlyToken token)
+    {
+      signal.Token = token;
+      return signal;
+    }
+
+    /// <summary>Fires a signal that only its owner, with the token, may fire.</summary>
+    public static void Fire<T>(this ISignal<T> signal, T value, StandardPreconditions.ReadonlyToken token)
+    {
+      var owned = (Signal<T>) signal;
+      if (owned.Token != token) throw new InvalidOperationException("Wrong token for " + owned.Name);
+      owned.FireCore(value);
+    }
+
     public static IProperty<T> EnsureReadonly<T>(this IProperty<T> property, StandardPreconditions.ReadonlyToken token)
     {
       ((Property<T>) property).Token = token;
@@ -289,6 +304,9 @@ namespace JetBrains.DataFlow
     public static void WhenTrue(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value) handler(valueLifetime); });
 
+    public static void WhenFalse(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (!value) handler(valueLifetime); });
+
     public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value != null) handler(valueLifetime, value); });
 
@@ -304,6 +322,9 @@ namespace JetBrains.DataFlow
 
     public static void LogFirings(this ISimpleSignal signal, Lifetime lifetime, ILogger logger) =>
       signal.Advise(lifetime, () => logger.Verbose("{0} fired", ((SimpleSignal) signal).Name));
+
+    public static ISimpleSignal EnsureReadonly(this SimpleSignal signal, Lifetime lifetime, StandardPreconditions.ReadonlyToken token) =>
+      ((ISimpleSignal) signal).EnsureReadonly(lifetime, token);
 
     public static ISimpleSignal EnsureReadonly(this ISimpleSignal signal, Lifetime lifetime, StandardPreconditions.ReadonlyToken token)
     {

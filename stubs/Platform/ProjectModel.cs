@@ -39,6 +39,7 @@ namespace JetBrains.ProjectModel
   public interface IProjectFile : IProjectItem
   {
     FileSystemPath Location { get; }
+    ProjectFileProperties Properties { get; }
   }
 
   public class ProjectFile : IProjectFile
@@ -47,7 +48,10 @@ namespace JetBrains.ProjectModel
     {
       ParentFolder = project;
       Location = FileSystemPath.Parse(path);
+      Properties = new ProjectFileProperties((Project) project);
     }
+
+    public ProjectFileProperties Properties { get; }
 
     public FileSystemPath Location { get; }
     public string Name => Location.Name;
@@ -183,6 +187,7 @@ namespace JetBrains.ProjectModel
     public FileSystemPath SolutionFilePath { get; }
     internal List<Project> Projects { get; set; }
     internal IdeShell.ComponentContainer Components { get; set; }
+    internal Lifetime Lifetime { get; set; } = EternalLifetime.Instance;
 
     /// <summary>Reads the .sln and each project's file: projects with name, path and GUID, nested in solution folders.</summary>
     internal List<Project> Read()
@@ -282,6 +287,37 @@ namespace JetBrains.ProjectModel.Properties.CSharp
 
 namespace JetBrains.ProjectModel
 {
+  public enum BuildAction
+  {
+    Compile,
+    None,
+  }
+
+  public static class BuildActionEx
+  {
+    public static bool IsCompile(this BuildAction action) => action == BuildAction.Compile;
+  }
+
+  public class ProjectFileProperties
+  {
+    private readonly Project myProject;
+    internal ProjectFileProperties(Project project) { myProject = project; }
+
+    /// <summary>A source file compiles in every target framework of its project.</summary>
+    public IEnumerable<Util.Pair<TargetFrameworkId, BuildAction>> GetBuildActions() =>
+      myProject.TargetFrameworkIds.Select(framework => Util.Pair.Of(framework, BuildAction.Compile));
+  }
+
+  public static class SolutionModelEx
+  {
+    public static Lifetime GetLifetime(this ISolution solution) => ((Solution) solution).Lifetime;
+    public static bool IsValid(this ISolution solution) => !((Solution) solution).Lifetime.IsTerminated;
+
+    /// <summary>The project's compile items: the *.cs files below its folder outside bin/ and obj/.</summary>
+    public static IEnumerable<IProjectFile> GetAllProjectFiles(this IProject project) =>
+      IdeShell.Execution.Roslyn.SourceFiles(System.IO.Path.GetDirectoryName(((Project) project).Path)).Select(file => ((Project) project).GetProjectFile(file));
+  }
+
   public static class SolutionDataContexts
   {
     public static IDataContext ToDataContext(this ISolution solution) => new SolutionDataContext(solution);
@@ -343,4 +379,14 @@ namespace JetBrains.Application.changes
     public ChangeManager(Lifetime lifetime) { Changed2 = new Signal<ChangeEventArgs>(lifetime, "ChangeManager.Changed2"); }
     public ISignal<ChangeEventArgs> Changed2 { get; }
   }
+}
+
+namespace JetBrains.ProjectModel.Search
+{
+  public class ProjectModelSearchNamespace { }
+}
+
+namespace JetBrains.ProjectModel.UI
+{
+  public class ProjectModelUiNamespace { }
 }

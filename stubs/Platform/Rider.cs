@@ -486,3 +486,64 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public IEnumerable<IUnitTestElement> Evaluate(IUnitTestElementCriterionEvaluator evaluator) => myElements;
   }
 }
+
+namespace JetBrains.Rider.Model
+{
+  [Flags]
+  public enum RdUnitTestStatus
+  {
+    NONE = 0,
+    PENDING = 1,
+    RUNNING = 2,
+    SUCCESS = 4,
+    FAILED = 8,
+    ABORTED = 16,
+    UNKNOWN = 32,
+    COVERING_TEST = 64,
+  }
+
+  public static class RdUnitTestStatusEx
+  {
+    public static bool Has(this RdUnitTestStatus status, RdUnitTestStatus flag) => (status & flag) == flag;
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.UI
+{
+  /// <summary>The unit-test window's state icons.</summary>
+  public static class UnitTestIconManager
+  {
+    public static JetBrains.UI.Icons.IconId GetStateImage(UnitTestStatus status, bool outdated) => new JetBrains.UI.Icons.IconId("UnitTest." + status + (outdated ? ".Outdated" : ""));
+  }
+}
+
+namespace JetBrains.ReSharper.Host.Features.UnitTesting
+{
+  using System.Collections.Generic;
+  using JetBrains.ReSharper.UnitTestFramework;
+  using JetBrains.Rider.Model;
+
+  /// <summary>The ids that the front end knows the tests by.</summary>
+  [ProjectModel.SolutionComponent]
+  public class RiderUnitTestElementRepository
+  {
+    private readonly Dictionary<UnitTestElementId, int> myIds = new Dictionary<UnitTestElementId, int>();
+
+    public int GetIndexByElement(IUnitTestElement element)
+    {
+      lock (myIds)
+      {
+        if (!myIds.TryGetValue(element.Id, out var id)) myIds[element.Id] = id = myIds.Count + 1;
+        return id;
+      }
+    }
+  }
+
+  public static class UnitTestStatusRdEx
+  {
+    public static RdUnitTestStatus ToRd(this UnitTestStatus status) =>
+      status == UnitTestStatus.Success ? RdUnitTestStatus.SUCCESS : status == UnitTestStatus.Failed ? RdUnitTestStatus.FAILED
+      : status == UnitTestStatus.Aborted ? RdUnitTestStatus.ABORTED : status == UnitTestStatus.Pending ? RdUnitTestStatus.PENDING
+      : status == UnitTestStatus.Running ? RdUnitTestStatus.RUNNING : RdUnitTestStatus.UNKNOWN;
+  }
+}

@@ -1,13 +1,8 @@
-// Stand-in for the IDE platform's documents and rich text (JetBrains.DocumentModel, JetBrains.UI.RichText).
+// Stand-in for the IDE platform's rich text (JetBrains.UI.RichText).
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Text;
-
-namespace JetBrains.DocumentModel
-{
-  public interface IDocument { }
-}
 
 namespace JetBrains.UI.RichText
 {
@@ -43,6 +38,18 @@ namespace JetBrains.UI.RichText
     }
 
     public override string ToString() => string.Concat(myParts.Select(part => part.Key));
+
+    public string ToHtml() => string.Concat(myParts.Select(part =>
+    {
+      var text = System.Net.WebUtility.HtmlEncode(part.Key);
+      return part.Value.FontStyle.HasFlag(FontStyle.Bold) ? "<b>" + text + "</b>" : text;
+    }));
+  }
+
+  public static class RichTextBlockToHtml
+  {
+    /// <summary>One line a block line; bold parts in &lt;b&gt;.</summary>
+    public static string ToHtml(RichTextBlock block) => string.Join("<br/>", block.Lines.Select(line => line.ToHtml()));
   }
 
   /// <summary>Lines of rich text.</summary>

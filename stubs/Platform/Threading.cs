@@ -18,16 +18,68 @@ namespace JetBrains.Application.Threading
     void ExecuteOrQueue(string name, Action action);
     void ExecuteOrQueue(Lifetime lifetime, string name, Action action);
     void ExecuteOrQueueEx(Lifetime lifetime, string name, Action action);
+    void QueueAt(Lifetime lifetime, string name, TimeSpan delay, Action action);
     GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null);
   }
 
   public interface IShellLocks : IThreading
   {
     IDisposable UsingReadLock();
+    ReentrancyGuard ReentrancyGuard { get; }
+  }
+
+  /// <summary>A read activity: its start and its end on the main thread, its work in the background; cancelled when interrupted.</summary>
+  public class InterruptableReadActivityThe
+  {
+    private readonly IShellLocks myLocks;
+    private readonly Func<bool> myInterrupted;
+
+    public InterruptableReadActivityThe(Lifetime lifetime, IShellLocks locks, Func<bool> interrupted)
+    {
+      myLocks = locks;
+      myInterrupted = interrupted;
+    }
+
+    public Action FuncStart { get; set; }
+    public Action FuncRun { get; set; }
+    public Action FuncCompleted { get; set; }
+    public Action FuncCancelled { get; set; }
+
+    public void DoStart() => myLocks.ExecuteOrQueue("InterruptableReadActivity", () =>
+    {
+      if (myInterrupted())
+      {
+        FuncCancelled?.Invoke();
+        return;
+      }
+      using (myLocks.UsingReadLock()) FuncStart?.Invoke();
+      myLocks.Tasks.Factory.StartNew(() => FuncRun?.Invoke()).ContinueWith(run =>
+      {
+        if (run.Exception != null || myInterrupted()) FuncCancelled?.Invoke();
+        else FuncCompleted?.Invoke();
+      }, myLocks.Tasks.GuardedMainThreadScheduler);
+    });
+  }
+
+  /// <summary>Where long read activities check that they may go on; nothing interrupts them here.</summary>
+  public static class InterruptableActivityCookie
+  {
+    public static void CheckAndThrow(object unused = null) { }
+  }
+
+  /// <summary>Asserts that the caller runs on the main thread, as the guarded code must.</summary>
+  public class ReentrancyGuard
+  {
+    public void AssertGuarded()
+    {
+      if (!Idle.IsMainThread) throw new InvalidOperationException("Not on the main thread");
+    }
   }
 
   public class ShellDispatcher
   {
+    public void BeginInvoke(string name, Action action, JetBrains.Util.Threading.Tasks.TaskPriority priority) => Idle.Post(action);
+
     public bool CheckAccess() => Idle.IsMainThread;
 
     public void AssertAccess()
@@ -43,6 +95,7 @@ namespace JetBrains.Application.Threading
 
     public TaskHost Tasks { get; } = new TaskHost();
     public ShellDispatcher Dispatcher { get; } = new ShellDispatcher();
+    public ReentrancyGuard ReentrancyGuard { get; } = new ReentrancyGuard();
 
     public IDisposable UsingReadLock()
     {
@@ -59,6 +112,10 @@ namespace JetBrains.Application.Threading
     public void ExecuteOrQueue(Lifetime lifetime, string name, Action action) => ExecuteOrQueue(name, () => { if (!lifetime.IsTerminated) action(); });
 
     public void ExecuteOrQueueEx(Lifetime lifetime, string name, Action action) => ExecuteOrQueue(lifetime, name, action);
+
+    /// <summary>Queues the action on the main thread once the delay has passed (a delay that the shell doesn't wait for).</summary>
+    public void QueueAt(Lifetime lifetime, string name, TimeSpan delay, Action action) =>
+      System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => Idle.Post(() => { if (!lifetime.IsTerminated) action(); }));
 
     public GroupingEvent CreateGroupingEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null)
     {
@@ -83,6 +140,8 @@ namespace JetBrains.Application.Threading.Tasks
     MainGuard,
     FreeThreaded,
     FileSystemOutOfOrder,
+    FairThreadPool,
+    FreeThread = FreeThreaded,
   }
 
   public class TaskHost
@@ -202,7 +261,7 @@ namespace JetBrains.Threading
       });
     }
 
-    public ISimpleSignal Outgoing { get; }
+    public SimpleSignal Outgoing { get; }
 
     public void FireIncoming() => Fire(true);
 
@@ -242,6 +301,8 @@ namespace JetBrains.Util.Threading
       UIThread,
       Arbitrary,
       AnyThread,
+      HelperThread,
+      DifferentThread,
     }
 
     private readonly object myLock = new object();

@@ -169,6 +169,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public string ProviderId => Provider.ID;
 
     public UnitTestPersistentElementId ToPersistent() => new UnitTestPersistentElementId(Id, ProjectId, TargetFrameworkId.UniqueString, ProviderId);
+    public static implicit operator string(UnitTestElementId id) => id.Id;
     public override bool Equals(object obj) => obj is UnitTestElementId other && Equals(other.ToPersistent(), ToPersistent());
     public override int GetHashCode() => ToPersistent().GetHashCode();
     public override string ToString() => Id;
@@ -190,6 +191,20 @@ namespace JetBrains.ReSharper.UnitTestFramework
   {
     public UnitTestElementDisposition(IEnumerable<UnitTestElementLocation> locations) { Locations = locations.ToList(); }
     public IList<UnitTestElementLocation> Locations { get; }
+  }
+
+  public class UnitTestNamespace
+  {
+    public UnitTestNamespace(string qualifiedName) { QualifiedName = qualifiedName; }
+    public string QualifiedName { get; }
+  }
+
+  public static class UnitTestElementPresentationEx
+  {
+    public static UnitTestNamespace GetNamespace(this IUnitTestElement element) =>
+      new UnitTestNamespace(element.Id.Id.Substring(0, Math.Max(0, element.Id.Id.LastIndexOf('.', element.Parent == null ? element.Id.Id.Length - 1 : element.Parent.Id.Id.Length - 1))));
+
+    public static string GetPresentation(this IUnitTestElement element, object parent, bool full) => full ? element.Id.Id : (element.Parent?.ShortName + "." + element.ShortName).TrimStart('.');
   }
 
   public interface IUnitTestElement
@@ -254,16 +269,17 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
   }
 
+  [Flags]
   public enum UnitTestStatus
   {
-    Unknown,
-    Pending,
-    Running,
-    Success,
-    Failed,
-    Aborted,
-    Inconclusive,
-    Ignored,
+    Unknown = 0,
+    Pending = 1,
+    Running = 2,
+    Success = 4,
+    Failed = 8,
+    Aborted = 16,
+    Inconclusive = 32,
+    Ignored = 64,
   }
 
   public class UnitTestStatusValue
@@ -271,6 +287,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     private readonly UnitTestStatus myStatus;
     public UnitTestStatusValue(UnitTestStatus status) { myStatus = status; }
     public UnitTestStatus GetCurrentStatus() => myStatus;
+    public UnitTestStatus GetResultStatus() => myStatus;
+    public bool Has(UnitTestStatus status) => (myStatus & status) != 0;
     public override string ToString() => myStatus.ToString();
   }
 
@@ -285,18 +303,36 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     public UnitTestStatusValue Status { get; }
     public string Message { get; }
+    public string ShortMessage => Message;
     public bool Outdated { get; }
+  }
+
+  public class UnitTestResultEventArgs
+  {
+    public UnitTestResultEventArgs(IUnitTestSession session, IUnitTestElement element)
+    {
+      Session = session;
+      Element = element;
+    }
+
+    public IUnitTestSession Session { get; }
+    public IUnitTestElement Element { get; }
   }
 
   public interface IUnitTestResultManager
   {
     UnitTestResult GetResult(IUnitTestElement element, IUnitTestSession session);
+    ISignal<UnitTestResultEventArgs> UnitTestResultUpdated { get; }
   }
 
   [SolutionComponent]
   public class UnitTestResultManager : IUnitTestResultManager
   {
     private readonly Dictionary<Pair<string, UnitTestElementId>, UnitTestResult> myResults = new Dictionary<Pair<string, UnitTestElementId>, UnitTestResult>();
+
+    public UnitTestResultManager(Lifetime lifetime) { UnitTestResultUpdated = new Signal<UnitTestResultEventArgs>(lifetime, "UnitTestResultManager.UnitTestResultUpdated"); }
+
+    public ISignal<UnitTestResultEventArgs> UnitTestResultUpdated { get; }
 
     public UnitTestResult GetResult(IUnitTestElement element, IUnitTestSession session)
     {
@@ -312,6 +348,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
     internal void SetResult(IUnitTestSession session, IUnitTestElement element, UnitTestResult result)
     {
       lock (myResults) myResults[Pair.Of(session.Id, element.Id)] = result;
+      UnitTestResultUpdated.Fire(new UnitTestResultEventArgs(session, element));
     }
   }
 
@@ -322,8 +359,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
   public interface IUnitTestElementManager
   {
-    ISimpleSignal UnitTestElementsCreated { get; }
-    ISimpleSignal UnitTestElementsRemoved { get; }
+    ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsCreated { get; }
+    ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsRemoved { get; }
+    ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsChanged { get; }
+    IUnitTestElement GetElementById(UnitTestElementId id);
+    IEnumerable<IUnitTestElement> GetElementsByPersistentIds(IEnumerable<UnitTestPersistentElementId> ids);
   }
 
   /// <summary>The solution's tests, read from the sources of each project and target framework when the solution opens or changes.</summary>
@@ -336,17 +376,27 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public UnitTestElementRepository(Lifetime lifetime, Solution solution, ChangeManager changeManager)
     {
       mySolution = solution;
-      UnitTestElementsCreated = new SimpleSignal(lifetime, "UnitTestElementManager.UnitTestElementsCreated");
-      UnitTestElementsRemoved = new SimpleSignal(lifetime, "UnitTestElementManager.UnitTestElementsRemoved");
+      UnitTestElementsCreated = new Signal<IEnumerable<IUnitTestElement>>(lifetime, "UnitTestElementManager.UnitTestElementsCreated");
+      UnitTestElementsRemoved = new Signal<IEnumerable<IUnitTestElement>>(lifetime, "UnitTestElementManager.UnitTestElementsRemoved");
+      UnitTestElementsChanged = new Signal<IEnumerable<IUnitTestElement>>(lifetime, "UnitTestElementManager.UnitTestElementsChanged");
       Explore();
       Task = System.Threading.Tasks.Task.FromResult(true);
       changeManager.Changed2.Advise(lifetime, _ => Explore());
     }
 
     public Task Task { get; }
-    public ISimpleSignal UnitTestElementsCreated { get; }
-    public ISimpleSignal UnitTestElementsRemoved { get; }
+    public ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsCreated { get; }
+    public ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsRemoved { get; }
+    public ISignal<IEnumerable<IUnitTestElement>> UnitTestElementsChanged { get; }
     public IReadOnlyList<UnitTestElement> Elements => myElements;
+
+    public IUnitTestElement GetElementById(UnitTestElementId id) => myElements.FirstOrDefault(element => element.Id.Equals(id));
+
+    public IEnumerable<IUnitTestElement> GetElementsByPersistentIds(IEnumerable<UnitTestPersistentElementId> ids)
+    {
+      var wanted = new HashSet<UnitTestPersistentElementId>(ids);
+      return myElements.Where(element => wanted.Contains(element.Id.ToPersistent())).ToList();
+    }
 
     public IEnumerable<IUnitTestElement> GetBy(IProject project) => myElements.Where(element => element.Id.Project == project);
 
@@ -367,8 +417,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
       var added = found.Where(element => !myElements.Contains(element)).ToList();
       foreach (var element in removed) element.Valid = false;
       myElements = found;
-      if (added.Count > 0) UnitTestElementsCreated.Fire();
-      if (removed.Count > 0) UnitTestElementsRemoved.Fire();
+      if (added.Count > 0) UnitTestElementsCreated.Fire(added);
+      if (removed.Count > 0) UnitTestElementsRemoved.Fire(removed);
     }
 
     private UnitTestElement Find(List<UnitTestElement> found, UnitTestElementId id, UnitTestElement parent, string shortName, TestInfo test)
@@ -397,6 +447,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
   public interface IUnitTestSessionRepository
   {
+    IUnitTestSession GetById(string id);
     ISignal<IUnitTestSession> SessionCreated { get; }
     ISignal<IUnitTestSession> SessionDestroyed { get; }
     ISignal<IEnumerable<IUnitTestSession>> SessionsLoaded { get; }
@@ -420,7 +471,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
       SessionDestroyed = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionDestroyed");
       SessionsLoaded = new Signal<IEnumerable<IUnitTestSession>>(lifetime, "UnitTestSessionRepository.SessionsLoaded");
       CurrentSession = new Property<UnitTestSession>(lifetime, "UnitTestSessionRepository.CurrentSession");
-      elements.UnitTestElementsRemoved.Advise(lifetime, () =>
+      elements.UnitTestElementsRemoved.Advise(lifetime, _ =>
       {
         foreach (var session in mySessions)
         foreach (var element in session.Elements.Where(element => !element.IsValid()).ToList())
@@ -480,6 +531,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
         new XAttribute("Id", session.Id), new XAttribute("Name", session.Name.Value),
         session.Elements.Select(element => new XElement("Test", new XAttribute("Id", element.Id.ToPersistent().ToString()))))))).Save(myFile);
     }
+
+    public IUnitTestSession GetById(string id) => mySessions.FirstOrDefault(session => session.Id == id);
 
     public UnitTestSession Find(string name) =>
       mySessions.FirstOrDefault(session => session.Name.Value == name) ?? throw new ArgumentException("No session " + name);

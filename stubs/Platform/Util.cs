@@ -34,6 +34,7 @@ namespace JetBrains.Util
     }
 
     public static bool IsVerboseEnabled(this ILogger logger) => false;
+    public static bool IsTraceEnabled(this ILogger logger) => false;
 
     public static void Trace(this ILogger logger, string format, params object[] args) => logger.Verbose(format, args);
   }
@@ -76,9 +77,16 @@ namespace JetBrains.Util
       EndOffset = endOffset;
     }
 
+    public static readonly TextRange InvalidRange = new TextRange(-1, -1);
+
     public int StartOffset { get; }
     public int EndOffset { get; }
     public int Length => EndOffset - StartOffset;
+    public bool IsEmpty => Length == 0;
+    public TextRange Shift(int offset) => new TextRange(StartOffset + offset, EndOffset + offset);
+    public TextRange ExtendRight(int length) => new TextRange(StartOffset, EndOffset + length);
+    public TextRange ExtendLeft(int length) => new TextRange(StartOffset - length, EndOffset);
+    public bool Contains(TextRange range) => StartOffset <= range.StartOffset && range.EndOffset <= EndOffset;
     public override string ToString() => "(" + StartOffset + ":" + EndOffset + ")";
   }
 
@@ -138,6 +146,8 @@ namespace JetBrains.Util
 
   public static class FileSystemDefinition
   {
+    public static readonly char DirectorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
+
     public static FileSystemPath GetTempPath() => FileSystemPath.Parse(System.IO.Path.GetTempPath());
 
     public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix, string unused)
@@ -180,12 +190,17 @@ namespace JetBrains.Util
       text.Aggregate(17, (hash, character) => unchecked(hash * 31 + character));
   }
 
-  public class OneToListMap<TKey, TValue>
+  public class OneToListMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, IList<TValue>>>
   {
     private readonly Dictionary<TKey, List<TValue>> myMap = new Dictionary<TKey, List<TValue>>();
     public void AddValue(TKey key, TValue value) => this[key].Add(value);
+    public void AddValueRange(TKey key, IEnumerable<TValue> values) => ((List<TValue>) this[key]).AddRange(values);
     public IList<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : myMap[key] = new List<TValue>();
+    public IEnumerable<TKey> Keys => myMap.Keys;
     public IEnumerable<TValue> Values => myMap.Values.SelectMany(values => values);
+    public IEnumerator<KeyValuePair<TKey, IList<TValue>>> GetEnumerator() =>
+      myMap.Select(pair => new KeyValuePair<TKey, IList<TValue>>(pair.Key, pair.Value)).ToList().GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public class OneToSetMap<TKey, TValue>
@@ -193,13 +208,17 @@ namespace JetBrains.Util
     private readonly Dictionary<TKey, HashSet<TValue>> myMap = new Dictionary<TKey, HashSet<TValue>>();
     public IEnumerable<TKey> Keys => myMap.Keys;
     public void Add(TKey key, TValue value) { if (!myMap.TryGetValue(key, out var values)) myMap[key] = values = new HashSet<TValue>(); values.Add(value); }
+    public void AddRange(TKey key, IEnumerable<TValue> values) { foreach (var value in values) Add(key, value); }
+    public IReadOnlyCollection<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : (IReadOnlyCollection<TValue>) new TValue[0];
     public void Remove(TKey key, TValue value) { if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key); }
     public void Clear() => myMap.Clear();
+    public void RemoveKey(TKey key) => myMap.Remove(key);
+    public int Count => myMap.Count;
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
     public bool ContainsPair(TKey key, TValue value) => myMap.TryGetValue(key, out var values) && values.Contains(value);
   }
 
-  public class JetHashSet<T> : HashSet<T>
+  public class JetHashSet<T> : HashSet<T>, IReadOnlySet<T>
   {
     public JetHashSet() { }
     public JetHashSet(IEnumerable<T> items) : base(items) { }
@@ -212,6 +231,9 @@ namespace JetBrains.Util
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TValue> create) =>
       dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create();
 
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> create) =>
+      dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create(key);
+
     /// <summary>Adds the entry for as long as the lifetime lasts.</summary>
     public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, DataFlow.Lifetime lifetime, TKey key, TValue value)
     {
@@ -221,12 +243,15 @@ namespace JetBrains.Util
 
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default(TValue);
+
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
   }
 
   public static class EmptyList<T>
   {
     public static readonly IList<T> InstanceList = new T[0];
-    public static readonly IList<T> Instance = InstanceList;
+    public static readonly T[] Instance = new T[0];
     public static readonly IEnumerable<T> Enumerable = InstanceList;
   }
 
@@ -250,13 +275,15 @@ namespace JetBrains.Util
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
     public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
     public static bool IsSingle<T>(this IEnumerable<T> items) => items.Take(2).Count() == 1;
-    public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
+    public static List<T> AsCollection<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+    public static bool IsEquivalentTo<T>(this IEnumerable<T> items, IEnumerable<T> others) => new HashSet<T>(items).SetEquals(others);
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
     public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
+    public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items) => items.OrderBy(item => item);
   }
 
   public static class EmptyAction<T>
@@ -354,4 +381,174 @@ namespace JetBrains.Common.WCF
 namespace JetBrains.Util.Extension
 {
   public static class UtilExtensionNamespace { }
+}
+
+namespace JetBrains.Util
+{
+  public interface IReadOnlySet<T> : IReadOnlyCollection<T>
+  {
+    bool Contains(T item);
+  }
+
+
+  public static class ArrayUtil
+  {
+    public static bool Equals(byte[] a, byte[] b) => a == null ? b == null : b != null && a.SequenceEqual(b);
+    public static int GetHashCode<T>(IList<T> items) => items.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
+  }
+
+  public class BinarySearchResult<T>
+  {
+    public BinarySearchResult(int notBelow, int notAbove)
+    {
+      NearestIndexNotBelowTargetOrCount = notBelow;
+      NearestIndexNotAboveTargetOrMinus1 = notAbove;
+    }
+
+    public int NearestIndexNotBelowTargetOrCount { get; }
+    public int NearestIndexNotAboveTargetOrMinus1 { get; }
+  }
+
+  public static class BinarySearchUtil
+  {
+    /// <summary>Searches a list sorted by <paramref name="compare"/> (an item's order against the target).</summary>
+    public static BinarySearchResult<T> BinarySearchEx<T>(this IList<T> items, Func<T, int> compare)
+    {
+      int low = 0, high = items.Count;
+      while (low < high)
+      {
+        var middle = (low + high) / 2;
+        if (compare(items[middle]) < 0) low = middle + 1;
+        else high = middle;
+      }
+      var notBelow = low;
+      high = items.Count;
+      while (low < high)
+      {
+        var middle = (low + high) / 2;
+        if (compare(items[middle]) <= 0) low = middle + 1;
+        else high = middle;
+      }
+      return new BinarySearchResult<T>(notBelow, low - 1);
+    }
+  }
+
+  public static class QuickSorter
+  {
+    public static void QuickSort<T>(IList<T> items, Comparison<T> comparison)
+    {
+      var sorted = items.ToList();
+      sorted.Sort(comparison);
+      for (var i = 0; i < sorted.Count; i++) items[i] = sorted[i];
+    }
+  }
+
+  public static class FileSystemPathParser
+  {
+    public static string Normalize(string path, bool unused) => Path.GetFullPath(path);
+  }
+
+  public static class EnumerableEx
+  {
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+
+    public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+      foreach (var item in items) collection.Add(item);
+    }
+  }
+}
+
+namespace JetBrains.Util.Collections
+{
+  public class EmptySet<T> : HashSet<T>, IReadOnlySet<T>
+  {
+    public static readonly EmptySet<T> Instance = new EmptySet<T>();
+  }
+}
+
+namespace JetBrains.Util.DataStructures
+{
+  public class ChunkHashMap<TKey, TValue> : Dictionary<TKey, TValue> { }
+  public class ChunkHashSet<T> : HashSet<T> { }
+}
+
+namespace JetBrains.Collections
+{
+  public class ChunkList<T> : List<T>
+  {
+    public ChunkList(bool unused) { }
+  }
+}
+
+namespace JetBrains.Collections.Viewable
+{
+  public class ViewableNamespace { }
+}
+
+namespace JetBrains.Util.Concurrency
+{
+  public interface ISync
+  {
+    void Acquire();
+    void Release();
+  }
+
+  public static class SyncEx
+  {
+    public static IDisposable Using(this ISync sync)
+    {
+      sync.Acquire();
+      return new Releaser(sync.Release);
+    }
+
+    private class Releaser : IDisposable
+    {
+      private readonly Action myRelease;
+      public Releaser(Action release) { myRelease = release; }
+      public void Dispose() => myRelease();
+    }
+  }
+}
+
+namespace JetBrains.Threading
+{
+  using JetBrains.Util.Concurrency;
+
+  public abstract class ReadWriteLock
+  {
+    public abstract ISync ReadLock { get; }
+    public abstract ISync WriteLock { get; }
+  }
+
+  public class ReentrantWriterPreferenceReadWriteLock : ReadWriteLock
+  {
+    private readonly System.Threading.ReaderWriterLockSlim myLock = new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion);
+    public override ISync ReadLock => new Sync(myLock.EnterReadLock, myLock.ExitReadLock);
+    public override ISync WriteLock => new Sync(myLock.EnterWriteLock, myLock.ExitWriteLock);
+
+    private class Sync : ISync
+    {
+      private readonly Action myAcquire;
+      private readonly Action myRelease;
+      public Sync(Action acquire, Action release)
+      {
+        myAcquire = acquire;
+        myRelease = release;
+      }
+      public void Acquire() => myAcquire();
+      public void Release() => myRelease();
+    }
+  }
+}
+
+namespace JetBrains.Util.Threading.Tasks
+{
+  public enum TaskPriority
+  {
+    Low,
+    Normal,
+    High,
+  }
 }

@@ -24,8 +24,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.Options
         new List<HighlightingMode>
         {
           HighlightingMode.OnlyMarkers,
-          HighlightingMode.OnlyLineHighlighter,
-          HighlightingMode.Both
+          HighlightingMode.OnlyFullLine,
+          HighlightingMode.MarkersAndFullLine
         }
       );
       AddBoolOption((HighlightingSettings s) => s.ConsiderUnitTestResultsInHighlightingColors,
@@ -40,8 +40,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.Options
     private static readonly IReadOnlyDictionary<HighlightingMode, string> ourHighlightingModeNames = new Dictionary<HighlightingMode, string>
     {
       { HighlightingMode.OnlyMarkers, "Markers in the left gutter" },
-      { HighlightingMode.OnlyLineHighlighter, "Line background" },
-      { HighlightingMode.Both, "Both markers and line background" }
+      { HighlightingMode.OnlyFullLine, "Line background" },
+      { HighlightingMode.MarkersAndFullLine, "Both markers and line background" }
     };
   }
 }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
 using JetBrains.Application;
+using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
 using JetBrains.DataFlow;
 using JetBrains.DocumentModel;
@@ -46,6 +47,52 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
         private readonly IProperty<bool> myConsiderTestResults;
         private readonly IDictionary<IDocument, DocumentHighlightersInfo> myDocumentsInfo;
         private Task myUpdateHighlightersTask;
+
+        public RiderCoverageHighlightingManager(
+            Lifetime lifetime,
+            ILogger logger,
+            IHighlightingAttributeRegistry highlightingAttributeRegistry,
+            ISimpleCoverageMarkerTooltipBuilder simpleCoverageMarkerTooltipBuilder,
+            IUnitTestsCoverageMarkerTooltipBuilder unitTestsCoverageMarkerTooltipBuilder,
+            IGlobalHighlightingState globalHighlightingState,
+            IShellLocks shellLocks,
+            ISettingsStore settingsStore,
+            IDocumentCoverageMarkupProvider documentCoverageMarkupProvider,
+            RiderMarkupHost riderMarkupHost)
+        {
+            myLifetime = lifetime;
+            myLogger = logger;
+            myHighlightingAttributeRegistry = highlightingAttributeRegistry;
+            mySimpleCoverageMarkerTooltipBuilder = simpleCoverageMarkerTooltipBuilder;
+            myUnitTestsCoverageMarkerTooltipBuilder = unitTestsCoverageMarkerTooltipBuilder;
+            myGlobalHighlightingState = globalHighlightingState;
+            myShellLocks = shellLocks;
+            myDocumentsInfo = new Dictionary<IDocument, DocumentHighlightersInfo>();
+            myUpdateHighlightersTask = Task.FromResult(true);
+
+            var settings = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+            myHighlightingMode = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.HighlightingMode);
+            myUseShapedMarkers = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.UseShapedMarkers);
+            myConsiderTestResults = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.ConsiderUnitTestResultsInHighlightingColors);
+
+            riderMarkupHost.MarkupAdapters.View(lifetime, (adapterLifetime, adapter) =>
+            {
+                var markupModelContributor = ((RiderMarkupModelAdapter) adapter).Contributor;
+                var document = markupModelContributor.DocumentMarkup.Document;
+                var documentCoverageMarkup = documentCoverageMarkupProvider.TryGetOrCreateCoverageMarkup(document, adapterLifetime);
+                if (documentCoverageMarkup == null)
+                    return;
+
+                adapterLifetime.AddAction(() => myDocumentsInfo.Remove(document));
+                documentCoverageMarkup.CoverageChanged.Advise(adapterLifetime, args => OnDocumentCoverageChanged(
+                    adapterLifetime, args.ChangedStatements, args.ChangedMethods, markupModelContributor, documentCoverageMarkup));
+
+                void FullUpdate() => OnDocumentCoverageChanged(adapterLifetime, null, null, markupModelContributor, documentCoverageMarkup);
+                myHighlightingMode.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
+                myGlobalHighlightingState.HighlightingEnabled.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
+                FullUpdate();
+            });
+        }
 
         private void OnDocumentCoverageChanged(
             Lifetime lifetime,
@@ -134,11 +181,11 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
                         var coverageInfo = pair.Second;
                         var statementId = coverageInfo.StatementInfo.StatementId;
 
-                        var needChangeBackgrounds = mode != HighlightingMode.LineMarkersOnly &&
+                        var needChangeBackgrounds = mode != HighlightingMode.OnlyMarkers &&
                                                     (!validDocumentInfo.StatementBackgrounds.ContainsKey(statementId)
                                                      || statementsToRemoveBackgrounds.Contains(statementId));
                         var needChangeLineMarkers =
-                        mode != HighlightingMode.BackgroundsOnly &&
+                        mode != HighlightingMode.OnlyFullLine &&
                         (!validDocumentInfo.StatementLineMarkers.ContainsKey(statementId)
                          || statementsToRemoveLineMarkers.Contains(statementId));
 
@@ -412,7 +459,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
             if (unitTestsCoverageDetails.Any())
             {
                 var allStatementsSafe =
-                    unitTestsCoverageDetails.All(info => info.StatementInfo.RangeStatus == StatementRangeStatus.Ok);
+                    unitTestsCoverageDetails.All(info => info.StatementInfo.RangeStatus == StatementRangeStatus.Normal);
                 var anyStatementOutdated = unitTestsCoverageDetails.Any(statement => statement.CoverageDetails.Outdated);
                 var coveredTestsCount = unitTestsCoverageDetails.Min(statement => statement.CoverageDetails.TotalTestsCount);
                 var notPassedTestsCount =
@@ -436,7 +483,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
             else
             {
                 var allStatementsSafe =
-                    statementsCoverageInfo.All(info => info.StatementInfo.RangeStatus == StatementRangeStatus.Ok);
+                    statementsCoverageInfo.All(info => info.StatementInfo.RangeStatus == StatementRangeStatus.Normal);
                 var coveredStatementsCount = statementsCoverageInfo.Count(info => info.CoverageDetails.IsCovered);
                 var uncoveredStatementsCount = statementsCoverageInfo.Count - coveredStatementsCount;
 

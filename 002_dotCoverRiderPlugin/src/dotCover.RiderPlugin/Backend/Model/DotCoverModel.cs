@@ -149,3 +149,87 @@ namespace JetBrains.Rider.Model
     }
   }
 }
+
+namespace JetBrains.Rider.Model
+{
+  public enum RdDotCoverLineMarkerShape
+  {
+    TRIANGLE,
+    SQUARE,
+    RECTANGLE
+  }
+
+  /// <summary>A coverage marker in the gutter, as the front end is sent it.</summary>
+  public class RdDotCoverLineMarkerModel : HighlighterModel
+  {
+    public RdDotCoverLineMarkerModel(RdDotCoverLineMarkerShape shape, bool faded, int layer, bool isExactRange, DocumentVersion documentVersion,
+      object properties, long id, string attributeId, int startOffset, int endOffset)
+      : base(layer, isExactRange, documentVersion, properties, id, attributeId, startOffset, endOffset)
+    {
+      Shape = shape;
+      Faded = faded;
+    }
+
+    public RdDotCoverLineMarkerShape Shape { get; }
+    public bool Faded { get; }
+  }
+
+  public class RdDotCoverCoveringTestsRequest
+  {
+    public RdDotCoverCoveringTestsRequest(long highlighterId, int receivedTestsCount)
+    {
+      HighlighterId = highlighterId;
+      ReceivedTestsCount = receivedTestsCount;
+    }
+
+    public long HighlighterId { get; }
+    public int ReceivedTestsCount { get; }
+  }
+
+  public class RdDotCoverCoveringTest
+  {
+    public RdDotCoverCoveringTest(int id, string @namespace, string presentation, string sessionName, RdUnitTestStatus status, bool outdated,
+      string shortMessage, IconModel icon)
+    {
+      Id = id;
+      Namespace = @namespace;
+      Presentation = presentation;
+      SessionName = sessionName;
+      Status = status;
+      Outdated = outdated;
+      ShortMessage = shortMessage;
+      Icon = icon;
+    }
+
+    public int Id { get; }
+    public string Namespace { get; }
+    public string Presentation { get; }
+    public string SessionName { get; }
+    public RdUnitTestStatus Status { get; }
+    public bool Outdated { get; }
+    public string ShortMessage { get; }
+    public IconModel Icon { get; }
+  }
+
+  public class RdDotCoverCoveringTestsRequestResult
+  {
+    public RdDotCoverCoveringTestsRequestResult(int coveringStatusCount, int outdatedCount, List<RdDotCoverCoveringTest> tests, bool hasMore)
+    {
+      CoveringStatusCount = coveringStatusCount;
+      OutdatedCount = outdatedCount;
+      Tests = tests;
+      HasMore = hasMore;
+    }
+
+    public int CoveringStatusCount { get; }
+    public int OutdatedCount { get; }
+    public List<RdDotCoverCoveringTest> Tests { get; }
+    public bool HasMore { get; }
+  }
+
+  public class RdDotCoverLineMarkerCoveringTestsProviderModel
+  {
+    public RdEndpoint<RdDotCoverCoveringTestsRequest, RdDotCoverCoveringTestsRequestResult> GetCoveringTests { get; } =
+      new RdEndpoint<RdDotCoverCoveringTestsRequest, RdDotCoverCoveringTestsRequestResult>();
+  }
+}

@@ -7,7 +7,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.Threading;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.DataFlow;
-using JetBrains.DataFlow.StandardPreconditions;
+using static JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.dotCover.Core.Workspaces.Model.Interface;
 using JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.Interface;
 using JetBrains.dotCover.Ide.Core.Workspaces.Model.Interface;

@@ -93,7 +93,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
             changeInfo.OldRange,
             changeInfo.NewRangeLength,
             changeInfo.NewTextIsEmpty,
-            calculateNextSyntheticStatementIndex: () => myNextSyntheticStatementIndex++,
+            getNextSyntheticStatementIndex: () => myNextSyntheticStatementIndex++,
             (JetHashSet<StatementId>)changedStatements);
         }
 

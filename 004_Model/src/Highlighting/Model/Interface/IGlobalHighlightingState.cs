@@ -1,0 +1,6 @@
+namespace JetBrains.dotCover.Ide.Core.Highlighting.Model.Interface
+{
+  public interface IGlobalHighlightingState : IHighlightingState
+  {
+  }
+}
