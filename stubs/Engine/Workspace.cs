@@ -46,7 +46,9 @@ namespace JetBrains.dotCover.Shared.Logging
   {
     public static void LogAggregatedException(this ILogger logger, AggregateException exception, bool unused = false)
     {
-      foreach (var inner in exception?.Flatten().InnerExceptions ?? Enumerable.Empty<Exception>()) logger.Error(inner);
+      // a cancelled operation is no error
+      foreach (var inner in exception?.Flatten().InnerExceptions ?? Enumerable.Empty<Exception>())
+        if (!(inner is OperationCanceledException)) logger.Error(inner);
     }
   }
 }
@@ -291,11 +293,17 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
 
   public interface IWorkspaceSignalReceiver { }
 
+  /// <summary>A workspace signal: the IDE receives it on the main thread.</summary>
   public class WorkspaceSignalId
   {
     private readonly ISimpleSignal mySignal;
     public WorkspaceSignalId(ISimpleSignal signal) { mySignal = signal; }
-    public void Advise(Lifetime lifetime, IWorkspaceSignalReceiver receiver, Action handler) => mySignal.Advise(lifetime, handler);
+
+    public void Advise(Lifetime lifetime, IWorkspaceSignalReceiver receiver, Action handler) =>
+      mySignal.Advise(lifetime, () => IdeShell.Idle.Post(() =>
+      {
+        if (!lifetime.IsTerminated) handler();
+      }));
   }
 
   public interface ILocalWorkspaceFactory : IWorkspaceFactory<ILocalWorkspace> { }

@@ -182,11 +182,31 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
     private readonly Dictionary<string, object> myExtensions = new Dictionary<string, object>();
     private long myNextId;
 
-    internal RiderMarkupModelAdapter(IDocument document, IEnumerable<IRiderHighlighterModelCreator> creators)
+    private readonly Dictionary<long, TextRange> myRanges = new Dictionary<long, TextRange>();
+
+    internal RiderMarkupModelAdapter(Lifetime lifetime, IDocument document, IEnumerable<IRiderHighlighterModelCreator> creators)
     {
       Document = document;
       myCreators = creators.OrderByDescending(creator => creator.Priority).ToList();
       Contributor = new RiderMarkupModelContributor(this);
+      document.DocumentChanged += OnDocumentChanged;
+      lifetime.AddAction(() => document.DocumentChanged -= OnDocumentChanged);
+    }
+
+    /// <summary>Where a highlighter's model is now: the front end moves it with the edits of the text, as the editor does.</summary>
+    public TextRange RangeOf(long id)
+    {
+      lock (myHighlighters) return myRanges[id];
+    }
+
+    private void OnDocumentChanged(object sender, EventArgs<DocumentChange> args)
+    {
+      var change = args.Value;
+      int Move(int offset) => offset < change.OldExtent.StartOffset ? offset
+        : offset >= change.OldExtent.EndOffset ? offset + change.NewLength - change.OldExtent.Length : change.OldExtent.StartOffset;
+      lock (myHighlighters)
+        foreach (var id in myRanges.Keys.ToList())
+          myRanges[id] = new TextRange(Move(myRanges[id].StartOffset), Move(myRanges[id].EndOffset));
     }
 
     public IDocument Document { get; }
@@ -204,6 +224,12 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
       }
     }
 
+    /// <summary>The extension made under a key's name, if any.</summary>
+    public object GetExtension(string name)
+    {
+      lock (myExtensions) return myExtensions.TryGetValue(name, out var extension) ? extension : null;
+    }
+
     public IHighlighter GetHighlighter(long id)
     {
       lock (myHighlighters) return myHighlighters.TryGetValue(id, out var highlighter) ? highlighter : null;
@@ -217,6 +243,7 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
         {
           myHighlighters.Remove(id);
           Models.Remove(id);
+          myRanges.Remove(id);
         }
         foreach (var highlighter in added)
         {
@@ -229,6 +256,7 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
           if (model == null) continue;
           myHighlighters[id] = highlighter;
           Models[id] = model;
+          myRanges[id] = new TextRange(model.StartOffset, model.EndOffset);
         }
       }
     }
@@ -243,7 +271,7 @@ namespace JetBrains.ReSharper.Host.Features.Daemon
       MarkupAdapters = new CollectionEvents<IRiderMarkupModelAdapter>(lifetime, "RiderMarkupHost.MarkupAdapters");
       var list = creators.ToList();
       editor.OpenDocuments.View(lifetime, (documentLifetime, document) =>
-        MarkupAdapters.Add(documentLifetime, new RiderMarkupModelAdapter(document, list)));
+        MarkupAdapters.Add(documentLifetime, new RiderMarkupModelAdapter(documentLifetime, document, list)));
     }
 
     public CollectionEvents<IRiderMarkupModelAdapter> MarkupAdapters { get; }

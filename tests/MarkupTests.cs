@@ -1,0 +1,71 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests
+{
+  public class MarkupTests
+  {
+    private static TestShell CoveredAndOpen()
+    {
+      var shell = new TestShell();
+      shell.Run("open Sample.sln");
+      shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
+      shell.Run("doc open Calculator/Calculator.cs");
+      return shell;
+    }
+
+    /// <summary>The markup without the highlighters' ids, which each update renews.</summary>
+    private static string Markup(TestShell shell) => Regex.Replace(shell.Run("doc markup Calculator/Calculator.cs"), "#[0-9]+ ", "").Replace("\r", "");
+
+    [Fact]
+    public void CoveredAndUncoveredLinesGetMarkersWithTheirTooltipsAndCoveringTests()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        Assert.Equal("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE\n" +
+          "lines 9-9 dotCover Code Marker (Uncovered) RECTANGLE\n" +
+          "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
+        Assert.Contains("<b>1</b> test<b> passed</b>", shell.Run("doc tooltip Calculator/Calculator.cs 5"));
+        Assert.Equal("Statement uncovered by tests", shell.Run("doc tooltip Calculator/Calculator.cs 10"));
+        Assert.Contains("Presentation=CalculatorTests.AddsTwoNumbers, SessionName=AddsTwoNumbers, Status=SUCCESS", shell.Run("doc tests Calculator/Calculator.cs 5"));
+      }
+    }
+
+    [Fact]
+    public void AnEditedStatementsMarkerFadesUntilItIsCoveredAgain()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        shell.Run("doc replace Calculator/Calculator.cs 'a + b' 'a - b'");
+        shell.Run("doc type Calculator/Calculator.cs 6 1 '    public int Zero() => 0;'");
+        Assert.Equal("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE faded\n" +
+          "lines 6-6 dotCover Code Marker (Uncovered) RECTANGLE faded\n" +
+          "lines 9-9 dotCover Code Marker (Uncovered) RECTANGLE\n" +
+          "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
+        Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("doc tooltip Calculator/Calculator.cs 5"));
+
+        shell.Run("doc save Calculator/Calculator.cs");
+        shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
+        Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered by Failed Tests) RECTANGLE\nlines 6-6 dotCover Code Marker (Uncovered) RECTANGLE\n", Markup(shell));
+      }
+    }
+
+    [Fact]
+    public void TheHighlightingModeAndTheSnapshotsHighlightingDecideWhatIsShown()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        shell.Run("options set RiderDotCoverHighlightingPageId 'Highlight code coverage using:' 'Line background'");
+        Assert.Equal("lines 5-5 dotCover Code Highlighter (Covered by Successful Tests)\n" +
+          "lines 9-9 dotCover Code Highlighter (Uncovered)\nlines 9-9 dotCover Code Highlighter (Uncovered)\n" +
+          "lines 10-10 dotCover Code Highlighter (Uncovered)", Markup(shell));
+        shell.Run("settings set HighlightingSettings.UseShapedMarkers true");
+        shell.Run("options set RiderDotCoverHighlightingPageId 'Highlight code coverage using:' 'Markers in the left gutter'");
+        Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE\nlines 9-9 dotCover Code Marker (Uncovered) TRIANGLE", Markup(shell));
+
+        shell.Run("rd set DotCoverModel.Workspaces[workspace1].Snapshot.Configuration.HighlightingEnabled false");
+        Assert.Equal("", Markup(shell));
+      }
+    }
+  }
+}
