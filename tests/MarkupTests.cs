@@ -15,7 +15,7 @@ namespace Tests
     }
 
     /// <summary>The markup without the highlighters' ids, which each update renews.</summary>
-    private static string Markup(TestShell shell) => Regex.Replace(shell.Run("doc markup Calculator/Calculator.cs"), "#[0-9]+ ", "").Replace("\r", "");
+    private static string Markup(TestShell shell) => Regex.Replace(shell.Run("rd markup Calculator/Calculator.cs"), "#[0-9]+ ", "").Replace("\r", "");
 
     [Fact]
     public void CoveredAndUncoveredLinesGetMarkersWithTheirTooltipsAndCoveringTests()
@@ -25,9 +25,46 @@ namespace Tests
         Assert.Equal("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE\n" +
           "lines 9-9 dotCover Code Marker (Uncovered) RECTANGLE\n" +
           "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
-        Assert.Contains("<b>1</b> test<b> passed</b>", shell.Run("doc tooltip Calculator/Calculator.cs 5"));
-        Assert.Equal("Statement uncovered by tests", shell.Run("doc tooltip Calculator/Calculator.cs 10"));
-        Assert.Contains("Presentation=CalculatorTests.AddsTwoNumbers, SessionName=AddsTwoNumbers, Status=SUCCESS", shell.Run("doc tests Calculator/Calculator.cs 5"));
+        Assert.Contains("<b>1</b> test<b> passed</b>", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
+        Assert.Equal("Statement uncovered by tests", shell.Run("rd tooltip Calculator/Calculator.cs 10"));
+        Assert.Contains("Presentation=CalculatorTests.AddsTwoNumbers, SessionName=AddsTwoNumbers, Status=SUCCESS", shell.Run("rd tests Calculator/Calculator.cs 5"));
+      }
+    }
+
+    [Fact]
+    public void ANewSnapshotFollowsTheHighlightingDefaultAndACrlfFileKeepsItsNormalMarkers()
+    {
+      using (var shell = new TestShell())
+      {
+        shell.Write("Calculator/Calculator.cs", "namespace Sample\r\n{\r\n  public class Calculator\r\n  {\r\n    public int Add(int a, int b) => a + b;\r\n\r\n" +
+          "    public int Divide(int a, int b)\r\n    {\r\n      if (b == 0) throw new System.DivideByZeroException();\r\n      return a / b;\r\n    }\r\n  }\r\n}\r\n");
+        shell.Run("settings set HighlightingSettings.HighlightingEnabledByDefault false");
+        shell.Run("open Sample.sln");
+        Assert.EndsWith("Value=null}", shell.Run("call IActiveWorkspaceTracker.ActiveWorkspace"));
+        shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
+        Assert.Contains("Value={Values=", shell.Run("call IActiveWorkspaceTracker.ActiveWorkspace"));
+        shell.Run("doc open Calculator/Calculator.cs");
+        Assert.EndsWith("Value=False}", shell.Run("call IGlobalHighlightingState.HighlightingEnabled"));
+        Assert.Equal("", Markup(shell));
+
+        shell.Run("rd set DotCoverModel.Workspaces[workspace1].Snapshot.Configuration.HighlightingEnabled true");
+        Assert.Equal("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE\n" +
+          "lines 9-9 dotCover Code Marker (Uncovered) RECTANGLE\n" +
+          "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
+      }
+    }
+
+    [Fact]
+    public void TheSolutionsSourceRootIsHandedToTheSnapshotWhileFilesMappingIsOn()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        var root = "[workspace] path mapping root: " + System.IO.Path.Combine(shell.SampleFolder, "Calculator");
+        Assert.Contains(root, shell.Log);
+        shell.Run("settings set GeneralSettingsKey.EnableSnapshotFilesMapping false");
+        Assert.EndsWith("[workspace] path mapping root: none", shell.Log.Trim());
+        shell.Run("settings set GeneralSettingsKey.EnableSnapshotFilesMapping true");
+        Assert.EndsWith(root, shell.Log.Trim());
       }
     }
 
@@ -42,7 +79,7 @@ namespace Tests
           "lines 6-6 dotCover Code Marker (Uncovered) RECTANGLE faded\n" +
           "lines 9-9 dotCover Code Marker (Uncovered) RECTANGLE\n" +
           "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
-        Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("doc tooltip Calculator/Calculator.cs 5"));
+        Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
 
         shell.Run("doc save Calculator/Calculator.cs");
         shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");

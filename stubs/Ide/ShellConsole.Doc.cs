@@ -1,4 +1,5 @@
-// The stand-in IDE shell's console, `doc` command: what the user does with a file of the open solution in Rider's editor.
+// The stand-in IDE shell's console, `doc` command: what the user does with a file of the open solution in Rider's editor; and
+// `rd markup|tooltip|tests`: what the front end shows and asks of the coverage markup of an open file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,17 +52,17 @@ namespace IdeShell
           return "";
         case "text" when words.Count == 3:
           return document.Text;
-        case "markup" when words.Count == 3:
+        case "markup" when words.Count == 3 && words[0] == "rd":
           // the highlighters that the front end is sent: coverage markers in the gutter and line backgrounds, with their lines
           var adapter = Markup(document);
           return string.Join(Environment.NewLine, adapter.Models.Values.OrderBy(model => adapter.RangeOf(model.Id).StartOffset).ThenBy(model => model.Id).Select(model =>
               "#" + model.Id + " lines " + LineOf(document, adapter.RangeOf(model.Id).StartOffset) + "-" + LineOf(document, adapter.RangeOf(model.Id).EndOffset) + " " + model.AttributeId +
               (model.GetType().GetProperty("Shape") is var shape && shape != null ? " " + shape.GetValue(model) : "") +
               (model.GetType().GetProperty("Faded")?.GetValue(model) is true ? " faded" : "")));
-        case "tooltip" when words.Count == 4:
+        case "tooltip" when words.Count == 4 && words[0] == "rd":
           // the front end's request for the tooltip of the marker on a line
           return Format(MarkupCall(document, "DOT_COVER_TOOLTIP_PROVIDER_KEY", "GetTooltip", MarkerAt(document, words[3])));
-        case "tests" when words.Count == 4:
+        case "tests" when words.Count == 4 && words[0] == "rd":
           // the front end's request for the tests that cover the statements of the marker on a line
           return Format(MarkupCall(document, "DOT_COVER_COVERING_TESTS_PROVIDER_KEY", "GetCoveringTests", MarkerAt(document, words[3]), 0));
         default:

@@ -109,6 +109,8 @@ namespace IdeShell
           return "";
         case "doc" when words.Count >= 3:
           return Doc(words);
+        case "rd" when words.Count >= 3 && (words[1] == "markup" || words[1] == "tooltip" || words[1] == "tests"):
+          return Doc(words);
         case "rd" when words.Count == 3 && words[1] == "tree":
           return RdTree(words[2]);
         case "rd" when words.Count >= 3:
