@@ -82,6 +82,12 @@ namespace JetBrains.dotCover.Workspace
 
 namespace JetBrains.dotCover.Workspace.Contract.UnitTesting
 {
+  /// <summary>The tests whose covered code changed in the assemblies built since their coverage was recorded.</summary>
+  public interface IOutdatedTestsProvider
+  {
+    Task<IEnumerable<UnitTestSessionTestId>> GetOutdatedTestsAsync();
+  }
+
   public class UnitTestSessionTestId
   {
     public UnitTestSessionTestId(string sessionId, UnitTestPersistentElementId elementId)

@@ -18,50 +18,106 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     Ended,
   }
 
+  public enum BuildSessionTarget
+  {
+    Build,
+    Rebuild,
+    Clean,
+  }
+
+  public static class BuildSessionTargetEx
+  {
+    public static bool IsBuilding(this BuildSessionTarget target) => target != BuildSessionTarget.Clean;
+  }
+
+  public enum SolutionBuilderRequestSilentMode
+  {
+    Default,
+    FailSilently,
+  }
+
+  /// <summary>How MSBuild would build; the Roslyn build here takes no such settings.</summary>
+  public class SolutionBuilderRequestAdvancedSettings
+  {
+    public SolutionBuilderRequestAdvancedSettings(BuildTools.Version2 toolsetVersion, int maxNodes, bool a, bool b, IEnumerable<BuildTools.GlobalProperty> globalProperties,
+      bool c, BuildTools.LoggerVerbosityLevel verbosity, bool d, bool e, bool f) { }
+  }
+
   public class ProjectBuildRequest
   {
     internal ProjectBuildRequest(Lifetime lifetime, IProject project)
     {
       Project = project;
       State = new Property<BuildRunState>(lifetime, "ProjectBuildRequest.State");
+      HasErrors = new Property<bool>(lifetime, "ProjectBuildRequest.HasErrors");
     }
 
     public IProject Project { get; }
     public IProperty<BuildRunState> State { get; }
+    public IProperty<bool> HasErrors { get; }
     public List<string> Errors { get; } = new List<string>();
   }
 
-  public class BuildRequest
+  public class SolutionBuilderRequest
   {
-    private readonly List<Action<BuildRequest>> myContinuations = new List<Action<BuildRequest>>();
+    private readonly List<Action<SolutionBuilderRequest>> myContinuations = new List<Action<SolutionBuilderRequest>>();
+    private bool myEnded;
 
-    internal BuildRequest(Lifetime lifetime, bool buildAllProjects)
+    internal SolutionBuilderRequest(LifetimeDefinition definition, BuildSessionTarget target, List<Project> projects, bool buildAllProjects, bool forUnitTests)
     {
-      Projects = new CollectionEvents<ProjectBuildRequest>(lifetime, "BuildRequest.Projects");
+      Definition = definition;
+      BuildSessionTarget = target;
+      ProjectsToBuild = projects;
+      ForUnitTests = forUnitTests;
+      Projects = new CollectionEvents<ProjectBuildRequest>(definition.Lifetime, "SolutionBuilderRequest.Projects");
       BuildAllProjects = buildAllProjects;
-      HasErrors = new Property<bool>(lifetime, "BuildRequest.HasErrors");
-      HasCancelled = new Property<bool>(lifetime, "BuildRequest.HasCancelled");
-      Skipped = new Property<bool>(lifetime, "BuildRequest.Skipped");
+      HasErrors = new Property<bool>(definition.Lifetime, "SolutionBuilderRequest.HasErrors");
+      HasCancelled = new Property<bool>(definition.Lifetime, "SolutionBuilderRequest.HasCancelled");
+      Skipped = new Property<bool>(definition.Lifetime, "SolutionBuilderRequest.Skipped");
     }
 
+    internal LifetimeDefinition Definition { get; }
+    internal List<Project> ProjectsToBuild { get; }
+    internal bool ForUnitTests { get; }
+    internal bool IsAborted { get; private set; }
+    public Guid RequestId { get; } = Guid.NewGuid();
+    public Lifetime Lifetime => Definition.Lifetime;
+    public BuildSessionTarget BuildSessionTarget { get; }
     public CollectionEvents<ProjectBuildRequest> Projects { get; }
     public bool BuildAllProjects { get; }
     public IProperty<bool> HasErrors { get; }
     public IProperty<bool> HasCancelled { get; }
     public IProperty<bool> Skipped { get; }
 
-    /// <summary>Runs the action when the build ends, on the main thread.</summary>
-    public void ContinueWith(Lifetime lifetime, Action<BuildRequest> action) => myContinuations.Add(request => { if (!lifetime.IsTerminated) action(request); });
+    /// <summary>Runs the action when the build ends (at once when it has), on the main thread.</summary>
+    public void ContinueWith(Lifetime lifetime, Action<SolutionBuilderRequest> action)
+    {
+      void Continuation(SolutionBuilderRequest request)
+      {
+        if (!lifetime.IsTerminated) action(request);
+      }
+      if (myEnded) Continuation(this);
+      else myContinuations.Add(Continuation);
+    }
+
+    /// <summary>Cancels the build: the projects not built yet are not.</summary>
+    public void Abort() => IsAborted = true;
 
     internal void Ended()
     {
+      myEnded = true;
       foreach (var continuation in myContinuations) continuation(this);
     }
   }
 
   public interface ISolutionBuilder
   {
-    IProperty<BuildRequest> RunningRequest { get; }
+    /// <summary>The running build, or the last one once it ended.</summary>
+    IProperty<SolutionBuilderRequest> RunningRequest { get; }
+    SolutionBuilderRequest TryGetCurrentRunningRequest();
+    SolutionBuilderRequest CreateBuildRequest(BuildSessionTarget target, IEnumerable<IProject> projects, SolutionBuilderRequestSilentMode silentMode,
+      SolutionBuilderRequestAdvancedSettings advancedSettings);
+    void ExecuteBuildRequest(SolutionBuilderRequest request);
   }
 
   /// <summary>Builds projects one after another, those they reference first; a project with errors fails the build.</summary>
@@ -71,19 +127,29 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     private readonly Lifetime myLifetime;
     private readonly Solution mySolution;
     private readonly IShellLocks myLocks;
+    private SolutionBuilderRequest myCurrent;
 
     public SolutionBuilder(Lifetime lifetime, Solution solution, IShellLocks locks)
     {
       myLifetime = lifetime;
       mySolution = solution;
       myLocks = locks;
-      RunningRequest = new Property<BuildRequest>(lifetime, "SolutionBuilder.RunningRequest");
+      RunningRequest = new Property<SolutionBuilderRequest>(lifetime, "SolutionBuilder.RunningRequest");
     }
 
-    public IProperty<BuildRequest> RunningRequest { get; }
+    public IProperty<SolutionBuilderRequest> RunningRequest { get; }
+
+    public SolutionBuilderRequest TryGetCurrentRunningRequest() => myCurrent;
+
+    public SolutionBuilderRequest CreateBuildRequest(BuildSessionTarget target, IEnumerable<IProject> projects, SolutionBuilderRequestSilentMode silentMode,
+      SolutionBuilderRequestAdvancedSettings advancedSettings) => Create(projects?.Cast<Project>(), target, false);
+
+    public void ExecuteBuildRequest(SolutionBuilderRequest request) => Execute(request);
 
     /// <summary>Builds the projects (all of the solution when none are given) and what they reference; the result tells whether all built.</summary>
-    public Task<bool> Build(IEnumerable<Project> projects = null)
+    public Task<bool> Build(IEnumerable<Project> projects = null, bool forUnitTests = false) => Execute(Create(projects, BuildSessionTarget.Build, forUnitTests));
+
+    private SolutionBuilderRequest Create(IEnumerable<Project> projects, BuildSessionTarget target, bool forUnitTests)
     {
       var wanted = (projects ?? mySolution.Projects).Select(project => project.Current).ToList();
       var ordered = new List<Project>();
@@ -94,16 +160,21 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
         ordered.Add(project);
       }
       wanted.ForEach(Add);
-      var definition = Lifetimes.Define(myLifetime);
-      var request = new BuildRequest(definition.Lifetime, projects == null);
+      return new SolutionBuilderRequest(Lifetimes.Define(myLifetime), target, ordered, projects == null, forUnitTests);
+    }
+
+    private Task<bool> Execute(SolutionBuilderRequest request)
+    {
+      var definition = request.Definition;
       return myLocks.Tasks.StartNew(myLifetime, Application.Threading.Tasks.Scheduling.MainGuard, () =>
       {
+        myCurrent = request;
         RunningRequest.Value = request;
-        return ordered.Select(project => new ProjectBuildRequest(definition.Lifetime, project)).ToList();
+        return request.ProjectsToBuild.Select(project => new ProjectBuildRequest(definition.Lifetime, project)).ToList();
       }).ContinueWith(started =>
       {
         var succeeded = true;
-        foreach (var projectRequest in started.Result)
+        foreach (var projectRequest in started.Result.TakeWhile(_ => !request.IsAborted))
         {
           var project = (Project) projectRequest.Project;
           Idle.Post(() => request.Projects.Add(projectRequest));
@@ -112,18 +183,55 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
             projectRequest.Errors.AddRange(IdeShell.Execution.Roslyn.Build(project.ToSourceProject(), project.GetOutputFilePath(framework).FullPath));
           Log.Write("build", project.Name + (projectRequest.Errors.Count == 0 ? ": succeeded" : ": failed\n" + string.Join("\n", projectRequest.Errors.Distinct())));
           succeeded &= projectRequest.Errors.Count == 0;
+          var hasErrors = projectRequest.Errors.Count > 0;
+          Idle.Post(() => projectRequest.HasErrors.Value = hasErrors);
           Idle.Post(() => projectRequest.State.Value = BuildRunState.Ended);
         }
+        if (request.IsAborted) Log.Write("build", "cancelled");
         Idle.Post(() =>
         {
           request.HasErrors.Value = !succeeded;
+          request.HasCancelled.Value = request.IsAborted;
+          myCurrent = null;
           request.Ended();
-          RunningRequest.Value = null;
           definition.Terminate();
         });
-        return succeeded;
+        return succeeded && !request.IsAborted;
       }, myLocks.Tasks.Scheduler);
     }
+  }
+}
+
+namespace JetBrains.ProjectModel.BuildTools
+{
+  public class Version2
+  {
+  }
+
+  public class GlobalProperty
+  {
+  }
+
+  public enum LoggerVerbosityLevel
+  {
+    Quiet,
+    Minimal,
+    Normal,
+  }
+}
+
+namespace JetBrains.ReSharper.Host.Features.Toolset
+{
+  public class BuildTool
+  {
+    public ProjectModel.BuildTools.Version2 Version { get; }
+  }
+
+  /// <summary>Rider's MSBuild toolset: there is none here, the Roslyn build stands for it.</summary>
+  [ProjectModel.SolutionComponent]
+  public class RiderSolutionToolset
+  {
+    public BuildTool CurrentBuildTool => null;
   }
 }
 

@@ -310,15 +310,18 @@ namespace JetBrains.DataFlow
     public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value != null) handler(valueLifetime, value); });
 
-    /// <summary>Runs the handler each time the property takes the value.</summary>
-    public static void When<T>(this IProperty<T> property, Lifetime lifetime, T value, Action<T> handler) =>
-      property.Change.Advise(lifetime, args => { if (Equals(args.New, value)) handler(args.New); });
+    /// <summary>Runs the handler while the property has the value, with a lifetime that ends when it changes.</summary>
+    public static void When<T>(this IProperty<T> property, Lifetime lifetime, T value, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, current) => { if (Equals(current, value)) handler(valueLifetime); });
 
     public static void ForEachValue_NotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.WhenNotNull(lifetime, handler);
 
     public static void FlowInto<T, TTarget>(this IProperty<T> source, Lifetime lifetime, IProperty<TTarget> target, Func<T, TTarget> convert) =>
       source.Change.Advise(lifetime, args => target.Value = convert(args.New));
+
+    public static void LogFirings<T>(this ISignal<T> signal, Lifetime lifetime, ILogger logger) =>
+      signal.Advise(lifetime, value => logger.Verbose("{0} fired: {1}", ((Signal<T>) signal).Name, value));
 
     public static void LogFirings(this ISimpleSignal signal, Lifetime lifetime, ILogger logger) =>
       signal.Advise(lifetime, () => logger.Verbose("{0} fired", ((SimpleSignal) signal).Name));
@@ -392,6 +395,15 @@ namespace JetBrains.DataFlow
 
   public static class PropertyBinding
   {
+    /// <summary>Keeps the result the function of the two properties' values.</summary>
+    public static void Create2<TA, TB, TResult>(Lifetime lifetime, IProperty<TA> a, IProperty<TB> b, IProperty<TResult> result, Func<TA, TB, TResult> function)
+    {
+      void Update() => result.Value = function(a.Value, b.Value);
+      a.Change.Advise(lifetime, _ => Update());
+      b.Change.Advise(lifetime, _ => Update());
+      Update();
+    }
+
     public static readonly IProperty<bool> True = new Property<bool>(EternalLifetime.Instance, "PropertyBinding.True", true);
 
     public static void CreateBidirectional<T>(Lifetime lifetime, IProperty<T> a, IProperty<T> b) =>
@@ -456,6 +468,7 @@ namespace JetBrains.DataFlow
     void Add(T item);
     void Add(Lifetime lifetime, T item);
     bool Remove(T item);
+    IProperty<bool> CreateIsEmpty(Lifetime lifetime);
   }
 
   public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }

@@ -396,13 +396,45 @@ namespace JetBrains.Rider.Model
   public class RdUnitTestSession : RdBindableBase
   {
     public RdProperty<RdUnitTestSelection> Selection { get; } = new RdProperty<RdUnitTestSelection>();
+
+    /// <summary>The id of the session's continuous testing mode (of the available ones), 0 when it is off.</summary>
+    public RdProperty<int> ContinuousTestingMode { get; } = new RdProperty<int>();
     public override void Print(PrettyPrinter printer) => printer.Print("RdUnitTestSession (selection = " + Selection.Value + ")");
+  }
+
+  public class RdContinuousTestingModeDescriptor
+  {
+    public RdContinuousTestingModeDescriptor(int id, string name, IconModel icon)
+    {
+      Id = id;
+      Name = name;
+      Icon = icon;
+    }
+
+    public int Id { get; }
+    public string Name { get; }
+    public IconModel Icon { get; }
+    public override string ToString() => Id + " " + Name + " (" + Icon + ")";
+  }
+
+  public enum RdContinuousTestingTriggerMode
+  {
+    OnBuild,
+    OnSave,
+  }
+
+  /// <summary>What the front end offers for continuous testing: the run modes and the trigger.</summary>
+  public class RdContinuousTestingProperties
+  {
+    public RdList<RdContinuousTestingModeDescriptor> AvailableRunModes { get; } = new RdList<RdContinuousTestingModeDescriptor>();
+    public RdProperty<RdContinuousTestingTriggerMode> TriggerMode { get; } = new RdProperty<RdContinuousTestingTriggerMode>();
   }
 
   /// <summary>The host's unit-test model: the sessions that the front end shows, by name.</summary>
   public class RdUnitTestModel : RdExtBase
   {
     public RdMap<string, RdUnitTestSession> Sessions { get; } = new RdMap<string, RdUnitTestSession>();
+    public RdContinuousTestingProperties ContinuousTestingProperties { get; } = new RdContinuousTestingProperties();
     protected override long SerializationHash => 0x556E697454657374L;
     protected override Action<ISerializers> Register => serializers => { };
     public override void Print(PrettyPrinter printer) => printer.Print("RdUnitTestModel (" + Sessions.Count + " sessions)");
@@ -456,6 +488,12 @@ namespace JetBrains.ReSharper.Host.Features.UnitTesting
       {
         var descriptor = descriptors[session] = new RiderUnitTestSessionDescriptor(session, new RdUnitTestSession());
         model.Sessions.Add(session.Lifetime, session.Name.Value, descriptor.RdSession);
+        // the session's continuous testing, as the front end's toolbar turns it on in a mode or off
+        descriptor.RdSession.ContinuousTestingMode.View(session.Lifetime, (_, id) =>
+        {
+          session.ContinuousTestingMode.Value = UnitTestFramework.ContinuousTesting.ContinuousTestingMode.ById(id);
+          session.ContinuousTestingIsOn.Value = id != 0;
+        });
         session.Lifetime.AddAction(() => descriptors.Remove(session));
       });
       sessions.CurrentSession.Change.Advise(lifetime, args =>
@@ -482,8 +520,13 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public class UnitTestElements
   {
     private readonly IList<IUnitTestElement> myElements;
+    private readonly Criteria.IUnitTestElementCriterion myCriterion;
     public UnitTestElements(IList<IUnitTestElement> elements) { myElements = elements; }
+    public UnitTestElements(Criteria.IUnitTestElementCriterion criterion) { myCriterion = criterion; }
     public IEnumerable<IUnitTestElement> Evaluate(IUnitTestElementCriterionEvaluator evaluator) => myElements;
+
+    /// <summary>The elements, or the tests of a session that the criterion takes.</summary>
+    internal IEnumerable<IUnitTestElement> Of(Session.IUnitTestSession session) => myElements ?? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(session.Elements, myCriterion.Matches));
   }
 }
 

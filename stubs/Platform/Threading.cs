@@ -26,6 +26,7 @@ namespace JetBrains.Application.Threading
   {
     IDisposable UsingReadLock();
     ReentrancyGuard ReentrancyGuard { get; }
+    void Queue(Lifetime lifetime, string name, Action action);
   }
 
   /// <summary>A read activity: its start and its end on the main thread, its work in the background; cancelled when interrupted.</summary>
@@ -113,6 +114,8 @@ namespace JetBrains.Application.Threading
 
     public void ExecuteOrQueueEx(Lifetime lifetime, string name, Action action) => ExecuteOrQueue(lifetime, name, action);
 
+    public void Queue(Lifetime lifetime, string name, Action action) => Idle.Post(() => { if (!lifetime.IsTerminated) action(); });
+
     /// <summary>Queues the action on the main thread once the delay has passed (a delay that the shell doesn't wait for).</summary>
     public void QueueAt(Lifetime lifetime, string name, TimeSpan delay, Action action) =>
       System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => Idle.Post(() => { if (!lifetime.IsTerminated) action(); }));
@@ -153,6 +156,8 @@ namespace JetBrains.Application.Threading.Tasks
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       StartNew<bool>(lifetime, scheduling, () => { action(); return true; });
+
+    public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<Task<T>> action) => StartNew<Task<T>>(lifetime, scheduling, action).Unwrap();
 
     public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> action) =>
       new TaskFactory(scheduling == Scheduling.MainGuard ? GuardedMainThreadScheduler : Scheduler).StartNew(() =>

@@ -81,7 +81,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     public static UnitTestHost Instance { get; private set; }
 
-    public IHostProvider GetProvider(string id) => myProviders.First(provider => provider.ID == id);
+    /// <summary>The provider of that id; null when the host has none.</summary>
+    public IHostProvider GetProvider(string id) => myProviders.FirstOrDefault(provider => provider.ID == id);
 
     public IHostProviderDescriptor GetProviderDescriptor(string id) => (IHostProviderDescriptor) GetProvider(id);
   }
@@ -323,6 +324,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
   {
     UnitTestResult GetResult(IUnitTestElement element, IUnitTestSession session);
     ISignal<UnitTestResultEventArgs> UnitTestResultUpdated { get; }
+    void MarkOutdated(IUnitTestElement element, IUnitTestSession session);
   }
 
   [SolutionComponent]
@@ -343,6 +345,13 @@ namespace JetBrains.ReSharper.UnitTestFramework
       if (element.Children.Count == 0) return new UnitTestResult(UnitTestStatus.Unknown, null, false);
       var results = element.Children.Select(child => GetResult(child, session)).ToList();
       return new UnitTestResult(results.Select(child => child.Status.GetCurrentStatus()).Max(), null, results.Any(child => child.Outdated));
+    }
+
+    /// <summary>The test's last result stands, marked outdated.</summary>
+    public void MarkOutdated(IUnitTestElement element, IUnitTestSession session)
+    {
+      var result = GetResult(element, session);
+      SetResult(session, element, new UnitTestResult(result.Status.GetCurrentStatus(), result.Message, true));
     }
 
     internal void SetResult(IUnitTestSession session, IUnitTestElement element, UnitTestResult result)
@@ -448,6 +457,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestSessionRepository
   {
     IUnitTestSession GetById(string id);
+    IEnumerable<IUnitTestSession> Query();
     ISignal<IUnitTestSession> SessionCreated { get; }
     ISignal<IUnitTestSession> SessionDestroyed { get; }
     ISignal<IEnumerable<IUnitTestSession>> SessionsLoaded { get; }
@@ -533,6 +543,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
 
     public IUnitTestSession GetById(string id) => mySessions.FirstOrDefault(session => session.Id == id);
+
+    public IEnumerable<IUnitTestSession> Query() => mySessions.ToList();
 
     public UnitTestSession Find(string name) =>
       mySessions.FirstOrDefault(session => session.Name.Value == name) ?? throw new ArgumentException("No session " + name);
@@ -738,6 +750,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
     ObservableCollection<IUnitTestElement> Elements { get; }
     IProperty<IUnitTestElementCriterion> Criterion { get; }
     IProperty<IUnitTestLaunch> Launch { get; }
+    IProperty<bool> ContinuousTestingIsOn { get; }
+    IProperty<ContinuousTesting.ContinuousTestingMode> ContinuousTestingMode { get; }
   }
 
   public class UnitTestSession : IUnitTestSession
@@ -749,6 +763,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
       Name = new Property<string>(definition.Lifetime, "UnitTestSession.Name", name);
       Criterion = new Property<IUnitTestElementCriterion>(definition.Lifetime, "UnitTestSession.Criterion", new ElementsCriterion(Elements.Contains));
       Launch = new Property<IUnitTestLaunch>(definition.Lifetime, "UnitTestSession.Launch");
+      ContinuousTestingIsOn = new Property<bool>(definition.Lifetime, "UnitTestSession.ContinuousTestingIsOn");
+      ContinuousTestingMode = new Property<ContinuousTesting.ContinuousTestingMode>(definition.Lifetime, "UnitTestSession.ContinuousTestingMode",
+        ContinuousTesting.ContinuousTestingMode.Off);
     }
 
     internal LifetimeDefinition Definition { get; }
@@ -758,6 +775,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
     public ObservableCollection<IUnitTestElement> Elements { get; } = new ObservableCollection<IUnitTestElement>();
     public IProperty<IUnitTestElementCriterion> Criterion { get; }
     public IProperty<IUnitTestLaunch> Launch { get; }
+    public IProperty<bool> ContinuousTestingIsOn { get; }
+    public IProperty<ContinuousTesting.ContinuousTestingMode> ContinuousTestingMode { get; }
     public override string ToString() => Name.Value;
   }
 }
@@ -915,6 +934,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     Building = 1,
     Running = 2,
     Stopped = 4,
+    Aborted = 8,
+    Finished = 16,
   }
 
   [Flags]
@@ -924,6 +945,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     Running = 1,
     Stopped = 2,
     Aborted = 4,
+    Starting = 8,
+    Error = 16,
+    Done = 32,
   }
 
   public static class LaunchStatusExtensions
@@ -935,6 +959,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
   {
     public void Info(string text) => Log.Write("launch", text);
     public void Error(string text) => Log.Write("launch", "error: " + text);
+    public void Info(string format, params object[] args) => Info(string.Format(format, args));
+    public void Error(string format, params object[] args) => Error(string.Format(format, args));
+    public void Verbose(string text) { }
   }
 
   public interface IUnitTestLaunch
@@ -946,6 +973,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     IHostProvider HostProvider { get; }
     IProperty<UnitTestLaunchStatus> Status { get; }
     IProperty<UnitTestLaunchStageStatus> StageStatus { get; }
+    void Abort();
+    void PutData<T>(Key<T> key, T value);
   }
 
   public class UnitTestLaunch : IUnitTestLaunch
@@ -962,6 +991,18 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
 
     internal LifetimeDefinition Definition { get; }
     internal bool IsAborted { get; set; }
+    internal System.Threading.CancellationTokenSource OnAbort { get; } = new System.Threading.CancellationTokenSource();
+    internal Dictionary<string, object> Data { get; } = new Dictionary<string, object>();
+
+    /// <summary>Stops the launch: no further stage or run starts, and a running stage hears it.</summary>
+    public void Abort()
+    {
+      Output.Info("Aborting");
+      IsAborted = true;
+      OnAbort.Cancel();
+    }
+
+    public void PutData<T>(Key<T> key, T value) => Data[key.Name] = value;
     public IUnitTestSession Session { get; }
     public ISolution Solution { get; }
     public Lifetime Lifetime => Definition.Lifetime;
@@ -1040,11 +1081,13 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     public void Abort(UnitTestSession session)
     {
       var launch = (UnitTestLaunch) session?.Launch.Value ?? throw new InvalidOperationException("No launch is running");
-      launch.Output.Info("Aborting");
-      launch.IsAborted = true;
+      launch.Abort();
     }
 
-    public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider)
+    /// <summary>Runs the tests in a new launch of the session, through its stages: the build and the discovery, which the
+    /// configurator may change, then the runs.</summary>
+    public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider,
+      Action<IUnitTestLaunch, IList<Stages.IUnitTestLaunchStage>> configurator = null)
     {
       var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().ToList();
       // a test that the host can't run is left out, as the IDE doesn't offer it
@@ -1064,15 +1107,21 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       launch.Status.Value = UnitTestLaunchStatus.Building;
       launch.StageStatus.Value = UnitTestLaunchStageStatus.Running;
       var controller = (TaskRunnerHostControllerBase) provider.CreateHostController(launch);
+      var stages = new List<Stages.IUnitTestLaunchStage>
+      {
+        new Stages.BuildStage(launch, provider.SuppressBuild() ? null : myBuilder, tests.Select(test => (Project) test.Id.Project).Distinct()),
+        new Stages.DiscoveryStage(),
+      };
+      configurator?.Invoke(launch, stages);
       var runs = tests.GroupBy(test => Pair.Of((Project) test.Id.Project, test.Id.TargetFrameworkId))
         .Select(run => new UnitTestRun(launch, run.Key.First, run.Key.Second, run.ToList())).ToList();
       myListener.AgentConnected.Advise(launch.Lifetime, agent => runs.FirstOrDefault(run => run.Id == agent.Key)?.Connected.TrySetResult(agent.Value));
       myLocks.Tasks.Factory.StartNew(() =>
       {
-        if (!provider.SuppressBuild() && !myBuilder.Build(runs.Select(run => run.Project).Distinct()).Result)
+        foreach (var stage in stages.TakeWhile(_ => !launch.IsAborted))
         {
-          launch.Output.Error("Build failed");
-          launch.IsAborted = true;
+          try { stage.Run(System.Threading.CancellationToken.None, launch.OnAbort.Token).Wait(); }
+          catch (Exception) { launch.IsAborted = true; }
         }
         launch.Status.Value = UnitTestLaunchStatus.Running;
         foreach (var run in runs.Where(run => !launch.IsAborted))
@@ -1097,7 +1146,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         controller.BeforeLaunchFinished().ContinueWith(_ => Idle.Post(() =>
         {
           launch.Output.Info("Launch finished");
-          launch.Status.Value = UnitTestLaunchStatus.Stopped;
+          launch.Status.Value = UnitTestLaunchStatus.Stopped | UnitTestLaunchStatus.Finished | (launch.IsAborted ? UnitTestLaunchStatus.Aborted : 0);
           launch.StageStatus.Value = UnitTestLaunchStageStatus.Stopped | (launch.IsAborted ? UnitTestLaunchStageStatus.Aborted : 0);
           session.Launch.Value = null;
           launch.Definition.Terminate();

@@ -284,6 +284,20 @@ namespace JetBrains.Util
 
     public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
     public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items) => items.OrderBy(item => item);
+
+    public static int IndexWhere<T>(this IList<T> items, Func<T, bool> predicate)
+    {
+      for (var i = 0; i < items.Count; i++)
+        if (predicate(items[i])) return i;
+      return -1;
+    }
+
+    /// <summary>Visits the item and, depth first, all below it.</summary>
+    public static void Dfs<T>(this T root, Func<T, IEnumerable<T>> children, Action<T> visit)
+    {
+      visit(root);
+      foreach (var child in children(root)) child.Dfs(children, visit);
+    }
   }
 
   public static class EmptyAction<T>

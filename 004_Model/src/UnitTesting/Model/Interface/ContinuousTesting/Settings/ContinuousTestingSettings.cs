@@ -2,7 +2,7 @@ using JetBrains.Application.Settings;
 
 namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting.Settings
 {
-    [SettingsKey(typeof(WellKnownRootKeys.EnvironmentSettings), "Continuous testing")]
+    [SettingsKey(typeof(Application.Settings.WellKnownRootKeys.EnvironmentSettings), "Continuous testing")]
     public class ContinuousTestingSettings
     {
         [SettingsEntry(true, "Show Status Bar Indicator")]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
+using JetBrains.Util;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
