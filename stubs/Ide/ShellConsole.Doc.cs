@@ -46,6 +46,8 @@ namespace IdeShell
           return "";
         case "save" when words.Count == 3:
           Solution.GetComponent<DocumentManagerOperations>().SaveDocument(document);
+          // the front end tells the plug-in's model that the user saved
+          ((IRdFireable) RdFind("DotCoverModel.IdeActionsNotifier.SaveActionPerformed")).Fire(JetBrains.Platform.RdFramework.RdVoid.Instance);
           return "";
         case "close" when words.Count == 3:
           editor.Close(document);

@@ -321,7 +321,7 @@ namespace JetBrains.DataFlow
       source.Change.Advise(lifetime, args => target.Value = convert(args.New));
 
     public static void LogFirings<T>(this ISignal<T> signal, Lifetime lifetime, ILogger logger) =>
-      signal.Advise(lifetime, value => logger.Verbose("{0} fired: {1}", ((Signal<T>) signal).Name, value));
+      signal.Advise(lifetime, value => logger.Verbose("{0} fired", ((Signal<T>) signal).Name));
 
     public static void LogFirings(this ISimpleSignal signal, Lifetime lifetime, ILogger logger) =>
       signal.Advise(lifetime, () => logger.Verbose("{0} fired", ((SimpleSignal) signal).Name));

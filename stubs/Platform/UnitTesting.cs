@@ -1120,7 +1120,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       {
         foreach (var stage in stages.TakeWhile(_ => !launch.IsAborted))
         {
-          try { stage.Run(System.Threading.CancellationToken.None, launch.OnAbort.Token).Wait(); }
+          try { stage.Run(launch.OnAbort.Token, launch.OnAbort.Token).Wait(); }
           catch (Exception) { launch.IsAborted = true; }
         }
         launch.Status.Value = UnitTestLaunchStatus.Running;

@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+  public class ContinuousTestingTests
+  {
+    /// <summary>A shell with the CalculatorTests session, covered once, in a continuous testing mode (by its id).</summary>
+    private static TestShell InMode(int mode)
+    {
+      var shell = new TestShell();
+      shell.Run("open Sample.sln");
+      shell.Run("action 5286 Sample.Tests.CalculatorTests");
+      shell.Run("rd set 'UnitTestModel.Sessions[CalculatorTests].ContinuousTestingMode' " + mode);
+      return shell;
+    }
+
+    private static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+
+    [Fact]
+    public void ABuildRunsAllTestsInRunAllAndOnlyNewAndOutdatedOnesInRunNewAndOutdated()
+    {
+      using (var shell = InMode(1))
+      {
+        Assert.Equal(new[] { "1 Run All Tests", "2 Run New and Outdated Tests", "3 Cover New and Outdated Tests" },
+          shell.Run("rd get UnitTestModel.ContinuousTestingProperties.AvailableRunModes").Split('\n').Where(line => line.StartsWith("  ")).Select(line => line.Trim().Split('(')[0].Trim()));
+        var before = shell.Log.Length;
+        shell.Run("build");
+        var log = shell.Log.Substring(before);
+        Assert.Contains("[launch] Process 2 test(s) in session CalculatorTests", log);
+        Assert.Contains("[launch] Sample.Tests.CalculatorTests.AddsTwoNumbers: passed", log);
+
+        shell.Run("rd set 'UnitTestModel.Sessions[CalculatorTests].ContinuousTestingMode' 2");
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.Contains("[launch] Nothing to run in session CalculatorTests", shell.Log.Substring(before));
+
+        shell.Run("rd set 'UnitTestModel.Sessions[CalculatorTests].ContinuousTestingMode' 0");
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.DoesNotContain("[launch]", shell.Log.Substring(before));
+      }
+      // Rider offers Cover New and Outdated only on Windows
+      using (var shell = new TestShell(windows: false))
+      {
+        shell.Run("open Sample.sln");
+        Assert.DoesNotContain("Cover New and Outdated", shell.Run("rd get UnitTestModel.ContinuousTestingProperties.AvailableRunModes"));
+      }
+    }
+
+    [Fact]
+    public void ASuspendedTriggerStartsNothingUntilItIsResumedOnce()
+    {
+      using (var shell = InMode(1))
+      {
+        shell.Run("call IContinuousTestingTriggerSuspender.Suspend");
+        var before = shell.Log.Length;
+        shell.Run("build");
+        var log = shell.Log.Substring(before);
+        Assert.Contains("Build event detected, but trigger is suspended now", log);
+        Assert.DoesNotContain("[launch]", log);
+
+        shell.Run("call IContinuousTestingTriggerSuspender.Resume");
+        Assert.Throws<ApplicationException>(() => shell.Run("call IContinuousTestingTriggerSuspender.Resume"));
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.Contains("[launch] Process 2 test(s) in session CalculatorTests", shell.Log.Substring(before));
+      }
+    }
+
+    [Fact]
+    public void OnSaveContinuousTestingBuildsByItselfRestartsWhenSavedAgainAndStopsAtCompileErrors()
+    {
+      using (var shell = InMode(1))
+      {
+        shell.Run("options set RiderDotCoverContinuousTestingPageId 'Automatically start tests in continuous testing sessions on:' Save");
+        Assert.EndsWith("= OnSave", shell.Run("settings get ContinuousTestingSettings.TriggerMode"));
+        shell.Run("doc open Calculator/Calculator.cs");
+        var before = shell.Log.Length;
+        shell.Run("start doc save Calculator/Calculator.cs");
+        shell.Run("doc save Calculator/Calculator.cs");
+        var log = shell.Log.Substring(before);
+        Assert.Contains("[launch] Aborting", log);
+        Assert.Equal(2, Count(log, "[launch] Process 2 test(s) in session CalculatorTests"));
+        Assert.Equal(1, Count(log, "[launch] Sample.Tests.CalculatorTests.AddsTwoNumbers: passed"));
+        // its own build doesn't trigger it
+        Assert.DoesNotContain("ContinuousTestingBuildTrigger.Fired", log);
+
+        shell.Run("doc replace Calculator/Calculator.cs 'a + b' 'a +'");
+        before = shell.Log.Length;
+        shell.Run("doc save Calculator/Calculator.cs");
+        log = shell.Log.Substring(before);
+        Assert.Contains("[launch] error: Build failed: The build of project Calculator failed", log);
+        Assert.DoesNotContain(": passed", log);
+      }
+    }
+  }
+}
