@@ -50,6 +50,30 @@ namespace Tests
     }
 
     [Fact]
+    public void CoverNewAndOutdatedCoversAgainOnlyTheTestsOfChangedCode()
+    {
+      using (var shell = InMode(3))
+      {
+        shell.Run("action 5286 Sample.MsTests.CalculatorMsTests.DividesSixByThree");
+        shell.Run("rd set 'UnitTestModel.Sessions[DividesSixByThree].ContinuousTestingMode' 3");
+        shell.Run("edit Calculator/Calculator.cs 'a + b' 'b + a'");
+        var before = shell.Log.Length;
+        shell.Run("build");
+        var log = shell.Log.Substring(before);
+        Assert.Contains("[launch] ContinuousTestingHostProviderId 2 test(s) in session CalculatorTests", log);
+        Assert.Contains("[launch] Nothing to run in session DividesSixByThree", log);
+        Assert.Contains("[workspace] coverage of 2 test(s) stored", log);
+
+        // covered again, they are not outdated any more; a layout change moves the coverage with the code
+        shell.Run("edit Calculator/Calculator.cs 'public int Add' '\n    public int Add'");
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.Contains("[launch] Nothing to run in session CalculatorTests", shell.Log.Substring(before));
+        Assert.Contains("Add(int, int) 1/1", shell.Run("tree"));
+      }
+    }
+
+    [Fact]
     public void ASuspendedTriggerStartsNothingUntilItIsResumedOnce()
     {
       using (var shell = InMode(1))
@@ -82,7 +106,7 @@ namespace Tests
         shell.Run("doc save Calculator/Calculator.cs");
         var log = shell.Log.Substring(before);
         Assert.Contains("[launch] Aborting", log);
-        Assert.Equal(2, Count(log, "[launch] Process 2 test(s) in session CalculatorTests"));
+        Assert.Equal(2, Count(log, "[launch] Launch finished"));
         Assert.Equal(1, Count(log, "[launch] Sample.Tests.CalculatorTests.AddsTwoNumbers: passed"));
         // its own build doesn't trigger it
         Assert.DoesNotContain("ContinuousTestingBuildTrigger.Fired", log);

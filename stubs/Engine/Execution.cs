@@ -40,6 +40,8 @@ namespace IdeShell.Execution
     public int StartColumn { get; set; }
     public int EndLine { get; set; }
     public int EndColumn { get; set; }
+    /// <summary>The statement's code, without its layout: a change of it is a change of the method.</summary>
+    public string Text { get; set; }
   }
 
   public class TestInfo
@@ -220,7 +222,8 @@ namespace IdeShell.Execution
           StartLine = span.StartLinePosition.Line + 1,
           StartColumn = span.StartLinePosition.Character + 1,
           EndLine = span.EndLinePosition.Line + 1,
-          EndColumn = span.EndLinePosition.Character + 1
+          EndColumn = span.EndLinePosition.Character + 1,
+          Text = string.Concat((node is ArrowExpressionClauseSyntax expression ? expression.Expression : node).DescendantTokens().Select(token => token.Text + " ")),
         }));
       }
       return statements;

@@ -329,7 +329,8 @@ namespace IdeShell
       new XDocument(new XElement("CoverageSnapshot",
         result.Statements.Select(statement => new XElement("Statement", new XAttribute("Index", statement.Index), new XAttribute("Module", statement.Unit.Module),
           new XAttribute("Namespace", statement.Unit.Namespace), new XAttribute("Type", statement.Unit.Type), new XAttribute("Method", statement.Unit.Method),
-          new XAttribute("File", statement.File), new XAttribute("Range", statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn))),
+          new XAttribute("File", statement.File), new XAttribute("Range", statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn),
+          new XAttribute("Text", statement.Text))),
         outcomes.Where(outcome => outcome.Second != null).Select(outcome => new XElement("Group",
           new XAttribute("Name", generator?.GenerateGroupId(outcome.First.Id.Id) ?? run.GetRemoteTaskForElement(outcome.First).Id),
           new XAttribute("Hits", string.Join(" ", outcome.Second.Hits.OrderBy(hit => hit))))))).Save(file);
@@ -366,7 +367,11 @@ namespace JetBrains.Common.UnitTesting.HostController
       var solution = run.Launch.Solution;
       var server = solution.GetComponent<UnitTestServer>();
       var runnerPath = solution.GetComponent<ITaskRunner>().GetExecutablePath(run.TargetFrameworkId.ToString(), TargetPlatform.AnyCpu);
-      CustomizeConfiguration(run, new TaskExecutorConfiguration());
+      var configuration = new TaskExecutorConfiguration();
+      CustomizeConfiguration(run, configuration);
+      // the task runner would run the tests from a copy of their folder
+      if (configuration.ShadowCopy)
+        IdeShell.Log.Write("task runner", "shadow copy" + (configuration.ShadowCopyAllFiles ? " of all files" : "") + (configuration.ShadowCopySymbols ? " with symbols" : ""));
       return StartTaskRunnerProfiling(run, runnerPath, TaskRunnerCommandLineBuilder.BuildCommandLine(run.Id, server.PortNumber, server.GetLoggingFolderInternal()),
         runnerPath.Directory, run.RunStrategy);
     }

@@ -410,6 +410,38 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public Dictionary<string, List<StatementRecord>> Modules { get; } = new Dictionary<string, List<StatementRecord>>();
     public Dictionary<UnitTestSessionTestId, HashSet<string>> Tests { get; } = new Dictionary<UnitTestSessionTestId, HashSet<string>>();
 
+    /// <summary>The tests that covered a method whose code changed in a rebuilt module, until they are covered again.</summary>
+    public HashSet<UnitTestSessionTestId> Outdated { get; } = new HashSet<UnitTestSessionTestId>();
+
+    /// <summary>Replaces a module's statements with those of its new build: the hits on a method whose code is the same follow it
+    /// to its new place; the tests that covered a method that changed or is gone are outdated.</summary>
+    public void Replace(string module, List<StatementRecord> statements)
+    {
+      if (Modules.TryGetValue(module, out var old))
+      {
+        var added = statements.ToLookup(statement => statement.MethodKey);
+        var moved = new Dictionary<string, string>();
+        var changed = new HashSet<string>();
+        foreach (var method in old.GroupBy(statement => statement.MethodKey))
+        {
+          var now = added[method.Key].ToList();
+          if (now.Select(statement => statement.Text).SequenceEqual(method.Select(statement => statement.Text)))
+            for (var i = 0; i < now.Count; i++) moved[method.ElementAt(i).Key] = now[i].Key;
+          else
+            changed.UnionWith(method.Select(statement => statement.Key));
+        }
+        foreach (var test in Tests)
+        {
+          if (test.Value.Overlaps(changed)) Outdated.Add(test.Key);
+          var hits = test.Value.Select(hit => moved.TryGetValue(hit, out var key) ? key : hit).ToList();
+          test.Value.Clear();
+          test.Value.UnionWith(hits);
+        }
+      }
+      Modules[module] = statements;
+      RecordChecksums(statements);
+    }
+
     /// <summary>Each source file's MD5 checksum when its statements were read (as a PDB records it at build time).</summary>
     public Dictionary<string, string> Checksums { get; } = new Dictionary<string, string>();
 
@@ -429,22 +461,25 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
 
   internal class StatementRecord
   {
-    public string Module, Namespace, Type, Method, File, Range;
+    public string Module, Namespace, Type, Method, File, Range, Text;
     public string Key => Module + "|" + File + "|" + Range;
+    public string MethodKey => Namespace + "." + Type + "." + Method;
 
     public static StatementRecord Read(XElement element) => new StatementRecord
     {
       Module = (string) element.Attribute("Module"), Namespace = (string) element.Attribute("Namespace"), Type = (string) element.Attribute("Type"),
       Method = (string) element.Attribute("Method"), File = (string) element.Attribute("File"), Range = (string) element.Attribute("Range"),
+      Text = (string) element.Attribute("Text") ?? "",
     };
 
     public XElement Write() => new XElement("Statement", new XAttribute("Module", Module), new XAttribute("Namespace", Namespace),
-      new XAttribute("Type", Type), new XAttribute("Method", Method), new XAttribute("File", File), new XAttribute("Range", Range));
+      new XAttribute("Type", Type), new XAttribute("Method", Method), new XAttribute("File", File), new XAttribute("Range", Range), new XAttribute("Text", Text));
   }
 
   /// <summary>The workspace's side of coverage: it opens the cumulative snapshot and keeps it up to date with the solution's
   /// assemblies and the snapshots of cover runs.</summary>
-  internal class WorkspaceSnapshotManager : IWorkspaceSnapshotManager, IUnitTestSessionsManager, ICumulativeSnapshotUpdater, IWorkspaceProgressTracker
+  internal class WorkspaceSnapshotManager : IWorkspaceSnapshotManager, IUnitTestSessionsManager, ICumulativeSnapshotUpdater, IWorkspaceProgressTracker,
+    IOutdatedTestsProvider
   {
     private readonly Shell myShell;
     private readonly Lifetime myLifetime;
@@ -564,10 +599,20 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
             var name = (string) group.Attribute("Name");
             var ids = groupNamesToElementIds.TryGetValue(name, out var mapped) ? mapped : new[] { UnitTestPersistentElementId.Parse(name) }.Where(id => id != null).ToList();
             var hits = ((string) group.Attribute("Hits")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(index => statements[index].Key);
-            foreach (var id in ids) snapshot.Tests[new UnitTestSessionTestId(sessionId, id)] = new HashSet<string>(hits);
+            foreach (var id in ids)
+            {
+              snapshot.Tests[new UnitTestSessionTestId(sessionId, id)] = new HashSet<string>(hits);
+              snapshot.Outdated.Remove(new UnitTestSessionTestId(sessionId, id));
+            }
           }
         }
       });
+    }
+
+    public Task<IEnumerable<UnitTestSessionTestId>> GetOutdatedTestsAsync()
+    {
+      var snapshot = Snapshot;
+      lock (snapshot) return Task.FromResult<IEnumerable<UnitTestSessionTestId>>(snapshot.Outdated.ToList());
     }
 
     public Task WaitForAnalysisFinishedAsync(string sessionId) => Task.FromResult(Snapshot);
@@ -584,17 +629,13 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
           .Select(statement => new StatementRecord
           {
             Module = statement.Unit.Module, Namespace = statement.Unit.Namespace, Type = statement.Unit.Type, Method = statement.Unit.Method, File = statement.File,
-            Range = statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn,
+            Range = statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn, Text = statement.Text,
           }).ToList());
       return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys)), snapshot =>
       {
         if (removeUnmatchedModules)
           foreach (var module in snapshot.Modules.Keys.Except(modules.Keys).ToList()) snapshot.Modules.Remove(module);
-        foreach (var module in modules)
-        {
-          snapshot.Modules[module.Key] = module.Value;
-          snapshot.RecordChecksums(module.Value);
-        }
+        foreach (var module in modules) snapshot.Replace(module.Key, module.Value);
       }, rangesChanged: true);
     }
 

@@ -168,6 +168,8 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
       var definition = request.Definition;
       return myLocks.Tasks.StartNew(myLifetime, Application.Threading.Tasks.Scheduling.MainGuard, () =>
       {
+        // the last request lives on, as the running request, until the next one starts
+        RunningRequest.Value?.Definition.Terminate();
         myCurrent = request;
         RunningRequest.Value = request;
         return request.ProjectsToBuild.Select(project => new ProjectBuildRequest(definition.Lifetime, project)).ToList();
@@ -194,7 +196,6 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
           request.HasCancelled.Value = request.IsAborted;
           myCurrent = null;
           request.Ended();
-          definition.Terminate();
         });
         return succeeded && !request.IsAborted;
       }, myLocks.Tasks.Scheduler);

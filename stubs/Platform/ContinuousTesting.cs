@@ -125,8 +125,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public void BuildAndRunSession(IUnitTestSession session, UnitTestElements elements, IHostProvider provider, BuildPolicy buildPolicy,
       Action<IUnitTestLaunch, IList<IUnitTestLaunchStage>> additionalLaunchConfigurator = null)
     {
-      var tests = elements.Of(session).ToList();
-      if (myLauncher.Launch((UnitTestSession) session, tests, provider, additionalLaunchConfigurator) == null)
+      // the elements are taken once the launch's stages are done (a stage may mark tests outdated)
+      if (myLauncher.Launch((UnitTestSession) session, session.Elements.ToList(), provider, additionalLaunchConfigurator, elements.Matches) == null)
         IdeShell.Log.Write("launch", "Nothing to run in session " + session.Name.Value);
     }
   }

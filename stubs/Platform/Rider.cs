@@ -525,8 +525,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public UnitTestElements(Criteria.IUnitTestElementCriterion criterion) { myCriterion = criterion; }
     public IEnumerable<IUnitTestElement> Evaluate(IUnitTestElementCriterionEvaluator evaluator) => myElements;
 
-    /// <summary>The elements, or the tests of a session that the criterion takes.</summary>
-    internal IEnumerable<IUnitTestElement> Of(Session.IUnitTestSession session) => myElements ?? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(session.Elements, myCriterion.Matches));
+    /// <summary>Whether the element is one of them, or one that the criterion takes.</summary>
+    internal bool Matches(IUnitTestElement element) => myElements?.Contains(element) ?? myCriterion.Matches(element);
   }
 }
 

@@ -882,6 +882,7 @@ namespace JetBrains.ReSharper.TaskRunnerFramework
     public string SymbolsCacheFolder { get; set; }
     public bool ShadowCopySymbols { get; set; }
     public bool ShadowCopy { get; set; }
+    public bool ShadowCopyAllFiles { get; set; }
   }
 
   public interface ITaskRunnerClientController { }
@@ -1085,9 +1086,10 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     }
 
     /// <summary>Runs the tests in a new launch of the session, through its stages: the build and the discovery, which the
-    /// configurator may change, then the runs.</summary>
+    /// configurator may change, then the runs; with <paramref name="select"/>, of the tests only those it takes once the stages
+    /// are done.</summary>
     public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider,
-      Action<IUnitTestLaunch, IList<Stages.IUnitTestLaunchStage>> configurator = null)
+      Action<IUnitTestLaunch, IList<Stages.IUnitTestLaunchStage>> configurator = null, Func<IUnitTestElement, bool> select = null)
     {
       var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().ToList();
       // a test that the host can't run is left out, as the IDE doesn't offer it
@@ -1101,8 +1103,15 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       foreach (var test in tests.Where(test => !session.Elements.Contains(test))) session.Elements.Add(test);
       mySessions.Activate(session);
       var launch = new UnitTestLaunch(session, mySolution, provider, Lifetimes.Define(session.Lifetime));
-      foreach (var test in tests) myResults.SetResult(session, test, new UnitTestResult(UnitTestStatus.Pending, null, false));
-      launch.Output.Info(provider.ID + " " + tests.Count + " test(s) in session " + session.Name.Value);
+      List<UnitTestRun> runs = null;
+      void Start()
+      {
+        foreach (var test in tests) myResults.SetResult(session, test, new UnitTestResult(UnitTestStatus.Pending, null, false));
+        if (tests.Count > 0) launch.Output.Info(provider.ID + " " + tests.Count + " test(s) in session " + session.Name.Value);
+        runs = tests.GroupBy(test => Pair.Of((Project) test.Id.Project, test.Id.TargetFrameworkId))
+          .Select(run => new UnitTestRun(launch, run.Key.First, run.Key.Second, run.ToList())).ToList();
+      }
+      if (select == null) Start();
       session.Launch.Value = launch;
       launch.Status.Value = UnitTestLaunchStatus.Building;
       launch.StageStatus.Value = UnitTestLaunchStageStatus.Running;
@@ -1113,8 +1122,6 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         new Stages.DiscoveryStage(),
       };
       configurator?.Invoke(launch, stages);
-      var runs = tests.GroupBy(test => Pair.Of((Project) test.Id.Project, test.Id.TargetFrameworkId))
-        .Select(run => new UnitTestRun(launch, run.Key.First, run.Key.Second, run.ToList())).ToList();
       myListener.AgentConnected.Advise(launch.Lifetime, agent => runs.FirstOrDefault(run => run.Id == agent.Key)?.Connected.TrySetResult(agent.Value));
       myLocks.Tasks.Factory.StartNew(() =>
       {
@@ -1123,8 +1130,14 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
           try { stage.Run(launch.OnAbort.Token, launch.OnAbort.Token).Wait(); }
           catch (Exception) { launch.IsAborted = true; }
         }
+        if (select != null && !launch.IsAborted)
+        {
+          tests = tests.Where(test => select(test)).ToList();
+          if (tests.Count == 0) launch.Output.Info("Nothing to run in session " + session.Name.Value);
+          Start();
+        }
         launch.Status.Value = UnitTestLaunchStatus.Running;
-        foreach (var run in runs.Where(run => !launch.IsAborted))
+        foreach (var run in (runs ?? new List<UnitTestRun>()).Where(run => !launch.IsAborted))
         {
           controller.StartRun(run).Wait();
           if (!run.Connected.Task.Wait(TimeSpan.FromMinutes(1))) throw new TimeoutException("No task runner connected for run " + run.Id);
@@ -1140,7 +1153,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         if (launch.IsAborted)
         {
           controller.Aborted();
-          foreach (var test in tests.Where(test => myResults.GetResult(test, session).Status.GetCurrentStatus() == UnitTestStatus.Pending))
+          foreach (var test in tests.Where(test => runs != null && myResults.GetResult(test, session).Status.GetCurrentStatus() == UnitTestStatus.Pending))
             myResults.SetResult(session, test, new UnitTestResult(UnitTestStatus.Aborted, null, false));
         }
         controller.BeforeLaunchFinished().ContinueWith(_ => Idle.Post(() =>
