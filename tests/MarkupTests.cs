@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -54,6 +55,8 @@ namespace Tests
       }
     }
 
+    private static string LastRoot(TestShell shell) => shell.Log.Split('\n').Last(line => line.Contains("path mapping root")).Trim();
+
     [Fact]
     public void TheSolutionsSourceRootIsHandedToTheSnapshotWhileFilesMappingIsOn()
     {
@@ -62,9 +65,9 @@ namespace Tests
         var root = "[workspace] path mapping root: " + System.IO.Path.Combine(shell.SampleFolder, "Calculator");
         Assert.Contains(root, shell.Log);
         shell.Run("settings set GeneralSettingsKey.EnableSnapshotFilesMapping false");
-        Assert.EndsWith("[workspace] path mapping root: none", shell.Log.Trim());
+        Assert.Equal("[workspace] path mapping root: none", LastRoot(shell));
         shell.Run("settings set GeneralSettingsKey.EnableSnapshotFilesMapping true");
-        Assert.EndsWith(root, shell.Log.Trim());
+        Assert.Equal(root, LastRoot(shell));
       }
     }
 

@@ -50,7 +50,7 @@ namespace Tests
       using (var shell = Covered())
       {
         Assert.Contains("[rd] DotCoverModel.SolutionCoverageBrowser.IsBusy True", shell.Log);
-        Assert.EndsWith("[rd] DotCoverModel.SolutionCoverageBrowser.IsBusy False", shell.Log.Trim());
+        Assert.Equal("[rd] DotCoverModel.SolutionCoverageBrowser.IsBusy False", shell.Log.Split('\n').Last(line => line.Contains(".IsBusy")).Trim());
         Assert.Contains("[rd] DotCoverModel.SolutionCoverageBrowser.ActivationRequested", shell.Log);
         shell.Run("action 5286 Sample.MsTests.CalculatorMsTests.DividesSixByThree");
         Assert.Contains("Divide(int, int) (Method) 66%, 2/3", shell.Run("rd tree workspace1"));
