@@ -119,5 +119,60 @@ namespace Tests
         Assert.DoesNotContain(": passed", log);
       }
     }
+
+    /// <summary>The CalculatorTests and DividesSixByThree sessions, covered once; the test file and the calculator open in editors.</summary>
+    private static TestShell CoveredAndOpen()
+    {
+      var shell = InMode(0);
+      shell.Run("action 5286 Sample.MsTests.CalculatorMsTests.DividesSixByThree");
+      shell.Run("doc open Calculator.Tests/CalculatorTests.cs");
+      shell.Run("doc open Calculator/Calculator.cs");
+      return shell;
+    }
+
+    /// <summary>The tests that the sessions show outdated.</summary>
+    private static string[] Outdated(TestShell shell) =>
+      shell.Run("sessions").Split('\n').Where(line => line.EndsWith(", outdated")).Select(line => line.Trim().Split(':')[0]).ToArray();
+
+    [Fact]
+    public void EditingATestsBodyOutdatesThatTest()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        shell.Run("doc replace Calculator.Tests/CalculatorTests.cs '(5, new' '(6, new'");
+        Assert.Equal(new[] { "Sample.Tests.CalculatorTests.AddsTwoNumbers" }, Outdated(shell));
+      }
+    }
+
+    [Fact]
+    public void EditingCoveredCodeOutdatesTheTestsThatCoverItOnlyWithPsiBasedDetection()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        shell.Run("doc replace Calculator/Calculator.cs 'b == 0' 'b <= 0'");
+        Assert.Equal(new[] { "Sample.MsTests.CalculatorMsTests.DividesSixByThree (net48)" }, Outdated(shell));
+
+        shell.Run("settings set ContinuousTestingSettings.UsePsiBasedChangesDetection false");
+        shell.Run("doc replace Calculator/Calculator.cs 'a + b' 'a - b'");
+        Assert.Equal(new[] { "Sample.MsTests.CalculatorMsTests.DividesSixByThree (net48)" }, Outdated(shell));
+      }
+    }
+
+    [Fact]
+    public void APlaceInAFileGivesTheCoverageTreeNodeOfItsMethodOrType()
+    {
+      using (var shell = CoveredAndOpen())
+      {
+        var tree = shell.Run("tree").Split('\n');
+        var add = Array.FindIndex(tree, line => line.Trim().StartsWith("Add(int, int) "));
+        string Node(int line) => "coverageNodeId = " + tree[line].Split(' ').Last();
+        string At(string place) => shell.Run("call IDocumentToCoverageTreeMapper.TryGetCoverageNodeIdByDocumentOffset Calculator/Calculator.cs:" + place + " workspace1");
+        Assert.Equal("True\n" + Node(add), At("5:35"));
+        Assert.Equal("True\n" + Node(add + 1), At("9:9"));
+        // the class's own lines give the class; outside a class, none
+        Assert.Equal("True\n" + Node(add - 1), At("4:3"));
+        Assert.Equal("False\ncoverageNodeId = null", At("2:1"));
+      }
+    }
   }
 }

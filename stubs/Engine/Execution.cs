@@ -160,16 +160,22 @@ namespace IdeShell.Execution
     /// <summary>Compiles the projects and their references as written; the errors of all of them.</summary>
     internal static Dictionary<string, CSharpCompilation> CompileAll(List<SourceProject> projects, out List<string> errors)
     {
+      var compilations = Compilations(projects, file => null);
+      errors = Closure(projects).SelectMany(project => ErrorLines(project, compilations[project.Name].GetDiagnostics())).ToList();
+      return compilations;
+    }
+
+    /// <summary>The compilations of the projects and their references, from the text that <paramref name="textOf"/> gives a
+    /// file (null: the file's own).</summary>
+    internal static Dictionary<string, CSharpCompilation> Compilations(IEnumerable<SourceProject> projects, Func<string, string> textOf)
+    {
       var compilations = new Dictionary<string, CSharpCompilation>();
-      errors = new List<string>();
       foreach (var project in Closure(projects))
       {
         var trees = SourceFiles(project.Folder)
-          .Select(file => CSharpSyntaxTree.ParseText(File.ReadAllText(file), ParseOptions, file))
+          .Select(file => CSharpSyntaxTree.ParseText(textOf(file) ?? File.ReadAllText(file), ParseOptions, file))
           .ToList();
-        var compilation = Compile(project, trees, reference => compilations[reference.Name].ToMetadataReference());
-        compilations[project.Name] = compilation;
-        errors.AddRange(ErrorLines(project, compilation.GetDiagnostics()));
+        compilations[project.Name] = Compile(project, trees, reference => compilations[reference.Name].ToMetadataReference());
       }
       return compilations;
     }

@@ -667,7 +667,9 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   /// solution's folders and projects, counting the tests that the active group names.</summary>
   public class SnapshotCoverage : ITestCoverageDataStatusChecker, IWorkspaceSignalReceiver, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotLocationProvider,
     ICoverageFiltersFactory, ICoverageTreeStructureProvider, ICoverageTreeSignalsProvider, JetBrains.dotCover.Workspace.Contract.CoverageAnalysis.ICoverageDetailsProvider,
-    IUnitTestsCoverageTreeConfigurator, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotSaver
+    IUnitTestsCoverageTreeConfigurator, JetBrains.dotCover.Workspace.Contract.SnapshotCore.ISnapshotSaver,
+    JetBrains.dotCover.Workspace.Contract.SourceCodeMapping.ISourceCodeToCoverageTreeMapper,
+    JetBrains.dotCover.Workspace.Contract.CoverageTreeReverseCoverage.ICoverageTreeReverseCoverageProvider
   {
     private readonly WorkspaceSnapshotManager myManager;
     private readonly ISimpleSignal myChanged;
@@ -749,6 +751,38 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       {
         if (!myIds.TryGetValue(path, out var id)) myIds[path] = id = myIds.Count;
         return new CoverageNodeId(id);
+      }
+    }
+
+    private static string PathOf(StatementRecord statement) => statement.Module + "/" + statement.Namespace + "/" + statement.Type + "/" + statement.Method;
+
+    /// <summary>The node of the code's method (or of its type, when it names no member); a nested function's statements are its method's.</summary>
+    public CoverageNodeId TryFindCoverageNode(JetBrains.dotCover.Workspace.Contract.SourceCodeMapping.SourceCodeInfo info)
+    {
+      // the tree names a type with those that hold it joined by '.', without the arity of generic ones
+      var type = System.Text.RegularExpressions.Regex.Replace(info.FullyQualifiedTypeName ?? "", "`[0-9]+", "").Replace('+', '.');
+      var method = info.TypeMemberName == null ? null
+        : (info.ExplicitlyImplementedInterfaceSignature == null ? "" : info.ExplicitlyImplementedInterfaceSignature + ".") + info.TypeMemberName + info.MethodSignature;
+      var snapshot = myManager.Snapshot;
+      lock (snapshot)
+      {
+        if (!snapshot.Modules.TryGetValue(info.AssemblyName ?? "", out var statements)) return null;
+        var statement = statements.FirstOrDefault(candidate => (candidate.Namespace.Length == 0 ? "" : candidate.Namespace + ".") + candidate.Type == type &&
+          (method == null || candidate.Method == method));
+        return statement == null ? null : IdOf(method == null ? statement.Module + "/" + statement.Namespace + "/" + statement.Type : PathOf(statement));
+      }
+    }
+
+    /// <summary>The tests that executed a statement below the node.</summary>
+    public IEnumerable<UnitTestSessionTestId> GetTestsCoveringNode(CoverageNodeId nodeId)
+    {
+      var path = Find(GetTree(), nodeId)?.Path + "/";
+      var snapshot = myManager.Snapshot;
+      lock (snapshot)
+      {
+        var statements = new HashSet<string>(snapshot.Modules.Values.SelectMany(module => module).Where(statement => (PathOf(statement) + "/").StartsWith(path, StringComparison.Ordinal))
+          .Select(statement => statement.Key));
+        return snapshot.Tests.Where(test => test.Value.Overlaps(statements)).Select(test => test.Key).ToList();
       }
     }
 

@@ -386,6 +386,17 @@ namespace IdeShell
       if (type.IsAssignableFrom(typeof(JetBrains.ReSharper.UnitTestFramework.Session.UnitTestSession)))
         return ourCurrent.Solution.GetComponent<UnitTestSessionRepository>().Find(text);
       if (type.IsAssignableFrom(typeof(UnitTestElement))) return ourCurrent.Tests(text).Single();
+      // a place in a file's document as <file>:<line>:<column>, 1-based; the open snapshot of a workspace by its id
+      if (type == typeof(JetBrains.DocumentModel.DocumentOffset))
+      {
+        var place = text.Split(':');
+        var document = ourCurrent.Solution.GetComponent<JetBrains.DocumentManagers.DocumentManager>().GetOrCreateDocument(JetBrains.Util.FileSystemPath.Parse(Path.Combine(ourCurrent.BaseFolder, place[0])));
+        return new JetBrains.DocumentModel.DocumentOffset(document,
+          document.GetLineStartOffset((JetBrains.Util.dataStructures.TypedIntrinsics.Int32<JetBrains.DocumentModel.DocLine>) (int.Parse(place[1]) - 1)) + int.Parse(place[2]) - 1);
+      }
+      if (type == typeof(JetBrains.dotCover.Shared.LightContainer.ILightContainer))
+        return ourCurrent.Shell.Components.GetComponent<IWorkspacesRegistry>().Workspaces
+          .Single(workspace => workspace.GetComponent<WorkspaceId>().ToString() == text).SnapshotContainer.Value;
       if (type.IsEnum) return Enum.Parse(type, text, true);
       var converter = TypeDescriptor.GetConverter(type);
       if (type.IsPrimitive || type == typeof(decimal)) return converter.ConvertFromInvariantString(text);

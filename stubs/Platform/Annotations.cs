@@ -11,4 +11,7 @@ namespace JetBrains.Annotations
 
   [AttributeUsage(AttributeTargets.All)]
   public sealed class ItemNotNullAttribute : Attribute { }
+
+  [AttributeUsage(AttributeTargets.All)]
+  public sealed class UsedImplicitlyAttribute : Attribute { }
 }

@@ -199,6 +199,9 @@ namespace JetBrains.ReSharper.Psi
   public static class CompilationContextCookie
   {
     public static IDisposable GetExplicitUniversalContextIfNotSet() => new System.IO.StringReader("");
+
+    /// <summary>Resolves in the context (here: the project) that the PSI file was read in anyway.</summary>
+    public static IDisposable GetOrCreate(object resolveContext) => new System.IO.StringReader("");
   }
 }
 

@@ -304,6 +304,17 @@ namespace JetBrains.DataFlow
     public static void WhenTrue(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value) handler(valueLifetime); });
 
+    /// <summary>Runs the action once, when the value is or first turns true.</summary>
+    public static void WhenTrueOnce(this IProperty<bool> property, Lifetime lifetime, Action action)
+    {
+      var once = Lifetimes.Define(lifetime);
+      property.WhenTrue(once.Lifetime, _ =>
+      {
+        once.Terminate();
+        action();
+      });
+    }
+
     public static void WhenFalse(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (!value) handler(valueLifetime); });
 
@@ -355,6 +366,9 @@ namespace JetBrains.DataFlow
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       addRemove.Advise(lifetime, args => { if (args.IsAdding) handler(args); });
+
+    public static void Advise_Remove<T>(this ISignal<AddRemoveEventArgs<T>> addRemove, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      addRemove.Advise(lifetime, args => { if (args.IsRemoving) handler(args); });
 
     /// <summary>Passes the source's values on to the target once the grouping event fires.</summary>
     public static void FlowIntoViaGroupingEvent<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target, JetBrains.Threading.GroupingEvent groupingEvent, bool unused)
@@ -469,6 +483,7 @@ namespace JetBrains.DataFlow
     void Add(Lifetime lifetime, T item);
     bool Remove(T item);
     IProperty<bool> CreateIsEmpty(Lifetime lifetime);
+    IProperty<bool> CreateIsNotEmpty(Lifetime lifetime);
   }
 
   public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
@@ -525,11 +540,15 @@ namespace JetBrains.DataFlow
       lifetime.AddAction(() => Remove(item));
     }
 
-    public IProperty<bool> CreateIsEmpty(Lifetime lifetime)
+    public IProperty<bool> CreateIsEmpty(Lifetime lifetime) => CreateIs(lifetime, ".IsEmpty", false);
+
+    public IProperty<bool> CreateIsNotEmpty(Lifetime lifetime) => CreateIs(lifetime, ".IsNotEmpty", true);
+
+    private IProperty<bool> CreateIs(Lifetime lifetime, string name, bool any)
     {
-      var isEmpty = new Property<bool>(lifetime, myAddRemove.Name + ".IsEmpty", !this.Any());
-      myAddRemove.Advise(lifetime, _ => isEmpty.Value = !this.Any());
-      return isEmpty;
+      var property = new Property<bool>(lifetime, myAddRemove.Name + name, this.Any() == any);
+      myAddRemove.Advise(lifetime, _ => property.Value = this.Any() == any);
+      return property;
     }
 
     public void View(Lifetime lifetime, Action<Lifetime, T> handler)

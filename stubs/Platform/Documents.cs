@@ -179,6 +179,8 @@ namespace JetBrains.DocumentModel
     public IDocument Document { get; }
     public TextRange TextRange { get; }
 
+    public bool IsValid() => Document != null && TextRange.StartOffset >= 0;
+
     public DocumentRange Shift(int delta) => new DocumentRange(Document, new TextRange(TextRange.StartOffset + delta, TextRange.EndOffset + delta));
 
     public static implicit operator TextRange(DocumentRange range) => range.TextRange;
@@ -306,8 +308,20 @@ namespace JetBrains.DocumentManagers.impl
   /// <summary>What the change manager publishes, from <see cref="DocumentManager.ChangeProvider"/>, after each edit of a document.</summary>
   public class ProjectFileDocumentChange
   {
-    public ProjectFileDocumentChange(IDocument document) { Document = document; }
+    public ProjectFileDocumentChange(DocumentChange change, IProjectFile projectFile, int oldLength)
+    {
+      Document = change.Document;
+      ProjectFile = projectFile;
+      OldExtent = change.OldExtent;
+      OldLength = oldLength;
+      NewLength = change.NewLength;
+    }
+
     public IDocument Document { get; }
+    public IProjectFile ProjectFile { get; }
+    public TextRange OldExtent { get; }
+    public int OldLength { get; }
+    public int NewLength { get; }
   }
 }
 
@@ -341,11 +355,14 @@ namespace JetBrains.DocumentManagers
         if (myDocuments.TryGetValue(path, out var document)) return document;
         if (!path.ExistsFile) throw new FileNotFoundException("No file " + path.FullPath, path.FullPath);
         document = new Document(path, BeforeAnyDocumentChanged.Fire,
-          change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, new ProjectFileDocumentChange(change.Document)))));
+          change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider,
+            new ProjectFileDocumentChange(change, TryGetProjectFile(change.Document), change.OldExtent.EndOffset - change.OldExtent.StartOffset)))));
         myDocuments[path] = document;
         return document;
       }
     }
+
+    public IDocument TryGetDocument(IProjectFile projectFile) => TryGetDocument(projectFile.Location);
 
     public IDocument TryGetDocument(FileSystemPath path)
     {

@@ -57,6 +57,8 @@ namespace JetBrains.ProjectModel
     public string Name => Location.Name;
     public IProjectFolder ParentFolder { get; }
     public string GetPersistentID() => Location.FullPath;
+    public override bool Equals(object obj) => obj is ProjectFile other && other.Location.FullPath == Location.FullPath;
+    public override int GetHashCode() => Location.FullPath.GetHashCode();
   }
 
   public class ProjectFileTextRange

@@ -145,6 +145,7 @@ namespace JetBrains.Application.Threading.Tasks
     FileSystemOutOfOrder,
     FairThreadPool,
     FreeThread = FreeThreaded,
+    Background = FreeThreaded,
   }
 
   public class TaskHost

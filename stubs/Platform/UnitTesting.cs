@@ -325,12 +325,14 @@ namespace JetBrains.ReSharper.UnitTestFramework
     UnitTestResult GetResult(IUnitTestElement element, IUnitTestSession session);
     ISignal<UnitTestResultEventArgs> UnitTestResultUpdated { get; }
     void MarkOutdated(IUnitTestElement element, IUnitTestSession session);
+    void MarkOutdated(IUnitTestElement element);
   }
 
   [SolutionComponent]
   public class UnitTestResultManager : IUnitTestResultManager
   {
     private readonly Dictionary<Pair<string, UnitTestElementId>, UnitTestResult> myResults = new Dictionary<Pair<string, UnitTestElementId>, UnitTestResult>();
+    private readonly Dictionary<string, IUnitTestSession> mySessions = new Dictionary<string, IUnitTestSession>();
 
     public UnitTestResultManager(Lifetime lifetime) { UnitTestResultUpdated = new Signal<UnitTestResultEventArgs>(lifetime, "UnitTestResultManager.UnitTestResultUpdated"); }
 
@@ -354,9 +356,21 @@ namespace JetBrains.ReSharper.UnitTestFramework
       SetResult(session, element, new UnitTestResult(result.Status.GetCurrentStatus(), result.Message, true));
     }
 
+    /// <summary>Marks the test's result outdated in each session that has one.</summary>
+    public void MarkOutdated(IUnitTestElement element)
+    {
+      List<IUnitTestSession> sessions;
+      lock (myResults) sessions = myResults.Keys.Where(key => key.Second.Equals(element.Id)).Select(key => mySessions[key.First]).ToList();
+      foreach (var session in sessions) MarkOutdated(element, session);
+    }
+
     internal void SetResult(IUnitTestSession session, IUnitTestElement element, UnitTestResult result)
     {
-      lock (myResults) myResults[Pair.Of(session.Id, element.Id)] = result;
+      lock (myResults)
+      {
+        myResults[Pair.Of(session.Id, element.Id)] = result;
+        mySessions[session.Id] = session;
+      }
       UnitTestResultUpdated.Fire(new UnitTestResultEventArgs(session, element));
     }
   }
@@ -364,6 +378,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestElementRepository
   {
     IEnumerable<IUnitTestElement> GetBy(IProject project);
+    IEnumerable<IUnitTestElement> GetBy(IProjectFile projectFile);
   }
 
   public interface IUnitTestElementManager
@@ -408,6 +423,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
 
     public IEnumerable<IUnitTestElement> GetBy(IProject project) => myElements.Where(element => element.Id.Project == project);
+
+    /// <summary>The tests declared in the file.</summary>
+    public IEnumerable<IUnitTestElement> GetBy(IProjectFile projectFile) => myElements.Where(element => element.Test?.File == projectFile.Location.FullPath).ToList();
 
     /// <summary>Reads the tests again; an element whose id stays keeps its identity.</summary>
     public void Explore()

@@ -95,13 +95,24 @@ namespace JetBrains.Util
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.FullPath.Length == 0;
   }
 
-  /// <summary>A sequence that is enumerated once, as given.</summary>
+  /// <summary>A sequence that is enumerated once, as given; it equals another with the same items.</summary>
   public class CustomEnumerable<T> : IEnumerable<T>
   {
-    private readonly IEnumerable<T> myItems;
+    private IEnumerable<T> myItems;
+    public CustomEnumerable() : this(new T[0]) { }
     public CustomEnumerable(IEnumerable<T> items) { myItems = items; }
     public IEnumerator<T> GetEnumerator() => myItems.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+    public void Insert(int index, T item)
+    {
+      var items = myItems.ToList();
+      items.Insert(index, item);
+      myItems = items;
+    }
+
+    public override bool Equals(object obj) => obj is CustomEnumerable<T> other && this.SequenceEqual(other);
+    public override int GetHashCode() => 0;
   }
 
   public static class CustomEnumerable
@@ -158,7 +169,7 @@ namespace JetBrains.Util
     }
   }
 
-  public class Pair<TFirst, TSecond>
+  public struct Pair<TFirst, TSecond>
   {
     public Pair(TFirst first, TSecond second)
     {
@@ -207,8 +218,9 @@ namespace JetBrains.Util
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap = new Dictionary<TKey, HashSet<TValue>>();
     public IEnumerable<TKey> Keys => myMap.Keys;
-    public void Add(TKey key, TValue value) { if (!myMap.TryGetValue(key, out var values)) myMap[key] = values = new HashSet<TValue>(); values.Add(value); }
-    public void AddRange(TKey key, IEnumerable<TValue> values) { foreach (var value in values) Add(key, value); }
+    public bool Add(TKey key, TValue value) { if (!myMap.TryGetValue(key, out var values)) myMap[key] = values = new HashSet<TValue>(); return values.Add(value); }
+    /// <summary>Adds the values; true when one of them was new.</summary>
+    public bool AddRange(TKey key, IEnumerable<TValue> values) => values.Aggregate(false, (added, value) => Add(key, value) | added);
     public IReadOnlyCollection<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : (IReadOnlyCollection<TValue>) new TValue[0];
     public void Remove(TKey key, TValue value) { if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key); }
     public void Clear() => myMap.Clear();
@@ -470,6 +482,11 @@ namespace JetBrains.Util
     public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
     {
       foreach (var item in items) collection.Add(item);
+    }
+
+    public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+      foreach (var item in items) collection.Remove(item);
     }
   }
 }
