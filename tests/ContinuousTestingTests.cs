@@ -120,6 +120,25 @@ namespace Tests
       }
     }
 
+    [Fact]
+    public void TheOptionsPageShowsThePsiBasedDetectionBoxInInternalModeOnly()
+    {
+      using (var shell = new TestShell())
+      {
+        Assert.DoesNotContain("Psi", shell.Run("options RiderDotCoverContinuousTestingPageId"));
+        JetBrains.Application.Environment.RunsProducts.ProductConfigurations.InternalMode = true;
+        try
+        {
+          shell.Run("options set RiderDotCoverContinuousTestingPageId 'Use Psi-based changes detection' false");
+        }
+        finally
+        {
+          JetBrains.Application.Environment.RunsProducts.ProductConfigurations.InternalMode = false;
+        }
+        Assert.Equal("ContinuousTestingSettings.UsePsiBasedChangesDetection = False", shell.Run("settings get ContinuousTestingSettings.UsePsiBasedChangesDetection"));
+      }
+    }
+
     /// <summary>The CalculatorTests and DividesSixByThree sessions, covered once; the test file and the calculator open in editors.</summary>
     private static TestShell CoveredAndOpen()
     {
