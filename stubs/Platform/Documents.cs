@@ -308,19 +308,18 @@ namespace JetBrains.DocumentManagers.impl
   /// <summary>What the change manager publishes, from <see cref="DocumentManager.ChangeProvider"/>, after each edit of a document.</summary>
   public class ProjectFileDocumentChange
   {
-    public ProjectFileDocumentChange(DocumentChange change, IProjectFile projectFile, int oldLength)
+    public ProjectFileDocumentChange(DocumentChange change, IProjectFile projectFile)
     {
       Document = change.Document;
       ProjectFile = projectFile;
       OldExtent = change.OldExtent;
-      OldLength = oldLength;
       NewLength = change.NewLength;
     }
 
     public IDocument Document { get; }
     public IProjectFile ProjectFile { get; }
     public TextRange OldExtent { get; }
-    public int OldLength { get; }
+    public int OldLength => OldExtent.EndOffset - OldExtent.StartOffset;
     public int NewLength { get; }
   }
 }
@@ -356,7 +355,7 @@ namespace JetBrains.DocumentManagers
         if (!path.ExistsFile) throw new FileNotFoundException("No file " + path.FullPath, path.FullPath);
         document = new Document(path, BeforeAnyDocumentChanged.Fire,
           change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider,
-            new ProjectFileDocumentChange(change, TryGetProjectFile(change.Document), change.OldExtent.EndOffset - change.OldExtent.StartOffset)))));
+            new ProjectFileDocumentChange(change, TryGetProjectFile(change.Document))))));
         myDocuments[path] = document;
         return document;
       }
