@@ -210,7 +210,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     /// <summary>The file's statements by method, each method's in the order of their positions.</summary>
     private List<IGrouping<string, StatementRecord>> Methods(CumulativeSnapshot snapshot, string path) =>
       snapshot.Modules.Values.SelectMany(statements => statements).Where(statement => statement.File == path)
-        .GroupBy(statement => statement.Module + "/" + statement.Namespace + "/" + statement.Type + "/" + statement.Method).ToList();
+        .GroupBy(statement => statement.MethodPath).ToList();
 
     private static int[] Range(StatementRecord statement) => statement.Range.Split(':', '-').Select(int.Parse).ToArray();
 

@@ -464,6 +464,8 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public string Module, Namespace, Type, Method, File, Range, Text;
     public string Key => Module + "|" + File + "|" + Range;
     public string MethodKey => Namespace + "." + Type + "." + Method;
+    /// <summary>The path of its method's coverage tree node.</summary>
+    public string MethodPath => Module + "/" + Namespace + "/" + Type + "/" + Method;
 
     public static StatementRecord Read(XElement element) => new StatementRecord
     {
@@ -754,8 +756,6 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       }
     }
 
-    private static string PathOf(StatementRecord statement) => statement.Module + "/" + statement.Namespace + "/" + statement.Type + "/" + statement.Method;
-
     /// <summary>The node of the code's method (or of its type, when it names no member); a nested function's statements are its method's.</summary>
     public CoverageNodeId TryFindCoverageNode(JetBrains.dotCover.Workspace.Contract.SourceCodeMapping.SourceCodeInfo info)
     {
@@ -769,7 +769,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         if (!snapshot.Modules.TryGetValue(info.AssemblyName ?? "", out var statements)) return null;
         var statement = statements.FirstOrDefault(candidate => (candidate.Namespace.Length == 0 ? "" : candidate.Namespace + ".") + candidate.Type == type &&
           (method == null || candidate.Method == method));
-        return statement == null ? null : IdOf(method == null ? statement.Module + "/" + statement.Namespace + "/" + statement.Type : PathOf(statement));
+        return statement == null ? null : IdOf(method == null ? statement.Module + "/" + statement.Namespace + "/" + statement.Type : statement.MethodPath);
       }
     }
 
@@ -780,7 +780,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var snapshot = myManager.Snapshot;
       lock (snapshot)
       {
-        var statements = new HashSet<string>(snapshot.Modules.Values.SelectMany(module => module).Where(statement => (PathOf(statement) + "/").StartsWith(path, StringComparison.Ordinal))
+        var statements = new HashSet<string>(snapshot.Modules.Values.SelectMany(module => module).Where(statement => (statement.MethodPath + "/").StartsWith(path, StringComparison.Ordinal))
           .Select(statement => statement.Key));
         return snapshot.Tests.Where(test => test.Value.Overlaps(statements)).Select(test => test.Key).ToList();
       }
