@@ -35,6 +35,12 @@ namespace Tests
         before = shell.Log.Length;
         shell.Run("build");
         Assert.Contains("[launch] Nothing to run in session CalculatorTests", shell.Log.Substring(before));
+        // a test added to the session's class joins it, and only it runs
+        shell.Run("edit Calculator.Tests/CalculatorTests.cs 'Add(2, 2));' 'Add(2, 2));\n\n    [Fact]\n    public void AddsZero() => Assert.Equal(2, new Calculator().Add(2, 0));'");
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.Contains("[launch] Process 1 test(s) in session CalculatorTests", shell.Log.Substring(before));
+        Assert.Contains("Sample.Tests.CalculatorTests.AddsZero: Success", shell.Run("sessions"));
 
         shell.Run("rd set 'UnitTestModel.Sessions[CalculatorTests].ContinuousTestingMode' 0");
         before = shell.Log.Length;
@@ -70,6 +76,12 @@ namespace Tests
         shell.Run("build");
         Assert.Contains("[launch] Nothing to run in session CalculatorTests", shell.Log.Substring(before));
         Assert.Contains("Add(int, int) 1/1", shell.Run("tree"));
+        // a new test of the session's class is covered, the others are not run again
+        shell.Run("edit Calculator.Tests/CalculatorTests.cs 'Add(2, 2));' 'Add(2, 2));\n\n    [Fact]\n    public void DividesByOne() => Assert.Equal(2, new Calculator().Divide(2, 1));'");
+        before = shell.Log.Length;
+        shell.Run("build");
+        Assert.Contains("[launch] ContinuousTestingHostProviderId 1 test(s) in session CalculatorTests", shell.Log.Substring(before));
+        Assert.Contains("Divide(int, int) 2/3", shell.Run("tree"));
       }
     }
 
@@ -109,7 +121,7 @@ namespace Tests
         Assert.Equal(2, Count(log, "[launch] Launch finished"));
         Assert.Equal(1, Count(log, "[launch] Sample.Tests.CalculatorTests.AddsTwoNumbers: passed"));
         // its own build doesn't trigger it
-        Assert.DoesNotContain("ContinuousTestingBuildTrigger.Fired", log);
+        Assert.DoesNotContain("[ContinuousTestingBuildTrigger] ContinuousTestingBuildTrigger.Fired fired", log);
 
         shell.Run("doc replace Calculator/Calculator.cs 'a + b' 'a +'");
         before = shell.Log.Length;

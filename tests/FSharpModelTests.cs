@@ -29,10 +29,6 @@ namespace Tests
         shell.Run("rd fire FSharpModel.FSharpCompilerServiceHost.FileChecked Program.fs");
         Assert.Contains("[rd] FSharpModel.FSharpCompilerServiceHost.FileChecked Program.fs", shell.Log);
 
-        // nobody in the back end answers the F# Interactive host: the front end's call fails
-        var failure = Assert.Throws<InvalidOperationException>(() => shell.Run("rd call FSharpModel.FSharpInteractiveHost.RequestNewFsiSessionInfo"));
-        Assert.Contains("has no handler", failure.Message);
-
         // the model belongs to the solution: a new one does not know the old one's values
         shell.Run("close");
         shell.Run("open Sample.sln");

@@ -84,7 +84,12 @@ namespace Tests
           "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
         Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
 
+        // built, the changed method keeps its previous coverage, faded, until it is covered again
         shell.Run("doc save Calculator/Calculator.cs");
+        shell.Run("build");
+        Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE faded\n", Markup(shell));
+        Assert.StartsWith("Method has been changed since the last coverage analysis.<br/> <br/><b>Previous state: </b>Statement covered by tests",
+          shell.Run("rd tooltip Calculator/Calculator.cs 5"));
         shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
         Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered by Failed Tests) RECTANGLE\nlines 6-6 dotCover Code Marker (Uncovered) RECTANGLE\n", Markup(shell));
       }
@@ -99,9 +104,12 @@ namespace Tests
         Assert.Equal("lines 5-5 dotCover Code Highlighter (Covered by Successful Tests)\n" +
           "lines 9-9 dotCover Code Highlighter (Uncovered)\nlines 9-9 dotCover Code Highlighter (Uncovered)\n" +
           "lines 10-10 dotCover Code Highlighter (Uncovered)", Markup(shell));
-        shell.Run("settings set HighlightingSettings.UseShapedMarkers true");
         shell.Run("options set RiderDotCoverHighlightingPageId 'Highlight code coverage using:' 'Markers in the left gutter'");
+        // the check boxes redraw the markers at once
+        shell.Run("options set RiderDotCoverHighlightingPageId 'Use shaped markers (colorblind mode)' true");
         Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered by Successful Tests) RECTANGLE\nlines 9-9 dotCover Code Marker (Uncovered) TRIANGLE", Markup(shell));
+        shell.Run("options set RiderDotCoverHighlightingPageId 'Use highlighting to show unit test results' false");
+        Assert.StartsWith("lines 5-5 dotCover Code Marker (Covered) RECTANGLE", Markup(shell));
 
         shell.Run("rd set DotCoverModel.Workspaces[workspace1].Snapshot.Configuration.HighlightingEnabled false");
         Assert.Equal("", Markup(shell));

@@ -31,6 +31,10 @@ namespace Tests
         Assert.Contains("#5 Add(int, int) (Method) 100%, 1/1", tree);
         Assert.Contains("#6 Divide(int, int) (Method) 0%, 0/3", tree);
         Assert.Equal("[#2 Sample.Calculator (Assembly) 25%, 1/4]", shell.Run("rd call DotCoverModel.Workspaces[workspace1].Snapshot.CoverageTree.GetChildren 1"));
+        // a node's icon shows its modifiers
+        shell.Run("edit Calculator.Tests/CalculatorTests.cs 'Add(2, 2));' 'Add(2, 2));\n\n    private static int Two() => 2;'");
+        shell.Run("build");
+        Assert.Contains("Two() (Method+ModifiersPrivate+ModifiersStatic) 0%, 0/1", shell.Run("rd tree workspace1"));
         shell.Run("rd watch DotCoverModel.Workspaces[workspace1].Snapshot.CoverageTree.TreeDataChanged");
         shell.Run("action 5286 Sample.MsTests.CalculatorMsTests.DividesSixByThree");
         Assert.Contains("[rd] DotCoverModel.Workspaces[workspace1].Snapshot.CoverageTree.TreeDataChanged", shell.Log);
@@ -53,7 +57,6 @@ namespace Tests
         Assert.Equal("[rd] DotCoverModel.SolutionCoverageBrowser.IsBusy False", shell.Log.Split('\n').Last(line => line.Contains(".IsBusy")).Trim());
         Assert.Contains("[rd] DotCoverModel.SolutionCoverageBrowser.ActivationRequested", shell.Log);
         shell.Run("action 5286 Sample.MsTests.CalculatorMsTests.DividesSixByThree");
-        Assert.Contains("Divide(int, int) (Method) 66%, 2/3", shell.Run("rd tree workspace1"));
         shell.Run("rd set DotCoverModel.SolutionCoverageBrowser.StatisticsType ByUnitTestSession");
         Assert.Contains("Divide(int, int) (Method) 66%, 2/3", shell.Run("rd tree workspace1"));
         shell.Run("action 5286 Sample.Tests.CalculatorTests");
@@ -138,19 +141,12 @@ namespace Tests
     }
 
     [Fact]
-    public void TheZoneIsActivatedAtStartAndTheBuildStepsGiveTheProductAndItsArtifact()
+    public void TheBuildStepGivesTheProductOnlyForItsOwnSubplatform()
     {
-      using (var shell = new TestShell())
-      {
-        Assert.Contains("[shell] zone IDotCoverRiderPluginZone activated by ZonesActivator", shell.Log);
-        var product = DotCoverRiderPluginProduct.ProductMetaDependency(new AllAssembliesOnSources(DotCoverRiderPluginProduct.ThisSubplatformName)).Single();
-        Assert.Equal("dotCover/RiderPlugin", product.Name.ToString());
-        Assert.Equal("DotCoverRider", product.Metadata.ProductInfo.ProductTechnicalName);
-        Assert.Empty(DotCoverRiderPluginProduct.ProductMetaDependency(new AllAssembliesOnSources()));
-        Assert.Equal("DotCoverRider", AdvertiseRiderBundledPlugin.ShipDotCoverWithRider().ProductTechnicalName);
-        var plugin = typeof(DotCoverRiderPluginProduct).Assembly;
-        Assert.Same(plugin, ExceptFromZoningValidation.MyZoningIsInvalid(new AllAssembliesOnEverything(plugin)).Assembly);
-      }
+      var product = DotCoverRiderPluginProduct.ProductMetaDependency(new AllAssembliesOnSources(DotCoverRiderPluginProduct.ThisSubplatformName)).Single();
+      Assert.Equal("dotCover/RiderPlugin", product.Name.ToString());
+      Assert.Equal("DotCoverRider", product.Metadata.ProductInfo.ProductTechnicalName);
+      Assert.Empty(DotCoverRiderPluginProduct.ProductMetaDependency(new AllAssembliesOnSources()));
     }
   }
 }

@@ -32,8 +32,9 @@ namespace Tests
         Assert.Equal("[Global]", shell.Run("call IFilterSettingsManager.GetAvailableScopes"));
         Assert.Throws<System.ArgumentException>(() => shell.Run("call ISolutionFiltersProvider.GetCoverageFilters"));
         var log = shell.Log;
-        Assert.True(log.IndexOf("AfterSolutionContainerCreated {Name=Sample") < log.IndexOf("AfterSolutionOpened {Name=Sample"));
-        Assert.True(log.IndexOf("AfterSolutionOpened") < log.IndexOf("BeforeSolutionClosed {Name=Sample"));
+        var created = log.IndexOf("AfterSolutionContainerCreated {Name=Sample");
+        var opened = log.IndexOf("AfterSolutionOpened {Name=Sample");
+        Assert.True(created >= 0 && created < opened && opened < log.IndexOf("BeforeSolutionClosed {Name=Sample"));
       }
     }
 

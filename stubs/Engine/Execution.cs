@@ -28,6 +28,9 @@ namespace IdeShell.Execution
     public string Namespace { get; set; }
     public string Type { get; set; }
     public string Method { get; set; }
+    /// <summary>The modifiers of the type and of the method, as the coverage tree shows them.</summary>
+    public JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier TypeModifier { get; set; }
+    public JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier MethodModifier { get; set; }
     public List<string> Attributes { get; set; } = new List<string>();
   }
 
@@ -245,7 +248,9 @@ namespace IdeShell.Execution
       var type = model.GetDeclaredSymbol(member.FirstAncestorOrSelf<BaseTypeDeclarationSyntax>()) as INamedTypeSymbol;
       if (type == null) return null;
       var isStatic = ((MemberDeclarationSyntax)member).Modifiers.Any(SyntaxKind.StaticKeyword);
-      return Unit(module, type, isStatic ? ".cctor()" : ".ctor()", new List<AttributeData>());
+      var unit = Unit(module, type, isStatic ? ".cctor()" : ".ctor()", new List<AttributeData>());
+      unit.MethodModifier = isStatic ? JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.Static : 0;
+      return unit;
     }
 
     private static CodeUnit Unit(string module, IMethodSymbol method)
@@ -256,8 +261,24 @@ namespace IdeShell.Execution
       var parameters = method.Parameters.Select(parameter =>
         (parameter.RefKind == RefKind.Ref ? "ref " : parameter.RefKind == RefKind.Out ? "out " : parameter.RefKind == RefKind.In ? "in " : "")
         + parameter.Type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat));
-      return Unit(module, method.ContainingType, method.Name + typeParameters + "(" + string.Join(", ", parameters) + ")", attributes.ToList());
+      var unit = Unit(module, method.ContainingType, method.Name + typeParameters + "(" + string.Join(", ", parameters) + ")", attributes.ToList());
+      unit.MethodModifier = Modifier(method);
+      return unit;
     }
+
+    private static readonly Dictionary<Accessibility, JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier> ourAccessModifiers =
+      new Dictionary<Accessibility, JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier>
+      {
+        [Accessibility.Private] = JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.Private,
+        [Accessibility.Protected] = JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.Protected,
+        [Accessibility.Internal] = JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.Internal,
+        [Accessibility.ProtectedOrInternal] = JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.ProtectedInternal,
+      };
+
+    /// <summary>A type's or method's access, when it isn't public, and whether it is static.</summary>
+    private static JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier Modifier(ISymbol symbol) =>
+      (ourAccessModifiers.TryGetValue(symbol.DeclaredAccessibility, out var modifier) ? modifier : 0)
+      | (symbol.IsStatic ? JetBrains.dotCover.Shared.CoverageTree.CoverageNodeModifier.Static : 0);
 
     private static CodeUnit Unit(string module, INamedTypeSymbol type, string method, List<AttributeData> attributes)
     {
@@ -273,6 +294,7 @@ namespace IdeShell.Execution
         Namespace = type.ContainingNamespace == null || type.ContainingNamespace.IsGlobalNamespace ? "" : type.ContainingNamespace.ToDisplayString(),
         Type = string.Join(".", names),
         Method = method,
+        TypeModifier = Modifier(type),
         Attributes = attributes.Where(attribute => attribute.AttributeClass != null && attribute.AttributeClass.TypeKind != TypeKind.Error)
           .Select(attribute => attribute.AttributeClass.ToDisplayString()).Distinct().ToList()
       };

@@ -236,10 +236,14 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       Methods(snapshot, path).Select(method =>
       {
         var statements = method.ToList();
-        var anyCovered = statements.Any(statement => covered.Contains(statement.Key));
-        var indices = Enumerable.Range(0, statements.Count).Where(index => covered.Contains(statements[index].Key) != anyCovered).ToList();
+        // a method that changed since its tests ran: its hits before the build, by statement index, until a run covers it again
+        var outdated = !statements.Any(statement => covered.Contains(statement.Key)) &&
+          Enumerable.Range(0, statements.Count).Any(index => covered.Contains(method.Key + "#" + index));
+        Func<int, bool> isCovered = index => covered.Contains(outdated ? method.Key + "#" + index : statements[index].Key);
+        var anyCovered = Enumerable.Range(0, statements.Count).Any(isCovered);
+        var indices = Enumerable.Range(0, statements.Count).Where(index => isCovered(index) != anyCovered).ToList();
         return new MethodCoverageInfo(myCoverage.IdOf(method.Key),
-          new StatementsCoverageInfo(anyCovered ? CoverageInfoType.MethodCoverage : CoverageInfoType.StatementCoverage, indices, false));
+          new StatementsCoverageInfo(anyCovered ? CoverageInfoType.MethodCoverage : CoverageInfoType.StatementCoverage, indices, outdated));
       }).ToList();
 
     public IEnumerable<MethodCoverageInfo> GetStatementsCoverage(string path)

@@ -327,10 +327,12 @@ namespace IdeShell
         ? run.Launch.Solution.GetComponent<IGroupIdGeneratorFactory>().TryCreate(run) : null;
       var file = Path.Combine(Path.GetTempPath(), "dotCover-" + Guid.NewGuid().ToString("N") + ".dcvr");
       new XDocument(new XElement("CoverageSnapshot",
-        result.Statements.Select(statement => new XElement("Statement", new XAttribute("Index", statement.Index), new XAttribute("Module", statement.Unit.Module),
-          new XAttribute("Namespace", statement.Unit.Namespace), new XAttribute("Type", statement.Unit.Type), new XAttribute("Method", statement.Unit.Method),
-          new XAttribute("File", statement.File), new XAttribute("Range", statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn),
-          new XAttribute("Text", statement.Text))),
+        result.Statements.Select(statement =>
+        {
+          var element = JetBrains.dotCover.Core.Workspaces.Model.Interface.StatementRecord.Of(statement).Write();
+          element.Add(new XAttribute("Index", statement.Index));
+          return element;
+        }),
         outcomes.Where(outcome => outcome.Second != null).Select(outcome => new XElement("Group",
           new XAttribute("Name", generator?.GenerateGroupId(outcome.First.Id.Id) ?? run.GetRemoteTaskForElement(outcome.First).Id),
           new XAttribute("Hits", string.Join(" ", outcome.Second.Hits.OrderBy(hit => hit))))))).Save(file);

@@ -159,6 +159,7 @@ namespace JetBrains.dotCover.Workspace.Contract.CoverageTree
     public string Path { get; }
     public string Name { get; }
     public Shared.CoverageTree.CoverageNodeKind Kind { get; }
+    public Shared.CoverageTree.CoverageNodeModifier Modifier { get; set; }
     public int Covered { get; set; }
     public int Total { get; set; }
     public List<CoverageTreeNode> Children { get; } = new List<CoverageTreeNode>();
@@ -172,12 +173,13 @@ namespace JetBrains.dotCover.Workspace.Contract.CoverageTree
       FullPresentableName = node.Name;
       Kind = node.Kind;
       HasChildren = node.Children.Count > 0;
+      Modifier = node.Modifier;
     }
 
     public CoverageNodeId Id { get; }
     public string FullPresentableName { get; }
     public Shared.CoverageTree.CoverageNodeKind Kind { get; }
-    public Shared.CoverageTree.CoverageNodeModifier Modifier => Shared.CoverageTree.CoverageNodeModifier.None;
+    public Shared.CoverageTree.CoverageNodeModifier Modifier { get; }
     public bool HasChildren { get; }
   }
 
@@ -414,26 +416,27 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public HashSet<UnitTestSessionTestId> Outdated { get; } = new HashSet<UnitTestSessionTestId>();
 
     /// <summary>Replaces a module's statements with those of its new build: the hits on a method whose code is the same follow it
-    /// to its new place; the tests that covered a method that changed or is gone are outdated.</summary>
+    /// to its new place; the tests that covered a method that changed or is gone are outdated, and keep its hits by statement
+    /// index ("method path#index") as its coverage before the build.</summary>
     public void Replace(string module, List<StatementRecord> statements)
     {
       if (Modules.TryGetValue(module, out var old))
       {
         var added = statements.ToLookup(statement => statement.MethodKey);
         var moved = new Dictionary<string, string>();
-        var changed = new HashSet<string>();
+        var changed = new Dictionary<string, string>();
         foreach (var method in old.GroupBy(statement => statement.MethodKey))
         {
           var now = added[method.Key].ToList();
           if (now.Select(statement => statement.Text).SequenceEqual(method.Select(statement => statement.Text)))
             for (var i = 0; i < now.Count; i++) moved[method.ElementAt(i).Key] = now[i].Key;
           else
-            changed.UnionWith(method.Select(statement => statement.Key));
+            for (var i = 0; i < method.Count(); i++) changed[method.ElementAt(i).Key] = method.ElementAt(i).MethodPath + "#" + i;
         }
         foreach (var test in Tests)
         {
-          if (test.Value.Overlaps(changed)) Outdated.Add(test.Key);
-          var hits = test.Value.Select(hit => moved.TryGetValue(hit, out var key) ? key : hit).ToList();
+          if (test.Value.Overlaps(changed.Keys)) Outdated.Add(test.Key);
+          var hits = test.Value.Select(hit => moved.TryGetValue(hit, out var key) || changed.TryGetValue(hit, out key) ? key : hit).ToList();
           test.Value.Clear();
           test.Value.UnionWith(hits);
         }
@@ -462,6 +465,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
   internal class StatementRecord
   {
     public string Module, Namespace, Type, Method, File, Range, Text;
+    public Shared.CoverageTree.CoverageNodeModifier TypeModifier, MethodModifier;
     public string Key => Module + "|" + File + "|" + Range;
     public string MethodKey => Namespace + "." + Type + "." + Method;
     /// <summary>The path of its method's coverage tree node.</summary>
@@ -472,10 +476,20 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       Module = (string) element.Attribute("Module"), Namespace = (string) element.Attribute("Namespace"), Type = (string) element.Attribute("Type"),
       Method = (string) element.Attribute("Method"), File = (string) element.Attribute("File"), Range = (string) element.Attribute("Range"),
       Text = (string) element.Attribute("Text") ?? "",
+      TypeModifier = (Shared.CoverageTree.CoverageNodeModifier) ((int?) element.Attribute("TypeModifier") ?? 0),
+      MethodModifier = (Shared.CoverageTree.CoverageNodeModifier) ((int?) element.Attribute("MethodModifier") ?? 0),
+    };
+
+    public static StatementRecord Of(IdeShell.Execution.StatementInfo statement) => new StatementRecord
+    {
+      Module = statement.Unit.Module, Namespace = statement.Unit.Namespace, Type = statement.Unit.Type, Method = statement.Unit.Method, File = statement.File,
+      Range = statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn, Text = statement.Text,
+      TypeModifier = statement.Unit.TypeModifier, MethodModifier = statement.Unit.MethodModifier,
     };
 
     public XElement Write() => new XElement("Statement", new XAttribute("Module", Module), new XAttribute("Namespace", Namespace),
-      new XAttribute("Type", Type), new XAttribute("Method", Method), new XAttribute("File", File), new XAttribute("Range", Range), new XAttribute("Text", Text));
+      new XAttribute("Type", Type), new XAttribute("Method", Method), new XAttribute("File", File), new XAttribute("Range", Range), new XAttribute("Text", Text),
+      new XAttribute("TypeModifier", (int) TypeModifier), new XAttribute("MethodModifier", (int) MethodModifier));
   }
 
   /// <summary>The workspace's side of coverage: it opens the cumulative snapshot and keeps it up to date with the solution's
@@ -628,11 +642,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       var modules = assemblies.Select(path => projects.FirstOrDefault(project => project.TargetFrameworkIds.Any(framework => project.GetOutputFilePath(framework).FullPath == path)))
         .Where(project => project != null).Distinct()
         .ToDictionary(project => project.AssemblyName, project => IdeShell.Execution.Roslyn.Statements(project.ToSourceProject()).Where(statement => configuration.Admits(statement.Unit))
-          .Select(statement => new StatementRecord
-          {
-            Module = statement.Unit.Module, Namespace = statement.Unit.Namespace, Type = statement.Unit.Type, Method = statement.Unit.Method, File = statement.File,
-            Range = statement.StartLine + ":" + statement.StartColumn + "-" + statement.EndLine + ":" + statement.EndColumn, Text = statement.Text,
-          }).ToList());
+          .Select(StatementRecord.Of).ToList());
       return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys)), snapshot =>
       {
         if (removeUnmatchedModules)
@@ -808,6 +818,8 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
         CoverageTreeNode Statements(string path, string name, Shared.CoverageTree.CoverageNodeKind kind, List<StatementRecord> statements)
         {
           var node = new CoverageTreeNode(path, name, kind) { Total = statements.Count, Covered = statements.Count(statement => covered.Contains(statement.Key)) };
+          node.Modifier = kind == Shared.CoverageTree.CoverageNodeKind.Type ? statements[0].TypeModifier
+            : kind == Shared.CoverageTree.CoverageNodeKind.Method ? statements[0].MethodModifier : 0;
           Func<StatementRecord, string> childName = kind == Shared.CoverageTree.CoverageNodeKind.Assembly ? statement => statement.Namespace
             : kind == Shared.CoverageTree.CoverageNodeKind.Namespace ? statement => statement.Type
             : kind == Shared.CoverageTree.CoverageNodeKind.Type ? (Func<StatementRecord, string>) (statement => statement.Method) : null;

@@ -176,7 +176,7 @@ namespace IdeShell
         ?? throw new ArgumentException("No action " + id);
       var sessions = Solution.GetComponent<UnitTestSessionRepository>();
       var inSession = type.GetInterfaces().Any(candidate => candidate.IsGenericType && candidate.GetGenericArguments()[0].Name.StartsWith("UnitTestSession"));
-      var context = new UnitTestsDataContext(Solution, names.SelectMany(Tests).ToList(), inSession ? sessions.Current : null);
+      var context = new UnitTestsDataContext(Solution, names, names.SelectMany(Tests).ToList(), inSession ? sessions.Current : null);
       ((IExecutableAction) Activator.CreateInstance(type, true)).Execute(context);
       return "";
     }

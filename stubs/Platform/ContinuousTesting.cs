@@ -93,10 +93,21 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
     }
   }
 
-  /// <summary>The discovery of the launch's tests: they are known from the sources already.</summary>
+  /// <summary>The discovery of the tests after the launch's build: the solution's tests are read again (the new ones join the
+  /// sessions made from what holds them).</summary>
   public class DiscoveryStage : UnitTestLaunchStage.WithDefaultScheduler
   {
-    public override Task Run(CancellationToken onCancel, CancellationToken onAbort) => Task.CompletedTask;
+    private readonly UnitTestElementRepository myElements;
+    private readonly Application.Threading.IShellLocks myLocks;
+
+    internal DiscoveryStage(UnitTestElementRepository elements, Application.Threading.IShellLocks locks)
+    {
+      myElements = elements;
+      myLocks = locks;
+    }
+
+    public override Task Run(CancellationToken onCancel, CancellationToken onAbort) =>
+      myLocks.Tasks.StartNew(DataFlow.EternalLifetime.Instance, Application.Threading.Tasks.Scheduling.MainGuard, myElements.Explore);
   }
 }
 

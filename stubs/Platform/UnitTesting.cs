@@ -505,6 +505,16 @@ namespace JetBrains.ReSharper.UnitTestFramework
         foreach (var element in session.Elements.Where(element => !element.IsValid()).ToList())
           session.Elements.Remove(element);
       });
+      // the tests that discovery finds under what a session was made from join it, with no result
+      elements.UnitTestElementsCreated.Advise(lifetime, created =>
+      {
+        foreach (var session in mySessions.Where(session => session.MadeFrom != null))
+        {
+          var under = session.MadeFrom.Count == 0 ? myElements.Elements : session.MadeFrom.SelectMany(myElements.Find).ToList();
+          foreach (var test in created.Cast<UnitTestElement>().Where(test => test.Test != null && under.Any(element => element == test || element == test.Parent)))
+            session.Elements.Add(test);
+        }
+      });
       // the sessions are loaded once the solution is open, after every component has subscribed
       Idle.Post(Load);
     }
@@ -522,7 +532,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
       if (File.Exists(myFile))
         foreach (var saved in XDocument.Load(myFile).Root.Elements("Session"))
         {
-          var session = Create((string) saved.Attribute("Name"), (string) saved.Attribute("Id"));
+          var session = Create((string) saved.Attribute("Name"), (string) saved.Attribute("Id"), ((string) saved.Attribute("From"))?.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
           foreach (var test in saved.Elements("Test"))
           foreach (var element in myElements.Elements.Where(element => element.Id.ToPersistent().ToString() == (string) test.Attribute("Id")))
             session.Elements.Add(element);
@@ -530,9 +540,10 @@ namespace JetBrains.ReSharper.UnitTestFramework
       SessionsLoaded.Fire(mySessions.ToList());
     }
 
-    public UnitTestSession Create(string name, string id = null)
+    /// <summary>A new session; <paramref name="madeFrom"/> names the tests, classes, files or projects that it was made from (empty: the solution).</summary>
+    public UnitTestSession Create(string name, string id = null, IList<string> madeFrom = null)
     {
-      var session = new UnitTestSession(Lifetimes.Define(myLifetime), id ?? Guid.NewGuid().ToString("N"), name);
+      var session = new UnitTestSession(Lifetimes.Define(myLifetime), id ?? Guid.NewGuid().ToString("N"), name) { MadeFrom = madeFrom };
       mySessions.Add(session);
       session.Elements.CollectionChanged += (sender, args) => Save();
       SessionCreated.Fire(session);
@@ -557,6 +568,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
       Directory.CreateDirectory(Path.GetDirectoryName(myFile));
       new XDocument(new XElement("Sessions", mySessions.Select(session => new XElement("Session",
         new XAttribute("Id", session.Id), new XAttribute("Name", session.Name.Value),
+        session.MadeFrom == null ? null : new XAttribute("From", string.Join("|", session.MadeFrom)),
         session.Elements.Select(element => new XElement("Test", new XAttribute("Id", element.Id.ToPersistent().ToString()))))))).Save(myFile);
     }
 
@@ -787,6 +799,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Session
     }
 
     internal LifetimeDefinition Definition { get; }
+    internal IList<string> MadeFrom { get; set; }
     public string Id { get; }
     public Lifetime Lifetime => Definition.Lifetime;
     public IProperty<string> Name { get; }
@@ -1084,9 +1097,10 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     private readonly TaskRunnerAgentEventsListener myListener;
     private readonly UnitTestResultManager myResults;
     private readonly IShellLocks myLocks;
+    private readonly UnitTestElementRepository myElements;
 
     public UnitTestLauncher(Solution solution, UnitTestSessionRepository sessions, SolutionBuilder builder, TaskRunnerAgentEventsListener listener,
-      UnitTestResultManager results, IShellLocks locks)
+      UnitTestResultManager results, IShellLocks locks, UnitTestElementRepository elements)
     {
       mySolution = solution;
       mySessions = sessions;
@@ -1094,6 +1108,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       myListener = listener;
       myResults = results;
       myLocks = locks;
+      myElements = elements;
     }
 
     /// <summary>Stops the session's launch: no further run starts, and its host hears that it was aborted.</summary>
@@ -1109,13 +1124,14 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     public UnitTestLaunch Launch(UnitTestSession session, IEnumerable<IUnitTestElement> elements, IHostProvider provider,
       Action<IUnitTestLaunch, IList<Stages.IUnitTestLaunchStage>> configurator = null, Func<IUnitTestElement, bool> select = null)
     {
-      var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().ToList();
       // a test that the host can't run is left out, as the IDE doesn't offer it
-      foreach (var test in tests.Where(test => provider.GetAvailability(test) != HostProviderAvailability.Available).ToList())
+      bool Available(UnitTestElement test)
       {
+        if (provider.GetAvailability(test) == HostProviderAvailability.Available) return true;
         Log.Write("launch", provider.ID + " is not available for " + test + ": " + provider.GetAvailability(test));
-        tests.Remove(test);
+        return false;
       }
+      var tests = elements.SelectMany(element => element.Children.Count == 0 ? new[] { element } : element.Children).Cast<UnitTestElement>().Distinct().Where(Available).ToList();
       if (tests.Count == 0) return null;
       if (session.Launch.Value != null) throw new InvalidOperationException("Session " + session.Name.Value + " is running");
       foreach (var test in tests.Where(test => !session.Elements.Contains(test))) session.Elements.Add(test);
@@ -1137,10 +1153,10 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       var stages = new List<Stages.IUnitTestLaunchStage>
       {
         new Stages.BuildStage(launch, provider.SuppressBuild() ? null : myBuilder, tests.Select(test => (Project) test.Id.Project).Distinct()),
-        new Stages.DiscoveryStage(),
+        new Stages.DiscoveryStage(myElements, myLocks),
       };
       configurator?.Invoke(launch, stages);
-      myListener.AgentConnected.Advise(launch.Lifetime, agent => runs.FirstOrDefault(run => run.Id == agent.Key)?.Connected.TrySetResult(agent.Value));
+      myListener.AgentConnected.Advise(launch.Lifetime, agent => runs?.FirstOrDefault(run => run.Id == agent.Key)?.Connected.TrySetResult(agent.Value));
       myLocks.Tasks.Factory.StartNew(() =>
       {
         foreach (var stage in stages.TakeWhile(_ => !launch.IsAborted))
@@ -1150,7 +1166,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         }
         if (select != null && !launch.IsAborted)
         {
-          tests = tests.Where(test => select(test)).ToList();
+          // with the tests that joined the session in the discovery
+          tests = tests.Concat(session.Elements.Cast<UnitTestElement>().Except(tests).Where(Available)).Where(test => select(test)).ToList();
           if (tests.Count == 0) launch.Output.Info("Nothing to run in session " + session.Name.Value);
           Start();
         }
@@ -1203,7 +1220,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
       var tests = (UnitTestsDataContext) context;
       var sessions = tests.Solution.GetComponent<UnitTestSessionRepository>();
       var name = tests.Elements.Count == 1 ? tests.Elements[0].ShortName : "Tests from context";
-      var session = tests.Session ?? sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == name) ?? sessions.Create(name);
+      var session = tests.Session ?? sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == name) ?? sessions.Create(name, madeFrom: tests.Names);
       tests.Solution.GetComponent<UnitTestLauncher>().Launch(session, Elements(tests), GetHostProvider());
     }
 
@@ -1229,7 +1246,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     {
       var solution = ((UnitTestsDataContext) context).Solution;
       var sessions = solution.GetComponent<UnitTestSessionRepository>();
-      var session = sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == "All tests from Solution") ?? sessions.Create("All tests from Solution");
+      var session = sessions.Sessions.FirstOrDefault(existing => existing.Name.Value == "All tests from Solution") ?? sessions.Create("All tests from Solution", madeFrom: new string[0]);
       solution.GetComponent<UnitTestLauncher>().Launch(session, solution.GetComponent<UnitTestElementRepository>().Elements.Where(element => element.Parent == null), GetHostProvider());
     }
   }
@@ -1302,14 +1319,17 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   /// <summary>What an action is given: the open solution, the selected tests, and the session whose context menu it is.</summary>
   public class UnitTestsDataContext : IDataContext
   {
-    public UnitTestsDataContext(ISolution solution, IList<IUnitTestElement> elements, UnitTestSession session)
+    public UnitTestsDataContext(ISolution solution, IList<string> names, IList<IUnitTestElement> elements, UnitTestSession session)
     {
       Solution = solution;
+      Names = names;
       Elements = elements;
       Session = session;
     }
 
     public ISolution Solution { get; }
+    /// <summary>The names that the tests were found by.</summary>
+    public IList<string> Names { get; }
     public IList<IUnitTestElement> Elements { get; }
     public UnitTestSession Session { get; }
   }

@@ -90,6 +90,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
                 void FullUpdate() => OnDocumentCoverageChanged(adapterLifetime, null, null, markupModelContributor, documentCoverageMarkup);
                 myHighlightingMode.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
                 myGlobalHighlightingState.HighlightingEnabled.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
+                myUseShapedMarkers.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
+                myConsiderTestResults.Change.Advise_NoAcknowledgement(adapterLifetime, FullUpdate);
                 FullUpdate();
             });
         }

@@ -2,7 +2,5 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.ContinuousTest
 {
   public interface IContinuousTestingController
   {
-    void StartAnalysis(bool buildNeeded);
-    void StopAnalysis();
   }
 }
