@@ -1,10 +1,7 @@
 using System.IO;
 using System.Linq;
 using JetBrains.Application.BuildScript.Compile;
-using JetBrains.Application.BuildScript.Solution;
 using JetBrains.dotCover.RiderPlugin.BuildScript;
-using JetBrains.dotCover.RiderPlugin.Install;
-using JetBrains.dotCover.RiderPlugin.Properties;
 using Xunit;
 
 namespace Tests
