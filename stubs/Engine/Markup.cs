@@ -236,12 +236,13 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       Methods(snapshot, path).Select(method =>
       {
         var statements = method.ToList();
-        // a method that changed since its tests ran: its hits before the build, by statement index, until a run covers it again
-        var outdated = !statements.Any(statement => covered.Contains(statement.Key)) &&
-          Enumerable.Range(0, statements.Count).Any(index => covered.Contains(method.Key + "#" + index));
-        Func<int, bool> isCovered = index => covered.Contains(outdated ? method.Key + "#" + index : statements[index].Key);
-        var anyCovered = Enumerable.Range(0, statements.Count).Any(isCovered);
-        var indices = Enumerable.Range(0, statements.Count).Where(index => isCovered(index) != anyCovered).ToList();
+        var current = statements.Select(statement => covered.Contains(statement.Key)).ToList();
+        var previous = Enumerable.Range(0, statements.Count).Select(index => covered.Contains(StatementRecord.PreviousHit(method.Key, index))).ToList();
+        // a method that changed since its tests ran: its hits before the build, until a run covers it again
+        var outdated = !current.Contains(true) && previous.Contains(true);
+        var hits = outdated ? previous : current;
+        var anyCovered = hits.Contains(true);
+        var indices = Enumerable.Range(0, statements.Count).Where(index => hits[index] != anyCovered).ToList();
         return new MethodCoverageInfo(myCoverage.IdOf(method.Key),
           new StatementsCoverageInfo(anyCovered ? CoverageInfoType.MethodCoverage : CoverageInfoType.StatementCoverage, indices, outdated));
       }).ToList();

@@ -417,7 +417,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
 
     /// <summary>Replaces a module's statements with those of its new build: the hits on a method whose code is the same follow it
     /// to its new place; the tests that covered a method that changed or is gone are outdated, and keep its hits by statement
-    /// index ("method path#index") as its coverage before the build.</summary>
+    /// index as its coverage before the build.</summary>
     public void Replace(string module, List<StatementRecord> statements)
     {
       if (Modules.TryGetValue(module, out var old))
@@ -431,7 +431,7 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
           if (now.Select(statement => statement.Text).SequenceEqual(method.Select(statement => statement.Text)))
             for (var i = 0; i < now.Count; i++) moved[method.ElementAt(i).Key] = now[i].Key;
           else
-            for (var i = 0; i < method.Count(); i++) changed[method.ElementAt(i).Key] = method.ElementAt(i).MethodPath + "#" + i;
+            for (var i = 0; i < method.Count(); i++) changed[method.ElementAt(i).Key] = StatementRecord.PreviousHit(method.ElementAt(i).MethodPath, i);
         }
         foreach (var test in Tests)
         {
@@ -470,6 +470,8 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     public string MethodKey => Namespace + "." + Type + "." + Method;
     /// <summary>The path of its method's coverage tree node.</summary>
     public string MethodPath => Module + "/" + Namespace + "/" + Type + "/" + Method;
+    /// <summary>The hit that a test keeps of a statement of a method that changed since it ran, by the statement's index.</summary>
+    public static string PreviousHit(string methodPath, int index) => methodPath + "#" + index;
 
     public static StatementRecord Read(XElement element) => new StatementRecord
     {
