@@ -22,10 +22,16 @@ namespace Tests
       using (var shell = Open())
       {
         shell.Run("action 5286 Sample.Tests.CalculatorTests.AddsTwoNumbers");
-        var tree = shell.Run("tree");
+        // a line added above the tests moves them: they stay the same tests, with their coverage
+        Edit(shell, "Calculator.Tests/CalculatorTests.cs", "using Xunit;", "using Xunit;\n// note");
+        shell.Run("build");
+        var tree = Regex.Replace(shell.Run("tree"), " #[0-9]+", "");
         shell.Run("restart");
         shell.Run("open Sample.sln");
-        Assert.Equal(tree, shell.Run("tree"));
+        Assert.Equal(tree, Regex.Replace(shell.Run("tree"), " #[0-9]+", ""));
+        // the session's results come back with it: the markup counts the passed test
+        shell.Run("doc open Calculator/Calculator.cs");
+        Assert.Contains("lines 5-5 dotCover Code Marker (Covered by Successful Tests)", shell.Run("rd markup Calculator/Calculator.cs"));
         Assert.Contains("[coverage tree] solution structure: 1 folders, 3 projects", shell.Log);
         Assert.Equal(1, Regex.Matches(shell.Log, "Launch finished").Count);
 

@@ -237,7 +237,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public string ShortName { get; }
     public IUnitTestElement Parent { get; }
     public ICollection<IUnitTestElement> Children { get; } = new List<IUnitTestElement>();
-    internal TestInfo Test { get; }
+    internal TestInfo Test { get; set; }
     internal bool Valid { get; set; } = true;
 
     public bool IsValid() => Valid;
@@ -450,11 +450,12 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     private UnitTestElement Find(List<UnitTestElement> found, UnitTestElementId id, UnitTestElement parent, string shortName, TestInfo test)
     {
-      var element = myElements.FirstOrDefault(existing => existing.Id.Equals(id) && (existing.Test == null) == (test == null) &&
-        (existing.Test == null || existing.Test.File == test.File && existing.Test.Line == test.Line)) ?? new UnitTestElement(id, shortName, parent, test);
+      var element = myElements.FirstOrDefault(existing => existing.Id.Equals(id) && (existing.Test == null) == (test == null)) ??
+        new UnitTestElement(id, shortName, parent, test);
       if (element.Parent != parent) element = new UnitTestElement(id, shortName, parent, test);
       else if (parent != null && !parent.Children.Contains(element)) parent.Children.Add(element);
       if (test == null) element.Children.Clear();
+      else element.Test = test;
       found.Add(element);
       return element;
     }
@@ -487,13 +488,15 @@ namespace JetBrains.ReSharper.UnitTestFramework
   {
     private readonly Lifetime myLifetime;
     private readonly UnitTestElementRepository myElements;
+    private readonly UnitTestResultManager myResults;
     private readonly string myFile;
     private readonly List<UnitTestSession> mySessions = new List<UnitTestSession>();
 
-    public UnitTestSessionRepository(Lifetime lifetime, Shell shell, Solution solution, UnitTestElementRepository elements)
+    public UnitTestSessionRepository(Lifetime lifetime, Shell shell, Solution solution, UnitTestElementRepository elements, UnitTestResultManager results)
     {
       myLifetime = lifetime;
       myElements = elements;
+      myResults = results;
       myFile = Path.Combine(shell.HostFolder, "UnitTestSessions", solution.Name + "." + solution.SolutionFilePath.FullPath.GetPlatformIndependentHashCode() + ".xml");
       SessionCreated = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionCreated");
       SessionDestroyed = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionDestroyed");
@@ -515,6 +518,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
             session.Elements.Add(test);
         }
       });
+      results.UnitTestResultUpdated.Advise(lifetime, _ => Save());
       // the sessions are loaded once the solution is open, after every component has subscribed
       Idle.Post(Load);
     }
@@ -535,7 +539,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
           var session = Create((string) saved.Attribute("Name"), (string) saved.Attribute("Id"), ((string) saved.Attribute("From"))?.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries));
           foreach (var test in saved.Elements("Test"))
           foreach (var element in myElements.Elements.Where(element => element.Id.ToPersistent().ToString() == (string) test.Attribute("Id")))
+          {
             session.Elements.Add(element);
+            if (Enum.TryParse((string) test.Attribute("Status"), out UnitTestStatus status))
+              myResults.SetResult(session, element, new UnitTestResult(status, (string) test.Attribute("Message"), (bool) test.Attribute("Outdated")));
+          }
         }
       SessionsLoaded.Fire(mySessions.ToList());
     }
@@ -563,13 +571,24 @@ namespace JetBrains.ReSharper.UnitTestFramework
       Save();
     }
 
+    /// <summary>Writes the sessions with their tests and each test's last result (results come from the runs' threads too).</summary>
     private void Save()
     {
-      Directory.CreateDirectory(Path.GetDirectoryName(myFile));
-      new XDocument(new XElement("Sessions", mySessions.Select(session => new XElement("Session",
-        new XAttribute("Id", session.Id), new XAttribute("Name", session.Name.Value),
-        session.MadeFrom == null ? null : new XAttribute("From", string.Join("|", session.MadeFrom)),
-        session.Elements.Select(element => new XElement("Test", new XAttribute("Id", element.Id.ToPersistent().ToString()))))))).Save(myFile);
+      lock (mySessions)
+      {
+        Directory.CreateDirectory(Path.GetDirectoryName(myFile));
+        new XDocument(new XElement("Sessions", mySessions.ToList().Select(session => new XElement("Session",
+          new XAttribute("Id", session.Id), new XAttribute("Name", session.Name.Value),
+          session.MadeFrom == null ? null : new XAttribute("From", string.Join("|", session.MadeFrom)),
+          session.Elements.ToList().Select(element => Saved(session, element)))))).Save(myFile);
+      }
+    }
+
+    private XElement Saved(UnitTestSession session, IUnitTestElement element)
+    {
+      var result = myResults.GetResult(element, session);
+      return new XElement("Test", new XAttribute("Id", element.Id.ToPersistent().ToString()), new XAttribute("Status", result.Status.GetCurrentStatus()),
+        result.Message == null ? null : new XAttribute("Message", result.Message), new XAttribute("Outdated", result.Outdated));
     }
 
     public IUnitTestSession GetById(string id) => mySessions.FirstOrDefault(session => session.Id == id);
