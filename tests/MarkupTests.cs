@@ -84,6 +84,17 @@ namespace Tests
           "lines 10-10 dotCover Code Marker (Uncovered) RECTANGLE", Markup(shell));
         Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
 
+        // a failed build writes no assembly: the method doesn't count as changed, nor once it is put back and built again
+        shell.Run("doc replace Calculator/Calculator.cs 'a - b' 'a -'");
+        shell.Run("doc save Calculator/Calculator.cs");
+        shell.Run("build");
+        Assert.StartsWith("Code has been changed since the last coverage analysis.", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
+        shell.Run("doc replace Calculator/Calculator.cs 'a -' 'a + b'");
+        shell.Run("doc save Calculator/Calculator.cs");
+        shell.Run("build");
+        Assert.StartsWith("Statement covered by tests", shell.Run("rd tooltip Calculator/Calculator.cs 5"));
+        shell.Run("doc replace Calculator/Calculator.cs 'a + b' 'a - b'");
+
         // built, the changed method keeps its previous coverage, faded, until it is covered again
         shell.Run("doc save Calculator/Calculator.cs");
         shell.Run("build");

@@ -401,7 +401,10 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       if (!File.Exists(path) || new FileInfo(path).Length == 0) return;
       var root = XDocument.Load(path).Root;
       foreach (var module in root.Elements("Module"))
+      {
         Modules[(string) module.Attribute("Name")] = module.Elements("Statement").Select(StatementRecord.Read).ToList();
+        if (module.Attribute("Built") != null) Built[(string) module.Attribute("Name")] = (DateTime) module.Attribute("Built");
+      }
       foreach (var file in root.Elements("File")) Checksums[(string) file.Attribute("Path")] = (string) file.Attribute("Md5");
       foreach (var test in root.Elements("Test"))
         Tests[new UnitTestSessionTestId((string) test.Attribute("Session"), UnitTestPersistentElementId.Parse((string) test.Attribute("Id")))] =
@@ -410,6 +413,8 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
 
     public string Path { get; }
     public Dictionary<string, List<StatementRecord>> Modules { get; } = new Dictionary<string, List<StatementRecord>>();
+    /// <summary>The write time of each module's assembly when its statements were last read from it.</summary>
+    public Dictionary<string, DateTime> Built { get; } = new Dictionary<string, DateTime>();
     public Dictionary<UnitTestSessionTestId, HashSet<string>> Tests { get; } = new Dictionary<UnitTestSessionTestId, HashSet<string>>();
 
     /// <summary>The tests that covered a method whose code changed in a rebuilt module, until they are covered again.</summary>
@@ -456,7 +461,8 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
     }
 
     public void Save() => new XDocument(new XElement("CumulativeSnapshot",
-      Modules.Select(module => new XElement("Module", new XAttribute("Name", module.Key), module.Value.Select(statement => statement.Write()))),
+      Modules.Select(module => new XElement("Module", new XAttribute("Name", module.Key), Built.TryGetValue(module.Key, out var built) ? new XAttribute("Built", built) : null,
+        module.Value.Select(statement => statement.Write()))),
       Checksums.Select(file => new XElement("File", new XAttribute("Path", file.Key), new XAttribute("Md5", file.Value))),
       Tests.Select(test => new XElement("Test", new XAttribute("Session", test.Key.SessionId), new XAttribute("Id", test.Key.ElementId.ToString()),
         test.Value.Select(key => new XElement("Hit", new XAttribute("Key", key))))))).Save(Path);
@@ -641,15 +647,25 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       configuration.SetFilters(filters);
       configuration.SetAttributeFilters(attributeFilters);
       var projects = myShell.Solution?.Projects ?? new List<Project>();
-      var modules = assemblies.Select(path => projects.FirstOrDefault(project => project.TargetFrameworkIds.Any(framework => project.GetOutputFilePath(framework).FullPath == path)))
-        .Where(project => project != null).Distinct()
+      var built = new Dictionary<Project, DateTime>();
+      foreach (var path in assemblies)
+      {
+        var project = projects.FirstOrDefault(candidate => candidate.TargetFrameworkIds.Any(framework => candidate.GetOutputFilePath(framework).FullPath == path));
+        if (project != null && !built.ContainsKey(project)) built[project] = File.GetLastWriteTimeUtc(path);
+      }
+      // a module is read again only when its assembly was written anew since it was last read: a failed build writes none
+      var modules = built.Keys.Where(project => !(Snapshot.Modules.ContainsKey(project.AssemblyName) && Snapshot.Built.TryGetValue(project.AssemblyName, out var time) && time == built[project]))
         .ToDictionary(project => project.AssemblyName, project => IdeShell.Execution.Roslyn.Statements(project.ToSourceProject()).Where(statement => configuration.Admits(statement.Unit))
           .Select(StatementRecord.Of).ToList());
       return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys)), snapshot =>
       {
         if (removeUnmatchedModules)
-          foreach (var module in snapshot.Modules.Keys.Except(modules.Keys).ToList()) snapshot.Modules.Remove(module);
-        foreach (var module in modules) snapshot.Replace(module.Key, module.Value);
+          foreach (var module in snapshot.Modules.Keys.Except(built.Keys.Select(project => project.AssemblyName)).ToList()) snapshot.Modules.Remove(module);
+        foreach (var project in built.Keys.Where(project => modules.ContainsKey(project.AssemblyName)))
+        {
+          snapshot.Replace(project.AssemblyName, modules[project.AssemblyName]);
+          snapshot.Built[project.AssemblyName] = built[project];
+        }
       }, rangesChanged: true);
     }
 
