@@ -655,16 +655,16 @@ namespace JetBrains.dotCover.Core.Workspaces.Model.Interface
       }
       // a module is read again only when its assembly was written anew since it was last read: a failed build writes none
       var modules = built.Keys.Where(project => !(Snapshot.Modules.ContainsKey(project.AssemblyName) && Snapshot.Built.TryGetValue(project.AssemblyName, out var time) && time == built[project]))
-        .ToDictionary(project => project.AssemblyName, project => IdeShell.Execution.Roslyn.Statements(project.ToSourceProject()).Where(statement => configuration.Admits(statement.Unit))
+        .ToDictionary(project => project, project => IdeShell.Execution.Roslyn.Statements(project.ToSourceProject()).Where(statement => configuration.Admits(statement.Unit))
           .Select(StatementRecord.Of).ToList());
-      return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys)), snapshot =>
+      return Change("modules: " + (modules.Count == 0 ? "none built" : string.Join(", ", modules.Keys.Select(project => project.AssemblyName))), snapshot =>
       {
         if (removeUnmatchedModules)
           foreach (var module in snapshot.Modules.Keys.Except(built.Keys.Select(project => project.AssemblyName)).ToList()) snapshot.Modules.Remove(module);
-        foreach (var project in built.Keys.Where(project => modules.ContainsKey(project.AssemblyName)))
+        foreach (var module in modules)
         {
-          snapshot.Replace(project.AssemblyName, modules[project.AssemblyName]);
-          snapshot.Built[project.AssemblyName] = built[project];
+          snapshot.Replace(module.Key.AssemblyName, module.Value);
+          snapshot.Built[module.Key.AssemblyName] = built[module.Key];
         }
       }, rangesChanged: true);
     }
