@@ -89,15 +89,21 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     public IProperty<bool> HasCancelled { get; }
     public IProperty<bool> Skipped { get; }
 
-    /// <summary>Runs the action when the build ends (at once when it has), on the main thread.</summary>
+    /// <summary>Runs the action when the build ends, on the main thread (at once, on the caller's, when it has); a caller off the
+    /// main thread can't miss the end.</summary>
     public void ContinueWith(Lifetime lifetime, Action<SolutionBuilderRequest> action)
     {
       void Continuation(SolutionBuilderRequest request)
       {
         if (!lifetime.IsTerminated) action(request);
       }
-      if (myEnded) Continuation(this);
-      else myContinuations.Add(Continuation);
+      lock (myContinuations)
+        if (!myEnded)
+        {
+          myContinuations.Add(Continuation);
+          return;
+        }
+      Continuation(this);
     }
 
     /// <summary>Cancels the build: the projects not built yet are not.</summary>
@@ -105,7 +111,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
 
     internal void Ended()
     {
-      myEnded = true;
+      lock (myContinuations) myEnded = true;
       foreach (var continuation in myContinuations) continuation(this);
     }
   }
