@@ -80,6 +80,11 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
     {
       var keyValue = new HighlighterCoveringTestsLoader(highlighter.StatementsCoverageDetails, myIconHost,
         myRiderUnitTestElementRepository, myUnitTestResultManager, myThreading);
+      lifetime.AddAction(() =>
+      {
+        myCoveringTestsLoaders.Remove(highlighter);
+        keyValue.Dispose();
+      });
       keyValue.WhenLoaded().ContinueWith(_ =>
       {
         // Wait some time for user to open tests popup before disposing
