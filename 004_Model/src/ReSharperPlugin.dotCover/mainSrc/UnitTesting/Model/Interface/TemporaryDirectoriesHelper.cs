@@ -23,7 +23,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface
           Directory.Delete(directoryPath, true);
         }
 
-        catch (UnauthorizedAccessException)
+        catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
         {
           RemoveDirectoryInSeparateThread(directoryPath);
         }
@@ -47,7 +47,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface
             {
               Directory.Delete(directoryPath, true);
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
             {
               //Some handlers are still not closed - try again after sleep 
               Thread.Sleep(TimeSpan.FromSeconds(1));

@@ -29,7 +29,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.PathMapping
       var parentHits = node.Hits;
       while (node != null)
       {
-        if ((double)node.Hits/parentHits < branchingCoeff)
+        if ((double)node.Hits/parentHits < branchingCoeff || node.Children.Count == 0)
         {
           node = node.Parent;
           break;

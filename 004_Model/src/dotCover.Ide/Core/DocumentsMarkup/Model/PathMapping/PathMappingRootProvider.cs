@@ -60,8 +60,9 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.PathMapping
           rootTask.ContinueWith(t => logger.LogAggregatedException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
           rootTask.ContinueWith(t =>
           {
-            if (!mappingLifetime.IsTerminated)
-              SetPathMappingRoot(t.Result);
+            lock (myPathMappingRootConsumers)
+              if (!mappingLifetime.IsTerminated)
+                SetPathMappingRoot(t.Result);
           }, TaskContinuationOptions.OnlyOnRanToCompletion);
         });
       });

@@ -9,6 +9,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model
     {
         private readonly IBuffer myBuffer;
         private readonly Encoding myEncoding;
+        private readonly Encoder myEncoder;
 
 
         private long myPosition;
@@ -21,6 +22,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model
         {
             myBuffer = buffer;
             myEncoding = encoding;
+            myEncoder = encoding.GetEncoder();
         }
 
 
@@ -98,7 +100,10 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model
             myBuffer.CopyTo(myBufferPosition, myTextBuffer, 0, toRepresent);
             myBufferPosition += toRepresent;
 
-            myEncodedBuffer = myEncoding.GetBytes(myTextBuffer, 0, toRepresent);
+            // the encoder keeps a surrogate pair's first half that ends a chunk until the next one
+            var flush = myBufferPosition == myBuffer.Length;
+            myEncodedBuffer = new byte[myEncoder.GetByteCount(myTextBuffer, 0, toRepresent, flush)];
+            myEncoder.GetBytes(myTextBuffer, 0, toRepresent, myEncodedBuffer, 0, flush);
 
             var bytesToReadFromEncodedSourceBuffer = Math.Min(count, myEncodedBuffer.Length);
             Array.Copy(myEncodedBuffer, 0, buffer, offset, bytesToReadFromEncodedSourceBuffer);

@@ -319,73 +319,87 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders
                 }
             }
 
-            foreach (var methodNodeId in methodsToUpdate)
+            try
             {
-                InterruptableActivityCookie.CheckAndThrow(null);
-                IDictionary<UnitTestSessionTestId, TestCoverageData> sessionsCoverageData;
-                lock (myDataAccess)
-                {
-                    if (!myMethodsToCoveringTestsMap.ContainsKey(methodNodeId))
-                        continue;
-
-                    sessionsCoverageData = myMethodsToCoveringTestsMap[methodNodeId]
-                        .ToDictionary(id => id, id => myTestsCoverageData[id]);
-                }
-
-                var methodCoverageState = new MethodCoverageState();
-                foreach (var sessionCoverageData in sessionsCoverageData)
+                foreach (var methodNodeId in methodsToUpdate)
                 {
                     InterruptableActivityCookie.CheckAndThrow(null);
-                    var unitTestSessionTestId = sessionCoverageData.Key;
-                    var testCoverageData = sessionCoverageData.Value;
-                    var session = myUnitTestSessionRepository.GetById(unitTestSessionTestId.SessionId);
-                    if (session != null)
+                    IDictionary<UnitTestSessionTestId, TestCoverageData> sessionsCoverageData;
+                    lock (myDataAccess)
                     {
-                        IEnumerable<UnitTestElementId> unitTestElementIds;
-                        lock (myDataAccess)
-                        {
-                            unitTestElementIds = myPeristentTestIdsToTestIdsMap[
-                                unitTestSessionTestId.PersistentElementId].ToList();
-                        }
+                        if (!myMethodsToCoveringTestsMap.ContainsKey(methodNodeId))
+                            continue;
 
-                        foreach (var unitTestElementId in unitTestElementIds)
+                        sessionsCoverageData = myMethodsToCoveringTestsMap[methodNodeId]
+                            .ToDictionary(id => id, id => myTestsCoverageData[id]);
+                    }
+
+                    var methodCoverageState = new MethodCoverageState();
+                    foreach (var sessionCoverageData in sessionsCoverageData)
+                    {
+                        InterruptableActivityCookie.CheckAndThrow(null);
+                        var unitTestSessionTestId = sessionCoverageData.Key;
+                        var testCoverageData = sessionCoverageData.Value;
+                        var session = myUnitTestSessionRepository.GetById(unitTestSessionTestId.SessionId);
+                        if (session != null)
                         {
-                            InterruptableActivityCookie.CheckAndThrow(null);
-                            bool failed, outdated;
-                            using (myShellLocks.UsingReadLock())
-                            using (UT.ReadLock())
+                            IEnumerable<UnitTestElementId> unitTestElementIds;
+                            lock (myDataAccess)
                             {
-                                var testElement = myUnitTestElementManager.GetElementById(unitTestElementId);
-                                if (testElement == null) continue;
-
-                                var result = myUnitTestResultManager.GetResult(testElement, session);
-                                if (!result.Status.Has(UnitTestStatus.Success) &&
-                                    !result.Status.Has(UnitTestStatus.Failed))
-                                    continue;
-                                failed = result.Status.Has(UnitTestStatus.Failed);
-                                outdated = result.Outdated ||
-                                           (result.Status.Has(UnitTestStatus.Pending | UnitTestStatus.Running));
+                                unitTestElementIds = myPeristentTestIdsToTestIdsMap[
+                                    unitTestSessionTestId.PersistentElementId].ToList();
                             }
 
-                            // Access to test coverage map can be invalidated by OnTestElementsChanged but
-                            // this happens too rarely and can lead to excessive lock contention if we lock each time.
-                            methodCoverageState.AddCoveringTest(testCoverageData.MethodsCoverageInfo[methodNodeId],
-                                failed, outdated);
+                            foreach (var unitTestElementId in unitTestElementIds)
+                            {
+                                InterruptableActivityCookie.CheckAndThrow(null);
+                                bool failed, outdated;
+                                using (myShellLocks.UsingReadLock())
+                                using (UT.ReadLock())
+                                {
+                                    var testElement = myUnitTestElementManager.GetElementById(unitTestElementId);
+                                    if (testElement == null) continue;
+
+                                    var result = myUnitTestResultManager.GetResult(testElement, session);
+                                    if (!result.Status.Has(UnitTestStatus.Success) &&
+                                        !result.Status.Has(UnitTestStatus.Failed))
+                                        continue;
+                                    failed = result.Status.Has(UnitTestStatus.Failed);
+                                    outdated = result.Outdated ||
+                                               (result.Status.Has(UnitTestStatus.Pending | UnitTestStatus.Running));
+                                }
+
+                                // Access to test coverage map can be invalidated by OnTestElementsChanged but
+                                // this happens too rarely and can lead to excessive lock contention if we lock each time.
+                                methodCoverageState.AddCoveringTest(testCoverageData.MethodsCoverageInfo[methodNodeId],
+                                    failed, outdated);
+                            }
+                        }
+                    }
+
+                    lock (myDataAccess)
+                    {
+                        // Check if another UpdateMethodsCoverageState was issued after collections state was captured.
+                        if (myMethodUpdateStartTimes.GetValueSafe(methodNodeId, DateTime.MaxValue)
+                            == updateStartTime)
+                        {
+                            myMethodUpdateStartTimes.Remove(methodNodeId);
+                            myMethodsCoverageState[methodNodeId] = methodCoverageState;
+                            updatedMethodsCoverageState.Add(methodNodeId);
                         }
                     }
                 }
-
+            }
+            catch (OperationCanceledException)
+            {
+                // Interrupted: all the captured methods are queued again, so the rest get updated and every one is signalled.
                 lock (myDataAccess)
                 {
-                    // Check if another UpdateMethodsCoverageState was issued after collections state was captured.
-                    if (myMethodUpdateStartTimes.GetValueSafe(methodNodeId, DateTime.MaxValue)
-                        == updateStartTime)
-                    {
-                        myMethodUpdateStartTimes.Remove(methodNodeId);
-                        myMethodsCoverageState[methodNodeId] = methodCoverageState;
-                        updatedMethodsCoverageState.Add(methodNodeId);
-                    }
+                    myMethodsToUpdate.AddRange(methodsToUpdate);
                 }
+
+                myUpdateMethodsCoverageStateGroupingEvent.FireIncomingDontProlongate();
+                throw;
             }
 
             return updatedMethodsCoverageState;

@@ -86,7 +86,7 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders
     {
       var synchronizedContainerLifetime = new SynchronizedLifetime(lifetime, SynchronizedLifetime.TerminationThreadAffinity.AnyThread);
 
-      return myShellLocks.Tasks.StartNew(lifetime, Scheduling.MainGuard, () =>
+      return myShellLocks.Tasks.StartNew(lifetime, Scheduling.FairThreadPool, () =>
         {
           IEnumerable<TestCoverageInfo> coverageInfo = synchronizedContainerLifetime.ExecuteIfNotTerminated(() => reverseCoverageProvider.GetTestsCoverageInfo(documentFilePath.FullPath));
           if (coverageInfo == null)
