@@ -185,18 +185,18 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders
             {
                 var isOutdated = false;
                 var coveringTestsCount = 0;
-                var succeededTestsCount = 0;
                 var failedTestsCount = 0;
+                var outdatedTestsCount = 0;
 
                 if (myMethodsCoverageState.TryGetValue(statementId.MethodNodeId, out var methodCoverageState))
                 {
                     isOutdated = methodCoverageState.Outdated;
                     methodCoverageState.GetCoveringTestsCount(statementId.StatementIndex, out coveringTestsCount,
-                        out succeededTestsCount, out failedTestsCount);
+                        out failedTestsCount, out outdatedTestsCount);
                 }
 
                 return new UnitTestsCoverageDetails(this, statementId, isOutdated, coveringTestsCount,
-                    succeededTestsCount, failedTestsCount);
+                    failedTestsCount, outdatedTestsCount);
             }
         }
 
