@@ -31,10 +31,10 @@ namespace JetBrains.dotCover.Ide.Core.Highlighting.Model
                     var snapshotState = snapshotContainer.GetComponent<ISnapshotHighlightingState>();
                     snapshotState.HighlightingEnabled.WhenTrue(snapshotLifetime, trueLifetime =>
                     {
-                        var oldActiveWorkspace = ActiveWorkspace.Value?.SnapshotContainer.Value;
-                        if (oldActiveWorkspace != null)
+                        var oldSnapshotContainer = ActiveWorkspace.Value?.SnapshotContainer.Value;
+                        if (oldSnapshotContainer != null)
                         {
-                            var oldSnapshotState = oldActiveWorkspace.GetComponent<ISnapshotHighlightingState>();
+                            var oldSnapshotState = oldSnapshotContainer.GetComponent<ISnapshotHighlightingState>();
                             oldSnapshotState.HighlightingEnabled.Value = false;
                         }
                         ActiveWorkspace.Value = workspace;
