@@ -107,10 +107,10 @@ namespace JetBrains.dotCover.Ide.Core.DocumentsMarkup.Model.StatementRangesBuild
                     );
 
                     return rebuildTask.ContinueWith(
-                        rebuildTaskWithFragmentation =>
+                        completedRebuildTask =>
                         {
-                            var documentChecksum = rebuildTaskWithFragmentation.Result.DocumentChecksum;
-                            var sortedStatementRangesList = rebuildTaskWithFragmentation.Result.SortedStatementRangesList;
+                            var documentChecksum = completedRebuildTask.Result.DocumentChecksum;
+                            var sortedStatementRangesList = completedRebuildTask.Result.SortedStatementRangesList;
             
                             createCollectionAsync.ContinueWith(
                                 createCollectionTask =>
