@@ -7,7 +7,7 @@ namespace Tests
 {
   public class ActivityTrackingRulesTests
   {
-    private static string Present(IReadOnlyCollectionParameterValuesQuantizer quantizer, ulong value, IReadOnlyCollectionParameterValuesPresenter presenter = null) =>
+    private static string Present(ICountableParameterValuesQuantizer quantizer, ulong value, ICountableParameterValuesPresenter presenter = null) =>
       (presenter ?? SharedParameterValuesPresenters.ValuesWithoutUnits).GetIntervalPresentation(quantizer.GetInterval(value));
 
     [Fact]

@@ -16,12 +16,12 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model
     }
 
     public void TrackCountableParameterValue(
-      string parameterName, ulong value, IReadOnlyCollectionParameterValuesQuantizer quantizer, IReadOnlyCollectionParameterValuesPresenter presenter)
+      string parameterName, ulong value, ICountableParameterValuesQuantizer quantizer, ICountableParameterValuesPresenter presenter)
     {
     }
 
     public void TrackLifetimeDuration(
-      Lifetime lifetime, string parameterName, IReadOnlyCollectionParameterValuesQuantizer millisecondsQuantizer, IReadOnlyCollectionParameterValuesPresenter millisecondsPresenter)
+      Lifetime lifetime, string parameterName, ICountableParameterValuesQuantizer millisecondsQuantizer, ICountableParameterValuesPresenter millisecondsPresenter)
     {
     }
 

@@ -84,7 +84,7 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Impl
     }
 
     public void TrackCountableParameterValue(
-      string parameterName, ulong value, IReadOnlyCollectionParameterValuesQuantizer quantizer, IReadOnlyCollectionParameterValuesPresenter presenter)
+      string parameterName, ulong value, ICountableParameterValuesQuantizer quantizer, ICountableParameterValuesPresenter presenter)
     {
       if (!myTrackingEnabled.Value) return;
       var interval = quantizer.GetInterval(value);
@@ -92,7 +92,7 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Impl
     }
 
     public void TrackLifetimeDuration(
-      Lifetime lifetime, string parameterName, IReadOnlyCollectionParameterValuesQuantizer millisecondsQuantizer, IReadOnlyCollectionParameterValuesPresenter millisecondsPresenter)
+      Lifetime lifetime, string parameterName, ICountableParameterValuesQuantizer millisecondsQuantizer, ICountableParameterValuesPresenter millisecondsPresenter)
     {
       lock (myLifetimesDictionaryAccess)
       {
@@ -133,10 +133,10 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Impl
     {
       public Stopwatch Stopwatch { get; private set; }
       public string ParameterName { get; private set; }
-      public IReadOnlyCollectionParameterValuesQuantizer MillisecondsQuantizer { get; private set; }
-      public IReadOnlyCollectionParameterValuesPresenter MillisecondsPresenter { get; private set; }
+      public ICountableParameterValuesQuantizer MillisecondsQuantizer { get; private set; }
+      public ICountableParameterValuesPresenter MillisecondsPresenter { get; private set; }
 
-      public LifetimeDurationTrackingParameters(Stopwatch stopwatch, string parameterName, IReadOnlyCollectionParameterValuesQuantizer millisecondsQuantizer, IReadOnlyCollectionParameterValuesPresenter millisecondsPresenter)
+      public LifetimeDurationTrackingParameters(Stopwatch stopwatch, string parameterName, ICountableParameterValuesQuantizer millisecondsQuantizer, ICountableParameterValuesPresenter millisecondsPresenter)
       {
         Stopwatch = stopwatch;
         ParameterName = parameterName;

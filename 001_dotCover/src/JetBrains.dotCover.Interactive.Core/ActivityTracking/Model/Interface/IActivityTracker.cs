@@ -7,9 +7,9 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface
     void TrackAction(string actionName, string details);
     void TrackStringParameterValue(string parameterName, string value);
     void TrackCountableParameterValue(
-      string parameterName, ulong value, IReadOnlyCollectionParameterValuesQuantizer quantizer, IReadOnlyCollectionParameterValuesPresenter presenter);
+      string parameterName, ulong value, ICountableParameterValuesQuantizer quantizer, ICountableParameterValuesPresenter presenter);
     void TrackLifetimeDuration(
-      Lifetime lifetime, string parameterName, IReadOnlyCollectionParameterValuesQuantizer millisecondsQuantizer, IReadOnlyCollectionParameterValuesPresenter millisecondsPresenter);
+      Lifetime lifetime, string parameterName, ICountableParameterValuesQuantizer millisecondsQuantizer, ICountableParameterValuesPresenter millisecondsPresenter);
     void AbortLifetimeDurationTracking(Lifetime lifetime);
   }
 }

@@ -1,6 +1,6 @@
 namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface
 {
-  public interface IReadOnlyCollectionParameterValuesPresenter
+  public interface ICountableParameterValuesPresenter
   {
     string GetIntervalPresentation(CountableParameterValueInterval valueInterval);
   }

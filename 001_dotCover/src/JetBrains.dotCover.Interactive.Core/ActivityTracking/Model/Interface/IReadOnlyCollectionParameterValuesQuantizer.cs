@@ -1,6 +1,6 @@
 namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface
 {
-  public interface IReadOnlyCollectionParameterValuesQuantizer
+  public interface ICountableParameterValuesQuantizer
   {
     CountableParameterValueInterval GetInterval(ulong value);
   }

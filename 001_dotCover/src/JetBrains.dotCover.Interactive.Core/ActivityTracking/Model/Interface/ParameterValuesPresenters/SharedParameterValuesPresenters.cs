@@ -2,7 +2,7 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.P
 {
   public static class SharedParameterValuesPresenters
   {
-    public static readonly IReadOnlyCollectionParameterValuesPresenter ValuesWithoutUnits = new SimpleParameterValuesPresenter();
-    public static readonly IReadOnlyCollectionParameterValuesPresenter MillisecondsToSeconds = new SimpleParameterValuesPresenter("sec", 0.001);
+    public static readonly ICountableParameterValuesPresenter ValuesWithoutUnits = new SimpleParameterValuesPresenter();
+    public static readonly ICountableParameterValuesPresenter MillisecondsToSeconds = new SimpleParameterValuesPresenter("sec", 0.001);
   }
 }

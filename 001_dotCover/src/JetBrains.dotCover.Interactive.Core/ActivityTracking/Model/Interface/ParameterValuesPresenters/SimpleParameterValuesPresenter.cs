@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.ParameterValuesPresenters
 {
-  public class SimpleParameterValuesPresenter : IReadOnlyCollectionParameterValuesPresenter
+  public class SimpleParameterValuesPresenter : ICountableParameterValuesPresenter
   {
     private readonly string myParameterUnitsName;
     private readonly double myValuesMultipier;

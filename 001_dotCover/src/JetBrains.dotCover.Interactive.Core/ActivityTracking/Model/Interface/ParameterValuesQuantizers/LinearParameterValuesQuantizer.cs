@@ -2,7 +2,7 @@ using System;
 
 namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.ParameterValuesQuantizers
 {
-  public class LinearParameterValuesQuantizer : IReadOnlyCollectionParameterValuesQuantizer
+  public class LinearParameterValuesQuantizer : ICountableParameterValuesQuantizer
   {
     private readonly ulong myStep;
     private readonly ulong myMaxValue;

@@ -1,6 +1,6 @@
 namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.ParameterValuesQuantizers
 {
-  public class QuasiExponentialParameterValuesQuantizer : IReadOnlyCollectionParameterValuesQuantizer
+  public class QuasiExponentialParameterValuesQuantizer : ICountableParameterValuesQuantizer
   {
     private readonly ulong myInitialIntervalsWidth;
     private readonly uint myGrowthRate;

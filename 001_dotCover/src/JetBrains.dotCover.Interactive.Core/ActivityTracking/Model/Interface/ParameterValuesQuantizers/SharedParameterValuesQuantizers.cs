@@ -2,8 +2,8 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.P
 {
   public static class SharedParameterValuesQuantizers
   {
-    public static readonly IReadOnlyCollectionParameterValuesQuantizer ExponentialWithInitialStepOne = new QuasiExponentialParameterValuesQuantizer(1);
-    public static readonly IReadOnlyCollectionParameterValuesQuantizer ExponentialWithInitialStepHundred = new QuasiExponentialParameterValuesQuantizer(100);
-    public static readonly IReadOnlyCollectionParameterValuesQuantizer LinearWithStepTen = new LinearParameterValuesQuantizer(10);
+    public static readonly ICountableParameterValuesQuantizer ExponentialWithInitialStepOne = new QuasiExponentialParameterValuesQuantizer(1);
+    public static readonly ICountableParameterValuesQuantizer ExponentialWithInitialStepHundred = new QuasiExponentialParameterValuesQuantizer(100);
+    public static readonly ICountableParameterValuesQuantizer LinearWithStepTen = new LinearParameterValuesQuantizer(10);
   }
 }
