@@ -70,7 +70,7 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
 				var filterElement = node as XmlElement;
 				if (filterElement != null)
 				{
-					string classMaskAttributeName = filterElement.HasAttribute(ClassMaskAttributeName)
+					string classMask = filterElement.HasAttribute(ClassMaskAttributeName)
 						? filterElement.GetAttribute(ClassMaskAttributeName)
 						: "*";
 
@@ -82,13 +82,13 @@ namespace JetBrains.dotCover.Interactive.Core.FilterManagement.Model
 					{
 						Logger.GetLogger(typeof(AttributeFilterSetXmlSerializer)).Info(
 							"Attribute filter's 'module' parameter is obsolete and will be ignored ({0})", assemblyOrModuleMask);
-						if (classMaskAttributeName.All(c => c == '*'))
+						if (classMask.All(c => c == '*'))
 							continue;
 					}
 
 					var filter =
 						new AttributeFilter(
-							classMaskAttributeName,
+							classMask,
 							!filterElement.HasAttribute(IsEnabled) || filterElement.GetAttribute<bool>(IsEnabled).GetValueOrDefault(true));
 
 					filters.Add(filter);
