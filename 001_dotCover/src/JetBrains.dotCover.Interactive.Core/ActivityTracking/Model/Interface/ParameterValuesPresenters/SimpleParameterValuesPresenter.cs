@@ -19,7 +19,7 @@ namespace JetBrains.dotCover.Interactive.Core.ActivityTracking.Model.Interface.P
       var result = valueInterval.Max == ulong.MaxValue ? 
         string.Format(CultureInfo.InvariantCulture, "> {0} {1}", valueInterval.Min * myValuesMultipier, myParameterUnitsName) : 
         string.Format(CultureInfo.InvariantCulture, "{0}..{1} {2}", valueInterval.Min * myValuesMultipier, valueInterval.Max * myValuesMultipier, myParameterUnitsName);
-      return result.TrimEnd(new char[] { });
+      return result.TrimEnd();
     }
   }
 }
