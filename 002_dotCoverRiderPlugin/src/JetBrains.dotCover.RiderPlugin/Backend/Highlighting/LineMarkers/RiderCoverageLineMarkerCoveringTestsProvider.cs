@@ -78,14 +78,14 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
     private HighlighterCoveringTestsLoader CreateCoveringTestsLoader(Lifetime lifetime,
       RiderCoverageLineMarkerHighlighter highlighter)
     {
-      var keyValue = new HighlighterCoveringTestsLoader(highlighter.StatementsCoverageDetails, myIconHost,
+      var coveringTestsLoader = new HighlighterCoveringTestsLoader(highlighter.StatementsCoverageDetails, myIconHost,
         myRiderUnitTestElementRepository, myUnitTestResultManager, myThreading);
       lifetime.AddAction(() =>
       {
         myCoveringTestsLoaders.Remove(highlighter);
-        keyValue.Dispose();
+        coveringTestsLoader.Dispose();
       });
-      keyValue.WhenLoaded().ContinueWith(_ =>
+      coveringTestsLoader.WhenLoaded().ContinueWith(_ =>
       {
         // Wait some time for user to open tests popup before disposing
         myThreading.QueueAt(lifetime, "RiderCoverageLineMarkerCoveringTestsProvider.RemoveTestsCache",
@@ -96,7 +96,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
             loader.Dispose();
           });
       });
-      return keyValue;
+      return coveringTestsLoader;
     }
 
     private class HighlighterCoveringTestsLoader : IDisposable
@@ -181,8 +181,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
           var ignoredTestsCount = 0;
           var outdatedTestsCount = 0;
           var testsBatch = new List<RdDotCoverCoveringTest>();
-          var left = fromIndex + TestsToSendLimit;
-          for (var i = fromIndex; i < Math.Min(myLoadedTests.Count, left); i++)
+          var toIndex = fromIndex + TestsToSendLimit;
+          for (var i = fromIndex; i < Math.Min(myLoadedTests.Count, toIndex); i++)
           {
             if (myLoadedTests[i].Status.Has(RdUnitTestStatus.COVERING_TEST))
               ignoredTestsCount++;
@@ -195,7 +195,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting.LineMarkers
             ignoredTestsCount,
             outdatedTestsCount,
             testsBatch,
-            left < myLoadedTests.Count));
+            toIndex < myLoadedTests.Count));
         });
         return tcs.Task;
       }
