@@ -456,7 +456,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
 
             string highlighterAttributeId;
             RichTextBlock tooltip;
-            bool showInRightPanel;
+            bool faded;
             RdDotCoverLineMarkerShape shape;
             if (unitTestsCoverageDetails.Any())
             {
@@ -477,8 +477,8 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
                             : "dotCover Code Marker (Covered by Successful Tests)"
                         : "dotCover Code Marker (Covered)";
 
-                showInRightPanel = !allStatementsSafe || anyStatementOutdated ||
-                                   myConsiderTestResults.Value && outdatedTestsCount > 0;
+                faded = !allStatementsSafe || anyStatementOutdated ||
+                        myConsiderTestResults.Value && outdatedTestsCount > 0;
 
                 tooltip = myUnitTestsCoverageMarkerTooltipBuilder.BuildTooltip(unitTestsCoverageDetails);
             }
@@ -492,7 +492,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
                 highlighterAttributeId = uncoveredStatementsCount > 0
                     ? "dotCover Code Marker (Uncovered)"
                     : "dotCover Code Marker (Covered)";
-                showInRightPanel = !allStatementsSafe;
+                faded = !allStatementsSafe;
                 tooltip = mySimpleCoverageMarkerTooltipBuilder.BuildTooltip(coveredStatementsCount,
                     uncoveredStatementsCount, allStatementsSafe);
             }
@@ -517,7 +517,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Highlighting
 
             return new RiderCoverageLineMarkerHighlighter(range, document, highlighterAttributeId,
                 myHighlightingAttributeRegistry, statementsCoverageInfo.Select(info => info.CoverageDetails).ToList(),
-                shape, showInRightPanel, tooltip);
+                shape, faded, tooltip);
         }
 
         private static void SendHighlighters(
