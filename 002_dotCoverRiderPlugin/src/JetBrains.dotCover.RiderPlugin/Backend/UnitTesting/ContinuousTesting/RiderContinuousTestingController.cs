@@ -37,9 +37,9 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.ContinuousTesting
       IShellLocks shellLocks)
       : base(lifetime, logger, unitTestSessionRepository, triggers, solutionBuilder, ownBuildsRegistry, unitTestLaunchManager, unitTestElementManager, unitTestResultManager, workspaceController, solutionCoverageThreading, evaluationTrackerFacade, shellLocks)
     {
-      this.myRiderSolutionToolset = riderSolutionToolset;
+      myRiderSolutionToolset = riderSolutionToolset;
     }
 
-    protected override SolutionBuilderRequestAdvancedSettings GetAdvancedBuildRequestSettings() => new SolutionBuilderRequestAdvancedSettings(this.myRiderSolutionToolset.CurrentBuildTool?.Version ?? new Version2(), 0, true, false, (IEnumerable<GlobalProperty>) null, true, LoggerVerbosityLevel.Normal, false, true, false);
+    protected override SolutionBuilderRequestAdvancedSettings GetAdvancedBuildRequestSettings() => new SolutionBuilderRequestAdvancedSettings(myRiderSolutionToolset.CurrentBuildTool?.Version ?? new Version2(), 0, true, false, null, true, LoggerVerbosityLevel.Normal, false, true, false);
   }
 }
