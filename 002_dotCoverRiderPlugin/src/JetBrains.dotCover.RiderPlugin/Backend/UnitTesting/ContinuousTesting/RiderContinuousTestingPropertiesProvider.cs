@@ -39,7 +39,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.ContinuousTesting
         settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
       var property =
         contextBoundSettingsStore.GetValueProperty<ContinuousTestingSettings, ContinuousTestingTriggerMode>(
-          lifetime, triggerMode => triggerMode.TriggerMode);
+          lifetime, s => s.TriggerMode);
 
       property
         .FlowInto(lifetime, unitTestModel.ContinuousTestingProperties.TriggerMode,

@@ -34,7 +34,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.ContinuousTesting.T
         settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
       var property =
         contextBoundSettingsStore.GetValueProperty<ContinuousTestingSettings, ContinuousTestingTriggerMode>(
-          lifetime, triggerMode => triggerMode.TriggerMode);
+          lifetime, s => s.TriggerMode);
       
       property.When(lifetime, ContinuousTestingTriggerMode.OnSave, triggerModeLifetime =>
       {
