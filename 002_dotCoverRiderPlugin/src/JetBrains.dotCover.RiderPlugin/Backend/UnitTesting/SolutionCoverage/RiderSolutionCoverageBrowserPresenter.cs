@@ -199,12 +199,12 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
                   configurator.SetUnitTestSessionTotalGroupAsActiveAsync(sessionViewModel.Session.Id).ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                   break;
                 default:
-                  Property<RdUnitTestSelection> property1 = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.Selection");
-                  riderSessionViewModel.RdSession.Selection.FlowInto<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) property1);
-                  Property<RdUnitTestSelection> property2 = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.RarelyChangingSelection", property1.Value);
+                  Property<RdUnitTestSelection> selectionProperty = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.Selection");
+                  riderSessionViewModel.RdSession.Selection.FlowInto<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) selectionProperty);
+                  Property<RdUnitTestSelection> rarelyChangingSelection = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.RarelyChangingSelection", selectionProperty.Value);
                   GroupingEvent groupingEvent = this.myShellLocks.CreateGroupingEvent(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.SelectionChanged", TimeSpan.FromMilliseconds(200.0), (Action) null);
-                  property1.FlowIntoViaGroupingEvent<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) property2, groupingEvent, true);
-                  property2.ForEachValue<RdUnitTestSelection>(activeSessionLifetime, (Action<Lifetime, RdUnitTestSelection>) ((selectionLifetime, selection) =>
+                  selectionProperty.FlowIntoViaGroupingEvent<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) rarelyChangingSelection, groupingEvent, true);
+                  rarelyChangingSelection.ForEachValue<RdUnitTestSelection>(activeSessionLifetime, (Action<Lifetime, RdUnitTestSelection>) ((selectionLifetime, selection) =>
                   {
                     if (selection == null)
                     {
