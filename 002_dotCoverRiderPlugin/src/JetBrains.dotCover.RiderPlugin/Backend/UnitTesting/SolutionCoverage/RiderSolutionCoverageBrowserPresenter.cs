@@ -61,48 +61,48 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
       UITaskExecutorSwitchingImplementation uiTaskExecutor,
       IShellLocks shellLocks)
     {
-      this.myLifetime = lifetime;
-      this.myLogger = logger;
-      this.myWorkspaceController = workspaceController;
-      this.myNotificationsSink = notificationsSink;
-      this.myAnalyzableElementsProvider = analyzableElementsProvider;
-      this.myUnitTestSessionConductor = unitTestSessionConductor;
-      this.myUnitTestElementCriterionEvaluator = unitTestElementCriterionEvaluator;
-      this.myCommonFileDialogs = commonFileDialogs;
-      this.myUITaskExecutor = uiTaskExecutor;
-      this.myShellLocks = shellLocks;
+      myLifetime = lifetime;
+      myLogger = logger;
+      myWorkspaceController = workspaceController;
+      myNotificationsSink = notificationsSink;
+      myAnalyzableElementsProvider = analyzableElementsProvider;
+      myUnitTestSessionConductor = unitTestSessionConductor;
+      myUnitTestElementCriterionEvaluator = unitTestElementCriterionEvaluator;
+      myCommonFileDialogs = commonFileDialogs;
+      myUITaskExecutor = uiTaskExecutor;
+      myShellLocks = shellLocks;
       DotCoverModel dotCoverModel = solutionModel.GetCurrentSolution().GetDotCoverModel();
-      dotCoverModel.SolutionCoverageBrowser.WorkspaceId.Value = (string) null;
-      workspacesRegistry.Workspaces.View(lifetime, (Action<Lifetime, Workspace.IWorkspace>) ((workspaceLifetime, workspace) =>
+      dotCoverModel.SolutionCoverageBrowser.WorkspaceId.Value = null;
+      workspacesRegistry.Workspaces.View(lifetime, (workspaceLifetime, workspace) =>
       {
         if (!workspace.GetComponent<IWorkspaceContext>().IsSolutionCoverageWorkspace())
           return;
         dotCoverModel.SolutionCoverageBrowser.WorkspaceId.Value = workspace.GetComponent<WorkspaceId>().ToString();
-        workspaceLifetime.AddAction((Action) (() => dotCoverModel.SolutionCoverageBrowser.WorkspaceId.Value = (string) null));
-        workspace.SnapshotContainer.WhenNotNull(workspaceLifetime, (Action<Lifetime, ILightContainer>) ((snapshotLifetime, snapshotContainer) => dotCoverModel.SolutionCoverageBrowser.StatisticsType.View(snapshotLifetime, (Action<Lifetime, RdDotCoverCoverageTreeStatisticsType>) ((typeLifetime, type) => this.WhenStatisticsTypeIs(type, typeLifetime, snapshotContainer)))));
-      }));
-      activator.ActivationRequested.Advise(lifetime, (Action) (() => this.myShellLocks.ExecuteOrQueue(lifetime, "RiderSolutionCoverageBrowserPresenter.ActivationRequested", (Action) (() => dotCoverModel.SolutionCoverageBrowser.ActivationRequested.Fire(RdVoid.Instance)))));
+        workspaceLifetime.AddAction(() => dotCoverModel.SolutionCoverageBrowser.WorkspaceId.Value = null);
+        workspace.SnapshotContainer.WhenNotNull(workspaceLifetime, (snapshotLifetime, snapshotContainer) => dotCoverModel.SolutionCoverageBrowser.StatisticsType.View(snapshotLifetime, (typeLifetime, type) => WhenStatisticsTypeIs(type, typeLifetime, snapshotContainer)));
+      });
+      activator.ActivationRequested.Advise(lifetime, () => myShellLocks.ExecuteOrQueue(lifetime, "RiderSolutionCoverageBrowserPresenter.ActivationRequested", () => dotCoverModel.SolutionCoverageBrowser.ActivationRequested.Fire(RdVoid.Instance)));
       Property<int> operationsCount = new Property<int>(lifetime, "RiderSolutionCoverageBrowserPresenter.OperationsCount");
-      notificationsSink.Notifications.ForEachItem<Pair<NotificationType, string>>(lifetime, (Action<Lifetime, Pair<NotificationType, string>>) ((notificationLifetime, notification) =>
+      notificationsSink.Notifications.ForEachItem<Pair<NotificationType, string>>(lifetime, (notificationLifetime, notification) =>
       {
         if (notification.First != NotificationType.Operation)
           return;
         ++operationsCount.Value;
-        notificationLifetime.AddAction((Action) (() => --operationsCount.Value));
-      }));
-      operationsCount.ForEachValue(lifetime, (Action<Lifetime, int>) ((Lifetime _, int count) => dotCoverModel.SolutionCoverageBrowser.IsBusy.Value = count > 0));
-      dotCoverModel.SolutionCoverageBrowser.SaveData.Set((Func<RdVoid, string>) (_ => this.SaveData()));
-      dotCoverModel.SolutionCoverageBrowser.DropData.Set((Func<RdVoid, string>) (_ => this.DropData()));
+        notificationLifetime.AddAction(() => --operationsCount.Value);
+      });
+      operationsCount.ForEachValue(lifetime, (Lifetime _, int count) => dotCoverModel.SolutionCoverageBrowser.IsBusy.Value = count > 0);
+      dotCoverModel.SolutionCoverageBrowser.SaveData.Set(_ => SaveData());
+      dotCoverModel.SolutionCoverageBrowser.DropData.Set(_ => DropData());
     }
 
     private string SaveData()
     {
       ChooseFileType[] fileFilter = ChooseFileType.Add(".dcvr", "dotCover files");
-      FileSystemPath filePath = this.myCommonFileDialogs.BrowseForSaveFile("Save Coverage Snapshot As", fileFilter);
+      FileSystemPath filePath = myCommonFileDialogs.BrowseForSaveFile("Save Coverage Snapshot As", fileFilter);
       if (filePath.IsNullOrEmpty())
-        return (string) null;
-      string errorMessage = (string) null;
-      if (!this.myWorkspaceController.TryExecuteWithWorkspace<Workspace.IWorkspace>((Action<Workspace.IWorkspace, Lifetime>) ((workspace, workspaceLifetime) =>
+        return null;
+      string errorMessage = null;
+      if (!myWorkspaceController.TryExecuteWithWorkspace<Workspace.IWorkspace>((workspace, workspaceLifetime) =>
       {
         ILightContainer snapshotContainer = workspace.SnapshotContainer.Value;
         if (snapshotContainer == null)
@@ -113,11 +113,11 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
         {
           IWorkspaceProgressTracker progressTracker = workspace.GetComponent<IWorkspaceProgressTracker>();
           ISnapshotSaver snapshotSaver = snapshotContainer.GetComponent<ISnapshotSaver>();
-          this.myUITaskExecutor.CreateExecutor(TaskThreadAffinity.MAIN_THREAD, (IWin32Window) null).ExecuteTask("Saving snapshot", TaskCancelable.No, (Action<IProgressIndicator>) (progress =>
+          myUITaskExecutor.CreateExecutor(TaskThreadAffinity.MAIN_THREAD, null).ExecuteTask("Saving snapshot", TaskCancelable.No, progress =>
           {
             try
             {
-              using (TransientLifetime lifetime = new TransientLifetime(this.myLifetime, (string) null))
+              using (TransientLifetime lifetime = new TransientLifetime(myLifetime, null))
               {
                 ProgressId progressId = progressTracker.CreateProgressId(lifetime, progress);
                 snapshotSaver.SaveSnapshotAsync(filePath.FullPath, progressId).Wait();
@@ -125,33 +125,33 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
             }
             catch (AggregateException ex)
             {
-              this.myLogger.LogAggregatedException(ex, true);
-              errorMessage = ErrorsProcessingHelper.GetErrorMessageByException((Exception) ex);
+              myLogger.LogAggregatedException(ex, true);
+              errorMessage = ErrorsProcessingHelper.GetErrorMessageByException(ex);
             }
             catch (Exception ex)
             {
-              this.myLogger.LogExceptionSilently(ex);
+              myLogger.LogExceptionSilently(ex);
               errorMessage = ErrorsProcessingHelper.GetErrorMessageByException(ex);
             }
-          }));
+          });
         }
-      })))
+      }))
         errorMessage = "External storage not found";
       return errorMessage;
     }
 
     private string DropData()
     {
-      string errorMessage = (string) null;
-      if (!this.myWorkspaceController.TryExecuteWithWorkspace<Workspace.IWorkspace>((Action<Workspace.IWorkspace, Lifetime>) ((workspace, workspaceLifetime) =>
+      string errorMessage = null;
+      if (!myWorkspaceController.TryExecuteWithWorkspace<Workspace.IWorkspace>((workspace, workspaceLifetime) =>
       {
         IWorkspaceProgressTracker progressTracker = workspace.GetComponent<IWorkspaceProgressTracker>();
         ICumulativeSnapshotUpdater snapshotUpdater = workspace.GetComponent<ICumulativeSnapshotUpdater>();
-        this.myUITaskExecutor.CreateExecutor(TaskThreadAffinity.MAIN_THREAD, (IWin32Window) null).ExecuteTask("Dropping coverage data", TaskCancelable.Yes, (Action<IProgressIndicator>) (progress =>
+        myUITaskExecutor.CreateExecutor(TaskThreadAffinity.MAIN_THREAD, null).ExecuteTask("Dropping coverage data", TaskCancelable.Yes, progress =>
         {
           try
           {
-            using (TransientLifetime lifetime = new TransientLifetime(this.myLifetime, (string) null))
+            using (TransientLifetime lifetime = new TransientLifetime(myLifetime, null))
             {
               ProgressId progressId = progressTracker.CreateProgressId(lifetime, progress);
               snapshotUpdater.ClearAsync(progressId).Wait();
@@ -159,16 +159,16 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
           }
           catch (AggregateException ex)
           {
-            this.myLogger.LogAggregatedException(ex, true);
-            errorMessage = ErrorsProcessingHelper.GetErrorMessageByException((Exception) ex);
+            myLogger.LogAggregatedException(ex, true);
+            errorMessage = ErrorsProcessingHelper.GetErrorMessageByException(ex);
           }
           catch (Exception ex)
           {
-            this.myLogger.LogExceptionSilently(ex);
+            myLogger.LogExceptionSilently(ex);
             errorMessage = ErrorsProcessingHelper.GetErrorMessageByException(ex);
           }
-        }));
-      })))
+        });
+      }))
         errorMessage = "External storage not found";
       return errorMessage;
     }
@@ -182,57 +182,57 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.UnitTesting.SolutionCoverage
       switch (statisticsType)
       {
         case RdDotCoverCoverageTreeStatisticsType.ByTotal:
-          configurator.SetTotalGroupAsActiveAsync().ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+          configurator.SetTotalGroupAsActiveAsync().ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
           break;
         default:
-          this.myUnitTestSessionConductor.ActiveSession.ForEachValue(statisticsTypeLifetime, (Action<Lifetime, IUnitTestSessionTreeViewModelBase>) ((activeSessionLifetime, sessionViewModel) =>
+          myUnitTestSessionConductor.ActiveSession.ForEachValue(statisticsTypeLifetime, (activeSessionLifetime, sessionViewModel) =>
           {
             if (!(sessionViewModel is RiderUnitTestSessionDescriptor riderSessionViewModel))
             {
-              configurator.SetUnitTestSessionTotalGroupAsActiveAsync((string) null).ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+              configurator.SetUnitTestSessionTotalGroupAsActiveAsync(null).ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {
               switch (statisticsType)
               {
                 case RdDotCoverCoverageTreeStatisticsType.ByUnitTestSession:
-                  configurator.SetUnitTestSessionTotalGroupAsActiveAsync(sessionViewModel.Session.Id).ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+                  configurator.SetUnitTestSessionTotalGroupAsActiveAsync(sessionViewModel.Session.Id).ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                   break;
                 default:
                   Property<RdUnitTestSelection> selectionProperty = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.Selection");
-                  riderSessionViewModel.RdSession.Selection.FlowInto<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) selectionProperty);
+                  riderSessionViewModel.RdSession.Selection.FlowInto<RdUnitTestSelection>(activeSessionLifetime, selectionProperty);
                   Property<RdUnitTestSelection> rarelyChangingSelection = new Property<RdUnitTestSelection>(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.RarelyChangingSelection", selectionProperty.Value);
-                  GroupingEvent groupingEvent = this.myShellLocks.CreateGroupingEvent(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.SelectionChanged", TimeSpan.FromMilliseconds(200.0), (Action) null);
-                  selectionProperty.FlowIntoViaGroupingEvent<RdUnitTestSelection>(activeSessionLifetime, (IProperty<RdUnitTestSelection>) rarelyChangingSelection, groupingEvent, true);
-                  rarelyChangingSelection.ForEachValue<RdUnitTestSelection>(activeSessionLifetime, (Action<Lifetime, RdUnitTestSelection>) ((selectionLifetime, selection) =>
+                  GroupingEvent groupingEvent = myShellLocks.CreateGroupingEvent(activeSessionLifetime, "RiderSolutionCoverageBrowserPresenter.SelectionChanged", TimeSpan.FromMilliseconds(200.0), null);
+                  selectionProperty.FlowIntoViaGroupingEvent<RdUnitTestSelection>(activeSessionLifetime, rarelyChangingSelection, groupingEvent, true);
+                  rarelyChangingSelection.ForEachValue<RdUnitTestSelection>(activeSessionLifetime, (selectionLifetime, selection) =>
                   {
                     if (selection == null)
                     {
-                      configurator.SetActiveElementsAsync(sessionViewModel.Session.Id, CustomEnumerable.Empty<UnitTestPersistentElementId>()).ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+                      configurator.SetActiveElementsAsync(sessionViewModel.Session.Id, CustomEnumerable.Empty<UnitTestPersistentElementId>()).ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     }
                     else
                     {
-                      System.Threading.Tasks.Task task = this.myShellLocks.Tasks.StartNew<IReadOnlyCollection<UnitTestPersistentElementId>>(selectionLifetime, Scheduling.FreeThreaded, (Func<IReadOnlyCollection<UnitTestPersistentElementId>>) (() =>
+                      System.Threading.Tasks.Task task = myShellLocks.Tasks.StartNew<IReadOnlyCollection<UnitTestPersistentElementId>>(selectionLifetime, Scheduling.FreeThreaded, () =>
                       {
-                        UnitTestElements unitTestElements = this.myUnitTestSessionConductor.SelectionToElements(selection, riderSessionViewModel.Session, riderSessionViewModel.GetStatusFilter());
-                        IEnumerable<IUnitTestElement> elements = unitTestElements.Evaluate(this.myUnitTestElementCriterionEvaluator);
-                        return this.myAnalyzableElementsProvider.GetAnalyzableElementIds(elements);
-                      })).ContinueWith<System.Threading.Tasks.Task>((Func<System.Threading.Tasks.Task<IReadOnlyCollection<UnitTestPersistentElementId>>, System.Threading.Tasks.Task>) (t =>
+                        UnitTestElements unitTestElements = myUnitTestSessionConductor.SelectionToElements(selection, riderSessionViewModel.Session, riderSessionViewModel.GetStatusFilter());
+                        IEnumerable<IUnitTestElement> elements = unitTestElements.Evaluate(myUnitTestElementCriterionEvaluator);
+                        return myAnalyzableElementsProvider.GetAnalyzableElementIds(elements);
+                      }).ContinueWith<System.Threading.Tasks.Task>(t =>
                       {
                         if (t.Exception != null)
                           throw t.Exception;
                         if (selectionLifetime.IsTerminated)
                           throw new OperationCanceledException();
                         return configurator.SetActiveElementsAsync(sessionViewModel.Session.Id, t.Result.ToCustomEnumerable<UnitTestPersistentElementId>());
-                      })).Unwrap();
-                      task.ContinueWith((Action<System.Threading.Tasks.Task>) (t => this.myLogger.LogAggregatedException(t.Exception, false)), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
-                      this.myNotificationsSink.AddOperationNotification("Updating counters", task);
+                      }).Unwrap();
+                      task.ContinueWith(t => myLogger.LogAggregatedException(t.Exception, false), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+                      myNotificationsSink.AddOperationNotification("Updating counters", task);
                     }
-                  }));
+                  });
                   break;
               }
             }
-          }));
+          });
           break;
       }
     }
