@@ -53,7 +53,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Workspaces
     {
       var coverageTreeStructureProvider = snapshotContainer.GetComponent<ICoverageTreeStructureProvider>();
       var coverageDetailsProvider = snapshotContainer.GetComponent<ICoverageDetailsProvider>();
-      var coverageStructureChangedProvider = snapshotContainer.GetComponent<ICoverageTreeSignalsProvider>();
+      var coverageTreeSignalsProvider = snapshotContainer.GetComponent<ICoverageTreeSignalsProvider>();
       var workspaceSignalReceiver = snapshotContainer.GetComponent<IWorkspaceSignalReceiver>();
       var coverageTreeNavigationService = snapshotContainer.GetComponent<ICoverageTreeNavigationService>();
 
@@ -84,7 +84,7 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Workspaces
       riderCoverageTree.GetChildren.Set((lt, nodeId) =>
         myShellLocks.Tasks.StartNew(lt, Scheduling.MainGuard, () =>
         {
-          var artifactCoverageNodes = synchronizedContainerLifetime.ExecuteIfNotTerminated(() =>
+          var childCoverageNodes = synchronizedContainerLifetime.ExecuteIfNotTerminated(() =>
           {
             var coverageNodeId = new CoverageNodeId(nodeId);
             var childInfos = coverageTreeStructureProvider.GetChildInfos(coverageNodeId).ToList();
@@ -93,13 +93,13 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Workspaces
               CreateRiderCoverageNode(childNodeInfo, childCoverageDetails[i])).ToList();
           });
 
-          return artifactCoverageNodes ?? throw new OperationCanceledException();
+          return childCoverageNodes ?? throw new OperationCanceledException();
         }));
 
-      coverageStructureChangedProvider.GetStructureChangedSignalId().Advise(lifetime, workspaceSignalReceiver,
+      coverageTreeSignalsProvider.GetStructureChangedSignalId().Advise(lifetime, workspaceSignalReceiver,
         () => riderCoverageTree.TreeStructureChanged.Fire(RdVoid.Instance));
 
-      coverageStructureChangedProvider.GetDetailsChangedSignalId().Advise(lifetime, workspaceSignalReceiver,
+      coverageTreeSignalsProvider.GetDetailsChangedSignalId().Advise(lifetime, workspaceSignalReceiver,
         () => riderCoverageTree.TreeDataChanged.Fire(RdVoid.Instance));
 
       riderCoverageTree.Navigate.Advise(lifetime, (int nodeId) =>
