@@ -62,14 +62,14 @@ namespace JetBrains.dotCover.RiderPlugin.Backend.Workspaces
       riderCoverageTree.GetRoot.Set((lt, _) =>
         myShellLocks.Tasks.StartNew(lt, Scheduling.MainGuard, () =>
         {
-          var rootNodeInfo = synchronizedContainerLifetime.ExecuteIfNotTerminated(() =>
+          var rootNode = synchronizedContainerLifetime.ExecuteIfNotTerminated(() =>
             {
               var rootInfo = coverageTreeStructureProvider.GetRootNodeInfo();
               var rootCoverageDetails = coverageDetailsProvider.GetRootDetails();
               return CreateRiderCoverageNode(rootInfo, rootCoverageDetails);
             });
 
-          return rootNodeInfo ?? throw new OperationCanceledException();
+          return rootNode ?? throw new OperationCanceledException();
         }));
 
       riderCoverageTree.HasChildren.Set((lt, nodeId) =>
