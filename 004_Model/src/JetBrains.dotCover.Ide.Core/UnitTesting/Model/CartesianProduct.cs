@@ -16,7 +16,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model
             }
 
             // The current item index in each input list.
-            var size = Enumerable.Repeat(0, input.Count).ToArray();
+            var itemIndices = Enumerable.Repeat(0, input.Count).ToArray();
 
             // How many distinct lists will be generated
             var outputLength = input.Aggregate(1, (i, list) => i * list.Count);
@@ -26,18 +26,18 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model
 
             for (var index = 0; index < outputLength; index++)
             {
-                result[index] = size.Select((itemIndex, listIndex) => input[listIndex][itemIndex]).AsArray();
+                result[index] = itemIndices.Select((itemIndex, listIndex) => input[listIndex][itemIndex]).AsArray();
 
                 // Advances the item indices like the digits of a counter.
-                var decimation = 1;
-                for (int offset = 0; offset < size.Length && decimation > 0; offset++)
+                var carry = 1;
+                for (int offset = 0; offset < itemIndices.Length && carry > 0; offset++)
                 {
                     // this is basically the remainder and quotient of dividing the
                     // index by the count of the input list.
                     var arraySize = input[offset].Count;
-                    size[offset] += decimation;
-                    decimation = size[offset]/arraySize;
-                    size[offset] %= arraySize;
+                    itemIndices[offset] += carry;
+                    carry = itemIndices[offset]/arraySize;
+                    itemIndices[offset] %= arraySize;
                 }
             }
             return result;
