@@ -320,9 +320,9 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.HostProvider
     }
 
     private ICoverageConfiguration CreateMetroTestsCoverageConfiguration([NotNull] string packageFullName,
-      ControlKindSettings controlOverApi)
+      ControlKindSettings controlKindSettings)
     {
-      var config = CreateBaseCoverageConfiguration(controlOverApi);
+      var config = CreateBaseCoverageConfiguration(controlKindSettings);
 
       config.SetMetroArgument(packageFullName);
 
