@@ -41,8 +41,8 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
 
     public override Task Run(CancellationToken onCancel, CancellationToken onAbort)
     {
-      var detectOutdatedTestsStage = myDetector.GetOrCreateDetectOutdatedTestsTask();
-      return detectOutdatedTestsStage.ContinueWith(t =>
+      var detectOutdatedTestsTask = myDetector.GetOrCreateDetectOutdatedTestsTask();
+      return detectOutdatedTestsTask.ContinueWith(t =>
         {
           if (t.Exception != null)
           {
@@ -51,15 +51,15 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
             return;
           }
           
-          var persistantIdsCollection = t.Result.Where(sessionTestId =>
+          var sessionTestIds = t.Result.Where(sessionTestId =>
             sessionTestId.SessionId == myLaunch.Session.Id);
 
-          var testElements =
-            persistantIdsCollection.Select(sessionTestId => sessionTestId.PersistentElementId);
+          var persistentElementIds =
+            sessionTestIds.Select(sessionTestId => sessionTestId.PersistentElementId);
 
           IEnumerable<IUnitTestElement> outdatedUnitTestElements;
           using (ReadLockCookie.Create())
-            outdatedUnitTestElements = myUnitTestElementManager.GetElementsByPersistentIds(testElements);
+            outdatedUnitTestElements = myUnitTestElementManager.GetElementsByPersistentIds(persistentElementIds);
 
           foreach (var outdatedUnitTestElement in outdatedUnitTestElements)
             outdatedUnitTestElement.Dfs(e => e.Children, e => {
