@@ -130,7 +130,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
         public void StartAnalysis(bool buildNeeded)
         {
             myShellLocks.ReentrancyGuard.AssertGuarded();
-            var dotCoverRunOutdatedTestsSessions =
+            var dotCoverRunAllTestsSessions =
                 myUnitTestSessionRepository.Query().Where(
                     s => s.ContinuousTestingIsOn.Value && s.ContinuousTestingMode.Value == DotCoverContinuousTestingModes.RunAll).ToList();
             var dotCoverRunChangesTestsSessions =
@@ -139,7 +139,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
             var dotCoverCoverChangesTestsSessions =
                 myUnitTestSessionRepository.Query().Where(
                     s => s.ContinuousTestingIsOn.Value && s.ContinuousTestingMode.Value == DotCoverContinuousTestingModes.CoverNewAndOutdated).ToList();
-            if (dotCoverRunOutdatedTestsSessions.IsEmpty() && dotCoverRunChangesTestsSessions.IsEmpty() && dotCoverCoverChangesTestsSessions.IsEmpty())
+            if (dotCoverRunAllTestsSessions.IsEmpty() && dotCoverRunChangesTestsSessions.IsEmpty() && dotCoverCoverChangesTestsSessions.IsEmpty())
                 return;
 
             myEvaluationTrackerFacade.FireEntityUsedSignal();
@@ -147,7 +147,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
             var sharedBuildStarter = new BuildStarter(myLifetime, mySolutionBuilder, GetAdvancedBuildRequestSettings(), myOwnBuildsRegistry, myShellLocks);
             var sharedOutdatedTestsDetector = new OutdatedTestsDetector(myWorkspaceController, mySolutionCoverageThreading, myShellLocks);
 
-            foreach (var session in dotCoverRunOutdatedTestsSessions)
+            foreach (var session in dotCoverRunAllTestsSessions)
                 myUnitTestLaunchManager.BuildAndRunSession(session, new UnitTestElements(session.Criterion.Value), myRunHostProvider, BuildPolicy.RequireFreshBuild,
                     additionalLaunchConfigurator: (launch, stages) => InsertBuildStage(launch, stages, buildNeeded, sharedBuildStarter));
 
