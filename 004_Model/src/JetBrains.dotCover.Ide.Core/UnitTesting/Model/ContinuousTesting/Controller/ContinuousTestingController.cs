@@ -7,6 +7,7 @@ using JetBrains.DataFlow;
 using JetBrains.dotCover.Ide.Core.EvaluationTracker.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Controller.LaunchStages.Build;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Controller.LaunchStages.OutdatedTestsDetection;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
@@ -73,7 +74,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.Contro
             myEvaluationTrackerFacade = evaluationTrackerFacade;
             myShellLocks = shellLocks;
             myRunHostProvider = UnitTestHost.Instance.GetProvider("Process");
-            myCoverHostProvider = UnitTestHost.Instance.GetProvider("ContinuousTestingHostProviderId");
+            myCoverHostProvider = UnitTestHost.Instance.GetProvider(ContinuousTestingCoverageHostProvider.ProviderId);
 
             myCurrentLaunches = new CollectionEvents<IUnitTestLaunch>(lifetime, "ContinuousTestingController.CurrentLaunches");
 
