@@ -3,6 +3,7 @@ using JetBrains.Application.UI.Actions.ActionManager;
 using JetBrains.Application.UI.ActionsRevised.Menu;
 using JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu;
 using JetBrains.dotCover.Ide.Core.Resources;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Session.Actions;
 
@@ -17,7 +18,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Actions
   {
     protected override IHostProviderDescriptor GetHostProviderDescriptor()
     {
-      return UnitTestHost.Instance.GetProviderDescriptor("Cover");
+      return UnitTestHost.Instance.GetProviderDescriptor(CoverageHostProviderConstants.ProviderId);
     }
   }
 }

@@ -3,6 +3,7 @@ using JetBrains.Application.UI.Actions.ActionManager;
 using JetBrains.Application.UI.ActionsRevised.Menu;
 using JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu;
 using JetBrains.dotCover.Ide.Core.Resources;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.ReSharper.Feature.Services.Actions;
 using JetBrains.ReSharper.Feature.Services.Menu;
 using JetBrains.ReSharper.UnitTestFramework;
@@ -19,7 +20,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Actions
   {
     protected override IHostProvider GetHostProvider()
     {
-      return UnitTestHost.Instance.GetProvider("Cover");
+      return UnitTestHost.Instance.GetProvider(CoverageHostProviderConstants.ProviderId);
     }
   }
 }

@@ -3,6 +3,7 @@ using JetBrains.Application.UI.Actions.ActionManager;
 using JetBrains.Application.UI.ActionsRevised.Menu;
 using JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu;
 using JetBrains.dotCover.Ide.Core.Resources;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Actions;
 
@@ -17,7 +18,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Actions
   {
     protected override IHostProvider GetHostProvider()
     {
-      return UnitTestHost.Instance.GetProvider("Cover");
+      return UnitTestHost.Instance.GetProvider(CoverageHostProviderConstants.ProviderId);
     }
   }
 
@@ -28,7 +29,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Actions
   {
     protected override IHostProvider GetHostProvider()
     {
-      return UnitTestHost.Instance.GetProvider("Cover");
+      return UnitTestHost.Instance.GetProvider(CoverageHostProviderConstants.ProviderId);
     }
   }
 }

@@ -4,6 +4,7 @@ using JetBrains.Annotations;
 using JetBrains.Application.changes;
 using JetBrains.Application.Threading;
 using JetBrains.DataFlow;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.Metadata.Access;
 using JetBrains.ProjectModel;
 using JetBrains.ReSharper.Psi;
@@ -52,7 +53,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model
       myTaskRunner = taskRunner;
       myLogger = logger;
 
-      myCoverageHostProvider = unitTestHost.GetProvider("Cover");
+      myCoverageHostProvider = unitTestHost.GetProvider(CoverageHostProviderConstants.ProviderId);
 
       ReconfigurationRequired = new SimpleSignal(lifetime, "ProjectModelPreloadedRunnerConfigurator.ReconfigurationRequired");
       initialExplorationTask.Task.ContinueWith(t =>

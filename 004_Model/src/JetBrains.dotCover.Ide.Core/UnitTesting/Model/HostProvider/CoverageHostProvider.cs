@@ -118,7 +118,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.HostProvider
 
     public string ID
     {
-      get { return "Cover"; }
+      get { return CoverageHostProviderConstants.ProviderId; }
     }
 
     public IHostProvider Provider

@@ -6,6 +6,7 @@ using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Criteria;
 using JetBrains.ReSharper.UnitTestFramework.Session;
 using JetBrains.Util;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 
 namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
@@ -23,7 +24,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
       myMissingCoverageInfoTracker = missingCoverageInfoTracker;
       myUnitTestingFacade = unitTestingFacade;
       myThreading = threading;
-      myCoverHostProvider = UnitTestHost.Instance.GetProvider("Cover");
+      myCoverHostProvider = UnitTestHost.Instance.GetProvider(CoverageHostProviderConstants.ProviderId);
     }
 
     public void Execute(IUnitTestSession session)

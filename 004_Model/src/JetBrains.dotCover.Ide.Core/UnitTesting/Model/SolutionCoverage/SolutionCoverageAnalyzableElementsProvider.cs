@@ -9,6 +9,7 @@ using JetBrains.ReSharper.UnitTestFramework.DotNetCore.DotNetVsTest;
 using JetBrains.ReSharper.UnitTestFramework.Strategy;
 using JetBrains.ReSharper.UnitTesting.MSTest.Provider.Execution;
 using JetBrains.Util;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 
 namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
@@ -24,7 +25,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
     {
       myShellLocks = shellLocks;
       myTestCaseMap = testCaseMap;
-      myCoverageHostProvider = unitTestHost.GetProvider("Cover");
+      myCoverageHostProvider = unitTestHost.GetProvider(CoverageHostProviderConstants.ProviderId);
     }
     
     public bool IsAnalyzableElement(IUnitTestElement element)

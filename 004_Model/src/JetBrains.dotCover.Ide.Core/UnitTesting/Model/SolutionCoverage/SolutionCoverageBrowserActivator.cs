@@ -5,6 +5,7 @@ using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.ReSharper.UnitTestFramework.Session;
 using JetBrains.Util;
+using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.dotCover.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 
 namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
@@ -19,7 +20,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
       {
         session.Launch.WhenNotNull(session.Lifetime, (launchLifetime, launch) =>
         {
-          if (launch.HostProvider.ID != "Cover")
+          if (launch.HostProvider.ID != CoverageHostProviderConstants.ProviderId)
             return;
 
           launch.StageStatus.ForEachValue(launchLifetime, (lt, status) =>

@@ -103,7 +103,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
           var intersectedLifetime = Lifetimes.CreateIntersection2(new[] {workspaceLifetime, session.Lifetime});
           session.Launch.WhenNotNull(intersectedLifetime.Lifetime, (launchLifetime, launch) =>
           {
-            if (launch.HostProvider.ID != "Cover")
+            if (launch.HostProvider.ID != CoverageHostProviderConstants.ProviderId)
               return;
 
             var isRunning = new Property<bool>(launchLifetime,
