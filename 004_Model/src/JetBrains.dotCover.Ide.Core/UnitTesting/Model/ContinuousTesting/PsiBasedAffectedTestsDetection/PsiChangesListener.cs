@@ -73,7 +73,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
                                  projectContext.ContextChanged.Advise(valueLifetime,
                                                                       project =>
                                                                       {
-                                                                        var cache = false;
+                                                                        var commitRequired = false;
                                                                         using (myShellLocks.UsingReadLock())
                                                                         {
                                                                           foreach (var file in project.GetAllProjectFiles())
@@ -81,12 +81,12 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
                                                                             var document = myDocumentManager.TryGetDocument(file);
                                                                             if (document != null && myRangesSourceCodeInfo.ContainsKey(document) && !myDirtyDocuments.Contains(document))
                                                                             {
-                                                                              cache = true;
+                                                                              commitRequired = true;
                                                                               myDirtyDocuments.Add(document);
                                                                             }
                                                                           }
                                                                         }
-                                                                        if (cache)
+                                                                        if (commitRequired)
                                                                         {
                                                                           myCommitService.RequestCommit(this);
                                                                         }
