@@ -352,13 +352,13 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBas
       {
         switch (element)
         {
-          case IPropertyDeclaration _:
-            return ((IPropertyDeclaration) element).AccessorDeclarationsEnumerable.Any(ad => ad.HasCodeBody());
+          case IPropertyDeclaration propertyDeclaration:
+            return propertyDeclaration.AccessorDeclarationsEnumerable.Any(ad => ad.HasCodeBody());
           case IMultipleEventDeclaration _:
             var multipleEventDeclaration = element.Children<IEventDeclaration>().FirstOrDefault();
             return multipleEventDeclaration != null && multipleEventDeclaration.AccessorDeclarationsEnumerable.Any(ad => ad.HasCodeBody());
-          case IAccessorDeclaration _:
-            return ((IAccessorDeclaration) element).HasCodeBody();
+          case IAccessorDeclaration accessorDeclaration:
+            return accessorDeclaration.HasCodeBody();
           default:
             return element is IFunctionDeclaration || element is IFieldDeclaration || element is IConstantDeclaration;
         }
