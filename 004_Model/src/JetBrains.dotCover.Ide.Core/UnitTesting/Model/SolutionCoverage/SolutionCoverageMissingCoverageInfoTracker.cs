@@ -106,7 +106,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
         using (UT.ReadLock())
         {
           var currentElements = session.Elements.ToList();
-          sessionLifetime.AddBracket(() => ((INotifyCollectionChanged) session.Elements).CollectionChanged += UnitTestSessionElementsChanged, () => ((INotifyCollectionChanged) session.Elements).CollectionChanged -= UnitTestSessionElementsChanged);
+          sessionLifetime.AddBracket(() => session.Elements.CollectionChanged += UnitTestSessionElementsChanged, () => session.Elements.CollectionChanged -= UnitTestSessionElementsChanged);
           var task = myShellLocks.Tasks.Factory.StartNew(() =>
           {
             synchronizedCoverageInfoLifetime.ExecuteIfNotTerminated(() =>
