@@ -35,11 +35,11 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model
       using (UT.ReadLock())
       using (CompilationContextCookie.GetExplicitUniversalContextIfNotSet())
       {
-        var element = test.GetDisposition().Locations.FirstOrDefault();
-        if (element is null)
+        var location = test.GetDisposition().Locations.FirstOrDefault();
+        if (location is null)
           return false;
 
-        var textNavigationPoint = new TextNavigationPoint(new ProjectFileTextRange(element.ProjectFile, element.NavigationRange));
+        var textNavigationPoint = new TextNavigationPoint(new ProjectFileTextRange(location.ProjectFile, location.NavigationRange));
         return textNavigationPoint.Navigate(myNavigationOptions);
       }
     }
