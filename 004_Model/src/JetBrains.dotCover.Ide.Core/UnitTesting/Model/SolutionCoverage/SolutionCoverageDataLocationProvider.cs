@@ -15,7 +15,7 @@ namespace JetBrains.dotCover.Ide.Core.UnitTesting.Model.SolutionCoverage
     {
       // According to CLT-137335 solution name is not enough to determine solution
 
-      var solutionIdentificationString = "_" + $"{solution.Name}.{solution.SolutionFilePath.FullPath.GetPlatformIndependentHashCode()}";
+      var solutionIdentificationString = $"_{solution.Name}.{solution.SolutionFilePath.FullPath.GetPlatformIndependentHashCode()}";
       myDirectory = applicationHost.GetHostFolder(HostFolderLifetime.PerInstance, ApplicationHostDetails.DetailedProductInfo) / "CoverageData" / solutionIdentificationString;
     }
 
